@@ -1,0 +1,12 @@
+using CyviRel.VAF.MultiserverMode;
+
+namespace CyviRel.ComplianceKit.Common
+{
+	/// <summary>
+	/// Base for queue directives that record how often a task has been requeued.
+	/// </summary>
+	public abstract class RequeueableDirective : TaskQueueDirective
+	{
+		public int RequeueCount { get; set; }
+	}
+}

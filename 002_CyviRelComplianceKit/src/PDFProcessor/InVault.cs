@@ -1,0 +1,11 @@
+namespace CyviRel.ComplianceKit.PDFProcessor
+{
+    /// <summary>
+    /// The output target that ResolveOutputTarget returns.
+    /// </summary>
+    public enum InVault
+    {
+        NotInVault,
+        IsInVault
+    }
+}
