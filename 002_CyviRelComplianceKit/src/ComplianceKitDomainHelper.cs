@@ -8,7 +8,7 @@ using CyviRel.ComplianceKit.Resources;
 using CyviRel.VAF.Common;
 using CyviRel.VAF.Configuration;
 using CyviRel.VAF.Configuration.Domain;
-using CyviRel.VAF.Configuration.Domain.ClientDirective;
+using static CyviRel.VAF.Configuration.Domain.ClientDirective;
 using CyviRel.VAF.Configuration.Domain.Dashboards;
 using CyviRel.VAF.Configuration.Interfaces.Domain;
 using CyviRel.VAF.Module;

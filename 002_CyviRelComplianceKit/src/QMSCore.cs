@@ -78,6 +78,7 @@ namespace CyviRel.ComplianceKit
 		internal const string ExtMethod_GetUiConfigurationForModules = "GetUiConfigurationForModules";
 		internal const string ExtMethodSaveUpgradedConfiguration = "SaveUpgradedConfiguration";
 		internal const string HtmlElemIdConfigurationUpgradeStatus = "configuration-upgrade-status";
+		internal const string KeyParams = Constants.Names.NamespaceHuman + ".Params";
 		private DateTime lastMdcRefresh;
 
 		#endregion constants

@@ -5,11 +5,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using CyviRelAPI;
 using CyviRel.ComplianceKit.QMS_Core;
-using CyviRel.ComplianceKit.AuthorContact;
 using CyviRel.VAF.Module;
-using CyviRel.ComplianceKit.TrainingNotifications;
-using CyviRel.ComplianceKit.Validity;
-using CyviRel.ComplianceKit.DocumentPrinting;
 using CyviRel.VAF.Configuration.Logging;
 using CyviRel.VAF.Configuration.Logging.NLog;
 

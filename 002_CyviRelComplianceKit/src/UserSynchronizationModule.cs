@@ -7,9 +7,7 @@ using System.Runtime.InteropServices;
 using System.Security;
 using System.Threading;
 using CyviRel.ComplianceKit.Common;
-using CyviRel.ComplianceKit.MetadataUtilities;
 using CyviRel.ComplianceKit.QMS_Core;
-using CyviRel.ComplianceKit.Reporting;
 using CyviRel.ComplianceKit.Resources;
 using CyviRel.VAF;
 using CyviRel.VAF.AppTasks;
@@ -78,7 +76,7 @@ namespace CyviRel.ComplianceKit
 			public override void LoadConfiguration(Vault vault)
 			{
 				// Register config update actions
-				this.RegisterUpgradeActions(new List<ConfigurationUpgrader.ConfigurationUpgradeAction>
+				this.RegisterUpgradeActions(new List<QMS_Core.ConfigurationUpgrader.ConfigurationUpgradeAction>
 				{
 					new UpgradeActions.EnsureActiveSynchronizationIsNotChanged(GetConfigKey())
 				});

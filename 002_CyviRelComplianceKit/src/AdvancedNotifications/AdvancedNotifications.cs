@@ -12,12 +12,10 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CyviRel.ComplianceKit.QMS.Clauses;
 using CyviRel.VAF.Common;
 using CyviRel.VAF.Placeholders;
 using CyviRel.VAF.Placeholders.Commands;
 using System.Diagnostics;
-using CyviRel.ComplianceKit.AdvancedNotifications.NotificationAdapters;
 using CyviRel.VAF.Configuration.Domain.ConfigurationStorage;
 using CyviRel.VAF.Configuration.Domain.Views;
 using Microsoft.Experimental.IO;
@@ -402,7 +400,7 @@ namespace CyviRel.ComplianceKit.AdvancedNotifications
 		/// Placeholder settings with the default providers plus a "RULE" provider bound to the rule
 		/// object, so templates can refer to rule properties.
 		/// </summary>
-		public static PlaceholderTemplateSettings GetSettings(ObjVerEx ruleEx)
+		public static PlaceholderTemplateSettings GetSettings(ObjVerEx ruleEx = null)
 		{
 			var settings = new PlaceholderTemplateSettings() { CommandProviders = CommandProviders.GetDefaultProviders() };
 

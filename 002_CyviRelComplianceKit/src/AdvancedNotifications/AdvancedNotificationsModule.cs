@@ -266,7 +266,7 @@ namespace CyviRel.ComplianceKit.AdvancedNotifications
             var lastDailyRunUtc = dailyStorage.GetLastRunTimeUtc();
             var taskActivationUtc = ((IApplicationTaskInfo)hybridJob.TaskInfo).ActivationTimestamp.ToDateTime(DateTimeKind.Utc);
 
-            if (dailyScheduler.CanRunScheduledDailySendNow(lastDailyRunUtc, taskActivatedUtc: taskActivationUtc))
+            if (dailyScheduler.CanRunScheduledDailySendNow(lastDailyRunUtc, scheduledTimeUtc: taskActivationUtc))
             {
                 CreateSendNotificationTasksForAllDailyRules(hybridJob);
             }
@@ -497,7 +497,7 @@ namespace CyviRel.ComplianceKit.AdvancedNotifications
                             var cache = recipientCacheLoader.WaitForCache(5000, stopTokenSource.Token);
                             builder = Helper.GetNotificationBuilder(env.Vault, cache, Config);
                         }
-                        var notification = builder.Build(target, rule, sending: false);
+                        var notification = builder.Build(target, rule);
                         var directive = new SendNotificationDirective(notification, env.CurrentUserID);
                         TaskManager.AddTask(env.Vault, QueueId, TaskTypeSendNotifications, directive);
                     }
@@ -566,7 +566,7 @@ namespace CyviRel.ComplianceKit.AdvancedNotifications
             var sender = Helper.GetSender(PermanentVault, Config);
             var logger = Helper.GetLogger(PermanentVault, Config);
 
-            var notification = builder.Build(target, rule, sending: false);
+            var notification = builder.Build(target, rule);
             sender.Send(notification, true);
             logger.Log(notification);
 

@@ -95,7 +95,7 @@ namespace CyviRel.ComplianceKit.AdvancedNotifications
             var sender = Helper.GetSender(job.Vault, Config);
             var logger = Helper.GetLogger(job.Vault, Config);
 
-            sender.Send(notification, sendingImmediately: false);
+            sender.Send(notification);
             logger.Log(notification);
 
             UpdateNotificationJob(job, new[] { notification });
@@ -111,7 +111,7 @@ namespace CyviRel.ComplianceKit.AdvancedNotifications
             if (job.Directive.MatchingRules.IsNullOrEmpty())
                 throw new AppTaskException(TaskProcessingJobResult.Cancel, "No matching rules for the object.");
 
-            var cache = recipientCacheLoader.WaitForCache(abortToken: job.AbortJobToken);
+            var cache = recipientCacheLoader.WaitForCache(cancellationToken: job.AbortJobToken);
             var builder = Helper.GetNotificationBuilder(job.Vault, cache, Config);
             var notifications = new List<Notification>();
             var lastRun = job.TaskInfo.ActivationTimestamp.ToDateTime(DateTimeKind.Utc);

@@ -1,4 +1,4 @@
-using CyviRel.ComplianceKit.AdvancedNotifications.Models.RecipientCache;
+using static CyviRel.ComplianceKit.AdvancedNotifications.Models.RecipientCache;
 using CyviRelAPI;
 
 namespace CyviRel.ComplianceKit.AdvancedNotifications

@@ -3,7 +3,7 @@ using CyviRel.VAF.Common;
 using CyviRel.VAF.Configuration.JsonAdaptor;
 using CyviRelAPI;
 using Newtonsoft.Json;
-using QMS400_Notifications;
+using CyviRel.ComplianceKit.AdvancedNotifications.Models;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -125,7 +125,7 @@ namespace CyviRel.ComplianceKit.AdvancedNotifications
 				if (target.IsMatch(cachedItem.Conditions, userId))
 				{
 					//Fetch entire rule.
-					var rule = Helper.GetLastestVersionOfRule(Vault, cachedItem.Rule.ObjID, preventLoadingNullConditions: true);
+					var rule = Helper.GetLastestVersionOfRule(Vault, cachedItem.Rule.ObjID, nullIfNotFound: true);
 
 					if (rule == null)
 					{

@@ -151,7 +151,7 @@ namespace CyviRel.ComplianceKit.AdvancedNotifications
 		{
 			// A node with no rule stands for a rule not yet saved; it is added to the list so the
 			// next refresh keeps it.
-			var ruleNode = new RuleConfigurationNode(newRule: null);
+			var ruleNode = new RuleConfigurationNode(rule: null);
 
 			lock (this.ruleNodes)
 			{

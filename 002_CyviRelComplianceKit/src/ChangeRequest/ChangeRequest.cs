@@ -20,10 +20,10 @@ namespace CyviRel.ComplianceKit.ChangeRequest
         public ObjVerEx ObjVerEx { get; private set; }
 
         /// <summary>
-        /// Undefined means "not read yet". The Status getter replaces it with the stored value the
+        /// Unknown means "not read yet". The Status getter replaces it with the stored value the
         /// first time it is read, then keeps returning the cached value.
         /// </summary>
-        private ChangeRequestStatus status = ChangeRequestStatus.Undefined;
+        private ChangeRequestStatus status = ChangeRequestStatus.Unknown;
 
         /// <summary>
         /// Status of the CR
@@ -34,7 +34,7 @@ namespace CyviRel.ComplianceKit.ChangeRequest
             {
                 // A stored status that itself resolves to Undefined is never cached, so every read
                 // of it goes back to the helper.
-                if (this.status == ChangeRequestStatus.Undefined)
+                if (this.status == ChangeRequestStatus.Unknown)
                 {
                     this.status = ChangeRequestHelpers.GetChangeRequestStatus(this.ObjVerEx);
                 }

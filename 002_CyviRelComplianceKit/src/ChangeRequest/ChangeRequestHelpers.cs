@@ -41,7 +41,7 @@ namespace CyviRel.ComplianceKit.ChangeRequest
             if (changeRequestConf != null)
                 changeRequest = (DocumentChangeRequest)Activator.CreateInstance(changeRequestConf.Type, module, objVerEx, changeRequestConf);
             else
-                changeRequest = new ChangeRequest(module, objVerEx);
+                changeRequest = new ChangeRequest(module, objVerEx, null);
 
             return changeRequest;
         }
@@ -164,7 +164,7 @@ namespace CyviRel.ComplianceKit.ChangeRequest
             return null;
         }
 
-        public static bool IsControlledDocChangeRequestControlled(ChangeRequestConfiguration config, ObjVerEx objVerEx)
+        public static bool IsControlledDocChangeRequestControlled(this ChangeRequestConfiguration config, ObjVerEx objVerEx)
         {
             var controlledDocumentClassConfiguration = GetControlledDocumentClassConfiguration(config, objVerEx);
 

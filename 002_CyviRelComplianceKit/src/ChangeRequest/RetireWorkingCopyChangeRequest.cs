@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using CyviRel.ComplianceKit.Resources;
-using CyviRel.ComplianceKit.Utils;
 using CyviRel.ComplianceKit.VersionControl;
 using CyviRelAPI;
 using CyviRel.VAF;

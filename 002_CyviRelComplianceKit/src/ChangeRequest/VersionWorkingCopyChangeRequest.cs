@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
 using CyviRel.VAF.Common;
+using CyviRel.VAF.Configuration;
+using CyviRelAPI;
 using CyviRel.ComplianceKit.VersionControl;
 
 namespace CyviRel.ComplianceKit.ChangeRequest

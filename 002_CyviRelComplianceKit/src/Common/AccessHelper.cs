@@ -2,7 +2,6 @@ using CyviRel.ComplianceKit.Common;
 using CyviRel.VAF.Configuration;
 using CyviRel.VAF.Configuration.Logging;
 using CyviRelAPI;
-using Sytalix.QM;
 
 namespace CyviRel.ComplianceKit.Common
 {

@@ -4,7 +4,6 @@ using CyviRel.VAF.Configuration;
 using CyviRel.VAF.Configuration.AdminConfigurations;
 using CyviRel.VAF.Configuration.Logging;
 using CyviRelAPI;
-using Sytalix.QM;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,4 @@
 using CyviRel.VAF.Common;
-using Sytalix.QM;
 using System;
 using System.Linq;
 using System.Threading;

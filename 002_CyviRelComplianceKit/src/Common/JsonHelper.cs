@@ -1,5 +1,4 @@
 using CyviRel.VAF.Common;
-using Sytalix.QM;
 using System;
 
 namespace CyviRel.ComplianceKit.Common

@@ -1,3 +1,4 @@
+using System.Runtime.Serialization;
 using CyviRel.VAF.MultiserverMode;
 
 namespace CyviRel.ComplianceKit.Common
@@ -7,6 +8,7 @@ namespace CyviRel.ComplianceKit.Common
 	/// </summary>
 	public abstract class RequeueableDirective : TaskQueueDirective
 	{
+		[DataMember]
 		public int RequeueCount { get; set; }
 	}
 }

@@ -1,4 +1,5 @@
 using CyviRel.VAF.Common;
+using CyviRel.VAF.Configuration;
 using CyviRelAPI;
 using CyviRel.VAF.Configuration.Logging;
 using System.Linq;

@@ -1,5 +1,4 @@
 using CyviRel.ComplianceKit.Common;
-using CyviRel.ComplianceKit.PreventiveMeasuresManager;
 using CyviRel.VAF;
 using CyviRel.VAF.Configuration;
 using CyviRel.VAF.Configuration.JsonAdaptor;

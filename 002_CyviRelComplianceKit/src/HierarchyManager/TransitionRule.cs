@@ -1,5 +1,4 @@
 using CyviRel.ComplianceKit.HierarchyManager.UpgradeActions;
-using CyviRel.ComplianceKit.QMS_Core.VersionUpgrader;
 using CyviRel.VAF.Common;
 using CyviRel.VAF.Configuration;
 using CyviRel.VAF.Configuration.JsonAdaptor;

@@ -7,6 +7,7 @@ using CyviRel.VAF.Configuration.Logging;
 using CyviRelAPI;
 using CyviRel.VAF.Configuration.Validation;
 using CyviRel.ComplianceKit.LogExporter.Common;
+using ObjFilter = CyviRel.AuditLogView.ObjFilter;
 
 namespace CyviRel.ComplianceKit.LogExporter
 {

@@ -165,13 +165,13 @@ namespace CyviRel.ComplianceKit.LogExporter
             var browser = new DirectoryBrowser(FileConfig.LogPathForVault, timeStart, timeEnd, FileConfig.MaxPerFolder, ascending, idFrom);
             // The search pattern can narrow the files only for single-value filters. IsMatch then
             // applies the full category, type and object lists.
-            foreach (var file in browser.EnumerateFiles(searchPattern).Where(f => IsMatch(f, categories, types, objects)))
+            foreach (var file in browser.EnumerateFiles(searchPattern).Where(f => Plugins.Common.LogExporterUtil.IsMatch(f, categories, types, objects)))
             {
                 string xmlString = ReadAllText(file);
                 XElement element = XDocument.Parse(xmlString).Root;
                 if (headerOnly)
                 {
-                    yield return Strip(element);
+                    yield return Plugins.Common.LogExporterUtil.Strip(element);
                 }
                 else
                 {
@@ -211,73 +211,6 @@ namespace CyviRel.ComplianceKit.LogExporter
                 }
 
             } while (true);
-        }
-
-        // Remove all data not used in an audit log view.
-        private XElement Strip(XElement element)
-        {
-            // Assumes every event has a data element under the root event element. If it does not,
-            // data is null and Nodes() throws.
-            XElement data = element.XPathSelectElement("/event/data");
-
-            List<string> keepElements = new List<string>() { "objectversion" };
-            List<string> dumpElements = new List<string>() { "customevent" };
-            List<string> keepElementsInKeepElements = new List<string>() { "objver", "title" };
-
-            // Removing a node while enumerating Nodes() breaks the enumeration. So after each
-            // removal the scan starts again from the beginning until a full pass removes nothing.
-            bool repeat = true;
-            while (repeat)
-            {
-                repeat = false;
-                foreach (XNode node in data.Nodes())
-                {
-                    if (node.NodeType == XmlNodeType.Element)
-                    {
-                        XElement current = node as XElement;
-                        string localName = current.Name.LocalName;
-
-                        // Keeps the customevent element itself so its presence stays visible, but
-                        // drops its contents.
-                        if (dumpElements.Contains(localName))
-                        {
-                            // Empty all children.
-                            current.RemoveNodes();
-                        }
-                        else if (!keepElements.Contains(localName))
-                        {
-                            node.Remove();
-                            repeat = true;
-                            break;
-                        }
-                        else
-                        {
-                            // Inside objectversion only objver and title survive.
-                            foreach (XNode subnode in current.Nodes())
-                            {
-                                if (subnode.NodeType == XmlNodeType.Element)
-                                {
-                                    XElement subcurrent = subnode as XElement;
-                                    string sublocalName = subcurrent.Name.LocalName;
-
-                                    if (!keepElementsInKeepElements.Contains(sublocalName))
-                                    {
-                                        subcurrent.Remove();
-                                        repeat = true;
-                                        break;
-                                    }
-
-                                }
-                            }
-                            if (repeat)
-                            {
-                                break;
-                            }
-                        }
-                    }
-                }
-            }
-            return element;
         }
 
         /// <summary>
@@ -439,7 +372,7 @@ namespace CyviRel.ComplianceKit.LogExporter
             if (id == 0)
             {
                 // No match from server, but still search with name.
-                string namesearch = LogExportFilePlugin.UsernameToFilenameFormat(names[0]);
+                string namesearch = Plugins.Common.LogExporterUtil.UsernameToFilenameFormat(names[0]);
                 return $"U*-*{namesearch}*.";
             }
             else
@@ -462,61 +395,6 @@ namespace CyviRel.ComplianceKit.LogExporter
         private string SearchPattern()
         {
             return $"ID-*.xml";
-        }
-
-        /// <summary>
-        /// Do not trust the search pattern if it matches or not. Use secondary filter 
-        /// for special fields with more hits.
-        /// </summary>
-        private bool IsMatch(string filename, List<EventCategory> categories, List<EventType> types, List<ObjFilter> objects)
-        {
-            // Each filter is checked only when it has entries. A null or empty list lets every
-            // file through.
-            if (categories != null && categories.Count > 0 && !IsInCategory(filename, categories))
-            {
-                return false;
-            }
-            if (types != null && types.Count > 0 && !IsInType(filename, types))
-            {
-                return false;
-            }
-            if (objects != null && objects.Count > 0 && !IsInObjects(filename, objects))
-            {
-                return false;
-            }
-            return true;
-        }
-
-        private bool IsInCategory(string filename, List<EventCategory> categories)
-        {
-            // Assumes the file name has a numeric C- segment. Otherwise Convert.ToInt32 of an
-            // empty string throws.
-            int cat = Convert.ToInt32(Regex.Match(filename, @"\.C-([0-9]+)\.").Groups[1].Value);
-            return categories == null || categories.Count == 0 ? true : categories.Exists(c => (int)c == cat);
-        }
-
-        private bool IsInType(string filename, List<EventType> types)
-        {
-            int typ = Convert.ToInt32(Regex.Match(filename, @"\.T-([0-9]+)\.").Groups[1].Value);
-            return types == null || types.Count == 0 ? true : types.Exists(t => (int)t == typ);
-        }
-
-        private bool IsInObjects(string filename, List<ObjFilter> objects)
-        {
-            // File names with O-none do not match, so they fail any object filter.
-            Match m = Regex.Match(filename, @"\.O\-([0-9]+)\-([0-9]+)\.");
-            if (m.Success)
-            {
-                int objTypeId = Convert.ToInt32(m.Groups[1].Value);
-                long objId = Convert.ToInt64(m.Groups[2].Value);
-                // Currently only supporting one object in query.
-                if (objects.Any(o => (o.Type == -1 || o.Type == objTypeId) && (o.ID == -1 || o.ID == objId)))
-                {
-                    return true;
-                }
-
-            }
-            return false;
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 namespace CyviRel.ComplianceKit.LogExporter
 {
     using CyviRel.ComplianceKit.LogExporter.Common;
+    using ObjFilter = CyviRel.AuditLogView.ObjFilter;
 
     using System;
     using System.Collections.Generic;

@@ -478,7 +478,7 @@ namespace CyviRel.ComplianceKit.LogExporter
         private void GetPathNameForEvent(XElement node, Int64 eventID, DateTime eventTime, int userID, out string filepath)
         {
             string path = this.GetPath(eventTime, eventID);
-            string relativeName = this.GetFileName(node, eventID, userID);
+            string relativeName = Plugins.Common.LogExporterUtil.GetFilename(node, eventID, userID);
 
             filepath = Path.Combine(path, relativeName);
         }
@@ -490,20 +490,8 @@ namespace CyviRel.ComplianceKit.LogExporter
                 FileConfig.LogPathForVault = System.IO.Path.Combine(FileConfig.LogPath, vaultGuid);
             }
 
-            // The escaped backslashes make the date produce nested folders, for example
-            // 2020\03\07. The check below is always true for this constant.
-            var historyTimeFormat = @"yyyy\\MM\\dd";
-            string path = FileConfig.LogPathForVault;
-            if (historyTimeFormat != String.Empty)
-            {
-                path = Path.Combine(FileConfig.LogPathForVault, time.ToString(historyTimeFormat));
-            }
-            // For example, with MaxPerFolder 1000, event 123456 goes into subfolder "123". A value
-            // of zero or less disables this split.
-            if (FileConfig.MaxPerFolder > 0)
-            {
-                path = Path.Combine(path, (eventID / FileConfig.MaxPerFolder).ToString());
-            }
+            // The date folders and the id group folder come from LogExporterUtil.
+            string path = Path.Combine(FileConfig.LogPathForVault, Path.Combine(Plugins.Common.LogExporterUtil.GetPathSegmentsForEvent(time, eventID, (int)FileConfig.MaxPerFolder)));
             if (!LongPathDirectory.Exists(path))
             {
                 // Create path.
@@ -511,44 +499,6 @@ namespace CyviRel.ComplianceKit.LogExporter
             }
 
             return path;
-        }
-
-        internal static string UsernameToFilenameFormat(string username)
-        {
-            // Every character outside letters, digits, space, '-', '.', '(' and ')' becomes '_',
-            // and the result is cut to 99 characters so the file name length stays bounded.
-            string fname = Regex.Replace(username, @"[^-0-9a-z \.\(\)]", "_", RegexOptions.IgnoreCase);
-            if (fname.Length > 99)
-            {
-                fname = fname.Substring(0, 99);
-            }
-            return fname;
-        }
-
-        private string GetFileName(XElement node, Int64 eventID, int userID)
-        {
-            // Events without an object version use "none" in the O- part. The causedbyuser, type
-            // and category elements are required; a missing one throws.
-            XElement objverNode = node.XPathSelectElement("data/objectversion/objver");
-            string objVerInt = "none";
-            if (objverNode != null)
-            {
-                string objType = objverNode.XPathSelectElement("objtype").Attribute("id").Value;
-                string objectId = objverNode.XPathSelectElement("objid").Value;
-                objVerInt = objType + "-" + objectId;
-            }
-
-            string username = UsernameToFilenameFormat(node.XPathSelectElement("causedbyuser").Attribute("loginaccount").Value);
-            var evttype = node.XPathSelectElement("type").Attribute("id").Value;
-            EventType eventTypeParsed = AuditLogView.EventType.Undefined;
-            // An unknown type id leaves Undefined, and the numeric value of that enum is what goes
-            // into the name.
-            Enum.TryParse<EventType>(evttype, out eventTypeParsed);
-
-            // For example, "ID-0000042.C-1.T-5.O-0-17.U3-jdoe.xml". The ID is zero-padded to at
-            // least seven digits.
-            string filename = String.Format(@"ID-{0:0000000}.C-{1}.T-{2}.O-{3}.U{4}-{5}.xml", eventID, node.XPathSelectElement("category").Attribute("id").Value, (int)eventTypeParsed, objVerInt, userID, username);
-            return filename;
         }
 
         private string CheckLogTargetSpace()

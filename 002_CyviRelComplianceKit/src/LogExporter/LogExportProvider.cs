@@ -15,7 +15,7 @@ using CyviRel.VAF.AppTasks;
 namespace CyviRel.ComplianceKit.LogExporter
 {
     [DataContract]
-    [JsonConfEditor(Label = "$$LogExporter_cLogExportProvider_Label", HelpTextResourceId = nameof(Resources.LocalizedTextIDs.LogExporter_cLogExportProvider_HelpText), NameMember = nameof(ProviderType))]
+    [JsonConfEditor(Label = "$$LogExporter_cLogExportProvider_Label", HelpTextResourceId = nameof(Resources.TextResources.LogExporter_cLogExportProvider_HelpText), NameMember = nameof(ProviderType))]
     public class LogExportProvider
     {
 
@@ -25,12 +25,12 @@ namespace CyviRel.ComplianceKit.LogExporter
         /// </summary>
         [DataMember(Order = 0)]
         [Security(ChangeBy = SecurityAttribute.UserLevel.VaultOwners, ViewBy = SecurityAttribute.UserLevel.VaultOwners)]
-        [JsonConfEditor(DefaultValue = true, Label = "$$" + nameof(Resources.LocalizedTextIDs.LogExporter_cLogExportProvider_pEnabled_Label), HelpTextResourceId = nameof(Resources.LocalizedTextIDs.LogExporter_cLogExportProvider_pEnabled_HelpText))]
+        [JsonConfEditor(DefaultValue = true, Label = "$$" + nameof(Resources.TextResources.LogExporter_cLogExportProvider_pEnabled_Label), HelpTextResourceId = nameof(Resources.TextResources.LogExporter_cLogExportProvider_pEnabled_HelpText))]
         public bool Enabled { get; set; } = true;
 
         [DataMember(Order = 0)]
         [Security(ChangeBy = SecurityAttribute.UserLevel.VaultOwners, ViewBy = SecurityAttribute.UserLevel.VaultOwners)]
-        [JsonConfEditor(Label = "$$" + nameof(Resources.LocalizedTextIDs.LogExporter_cLogExportProvider_pProviderType_Label), HelpTextResourceId = nameof(Resources.LocalizedTextIDs.LogExporter_cLogExportProvider_pProviderType_HelpText))]
+        [JsonConfEditor(Label = "$$" + nameof(Resources.TextResources.LogExporter_cLogExportProvider_pProviderType_Label), HelpTextResourceId = nameof(Resources.TextResources.LogExporter_cLogExportProvider_pProviderType_HelpText))]
         public ExportPluginType ProviderType { get; set; }
 
         /// <summary>
@@ -40,25 +40,25 @@ namespace CyviRel.ComplianceKit.LogExporter
         [DataMember(Order = 1)]
         [Security(ChangeBy = SecurityAttribute.UserLevel.VaultOwners, ViewBy = SecurityAttribute.UserLevel.VaultOwners)]
         [RequireWhen(true, typeof(RequireWhenLocalFileExport))]
-        [JsonConfEditor(Label = "$$" + nameof(Resources.LocalizedTextIDs.LogExporter_cLogExportProvider_pLocalFileExport_Label), HelpTextResourceId = nameof(Resources.LocalizedTextIDs.LogExporter_cLogExportProvider_pLocalFileExport_HelpText))]
+        [JsonConfEditor(Label = "$$" + nameof(Resources.TextResources.LogExporter_cLogExportProvider_pLocalFileExport_Label), HelpTextResourceId = nameof(Resources.TextResources.LogExporter_cLogExportProvider_pLocalFileExport_HelpText))]
         public LocalFileExportConfig LocalFileExport { get; set; }
 
         [DataMember(Order = 2)]
         [Security(ChangeBy = SecurityAttribute.UserLevel.VaultOwners, ViewBy = SecurityAttribute.UserLevel.VaultOwners)]
         [RequireWhen(true, typeof(RequireWhenAzureFileExport))]
-        [JsonConfEditor(Label = "$$" + nameof(Resources.LocalizedTextIDs.LogExporter_cLogExportProvider_pAzureFileExport_Label), HelpTextResourceId = nameof(Resources.LocalizedTextIDs.LogExporter_cLogExportProvider_pAzureFileExport_HelpText))]
+        [JsonConfEditor(Label = "$$" + nameof(Resources.TextResources.LogExporter_cLogExportProvider_pAzureFileExport_Label), HelpTextResourceId = nameof(Resources.TextResources.LogExporter_cLogExportProvider_pAzureFileExport_HelpText))]
         public AzureFileServicePluginConfiguration AzureFileExport { get; set; }
 
         [DataMember(Order = 3)]
         [Security(ChangeBy = SecurityAttribute.UserLevel.VaultOwners, ViewBy = SecurityAttribute.UserLevel.VaultOwners)]
         [RequireWhen(true, typeof(RequireWhenAzureBlobExport))]
-        [JsonConfEditor(Label = "$$" + nameof(Resources.LocalizedTextIDs.LogExporter_cLogExportProvider_pAzureBlobExport_Label), HelpTextResourceId = nameof(Resources.LocalizedTextIDs.LogExporter_cLogExportProvider_pAzureBlobExport_HelpText))]
+        [JsonConfEditor(Label = "$$" + nameof(Resources.TextResources.LogExporter_cLogExportProvider_pAzureBlobExport_Label), HelpTextResourceId = nameof(Resources.TextResources.LogExporter_cLogExportProvider_pAzureBlobExport_HelpText))]
         public AzureBlobStorageConfiguration AzureBlobExport { get; set; }
 
         [DataMember(Order = 4)]
         [Security(ChangeBy = SecurityAttribute.UserLevel.VaultOwners, ViewBy = SecurityAttribute.UserLevel.VaultOwners)]
         [RequireWhen(true, typeof(RequireWhenWebhookExport))]
-        [JsonConfEditor(Label = "$$" + nameof(Resources.LocalizedTextIDs.LogExporter_cLogExportProvider_pWebhookExport_Label), HelpTextResourceId = nameof(Resources.LocalizedTextIDs.LogExporter_cLogExportProvider_pWebhookExport_HelpText))]
+        [JsonConfEditor(Label = "$$" + nameof(Resources.TextResources.LogExporter_cLogExportProvider_pWebhookExport_Label), HelpTextResourceId = nameof(Resources.TextResources.LogExporter_cLogExportProvider_pWebhookExport_HelpText))]
         public WebhookExportPluginConfiguration WebhookExport { get; set; }
 
 

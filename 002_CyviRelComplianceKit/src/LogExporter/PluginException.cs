@@ -1,4 +1,5 @@
 using CyviRel.ComplianceKit.Resources;
+using CyviRel.ComplianceKit.LogExporter.Plugins.Common;
 using System;
 
 namespace CyviRel.ComplianceKit.LogExporter

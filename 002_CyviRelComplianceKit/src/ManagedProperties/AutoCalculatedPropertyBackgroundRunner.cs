@@ -1,5 +1,6 @@
 using CyviRel.ComplianceKit.Common;
 using CyviRel.VAF.Common;
+using CyviRel.VAF.Configuration;
 using CyviRel.VAF.Configuration.JsonAdaptor;
 using CyviRelAPI;
 using System;
@@ -54,7 +55,7 @@ namespace CyviRel.ComplianceKit.ManagedProperties
 					// Only objects whose first applicable rule is this exact instance are counted,
 					// so an object matching several rules is recalculated once. Checked-out
 					// objects are counted as applicable but never saved.
-					if (object.ReferenceEquals(rule, autoCalculatedProperty.FindApplicableRule(objectVersion)))
+					if (object.ReferenceEquals(rule, autoCalculatedProperty.FindApplicableRule(objectVersion, job.CreatedBy)))
 					{
 						ruleJob.Applicable++;
 						if (!objectVersion.Info.ObjectCheckedOut && autoCalculatedProperty.Calculate(rule, objectVersion))

@@ -5,10 +5,10 @@ using System.Runtime.Serialization;
 using CyviRel.VAF.Configuration;
 using CyviRel.ComplianceKit.Common;
 using CyviRelAPI;
-using Constants = CyviRel.ComplianceKit.Resources.TextResources;
 
 namespace CyviRel.ComplianceKit.ManagedProperties
 {
+    using Constants = CyviRel.ComplianceKit.Resources.TextResources;
     /// <summary>
     /// Settings for auto-populated and auto-calculated properties, checked against a vault by
     /// Validate.

@@ -1,6 +1,4 @@
 using CyviRel.ComplianceKit.Common;
-using CyviRel.ComplianceKit.ManagedProperties.Runner;
-using CyviRel.ComplianceKit.Properties;
 using CyviRel.VAF;
 using CyviRel.VAF.AppTasks;
 using CyviRel.VAF.Common;

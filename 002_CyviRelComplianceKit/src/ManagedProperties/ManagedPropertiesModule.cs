@@ -1,6 +1,4 @@
 using CyviRel.ComplianceKit.Common;
-using CyviRel.ComplianceKit.ManagedProperties.Runner;
-using CyviRel.ComplianceKit.Properties;
 using CyviRel.ComplianceKit.QMS_Core;
 using CyviRel.ComplianceKit.Utilities;
 using CyviRel.VAF;

@@ -88,7 +88,7 @@ namespace CyviRel.ComplianceKit.ManagedProperties
 				SysUtils.ReportErrorToEventLog(QMSCore.EventSourceId, ex);
 				actionResult.State = UpgradeState.Failed;
 				actionResult.FailureReason = "Failed to parse configuration.";
-				actionDetails.Add(new UpgradeDetail("", this.SourceKey, this.ActionKey, String.Join("\n", ex.ExceptionForDisplay()), UpgradeState.Failed));
+				actionDetails.Add(new UpgradeDetail("", this.SourceKey, this.ActionKey, String.Join("\n", QMS_Core.ConfigurationUpgrader.ConfigurationUpgrader.ExceptionForDisplay(ex)), UpgradeState.Failed));
 				
 				// The action returns a failure result which in turn causes the sequence to be aborted.
 				return actionResult;

@@ -15,11 +15,11 @@ namespace CyviRel.ComplianceKit.ManagedProperties
     {
         [DataMember(Order = 1)]
         [MFPropertyDef]
-        [JsonConfEditor(HelpTextResourceId = nameof(Resources.LocalizedTextIDs.ManagedProperties_cMatchingProperty_pPropertyDef))]
+        [JsonConfEditor(HelpTextResourceId = nameof(Resources.TextResources.ManagedProperties_cMatchingProperty_pPropertyDef))]
         public MFIdentifier PropertyDef { get; set; }
 
         [DataMember(Order = 2)]
-        [JsonConfEditor(DefaultValue = MultiSelectMode.AnyFound, HelpTextResourceId = nameof(Resources.LocalizedTextIDs.ManagedProperties_cMatchingProperty_pMultiSelectMode))]
+        [JsonConfEditor(DefaultValue = MultiSelectMode.AnyFound, HelpTextResourceId = nameof(Resources.TextResources.ManagedProperties_cMatchingProperty_pMultiSelectMode))]
         public MultiSelectMode MultiSelectMode { get; set; }
 
         /// <summary>

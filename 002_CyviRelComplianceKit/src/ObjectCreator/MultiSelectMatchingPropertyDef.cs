@@ -12,14 +12,14 @@ namespace CyviRel.ComplianceKit.ObjectCreator
     {
         [DataMember(Order = 1)]
         [MFPropertyDef(Datatypes = new CyviRelAPI.MFDataType[] { CyviRelAPI.MFDataType.MFDatatypeLookup, CyviRelAPI.MFDataType.MFDatatypeMultiSelectLookup })]
-        [JsonConfEditor(HelpTextResourceId = nameof(Resources.Resources.ObjectCreator_cObjectFilter_pMatchingProperty), Label = "Property")]
+        [JsonConfEditor(HelpTextResourceId = nameof(Resources.TextResources.ObjectCreator_cObjectFilter_pMatchingProperty), Label = "Property")]
         public MFIdentifier Property { get; set; }
 
         /// <summary>
         /// Default false.
         /// </summary>
         [DataMember(Order = 2)]
-        [JsonConfEditor(HelpTextResourceId = nameof(Resources.Resources.ObjectCreator_cObjectFilter_pAllowEmptyValue), Label = "Allow Empty Value", DefaultValue = false)]
+        [JsonConfEditor(HelpTextResourceId = nameof(Resources.TextResources.ObjectCreator_cObjectFilter_pAllowEmptyValue), Label = "Allow Empty Value", DefaultValue = false)]
         public bool AllowEmptyValue { get; set; }
 
     }

@@ -6,10 +6,7 @@ using CyviRel.VAF.Core;
 using CyviRelAPI;
 using System.Security.Principal;
 
-using CyviRel.ComplianceKit.ObjectCreator.matchCondition;
-using CyviRel.ComplianceKit.ObjectCreator.DTO;
 using CyviRel.ComplianceKit.ObjectCreator.Enum;
-using CyviRel.ComplianceKit.ObjectCreator.DataMark;
 
 namespace CyviRel.ComplianceKit.ObjectCreator
 {

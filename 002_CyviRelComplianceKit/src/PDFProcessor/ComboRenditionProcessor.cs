@@ -14,6 +14,7 @@ using CyviRel.VAF.Common;
 using CyviRel.VAF.Configuration;
 using CyviRel.VAF.Configuration.JsonAdaptor;
 using CyviRelAPI;
+using static CyviRel.ComplianceKit.PDFProcessor.PDFProcessor;
 
 namespace CyviRel.ComplianceKit.PDFProcessor
 {
@@ -187,7 +188,7 @@ namespace CyviRel.ComplianceKit.PDFProcessor
             // Sorting by title happens only in TakeFirstPdf mode with title order, so "first"
             // means the first title in ordinal culture-aware order. Otherwise the vault's file
             // order is kept.
-            if (part.MfdOnReadyMode == DocumentPart.ReadyModeMfd.TakeFirstPdf && part.OrderModeMfdFile == DocumentPart.FileOrderPart.ByTitles)
+            if (part.MfdOnReadyMode == DocumentPart.ReadyModeMfd.TakeFirstPdf && part.OrderModeMfdFile == DocumentPart.MfdFileOrderMode.ByTitle)
             {
                 objectFiles.Sort((x, y) => x.Title.CompareTo(y.Title));
             }

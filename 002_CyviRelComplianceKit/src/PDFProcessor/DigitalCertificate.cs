@@ -4,7 +4,7 @@ using CyviRel.DocUtils;
 using CyviRelAPI;
 using CyviRel.VAF.Configuration;
 using CyviRel.VAF.Common;
-using PDFProcessor;
+using static CyviRel.ComplianceKit.PDFProcessor.PDFProcessor;
 using CyviRel.ComplianceKit.Resources;
 
 namespace CyviRel.ComplianceKit.PDFProcessor

@@ -7,6 +7,7 @@ using CyviRel.DocUtils;
 using CyviRel.VAF.Common;
 using CyviRel.VAF.Configuration;
 using CyviRel.ComplianceKit.Resources;
+using static CyviRel.ComplianceKit.PDFProcessor.PDFProcessor;
 
 
 namespace CyviRel.ComplianceKit.PDFProcessor

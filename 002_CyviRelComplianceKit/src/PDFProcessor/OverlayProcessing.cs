@@ -10,6 +10,7 @@ using CyviRel.VAF.Common;
 using CyviRel.VAF.Configuration;
 using CyviRel.VAF.Placeholders;
 using Newtonsoft.Json;
+using static CyviRel.ComplianceKit.PDFProcessor.PDFProcessor;
 
 namespace CyviRel.ComplianceKit.PDFProcessor
 {

@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using static CyviRel.ComplianceKit.PDFProcessor.PDFProcessor;
 
 namespace CyviRel.ComplianceKit.PDFProcessor
 {
@@ -312,7 +313,7 @@ namespace CyviRel.ComplianceKit.PDFProcessor
 				{
 					if (throwOnUnsupported)
 					{
-						throw new PDFProcessorException(TextResources.FileFormatNotSupported, e);
+						throw new PDFProcessorException(TextResources.FileFormatNotSupported, false, e);
 					}
 					else
 					{

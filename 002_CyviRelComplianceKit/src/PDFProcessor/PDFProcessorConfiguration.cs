@@ -360,7 +360,7 @@ namespace CyviRel.ComplianceKit.PDFProcessor
                             c++;
                             if (part is not null)
                             {
-                                if (part.Mode == DocumentPart.PartMode.Custom)
+                                if (part.Mode == DocumentPart.GenerationMode.Generate)
                                 {
                                     // if mode is Custom e.g. processing custom part, either an RenditionInstruction or RenditionKey should be defined:
                                     if (!MFIdentifier.IsNullOrEmpty(part.RenditionInstruction) && !string.IsNullOrEmpty(part.RenditionKey))

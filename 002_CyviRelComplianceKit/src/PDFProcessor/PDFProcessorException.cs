@@ -16,7 +16,7 @@ namespace CyviRel.ComplianceKit.PDFProcessor
 		/// Retry true means the task may run again later; false means it needs a configuration
 		/// change.
 		/// </summary>
-		public PDFProcessorException(string message, bool retry, Exception innerException = null)
+		public PDFProcessorException(string message, bool retry = false, Exception innerException = null)
 			: base(message, innerException)
 		{
 			this.Retry = retry;

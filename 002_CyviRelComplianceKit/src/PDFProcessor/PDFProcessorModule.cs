@@ -5,7 +5,6 @@ using System.Xml;
 using Aspose.BarCode;
 using CyviRel.ComplianceKit.Common;
 using CyviRel.ComplianceKit.Resources;
-using CyviRel.ComplianceKit.Resources.Properties;
 using CyviRel.DocUtils;
 using CyviRel.MetadataRendition;
 using CyviRel.VAF;
@@ -1023,11 +1022,11 @@ namespace CyviRel.ComplianceKit.PDFProcessor
 				try
 				{
 					// Go through reference layers
-					foreach (var referenceObject in Utilities.GetExistingDirectReferencesEx(targetObject, false, Config.ReferenceProperties))
+					foreach (var referenceObject in Utilities.GetExistingDirectReferencesEx(targetObject, Config.ReferenceProperties, false))
 					{
 						// Go to the layer of Instructions
-						var instructions = Utilities.GetExistingDirectReferencesEx(referenceObject, false,
-							Config.InstructionReferences);
+						var instructions = Utilities.GetExistingDirectReferencesEx(referenceObject,
+							Config.InstructionReferences, false);
 						if (instructions.Count > 0)
 						{
 							processingInstructions.AddRange(FilterByWorkflowStateValidity(targetObject, instructions));
@@ -1214,7 +1213,7 @@ namespace CyviRel.ComplianceKit.PDFProcessor
 				return;
 			}
 			// Get those objects that refer to the target object (direct)
-			var instructions = Utilities.GetExistingDirectReferencesEx(targetObject, false, Config.InstructionReferences);
+			var instructions = Utilities.GetExistingDirectReferencesEx(targetObject, Config.InstructionReferences, false);
 			if (instructions.Count > 0)
 			{
 				processingInstructions = this.FilterByWorkflowStateValidity(targetObject, instructions);
@@ -1241,7 +1240,7 @@ namespace CyviRel.ComplianceKit.PDFProcessor
 					if (createdFromProperty != null
 					    && targetEx.HasProperty(createdFromProperty))
 					{
-						var list = Utilities.GetExistingDirectReferences(targetEx, false, createdFromProperty);
+						var list = Utilities.GetExistingDirectReferences(targetEx, createdFromProperty, false);
 						if (list != null && list.Count > 0)
 						{
 							fromExternal = true;

@@ -138,5 +138,10 @@ namespace CyviRel.ComplianceKit.PDFProcessor
                     e);
             }
         }
+
+        public void VaultUpdate(Vault vault)
+        {
+            // nothing to update
+        }
     }
 }

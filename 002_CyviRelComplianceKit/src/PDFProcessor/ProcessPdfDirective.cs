@@ -7,7 +7,7 @@ namespace CyviRel.ComplianceKit.PDFProcessor
 	/// The directive that is passed by the vault application when it uses the task queue.
 	/// </summary>
 	[DataContract]
-	public class ProcessPdfDirective : TaskDirective
+	public class ProcessPdfDirective : Common.RequeueableDirective
 	{
 		/// <summary>
 		/// The object to generate the pdf for.

@@ -7,6 +7,7 @@ using CyviRel.VAF.Configuration.Domain.ConfigurationStorage;
 using CyviRel.VAF.Configuration.Logging;
 using CyviRel.VAF.Core;
 using CyviRelAPI;
+using static CyviRel.ComplianceKit.PDFProcessor.PDFProcessor;
 
 
 namespace CyviRel.ComplianceKit.PDFProcessor

@@ -11,7 +11,7 @@ using CyviRel.VAF.Core;
 using CyviRelAPI;
 using Newtonsoft.Json;
 
-using CyviRel.ComplianceKit.PDFProcessor;
+using static CyviRel.ComplianceKit.PDFProcessor.PDFProcessor;
 
 using Res = CyviRel.ComplianceKit.Resources;
 

@@ -10,7 +10,7 @@ using CyviRel.DocUtils;
 
 using CyviRel.VAF.Configuration;
 using CyviRel.VAF.Common;
-using PDFProcessor;
+using static CyviRel.ComplianceKit.PDFProcessor.PDFProcessor;
 using CyviRel.ComplianceKit.Resources;
 
 namespace CyviRel.ComplianceKit.PDFProcessor

@@ -4,7 +4,7 @@ using CyviRelAPI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CyviRel.ComplianceKit.PDFProcessor;
+using static CyviRel.ComplianceKit.PDFProcessor.PDFProcessor;
 using Res = CyviRel.ComplianceKit.Resources;
 
 namespace CyviRel.ComplianceKit.PDFProcessor

@@ -11,7 +11,7 @@ using CyviRel.VAF;
 using CyviRel.VAF.Configuration.Logging;
 using Newtonsoft.Json;
 using CyviRel.ComplianceKit.Resources;
-using CyviRel.ComplianceKit.PDFProcessor.PropertyValueProcessors;
+using static CyviRel.ComplianceKit.PDFProcessor.PDFProcessor;
 using CyviRel.DocUtils;
 using CyviRel.VAF.Configuration;
 

@@ -6,6 +6,7 @@ using System.Xml.XPath;
 using System.Xml;
 using CyviRel.VAF.Common;
 using CyviRel.VAF.Configuration;
+using CyviRelAPI;
 
 namespace CyviRel.ComplianceKit.PDFProcessor
 {

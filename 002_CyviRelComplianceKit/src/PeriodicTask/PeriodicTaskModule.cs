@@ -5,7 +5,6 @@ using CyviRel.VAF.Configuration;
 using CyviRelAPI;
 using System;
 using System.Linq;
-using static CyviRel.ComplianceKit.Common.Setup.ValidationError;
 
 namespace CyviRel.ComplianceKit.PeriodicTask
 {

@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 using CyviRel.VAF.Common;
 using CyviRel.VAF.Configuration;
 using CyviRel.VAF.Configuration.Domain.Dashboards;
-using CyviRel.VAF.Configuration.Domain.ClientDirective;
+using static CyviRel.VAF.Configuration.Domain.ClientDirective;
 using CyviRel.VAF.Configuration.Interfaces;
 using CyviRel.VAF.Configuration.Interfaces.Domain;
 using CyviRel.VAF.Configuration.Domain;
@@ -113,7 +113,7 @@ namespace CyviRel.ComplianceKit.PrintPreventionManager
 
         private IConfigurationDomainCommand GetClientPrintPreventionCommand(string cmdID)
         {
-            VaultExtensionMethodCall call = Domain.ComplianceKitDomainHelper.GetExtMethodCall(ExtMethodUpdatePrintPreventionSettings, cmdID);
+            VaultExtensionMethodCall call = ComplianceKitDomainHelper.GetExtMethodCall(ExtMethodUpdatePrintPreventionSettings, cmdID);
             MethodSourceDefinition extMethodDef = new MethodSourceDefinition(new VaultExtensionMethodSource() { Read = call });
             return new ConfigurationDomainCommand
             {

@@ -11,7 +11,7 @@ using CyviRel.VAF.Configuration.JsonEditor;
 using CyviRel.VAF.Configuration.Logging;
 using CyviRel.VAF.Configuration.Logging.NLog;
 using CyviRel.VAF.Configuration.Logging.NLog.Configuration;
-using CyviRel.VAF.Configuration.SecurityAttribute;
+using static CyviRel.VAF.Configuration.SecurityAttribute;
 using CyviRel.VAF.Core;
 using CyviRelAPI;
 

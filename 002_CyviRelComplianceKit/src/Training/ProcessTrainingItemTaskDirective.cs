@@ -79,5 +79,8 @@ namespace CyviRel.ComplianceKit.Training
         [DataMember(EmitDefaultValue = false)]
         public bool SimulateError { get; set; }
 
+        [DataMember(EmitDefaultValue = false)]
+        public string RequeuedFrom { get; set; }
+
     }
 }

@@ -334,14 +334,14 @@ namespace CyviRel.ComplianceKit.Training
             if (!Config.Memberships.IsNullOrEmpty())
             {
                 foreach (TrainingMembershipDefinition item in Config.Memberships.Where(x => x != null))
-                    if (!item.IsValid(vault, Config, validationResult, holdsRecords: false))
+                    if (!item.IsValid(vault, Config, validationResult, validatePropertyDefArray: false))
                         failed = true;
             }
 
             if (!Config.Records.IsNullOrEmpty())
             {
                 foreach (TrainingRecordDefinition item in Config.Records.Where(x => x != null))
-                    if (!item.IsValid(vault, Config, validationResult, checkConsistency: false))
+                    if (!item.IsValid(vault, Config, validationResult, validatePropertyDefType: false))
                         failed = true;
             }
 

@@ -260,7 +260,7 @@ namespace CyviRel.ComplianceKit.Training
                     lock (shiftsByUpdatingObjID)
                     {
                         var qto = ParseQto(job.Data.Value);
-                        var shift = new TrainingWorkShift(TrainingWorkShift.TraceLogEnabled(job.Vault), -1) { TaskID = job.AppTaskId };
+                        var shift = new TrainingWorkShift(TrainingWorkShift.TraceLogEnabled(job.Vault), -1) { TaskId = job.AppTaskId };
                         // Called with cancelExistingWork left false, so if a shift already holds
                         // this object no new task is started.
                         if (SignalWorkStarting(job, qto.ObjID, shift))
@@ -501,7 +501,7 @@ namespace CyviRel.ComplianceKit.Training
                 {
                     if (cancelExistingWork)
                     {
-                        var otherTask = new ApplicationTask(PermanentVault.ApplicationTaskOperations.GetTasks(new StringsClass { { -1, shiftsByUpdatingObjID[objID].TaskID } }).Cast<ApplicationTaskInfo>().First());
+                        var otherTask = new ApplicationTask(PermanentVault.ApplicationTaskOperations.GetTasks(new StringsClass { { -1, shiftsByUpdatingObjID[objID].TaskId } }).Cast<ApplicationTaskInfo>().First());
                         TaskProcessor.UpdateCancelledJobInTaskQueue(otherTask, shiftsByUpdatingObjID[objID].ObjVer, $"Cancel the existing work for task {otherTask.Id}, and allow the new one to begin using task, {job.AppTaskId}.", true);
                         shiftsByUpdatingObjID[objID].Cancel();
                         shiftsByUpdatingObjID[objID] = workShift;

@@ -295,8 +295,8 @@ namespace CyviRel.ComplianceKit.UserSynchronization
 		/// </summary>
 		/// <returns>null if no configured user class could be found.</returns>
 		public ObjVer Save( Vault vault, UserSynchronizationConfiguration config,
-			ObjVer userObject,
-			NamedValues transactionCache, PropertyValues oldValues )
+			ObjVer userObject = null,
+			NamedValues transactionCache = null, PropertyValues oldValues = null )
 		{
 			// If we don't have an associated object then go find it.
 			if( userObject == null )

@@ -7,7 +7,7 @@ namespace CyviRel.ComplianceKit.UserSynchronization
     /// Directive wrapper for user synchronization
     /// </summary>
     [DataContract]
-    public class UserSyncDirective : TaskDirective
+    public class UserSyncDirective : Common.RequeueableDirective
     {
         /// <summary>
         /// Whether this directive was sent via the configuration 

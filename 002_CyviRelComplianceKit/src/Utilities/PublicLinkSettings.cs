@@ -36,8 +36,8 @@ namespace CyviRel.ComplianceKit.Utilities
             var pKey = RegistryHelper.VaultOptions(vault, true);
             // A missing registry value falls back to the default: sharing is on and latest-version
             // sharing is off. Any non-zero DWORD counts as on.
-            settings.AllowSharing = RegistryHelper.ReadDWORD(pKey, RegKeyAllowSharing, AllowSharingDefault ? 1U : 0U) != 0;
-            settings.AllowSharingLatest = RegistryHelper.ReadDWORD(pKey, RegKeyAllowSharingLatest, AllowSharingLatestDefault ? 1U : 0U) != 0;
+            settings.AllowSharing = RegistryHelper.ReadDWORD(pKey, RegKeyAllowSharing, AllowSharingDefault ? 1 : 0) != 0;
+            settings.AllowSharingLatest = RegistryHelper.ReadDWORD(pKey, RegKeyAllowSharingLatest, AllowSharingLatestDefault ? 1 : 0) != 0;
 
             return settings;
         }

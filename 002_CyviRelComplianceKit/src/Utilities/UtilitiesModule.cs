@@ -18,7 +18,7 @@ using CyviRel.VAF.MultiserverMode;
 using CyviRel.ComplianceKit.Common;
 using CyviRel.VAF.Configuration.Domain;
 using CyviRel.VAF.Configuration.Interfaces.Domain;
-using CyviRel.VAF.Configuration.Domain.ClientDirective;
+using static CyviRel.VAF.Configuration.Domain.ClientDirective;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using Newtonsoft.Json;

@@ -963,11 +963,11 @@ namespace CyviRel.ComplianceKit.VersionControl
                 });
             });
 
-            // Every status except NotVersioned is mapped from its enum name to the vault's
+            // Every status except Undefined is mapped from its enum name to the vault's
             // value-list item ID, for example "Released" to its item ID.
             foreach (VersionControlStatus statusItem in Enum.GetValues(typeof(VersionControlStatus)))
             {
-                if (statusItem != VersionControlStatus.NotVersioned)
+                if (statusItem != VersionControlStatus.Undefined)
                 {
                     int itemID = VersionControl.IDFromStatus(vault, statusItem);
                     string itemStr = Enum.GetName(typeof(VersionControlStatus), statusItem);

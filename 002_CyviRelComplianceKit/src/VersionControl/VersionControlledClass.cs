@@ -38,7 +38,7 @@ namespace CyviRel.ComplianceKit.VersionControl
 			IsRequired = true,
 			TypeEditor = "options",
 			HelpTextResourceId = "VersionControl_cVersionControlledClass_pScheme")]
-		[DynamicList.DynamicListSubscriber (ListName = "vc_schemes")]
+		[VAF.Configuration.DynamicList.DynamicListSubscriber (ListName = "vc_schemes")]
 		public string Scheme
 		{ get; set; }
 

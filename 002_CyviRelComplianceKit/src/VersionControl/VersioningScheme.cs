@@ -22,7 +22,7 @@ namespace CyviRel.ComplianceKit.VersionControl
 			IsRequired = true,
 			HelpTextResourceId = "VersionControl_cVersioningScheme_pIdentifier",
 			ClearOnCopy = true)]
-		[DynamicList.DynamicListMember(ListName = "vc_schemes")]
+		[VAF.Configuration.DynamicList.DynamicListMember(ListName = "vc_schemes")]
 		public string Identifier
 		{ get; set; }
 
@@ -42,7 +42,7 @@ namespace CyviRel.ComplianceKit.VersionControl
 		[DataMember(Order = 4)]
 		[JsonConfEditor(
 			HelpTextResourceId = "VersionControl_cVersioningScheme_pSequence")]
-		[MFDeprecated(MessageResourceId = nameof(Resources.VersionControl.DeprecatedSchemeSequenceConfiguration), IsError = true)]
+		[MFDeprecated(MessageResourceId = nameof(Resources.TextResources.DeprecatedSchemeSequenceConfiguration), IsError = true)]
 		public string Sequence
 		{ get; set; }
 

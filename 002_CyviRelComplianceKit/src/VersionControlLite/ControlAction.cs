@@ -26,7 +26,7 @@ namespace CyviRel.ComplianceKit.VersionControlLite
 		[DataMember(Order=1)]
 		[JsonConfEditor (
 			IsRequired=true,
-			HelpTextResourceId = nameof(Resources.VersionControlLite.ConfigTextActionType))]
+			HelpTextResourceId = nameof(Resources.TextResources.ConfigTextActionType))]
 		public ActionType Type
 		{ get; set; }
 
@@ -35,7 +35,7 @@ namespace CyviRel.ComplianceKit.VersionControlLite
 		[DataMember(Order = 2)]
 		[MFStateTransition (AllowEmpty = true)]
 		[MFSubstructureReference (
-			HelpTextResourceId = nameof(Resources.VersionControlLite.ConfigTextActionTransitions),
+			HelpTextResourceId = nameof(Resources.TextResources.ConfigTextActionTransitions),
 			ChildFilterReferencePath = ".parent.parent.parent.parent._children{.key == 'workflow' }")]
 		public List<MFIdentifier> Transitions
 		{ get; set; }
@@ -43,7 +43,7 @@ namespace CyviRel.ComplianceKit.VersionControlLite
 		[DataMember(Order=3)]
 		[MFState (AllowEmpty = true)]
 		[MFSubstructureReference (
-			HelpTextResourceId = nameof(Resources.VersionControlLite.ConfigTextActionStates),
+			HelpTextResourceId = nameof(Resources.TextResources.ConfigTextActionStates),
 			ChildFilterReferencePath = ".parent.parent.parent.parent._children{.key == 'workflow' }")]
 		public List<MFIdentifier> States
 		{ get; set; }
@@ -51,7 +51,7 @@ namespace CyviRel.ComplianceKit.VersionControlLite
 		// Shown only when Type is Version.
 		[DataMember(Order = 4)]
 		[JsonConfEditor (
-			HelpTextResourceId = nameof(Resources.VersionControlLite.ConfigTextActionLevel),
+			HelpTextResourceId = nameof(Resources.TextResources.ConfigTextActionLevel),
 			DefaultValue = 1,
 			Hidden = true,
 			ShowWhen = ".parent._children{.key == 'Type' && .value =='Version' }")]
@@ -62,7 +62,7 @@ namespace CyviRel.ComplianceKit.VersionControlLite
 		[DataMember(Order = 5)]
 		[JsonConfEditor (
 			Label = "Use Automatic Commenting",
-			HelpTextResourceId = nameof(Resources.VersionControlLite.ConfigTextActionComment),
+			HelpTextResourceId = nameof(Resources.TextResources.ConfigTextActionComment),
 			DefaultValue = true,
 			Hidden = true,
 			ShowWhen = ".parent._children{.key == 'Type' && .value =='Version' }")]

@@ -184,7 +184,7 @@ namespace CyviRel.ComplianceKit.VersionControlLite
 				//Editing is not allowed, revert to previous version
 				UtilitiesModule module = this.UtilitiesModule;
 				if (module == null) throw new Exception(CyviRel.ComplianceKit.Resources.TextResources.ValidationErrorUtilitiesModuleRequired);
-				module.RevertToFilesFromStatesEx(env.Vault, env.CurrentUserID, env.ObjVerEx, scheme.WorkflowConfig.EditableStates, includeProperties: false, includeWorkflow: true);
+				module.RevertToFilesFromStatesEx(env.Vault, env.CurrentUserID, env.ObjVerEx, scheme.WorkflowConfig.EditableStates, throwOnError: true);
 			}
 			
 			bool correctStructure = this.IsValidControlledObject(scheme, env.ObjVerEx);

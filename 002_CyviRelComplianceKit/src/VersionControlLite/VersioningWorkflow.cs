@@ -388,9 +388,9 @@ namespace CyviRel.ComplianceKit.VersionControlLite
         /// A new incrementor is built on every read, chosen by the form of the initial value's
         /// text.
         /// </summary>
-        public VersionControl.IVersionIncrementingBehavior Incrementor
+        public ComplianceKit.VersionControl.IVersionIncrementingBehavior Incrementor
         {
-            get { return VersionControl.VersionIncrementingBehavior.Factory(this.InitialValue.ToString()); }
+            get { return ComplianceKit.VersionControl.VersionIncrementingBehavior.Factory(this.InitialValue.ToString()); }
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using CyviRel.ComplianceKit.AdvancedNotifications.Models;
-using CyviRel.ComplianceKit.Controlled_Printing;
 using CyviRel.ComplianceKit.Resources;
 using CyviRelAPI;
 using CyviRel.VAF.AppTasks;

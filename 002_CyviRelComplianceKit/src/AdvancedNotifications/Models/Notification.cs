@@ -1,5 +1,4 @@
 using CyviRelAPI;
-using QMS400_Notifications;
 using System;
 using System.Collections.Generic;
 namespace CyviRel.ComplianceKit.AdvancedNotifications.Models

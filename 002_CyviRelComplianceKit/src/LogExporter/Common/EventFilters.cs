@@ -4,6 +4,7 @@ using System.Runtime.Serialization;
 using System.Xml.Serialization;
 using System.Text.RegularExpressions;
 using CyviRelAPI;
+using ObjFilter = CyviRel.AuditLogView.ObjFilter;
 
 namespace CyviRel.ComplianceKit.LogExporter.Common
 {

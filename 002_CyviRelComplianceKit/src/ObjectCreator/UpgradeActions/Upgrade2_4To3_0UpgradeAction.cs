@@ -164,7 +164,7 @@ namespace CyviRel.ComplianceKit.ObjectCreator.UpgradeActions
                                 // ShowCommand counts as true when absent, but false when present
                                 // and null.
                                 var bShowCommand = showCommand == null || (showCommand.Type != JTokenType.Null && showCommand.Value<bool>());
-                                (ruleToken as JObject).Add(new JProperty("RuleType", (bSilentSkip ? RuleType.Background : (!bAllowCopy ? RuleType.OnDemand : bShowCommand ? RuleType.Scheduled : RuleType.ScheduledWithCommandDisabled)).ToString()));
+                                (ruleToken as JObject).Add(new JProperty("RuleType", (bSilentSkip ? RuleType.SilentSkip : (!bAllowCopy ? RuleType.PreventCopy : bShowCommand ? RuleType.AllowAndShow : RuleType.AllowCopy)).ToString()));
                                 upgadedComments += $"Upgraded Create object. A \"RuleType\" property was added as a replacement for deprecated properties.";
                             }
 
@@ -238,8 +238,8 @@ namespace CyviRel.ComplianceKit.ObjectCreator.UpgradeActions
                         {
                             if (!(fileCopyItem.SelectToken("Mode") is JValue))
                             {
-                                // Only a boolean true CopyContent selects FileCopy mode; anything
-                                // else gives HardLink.
+                                // Only a boolean true CopyContent selects Copy mode; anything
+                                // else gives Drop.
                                 var bCopyContent = false;
                                 var copyContentToken = fileCopyItem.SelectToken("CopyContent");
                                 if (copyContentToken != null && copyContentToken.Type == JTokenType.Boolean)
@@ -248,7 +248,7 @@ namespace CyviRel.ComplianceKit.ObjectCreator.UpgradeActions
                                         bCopyContent = true;
                                 }
 
-                                JProperty propertyToAdd = new JProperty("Mode", bCopyContent ? CreateObject.FileCopyMode.FileCopy.ToString() : CreateObject.FileCopyMode.HardLink.ToString());
+                                JProperty propertyToAdd = new JProperty("Mode", bCopyContent ? CreateObject.FileCopyMode.Copy.ToString() : CreateObject.FileCopyMode.Drop.ToString());
                                 (fileCopyItem as JObject).Add(propertyToAdd);
                                 var removedTokenList = new List<string>();
                                 if (copyContentToken != null)

@@ -19,6 +19,7 @@ namespace CyviRel.ComplianceKit.LogExporter.Plugins.AzureFileShare
 	using VAF.Common;
 	
 	using CyviRel.ComplianceKit.LogExporter.Common;
+	using ObjFilter = CyviRel.AuditLogView.ObjFilter;
 
 	public class AzureFileAccess : IExportedLogAccess
 	{

@@ -1,5 +1,6 @@
 using CyviRel.ComplianceKit.LogExporter.Common;
 using CyviRel.ComplianceKit.LogExporter.Plugins.Common;
+using ObjFilter = CyviRel.AuditLogView.ObjFilter;
 using CyviRel.ComplianceKit.QMS_Core;
 using CyviRel.ComplianceKit.Resources;
 using CyviRel.VAF.Common;
