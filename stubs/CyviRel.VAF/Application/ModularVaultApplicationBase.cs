@@ -180,6 +180,7 @@ namespace CyviRel.VAF
 					SysUtils.ReportErrorToEventLog(EventSourceIdentifier, "Stopping module " + module.GetConfigKey() + " failed.", ex);
 				}
 			}
+			modules.Clear();
 			base.StopFramework();
 		}
 
