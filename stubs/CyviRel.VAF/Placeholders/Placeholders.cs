@@ -1,5 +1,5 @@
 // Stand-in for the application framework (CyviRel.VAF): placeholder templates. A template is text with placeholders
-// such as %PROPERTY_1028% or %PROPERTY_{M-Files.Alias}.PROPERTY_0%; each placeholder is a chain of levels
+// such as %PROPERTY_1028% or %PROPERTY_{Some.Alias}.PROPERTY_0%; each placeholder is a chain of levels
 // (COMMAND_parameter) that a command handler expands, starting from an object and following lookups. The expanded
 // values are the object's stored properties, formatted as display text.
 using System;
