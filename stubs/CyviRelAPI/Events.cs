@@ -29,6 +29,8 @@ namespace CyviRelAPI
 		public LoginAccount LoginAccount { get; set; }
 		public UserGroupAdmin UserGroupAdmin { get; set; }
 		public string ActivityID { get; set; }
+		/// <summary>The values the application keeps for the duration of the transaction the event belongs to.</summary>
+		public NamedValues TransactionCache { get; set; }
 		/// <summary>The value list and item of value list item events.</summary>
 		public ValueListItem ValueListItem { get; set; }
 		/// <summary>The file of file upload events.</summary>

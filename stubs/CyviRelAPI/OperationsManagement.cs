@@ -145,7 +145,8 @@ namespace CyviRelAPI
 		private List<ImportStep> Plan(ImportContentJob job)
 		{
 			var package = new Server();
-			package.LoadStructure(JObject.Parse(System.IO.File.ReadAllText(job.SourceLocation)));
+			// The server takes a Windows path; on other systems the separators become the local ones.
+			package.LoadStructure(JObject.Parse(System.IO.File.ReadAllText(job.SourceLocation.Replace('\\', Path.DirectorySeparatorChar))));
 			return this.Server.PlanImport(package, job.MetadataStructureSelectors, job.Flags.HasFlag(MFImportContentFlag.MFImportContentFlagDontOverwriteStructureSourceItems));
 		}
 	}

@@ -213,15 +213,23 @@ namespace CyviRelAPI
 			return result;
 		});
 
-		/// <summary>The properties as XML: &lt;properties&gt;&lt;property id="" name="" datatype=""&gt;value&lt;/property&gt;...</summary>
+		/// <summary>The properties as an XML document: an XML declaration line, then &lt;properties&gt;&lt;prop id="" name=""
+		/// datatype=""&gt;value&lt;/prop&gt;..., a lookup's items as &lt;lookup id="" deleted="0|-1"&gt;name&lt;/lookup&gt; children.</summary>
 		public string GetPropertiesAsXML(ObjVer objVer, bool updateFromServer = true) => this.Read(() =>
 		{
 			var props = this.Server.BuildProperties(this.Server.Version(objVer, out _));
-			var sb = new StringBuilder("<properties>");
+			var sb = new StringBuilder("<?xml version=\"1.0\"?>\r\n<properties>");
 			foreach (PropertyValue pv in props)
 			{
 				string name = this.Server.PropertyDefs.TryGetValue(pv.PropertyDef, out var pd) ? pd.Name : "";
-				sb.Append($"<property id=\"{pv.PropertyDef}\" name=\"{SecurityElement.Escape(name)}\" datatype=\"{(int)pv.TypedValue.DataType}\">{SecurityElement.Escape(pv.TypedValue.DisplayValue)}</property>");
+				sb.Append($"<prop id=\"{pv.PropertyDef}\" name=\"{SecurityElement.Escape(name)}\" datatype=\"{(int)pv.TypedValue.DataType}\">");
+				bool lookup = pv.TypedValue.DataType == MFDataType.MFDatatypeLookup || pv.TypedValue.DataType == MFDataType.MFDatatypeMultiSelectLookup;
+				if (lookup && !pv.TypedValue.IsNULL())
+					foreach (Lookup l in pv.TypedValue.GetValueAsLookups())
+						sb.Append($"<lookup id=\"{l.Item}\" deleted=\"{(l.Deleted ? -1 : 0)}\">{SecurityElement.Escape(l.DisplayValue)}</lookup>");
+				else if (!lookup)
+					sb.Append(SecurityElement.Escape(pv.TypedValue.DisplayValue));
+				sb.Append("</prop>");
 			}
 			return sb.Append("</properties>").ToString();
 		});
@@ -328,7 +336,7 @@ namespace CyviRelAPI
 		/// <summary>The objects that meet every condition; at most <paramref name="maxResultCount"/> (0 = no limit).</summary>
 		public ObjectSearchResults SearchForObjectsByConditionsEx(SearchConditions searchConditions, MFSearchFlags searchFlags, bool sortResults, int maxResultCount = 0, int searchTimeoutInSeconds = 0) => this.Read(() =>
 		{
-			var hits = this.Server.Search(searchConditions, this.UserID, searchFlags);
+			var hits = this.Server.Search(searchConditions, this.UserID, searchFlags).Where(h => Server.SeenBy(this.Vault, h.obj)).ToList();
 			bool more = maxResultCount > 0 && hits.Count > maxResultCount;
 			if (more)
 				hits = hits.Take(maxResultCount).ToList();

@@ -29,7 +29,7 @@ namespace CyviRelAPI
 			Name = c.Name,
 			ObjectType = c.ObjectType,
 			NamePropertyDef = c.NamePropertyDef,
-			Workflow = c.Workflow,
+			Workflow = c.Workflow < 0 ? 0 : c.Workflow, // 0: the class has no workflow
 			ForceWorkflow = c.ForceWorkflow,
 			AssociatedPropertyDefs = new AssociatedPropertyDefs(c.Properties.Select(p => new AssociatedPropertyDefClass { PropertyDef = p.PropertyDef, Required = p.Required }))
 		};
@@ -40,7 +40,7 @@ namespace CyviRelAPI
 			Name = c.Name,
 			ObjectType = c.ObjectType,
 			NamePropertyDef = c.NamePropertyDef,
-			Workflow = c.Workflow,
+			Workflow = c.Workflow < 0 ? 0 : c.Workflow, // 0: the class has no workflow
 			ForceWorkflow = c.ForceWorkflow,
 			AssociatedPropertyDefs = new AssociatedPropertyDefs(c.Properties.Select(p => new AssociatedPropertyDefClass { PropertyDef = p.PropertyDef, Required = p.Required })),
 			SemanticAliases = SemanticAliases.Of(c.Aliases)

@@ -40,7 +40,6 @@ namespace CyviRelAPI
 			var result = this.Server.User(user);
 			this.Server.Log(this.UserID, 23, "UserAccountAdded", 5, "System");
 			this.RaiseAccount(MFEventHandlerType.MFEventHandlerAfterCreateUserAccount, result);
-			this.RaiseAccount(MFEventHandlerType.MFEventHandlerAfterCreateNewUserAccountFinal, result);
 			return result;
 		});
 
@@ -56,7 +55,6 @@ namespace CyviRelAPI
 			var result = this.Server.User(user);
 			this.Server.Log(this.UserID, 24, "UserAccountChanged", 5, "System");
 			this.RaiseAccount(MFEventHandlerType.MFEventHandlerAfterModifyUserAccount, result);
-			this.RaiseAccount(MFEventHandlerType.MFEventHandlerAfterSetUserAccountPropertiesFinal, result);
 		});
 
 		public void RemoveOrDisableUserAccount(int userID) => this.Server.Run(() =>
@@ -67,7 +65,6 @@ namespace CyviRelAPI
 			this.Server.OnUndo(() => this.Server.Users[userID] = user);
 			this.Server.Log(this.UserID, 25, "UserAccountDeleted", 5, "System");
 			this.RaiseAccount(MFEventHandlerType.MFEventHandlerAfterRemoveUserAccount, result);
-			this.RaiseAccount(MFEventHandlerType.MFEventHandlerAfterRemoveUserAccountFinal, result);
 		});
 
 		private void RaiseAccount(MFEventHandlerType type, UserAccount account)
@@ -102,7 +99,6 @@ namespace CyviRelAPI
 			this.Server.LoginAccounts[la.AccountName] = la;
 			this.Server.OnUndo(() => this.Server.LoginAccounts.Remove(la.AccountName));
 			this.RaiseLogin(MFEventHandlerType.MFEventHandlerAfterCreateLoginAccount, la);
-			this.RaiseLogin(MFEventHandlerType.MFEventHandlerAfterCreateNewLoginAccountFinal, la);
 		});
 
 		public void ModifyLoginAccount(LoginAccount loginAccount) => this.Server.Run(() =>
@@ -113,7 +109,6 @@ namespace CyviRelAPI
 			this.Server.LoginAccounts[la.AccountName] = la;
 			this.Server.OnUndo(() => this.Server.LoginAccounts[la.AccountName] = old);
 			this.RaiseLogin(MFEventHandlerType.MFEventHandlerAfterModifyLoginAccount, la);
-			this.RaiseLogin(MFEventHandlerType.MFEventHandlerAfterSetLoginAccountPropertiesFinal, la);
 		});
 
 		public void RemoveLoginAccount(string accountName) => this.Server.Run(() =>
@@ -123,7 +118,6 @@ namespace CyviRelAPI
 			this.Server.LoginAccounts.Remove(accountName);
 			this.Server.OnUndo(() => this.Server.LoginAccounts[accountName] = old);
 			this.RaiseLogin(MFEventHandlerType.MFEventHandlerAfterRemoveLoginAccount, old);
-			this.RaiseLogin(MFEventHandlerType.MFEventHandlerAfterRemoveLoginAccountFinal, old);
 		});
 
 		private void RaiseLogin(MFEventHandlerType type, LoginAccount login)
@@ -168,7 +162,6 @@ namespace CyviRelAPI
 			var result = this.Server.GroupAdmin(g);
 			this.Server.Log(this.UserID, 26, "UserGroupAdded", 5, "System");
 			this.Server.Raise(MFEventHandlerType.MFEventHandlerAfterCreateUserGroup, this.Vault, null, null, e => e.UserGroupAdmin = result);
-			this.Server.Raise(MFEventHandlerType.MFEventHandlerAfterCreateNewUserGroupFinal, this.Vault, null, null, e => e.UserGroupAdmin = result);
 			return result;
 		});
 
@@ -184,7 +177,6 @@ namespace CyviRelAPI
 			var result = this.Server.GroupAdmin(g);
 			this.Server.Log(this.UserID, 27, "UserGroupChanged", 5, "System");
 			this.Server.Raise(MFEventHandlerType.MFEventHandlerAfterModifyUserGroup, this.Vault, null, null, e => e.UserGroupAdmin = result);
-			this.Server.Raise(MFEventHandlerType.MFEventHandlerAfterSetUserGroupPropertiesFinal, this.Vault, null, null, e => e.UserGroupAdmin = result);
 		});
 
 		public void RemoveUserGroupAdmin(int userGroupID) => this.Server.Run(() =>
@@ -195,7 +187,6 @@ namespace CyviRelAPI
 			this.Server.OnUndo(() => this.Server.Groups[userGroupID] = g);
 			this.Server.Log(this.UserID, 28, "UserGroupDeleted", 5, "System");
 			this.Server.Raise(MFEventHandlerType.MFEventHandlerAfterDeleteUserGroup, this.Vault, null, null, e => e.UserGroupAdmin = result);
-			this.Server.Raise(MFEventHandlerType.MFEventHandlerAfterRemoveUserGroupFinal, this.Vault, null, null, e => e.UserGroupAdmin = result);
 		});
 
 		internal static IEnumerable<string> SplitAliases(string value) => (value ?? "").Split(';').Select(a => a.Trim()).Where(a => a.Length > 0);

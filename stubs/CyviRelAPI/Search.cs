@@ -129,6 +129,9 @@ namespace CyviRelAPI
 		{
 		}
 
+		/// <summary>Adds a copy of the condition, as the server's collections do (the caller may reuse it).</summary>
+		public override void Add(int index, SearchCondition item) => base.Add(index, item?.Clone());
+
 		public SearchConditions Clone() => new SearchConditionsClass(this.Select(c => c.Clone()));
 
 		/// <summary>The conditions as text (the stand-in's JSON form, see the README).</summary>

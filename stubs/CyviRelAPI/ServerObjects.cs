@@ -74,6 +74,8 @@ namespace CyviRelAPI
 				l.ObjectType = valueList;
 			if (string.IsNullOrEmpty(l.DisplayValue))
 				l.DisplayValue = this.DisplayName(l.ObjectType, l.Item);
+			if (string.IsNullOrEmpty(l.ItemGUID) && this.ValueListItems.TryGetValue(l.ObjectType, out var items))
+				l.ItemGUID = items.FirstOrDefault(i => i.ID == l.Item)?.Guid ?? "";
 			if (this.ObjTypes.TryGetValue(l.ObjectType, out var t) && t.Real)
 			{
 				var o = this.FindObject(l.ObjectType, l.Item);
@@ -145,9 +147,10 @@ namespace CyviRelAPI
 			var e = new VaultEventArgs
 			{
 				EventType = type,
-				Vault = view,
+				Vault = view.InTransaction ? view : new Vault(this, view.CurrentLoggedInUserID) { InTransaction = true },
 				CurrentUserID = view.CurrentLoggedInUserID,
-				ActivityID = Guid.NewGuid().ToString()
+				ActivityID = Guid.NewGuid().ToString(),
+				TransactionCache = Server.TransactionCache
 			};
 			if (obj != null)
 			{
@@ -292,6 +295,8 @@ namespace CyviRelAPI
 				this.ApplyWorkflowRules(obj, version, null);
 				this.Touch(objType, id);
 				this.Objects[Key(objType, id)] = obj;
+				(uncommitted ?? (uncommitted = new HashSet<long>())).Add(Key(objType, id));
+				this.OnUndo(() => uncommitted?.Remove(Key(objType, id)));
 				this.Raise(MFEventHandlerType.MFEventHandlerBeforeCreateNewObjectFinalize, view, obj);
 				obj = this.Object(objType, id);
 				if (checkIn)
@@ -303,6 +308,7 @@ namespace CyviRelAPI
 				this.LogObject(user, 3, "NewObject", 3, "NewObject", obj, obj.Latest);
 				this.Raise(MFEventHandlerType.MFEventHandlerAfterCreateNewObjectFinalize, view, obj);
 				obj = this.Object(objType, id);
+				uncommitted.Remove(Key(objType, id));
 				return this.BuildOVAP(view, obj, obj.Latest);
 			});
 		}

@@ -294,12 +294,18 @@ namespace CyviRelAPI
 
 		private static Stack<List<Action>> Scopes => undoScopes ?? (undoScopes = new Stack<List<Action>>());
 
+		/// <summary>The values the application keeps for one transaction (the outermost scope); null outside one.</summary>
+		[ThreadStatic]
+		public static NamedValues TransactionCache;
+
 		/// <summary>Runs an operation in its own undo scope: on an exception every change made inside it is
 		/// undone; on success its undo steps join the enclosing scope.</summary>
 		public T Run<T>(Func<T> operation)
 		{
 			Monitor.Enter(this.Sync);
 			var scope = new List<Action>();
+			if (Scopes.Count == 0)
+				TransactionCache = new NamedValues();
 			Scopes.Push(scope);
 			try
 			{
@@ -318,11 +324,22 @@ namespace CyviRelAPI
 			}
 			finally
 			{
+				if (Scopes.Count == 0)
+					TransactionCache = null;
 				Monitor.Exit(this.Sync);
 			}
 		}
 
 		public void Run(Action operation) => this.Run<object>(() => { operation(); return null; });
+
+		/// <summary>The objects whose creation is in progress: until it is done (committed), only the operation's own
+		/// transaction (the event handlers' view) finds them; searches through other sessions, such as the application's
+		/// permanent vault or the caller's own view, do not.</summary>
+		[ThreadStatic]
+		private static HashSet<long> uncommitted;
+
+		public static bool SeenBy(Vault view, SObject obj) =>
+			view.InTransaction || uncommitted == null || !uncommitted.Contains(Key(obj.Type, obj.ID));
 
 		/// <summary>Registers an undo step in the current scope.</summary>
 		public void OnUndo(Action undo)

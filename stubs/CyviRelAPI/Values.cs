@@ -210,6 +210,9 @@ namespace CyviRelAPI
 		{
 		}
 
+		/// <summary>Adds a copy of the lookup, as the server's collections do (the caller may reuse it).</summary>
+		public override void Add(int index, Lookup item) => base.Add(index, item?.Clone());
+
 		/// <summary>The 1-based index of the lookup that points to the item, or -1.</summary>
 		public int GetLookupIndexByItem(int item)
 		{
@@ -580,6 +583,9 @@ namespace CyviRelAPI
 		internal PropertyValues(IEnumerable<PropertyValue> items) : base(items)
 		{
 		}
+
+		/// <summary>Adds a copy of the property value, as the server's collections do (the caller may reuse it).</summary>
+		public override void Add(int index, PropertyValue item) => base.Add(index, item?.Clone());
 
 		/// <summary>The 1-based index of the property, or -1.</summary>
 		public int IndexOf(int propertyDef)

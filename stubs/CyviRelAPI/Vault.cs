@@ -11,6 +11,9 @@ namespace CyviRelAPI
 		internal readonly Server Server;
 		private readonly int userID;
 
+		/// <summary>True for the view that the server hands event handlers: the operation's own transaction.</summary>
+		internal bool InTransaction;
+
 		internal Vault(Server server, int userID)
 		{
 			this.Server = server;

@@ -11,12 +11,20 @@ namespace Microsoft.Experimental.IO
 	{
 		public static bool Exists(string path)
 		{
-			return File.Exists(path);
+			return File.Exists(LocalPath(path));
 		}
 
 		public static FileStream Open(string path, FileMode mode, FileAccess access)
 		{
-			return new FileStream(path, mode, access);
+			return new FileStream(LocalPath(path), mode, access);
+		}
+
+		/// <summary>
+		/// The callers write Windows paths; on other systems the separators become the local ones.
+		/// </summary>
+		internal static string LocalPath(string path)
+		{
+			return path?.Replace('\\', Path.DirectorySeparatorChar);
 		}
 	}
 

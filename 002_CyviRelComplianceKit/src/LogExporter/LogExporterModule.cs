@@ -336,7 +336,8 @@ namespace CyviRel.ComplianceKit.LogExporter
 			{
 				var pluginException = new PluginException(plugin, eventId, ex);
 				bool repeated = status.Errors?.Any(e => e.plugin == (plugin?.Name ?? "none") && e.id == eventId) == true;
-				status.AddError(pluginException);
+				// Only the message is kept: the status is stored as JSON, which a plug-in's exception may not survive.
+				status.AddError(plugin, eventId, new Exception(ex.Message));
 				SysUtils.ReportErrorToEventLog(QMSCore.EventSourceId, pluginException.Message, ex);
 				if (!repeated)
 					SendFailureMail(vault, TextResources.LogExportError, pluginException.Message + Environment.NewLine + ex.Message);

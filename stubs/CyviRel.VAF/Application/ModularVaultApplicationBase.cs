@@ -104,6 +104,21 @@ namespace CyviRel.VAF
 			ValidateMetadataStructure(vault);
 
 			modules = (LoadModules(vault) ?? Enumerable.Empty<IModule>()).ToList();
+			// Every module's configuration is loaded and every module is reachable through GetModule before the
+			// modules are initialized and validated (a module may rely on another's).
+			foreach (var module in modules.ToList())
+			{
+				try
+				{
+					module.Initialize(vault);
+				}
+				catch (Exception ex)
+				{
+					SysUtils.ReportErrorToEventLog(EventSourceIdentifier, "Module " + module.GetConfigKey() + " failed to initialize.", ex);
+				}
+			}
+			foreach (var module in modules.ToList())
+				ModuleLoader.ValidateModule(vault, module, false);
 			ValidateModuleMetadataStructure(vault);
 			var inError = modules.Where(m => !IsHealthy(m) && m.Configuration != null && m.Configuration.Enabled).ToList();
 			modulesInError = inError.Count > 0;

@@ -666,6 +666,7 @@ namespace CyviRel.VAF
 
 		private static object Invoke(object target, MethodInfo method, EventHandlerEnvironment env)
 		{
+			ScriptEnvironment.HandlerDepth++;
 			try
 			{
 				var parameters = method.GetParameters();
@@ -675,6 +676,10 @@ namespace CyviRel.VAF
 			{
 				ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
 				throw;
+			}
+			finally
+			{
+				ScriptEnvironment.HandlerDepth--;
 			}
 		}
 

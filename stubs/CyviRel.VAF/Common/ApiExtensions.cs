@@ -248,6 +248,7 @@ namespace CyviRelAPI
 				pv.PropertyDef = propertyDef.ID;
 				pv.TypedValue.SetValueToNULL(MFDataType.MFDatatypeMultiSelectLookup);
 				values.Add(-1, pv);
+				pv = GetProperty(values, propertyDef);
 			}
 			return pv.AddLookup(objVer.ID);
 		}

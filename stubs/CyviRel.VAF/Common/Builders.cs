@@ -100,6 +100,11 @@ namespace CyviRel.VAF.Common
 					state.Resolve(Vault, typeof(State), true);
 				Add((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefState, MFDataType.MFDatatypeLookup, state.ID);
 			}
+			else if (workflow != null)
+			{
+				// No state: the server puts the object in the workflow's first state.
+				Remove((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefState);
+			}
 			return this;
 		}
 

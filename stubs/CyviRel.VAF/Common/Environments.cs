@@ -53,7 +53,7 @@ namespace CyviRel.VAF.Common
 			EventType = eventArgs.EventType;
 			Input = eventArgs.Input;
 			VaultExtensionMethodName = eventArgs.ExtensionMethodName;
-			TransactionCache = new NamedValues();
+			TransactionCache = eventArgs.TransactionCache ?? new NamedValues();
 		}
 
 		/// <summary>
@@ -68,9 +68,17 @@ namespace CyviRel.VAF.Common
 		public string VaultExtensionMethodName { get; set; }
 
 		/// <summary>
-		/// Values kept for the duration of one vault transaction (shared by the handlers of one event).
+		/// Values kept for the duration of one vault transaction (shared by the handlers of its events).
 		/// </summary>
 		public NamedValues TransactionCache { get; set; }
+
+		/// <summary>
+		/// How many handlers (event handlers or extension methods) the application is running on this thread. The
+		/// operations that a handler makes run in the server's session (user -102), so the events they cause carry that
+		/// session, while CurrentUserID stays the user who caused them.
+		/// </summary>
+		[ThreadStatic]
+		internal static int HandlerDepth;
 
 		/// <summary>
 		/// Builds the event handler environment for the event.
@@ -111,6 +119,8 @@ namespace CyviRel.VAF.Common
 					env.CurrentUserSessionInfo = null;
 				}
 			}
+			if (HandlerDepth > 0 && env.Vault != null)
+				env.CurrentUserSessionInfo = env.Vault.AsUser(-102).SessionInfo;
 			scriptEnvironment.CurrentUserSessionInfo = env.CurrentUserSessionInfo;
 			if (env.ObjVer != null && env.Vault != null)
 			{

@@ -627,7 +627,7 @@ namespace CyviRel.VAF.Common
 			pv.PropertyDef = id;
 			SetTypedValue(pv.TypedValue, dataType, value);
 			SetProperty(pv);
-			return pv;
+			return Properties.SearchForProperty(id);
 		}
 
 		/// <summary>

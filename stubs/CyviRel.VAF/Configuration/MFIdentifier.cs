@@ -167,10 +167,11 @@ namespace CyviRel.VAF.Configuration
 
 		/// <summary>
 		/// Resolves the identifier as a structure element of the given type (a CyviRelAPI type such as
-		/// typeof(PropertyDef), typeof(ObjectClass), typeof(ObjType), typeof(ValueListItem) ...).
+		/// typeof(PropertyDef), typeof(ObjectClass), typeof(ObjType), typeof(ValueListItem) ...). Not found: unresolved
+		/// (callers test IsResolved), or an exception when asked to throw.
 		/// </summary>
 		/// <returns>This identifier.</returns>
-		public MFIdentifier Resolve(Vault vault, Type type, bool throwIfNotFound = true)
+		public MFIdentifier Resolve(Vault vault, Type type, bool throwIfNotFound = false)
 		{
 			IsResolved = false;
 			ObjID = null;
@@ -179,9 +180,8 @@ namespace CyviRel.VAF.Configuration
 				throw new ArgumentNullException(nameof(vault));
 			if (IsEmpty)
 			{
+				// Nothing given: stays unresolved (ID -1) without an error; callers read IsResolved / ID.
 				id = -1;
-				if (throwIfNotFound)
-					throw new InvalidOperationException("Cannot resolve an empty identifier as " + (type?.Name ?? "structure element") + ".");
 				return this;
 			}
 

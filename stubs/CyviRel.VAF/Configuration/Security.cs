@@ -60,9 +60,27 @@ namespace CyviRel.VAF.Configuration
 			var session = context.CurrentUserSessionInfo;
 			if (session == null)
 				return context.CurrentUserID <= 0 ? UserLevel.SystemAdmin : ResolveFromAccount(context);
+			if (IsServerAdministrator(context))
+				return UserLevel.SystemAdmin;
 			if (session.CheckVaultAccess(MFVaultAccess.MFVaultAccessFull))
 				return UserLevel.VaultAdmin;
 			return UserLevel.VaultUser;
+		}
+
+		/// <summary>
+		/// A user whose login account has the server's system administrator role.
+		/// </summary>
+		private static bool IsServerAdministrator(IConfigurationRequestContext context)
+		{
+			try
+			{
+				var login = context.Vault.UserOperations.GetLoginAccountOfUser(context.CurrentUserID);
+				return (login.ServerRoles & MFLoginServerRole.MFLoginServerRoleSystemAdministrator) == MFLoginServerRole.MFLoginServerRoleSystemAdministrator;
+			}
+			catch (Exception)
+			{
+				return false;
+			}
 		}
 
 		private static UserLevel ResolveFromAccount(IConfigurationRequestContext context)

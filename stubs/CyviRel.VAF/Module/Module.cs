@@ -246,6 +246,11 @@ namespace CyviRel.VAF.Module
 		/// Creates one module of the type and, when asked, initializes it.
 		/// </summary>
 		IModule LoadModule(Type moduleType, Vault vault, bool initializeModule = true, bool disableInfoMessageLogging = false, bool throwExceptions = false);
+
+		/// <summary>
+		/// Validates a loaded module's (enabled) configuration and records the outcome on the configuration.
+		/// </summary>
+		void ValidateModule(Vault vault, IModule module, bool throwExceptions = false);
 	}
 
 	/// <summary>
@@ -350,6 +355,7 @@ namespace CyviRel.VAF.Module
 				try
 				{
 					InitializeModule(vault, module, throwExceptions);
+					ValidateModule(vault, module, throwExceptions);
 				}
 				catch (Exception)
 				{
@@ -371,16 +377,15 @@ namespace CyviRel.VAF.Module
 		}
 
 		/// <summary>
-		/// Initializes a module: Initialize, LoadConfiguration, and (when the configuration is enabled)
-		/// ValidateConfiguration, whose outcome is recorded on the configuration. The application starts the
-		/// modules afterwards.
+		/// Initializes a module: its configuration is loaded (LoadModule then validates it). The application
+		/// initializes the modules it runs (IModule.Initialize) once all of them are loaded, validates them and starts
+		/// them.
 		/// </summary>
 		/// <param name="throwExceptions">Throw a ModuleValidationException when the configuration is not valid.</param>
 		protected virtual void InitializeModule(Vault vault, IModule module, bool throwExceptions)
 		{
 			try
 			{
-				module.Initialize(vault);
 				module.LoadConfiguration(vault);
 			}
 			catch (Exception ex)
@@ -390,7 +395,10 @@ namespace CyviRel.VAF.Module
 			}
 			if (module.Configuration != null && string.IsNullOrEmpty(module.Configuration.ConfigurationId))
 				module.Configuration.ConfigurationId = module.GetConfigKey();
+		}
 
+		public virtual void ValidateModule(Vault vault, IModule module, bool throwExceptions = false)
+		{
 			if (module.Configuration == null || !module.Configuration.Enabled)
 				return;
 			var results = new ValidationResultForValidation();

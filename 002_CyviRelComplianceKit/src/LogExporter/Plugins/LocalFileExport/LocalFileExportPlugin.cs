@@ -195,9 +195,9 @@ namespace CyviRel.ComplianceKit.LogExporter.Plugins.LocalFileExport
 					// Colons after the volume separator are replaced with U+A789, a colon
 					// look-alike, because ':' is illegal in file names; e.g. "D:\a\b:c.xml" keeps
 					// "D:" and becomes "D:\a\b꞉c.xml".
-					string volume = filename.Substring(0, filename.IndexOf(Path.VolumeSeparatorChar) + 1);
-					string path = filename.Substring(filename.IndexOf(Path.VolumeSeparatorChar) + 1);
-					filename = volume + path.Replace(Path.VolumeSeparatorChar, '\uA789');
+					string volume = filename.Substring(0, filename.IndexOf(':') + 1);
+					string path = filename.Substring(filename.IndexOf(':') + 1);
+					filename = volume + path.Replace(':', '\uA789');
 					CreateDirectoryIfNotExists(Path.GetDirectoryName(filename));
 
 					using (StreamWriter writer = new StreamWriter(LongPathFile.Open(filename, FileMode.Create, FileAccess.Write)))

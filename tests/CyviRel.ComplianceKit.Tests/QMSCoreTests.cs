@@ -1,0 +1,211 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using CyviRelAPI;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace CyviRel.ComplianceKit.Tests
+{
+	public class QMSCoreTests
+	{
+		private const string Uoe = "M-Files.ComplianceKit.UniqueObjectEnforcement";
+
+		private static readonly object UoeConfiguration = new
+		{
+			Enabled = true,
+			UniqueObjects = new[] { new { Name = "Part code", ObjType = "0", Class = "Test.Class.Part", UniqueProperties = new[] { "Test.Property.PartCode" } } }
+		};
+
+		[Fact]
+		public void AdministratorStagesAndAppliesAModuleConfiguration()
+		{
+			var test = TestApplication.Start("QMSCore.json");
+
+			Assert.Contains("UniqueObjects", AsAdmin(test, "ModuleConfigurationSchema_Get", Uoe));
+			Assert.False((bool)ListEntry(test, Uoe)["enabled"]);
+
+			AsAdmin(test, "ModuleConfiguration_Put", Uoe, JsonConvert.SerializeObject(UoeConfiguration));
+			var staged = JObject.Parse(AsAdmin(test, "ModuleConfiguration_Get", Uoe));
+			Assert.Equal("Test.Class.Part", (string)staged["UniqueObjects"][0]["Class"]);
+			Assert.False((bool)ListEntry(test, Uoe)["running"]);
+
+			AsAdmin(test, "ModuleConfiguration_Apply");
+			var entry = ListEntry(test, Uoe);
+			Assert.True((bool)entry["enabled"]);
+			Assert.True((bool)entry["running"]);
+			Assert.True(test.Application.GetModule(Uoe).Configuration.Enabled);
+		}
+
+		[Fact]
+		public void LogExporterPasswordIsStrippedFromTheConfigurationShown()
+		{
+			var test = TestApplication.Start("QMSCore.json");
+			var configuration = new
+			{
+				Enabled = false,
+				ExportProviders = new[] { new { ProviderType = "LocalFileExport", LocalFileExport = new { LogPath = "C:\\Logs", MountUser = "svc", MountPassword = "s3cret" } } }
+			};
+
+			AsAdmin(test, "ModuleConfiguration_Put", "M-Files.ComplianceKit.LogExporter", JsonConvert.SerializeObject(configuration));
+
+			var shown = AsAdmin(test, "ModuleConfiguration_Get", "M-Files.ComplianceKit.LogExporter");
+			Assert.Contains("svc", shown);
+			Assert.DoesNotContain("s3cret", shown);
+			Assert.Contains("s3cret", test.Application.ConfigurationStorage.ReadConfigurationData(test.Vault, "M-Files.ComplianceKit.LogExporter", "staged"));
+		}
+
+		[Fact]
+		public void DefaultConfigurationsAreStagedAndTheStructureUpgradeImportsWhatConfigurationsNeed()
+		{
+			var test = TestApplication.Start("QMSCore.json");
+			var package = Path.Combine(Directory.GetCurrentDirectory(), "ReferenceVault", "XML");
+			Directory.CreateDirectory(package);
+			File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Vaults", "QMSCoreReference.json"), Path.Combine(package, "index.xml"), true);
+
+			var preview = JObject.Parse(AsAdmin(test, "ModuleUpgrade_GetPreviewDashboard"))["Directives"][0];
+			Assert.Equal("ShowModalDashboard", (string)preview["Type"]);
+			Assert.Contains(Resources.TextResources.ComplianceKit_UpgradeVaultStructureInfoOne, (string)preview["Content"]);
+
+			var defaults = JObject.Parse(AsAdmin(test, "ModuleConfiguration_GetDefault", Uoe))["Directives"][0];
+			Assert.False((bool)JObject.Parse((string)defaults["Configuration"])["Enabled"]);
+
+			AsAdmin(test, "ModuleConfiguration_Put", Uoe, JsonConvert.SerializeObject(UoeConfiguration));
+			AsAdmin(test, "MetadataStructure_SaveDefaultConfigs");
+			Assert.False((bool)JObject.Parse(AsAdmin(test, "ModuleConfiguration_Get", Uoe))["Enabled"]);
+
+			AsAdmin(test, "ModuleConfiguration_Put", Uoe, JsonConvert.SerializeObject(new
+			{
+				Enabled = true,
+				UniqueObjects = new[] { new { Name = "Number", ObjType = "0", Class = "M-Files.QMS.ControlledDocument", UniqueProperties = new[] { "M-Files.QMS.DocumentNumber" } } }
+			}));
+			Assert.Contains(Uoe, AsAdmin(test, "DefaultStructures_List"));
+			Assert.Equal(-1, test.Vault.ClassOperations.GetObjectClassIDByAlias("M-Files.QMS.ControlledDocument"));
+
+			AsAdmin(test, "MetadataStructure_Upgrade");
+			Assert.True(test.Vault.ClassOperations.GetObjectClassIDByAlias("M-Files.QMS.ControlledDocument") > 0);
+			Assert.True(test.Vault.PropertyDefOperations.GetPropertyDefIDByAlias("M-Files.QMS.DocumentNumber") > 0);
+		}
+
+		[Fact]
+		public void ValidationReportsPendingChangesAndWhatTheVaultLacks()
+		{
+			var test = TestApplication.Start("QMSCore.json");
+			AsAdmin(test, "ModuleConfiguration_Put", Uoe, JsonConvert.SerializeObject(new
+			{
+				Enabled = true,
+				UniqueObjects = new[] { new { Name = "Number", ObjType = "0", Class = "Missing.Class", UniqueProperties = new[] { "Test.Property.PartCode" } } }
+			}));
+
+			var findings = JArray.Parse(AsAdmin(test, "ValidateVault", Uoe));
+			Assert.Contains(findings, f => (string)f["Source"] == Uoe && (string)f["Type"] == "Conflict");
+			Assert.Contains(findings, f => (string)f["Type"] == "Error" && f.ToString().Contains("Missing.Class"));
+		}
+
+		[Fact]
+		public void AdminConsoleGetsTheModuleDomainCommandsAndStatus()
+		{
+			var test = TestApplication.Start("QMSCore.json").Configure(Uoe, UoeConfiguration);
+
+			var domain = JObject.Parse(AsAdmin(test, "GetConfigurationDomain", Uoe));
+			Assert.Equal(Uoe, (string)domain["ID"]);
+			Assert.Contains("MetadataStructure_Install", AsAdmin(test, "GetDomainCommands"));
+			Assert.Contains("Enabled", AsAdmin(test, "GetDomainStatus", Uoe));
+		}
+
+		[Fact]
+		public void ClientGetsItsStartUpDataAndSearchConditionMatches()
+		{
+			var test = TestApplication.Start("QMSCore.json").Configure(Uoe, UoeConfiguration);
+			var user = test.Vault.AsUser(2).ExtensionMethodOperations;
+
+			var ui = JObject.Parse(user.ExecuteVaultExtensionMethod("GetUiConfigurationForModules", "[]"));
+			Assert.Equal("26.6.1270.2", (string)ui["appVersion"]);
+			Assert.Contains(ui["modules"], m => (string)m["configKey"] == Uoe && (bool)m["running"]);
+			Assert.NotNull(ui["uiOptions"]["NoCopyClasses"]);
+			Assert.Contains("NoCheckOutClasses", user.ExecuteVaultExtensionMethod("UIOptions_Get", "[]"));
+
+			Assert.Equal("True", user.ExecuteVaultExtensionMethod("SearchConditions.IsMatch", JsonConvert.SerializeObject(new[] { "0-1-latest", PartCodeIs("P-1") })));
+			Assert.Equal("False", user.ExecuteVaultExtensionMethod("SearchConditions.IsMatch", JsonConvert.SerializeObject(new[] { "0-1-latest", PartCodeIs("P-2") })));
+		}
+
+		[Fact]
+		public void SupportHelpersDecodeATaskExpandPlaceholdersAndSerializeTheStructure()
+		{
+			var test = TestApplication.Start("QMSCore.json");
+			string taskId = test.Vault.ApplicationTaskOperations.AddTask("Support.Queue", "Probe", Encoding.UTF8.GetBytes("{\"Probe\":42}"));
+
+			Assert.Contains("42", AsAdmin(test, "Decode.AppTask.Data", taskId));
+			Assert.Equal("Part P-1", AsAdmin(test, "Debugging.TestPlaceholderExpansion", "0-1-latest", "Part %PROPERTY_1001%"));
+			Assert.Contains("Test.Class.Part", AsAdmin(test, "SerializeStructure", "MFMetadataStructureItemClass"));
+		}
+
+		[Fact]
+		public void TaskManagerSettingsAreSavedAndApplied()
+		{
+			var test = TestApplication.Start("QMSCore.json");
+			var settings = JObject.Parse(AsAdmin(test, "GetTaskManagerSettings"));
+			settings["MaxConcurrency"] = 3;
+
+			AsAdmin(test, "SetTaskManagerSettings", settings.ToString());
+
+			Assert.Equal(3, test.Application.TaskManager.MaxConcurrency);
+			Assert.Equal(3, (int)JObject.Parse(AsAdmin(test, "GetTaskManagerSettings"))["MaxConcurrency"]);
+			Assert.Equal(3, (int)JObject.Parse((string)test.Vault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFConfigurationValue, "M-Files.ComplianceKit.TaskManager")["settings"])["MaxConcurrency"]);
+		}
+
+		[Fact]
+		public void VaultSettingsChangeNotificationDropsTheCachedClientSettings()
+		{
+			var test = TestApplication.Start("QMSCore.json");
+			var managedCentrally = typeof(QMSCore).Assembly.GetType("CyviRel.ComplianceKit.Common.VaultSettings").GetMethod("AreClientSettingsManagedCentrally");
+			SetClientSettingsEnabled(test.Vault, "true");
+			test.Application.VaultActionNotification("VaultSettingsChanged", "");
+			Assert.True((bool)managedCentrally.Invoke(null, new object[] { test.Vault }));
+
+			SetClientSettingsEnabled(test.Vault, "false");
+			Assert.True((bool)managedCentrally.Invoke(null, new object[] { test.Vault }));
+			test.Application.VaultActionNotification("VaultSettingsChanged", "");
+			Assert.False((bool)managedCentrally.Invoke(null, new object[] { test.Vault }));
+		}
+
+		[Fact]
+		public void ServerStartAndEventsAreRefusedWithoutALicence()
+		{
+			var vault = Vault.LoadFromJson(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Vaults", "QMSCore.json"));
+			var application = new QMSCore();
+
+			Assert.ThrowsAny<Exception>(() => application.Install(vault));
+			vault.EventSink = application;
+			Assert.ThrowsAny<Exception>(() => vault.AsUser(1).ExtensionMethodOperations.ExecuteVaultExtensionMethod("ModuleConfiguration_Put", JsonConvert.SerializeObject(new[] { Uoe, "{\"Enabled\":true}" })));
+			Assert.Null(new CyviRel.VAF.Configuration.ConfigurationStorageInVault().ReadConfigurationData(vault, Uoe, "staged"));
+		}
+
+		private static void SetClientSettingsEnabled(Vault vault, string value)
+		{
+			var values = new NamedValues();
+			values["Enabled"] = value;
+			vault.NamedValueStorageOperations.SetNamedValues(MFNamedValueType.MFSystemWideExtensionNamedValues, "M-Files.Settings.Client", values);
+		}
+
+		private static string PartCodeIs(string code)
+		{
+			return JsonConvert.SerializeObject(new[] { new { expression = new { type = "PropertyValue", propertyDef = 1001 }, condition = "Equal", dataType = "Text", value = code } });
+		}
+
+		private static JObject ListEntry(TestApplication test, string key)
+		{
+			return JArray.Parse(AsAdmin(test, "ModuleConfiguration_List")).Cast<JObject>().Single(m => (string)m["configKey"] == key);
+		}
+
+		/// <summary>
+		/// Calls an extension method as the vault's administrator (user 1) does in the admin console.
+		/// </summary>
+		internal static string AsAdmin(TestApplication test, string method, params string[] input)
+		{
+			return test.Vault.AsUser(1).ExtensionMethodOperations.ExecuteVaultExtensionMethod(method, JsonConvert.SerializeObject(input));
+		}
+	}
+}
