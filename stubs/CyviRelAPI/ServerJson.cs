@@ -159,7 +159,7 @@ namespace CyviRelAPI
 			foreach (JObject w in Array(root, "workflows"))
 			{
 				var item = Item(w, new SWorkflow());
-				item.ObjectClass = (int?)w["objectClass"] ?? -1;
+				item.ObjectClass = (int?)w["objectClass"] ?? -3;
 				foreach (JObject s in Array(w, "states"))
 				{
 					var st = Item(s, new SState { Workflow = item.ID });

@@ -197,7 +197,8 @@ namespace CyviRelAPI
 			if (transition >= 0 && (previousState == null || version.GetLookup((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefState) == previousState))
 			{
 				var t = this.Transition(transition);
-				if (t.From > 0 && previousState.HasValue && previousState.Value != t.From)
+				// A transition already taken in this (checked-out) version is not taken again when its properties are saved.
+				if (t.From > 0 && previousState.HasValue && previousState.Value != t.From && previousState.Value != t.To)
 					throw Invalid($"The state transition {t.ID} ({t.Name}) does not start from the current state {previousState}.");
 				if (workflow != t.Workflow)
 				{
@@ -343,6 +344,8 @@ namespace CyviRelAPI
 				version.CheckedOutTo = user;
 				version.CheckedOutAtUtc = DateTime.UtcNow;
 				version.Guid = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}";
+				// The state transition and the version comment belong to the version that has them.
+				version.Properties.RemoveAll(p => p.PropertyDef == (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefStateTransition || p.PropertyDef == (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefVersionComment);
 				this.Stamp(version, user, false);
 				obj.Versions.Add(version);
 				this.LogObject(user, 5, "Checkout", 4, "ObjectOperation", obj, version);

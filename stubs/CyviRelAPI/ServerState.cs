@@ -79,7 +79,7 @@ namespace CyviRelAPI
 
 	internal class SWorkflow : SItem
 	{
-		public int ObjectClass = -1;
+		public int ObjectClass = -3;
 		public List<SState> States = new List<SState>();
 		public List<STransition> Transitions = new List<STransition>();
 	}

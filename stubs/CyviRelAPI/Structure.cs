@@ -297,8 +297,8 @@ namespace CyviRelAPI
 	{
 		public int ID { get; set; }
 		public string Name { get; set; } = "";
-		/// <summary>The class the workflow is meant for; -1 for any.</summary>
-		public int ObjectClass { get; set; } = -1;
+		/// <summary>The class the workflow is meant for; -3 for any (the callers' "not bound to a class").</summary>
+		public int ObjectClass { get; set; } = -3;
 		public bool ObjectClassSpecified => this.ObjectClass >= 0;
 	}
 

@@ -280,6 +280,9 @@ namespace CyviRel.VAF.Common
 
 		private static TypedValue Value(MFDataType dataType, object value)
 		{
+			// Several items for a lookup: the condition matches any of them.
+			if (dataType == MFDataType.MFDatatypeLookup && value is IEnumerable<int>)
+				dataType = MFDataType.MFDatatypeMultiSelectLookup;
 			var tv = new TypedValue();
 			ObjVerEx.SetTypedValue(tv, dataType, value);
 			return tv;

@@ -788,23 +788,23 @@ namespace CyviRel.VAF.Common
 		}
 
 		/// <summary>
-		/// Sets the "last modified by" property to the user (kept in memory until saved).
-		/// </summary>
-		/// <summary>
-		/// Sets the "created by" property to the user (kept in memory until saved).
+		/// Sets the "created by" property to the user, in the vault at once (the checked-out version).
 		/// </summary>
 		public void SetCreatedBy(int userId)
 		{
 			if (userId <= 0)
 				return;
-			SetProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefCreatedBy, MFDataType.MFDatatypeLookup, userId);
+			SaveProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefCreatedBy, MFDataType.MFDatatypeLookup, userId);
 		}
 
+		/// <summary>
+		/// Sets the "last modified by" property to the user, in the vault at once (the checked-out version).
+		/// </summary>
 		public void SetModifiedBy(int userId)
 		{
 			if (userId <= 0)
 				return;
-			SetProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModifiedBy, MFDataType.MFDatatypeLookup, userId);
+			SaveProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModifiedBy, MFDataType.MFDatatypeLookup, userId);
 		}
 
 		/// <summary>
@@ -831,12 +831,15 @@ namespace CyviRel.VAF.Common
 		#region saving
 
 		/// <summary>
-		/// Writes <see cref="Properties"/> (or the given properties) to the vault as the object's properties and reads
-		/// the new version back.
+		/// Writes <see cref="Properties"/>, with the given properties set over them, to the vault as the object's
+		/// properties and reads the new version back.
 		/// </summary>
 		public void SaveProperties(PropertyValues propertyValues = null)
 		{
-			var ovap = Vault.ObjectPropertyOperations.SetAllProperties(ObjVer, true, propertyValues ?? Properties);
+			if (propertyValues != null && !ReferenceEquals(propertyValues, Properties))
+				foreach (PropertyValue propertyValue in propertyValues)
+					SetProperty(propertyValue);
+			var ovap = Vault.ObjectPropertyOperations.SetAllProperties(ObjVer, true, Properties);
 			Reset(ovap);
 		}
 

@@ -167,7 +167,12 @@ namespace CyviRel.VAF.Configuration
 			}
 
 			bool ok = true;
+			// A class marked with a reference attribute: its RefMember is the element (e.g. a workflow's settings); without
+			// a RefMember, its one identifier property that has no attribute of its own.
+			var classAttribute = type.GetCustomAttributes<MFStructureReferenceAttribute>(false).FirstOrDefault();
 			const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public;
+			var unmarked = type.GetProperties(flags).Where(p => p.PropertyType == typeof(MFIdentifier) && !p.IsDefined(typeof(MFStructureReferenceAttribute), true)).Select(p => p.Name).Take(2).ToList();
+			string refMember = !string.IsNullOrEmpty(classAttribute?.RefMember) ? classAttribute.RefMember : unmarked.Count == 1 ? unmarked[0] : null;
 			foreach (var member in type.GetProperties(flags).Where(p => p.GetIndexParameters().Length == 0).Cast<MemberInfo>().Concat(type.GetFields(flags)))
 			{
 				if (member.IsDefined(typeof(MFSkipAttribute), true))
@@ -182,7 +187,8 @@ namespace CyviRel.VAF.Configuration
 					continue;
 				}
 
-				var attribute = member.GetCustomAttributes<MFStructureReferenceAttribute>(true).FirstOrDefault();
+				var attribute = member.GetCustomAttributes<MFStructureReferenceAttribute>(true).FirstOrDefault()
+					?? (member.Name == refMember ? classAttribute : null);
 				var memberType = member is FieldInfo fi ? fi.FieldType : ((PropertyInfo)member).PropertyType;
 				if (attribute != null && IsIdentifierType(memberType))
 				{

@@ -1,0 +1,241 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using CyviRelAPI;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace CyviRel.ComplianceKit.Tests
+{
+	public class AdvancedNotificationsTests
+	{
+		private const string ModuleKey = "M-Files.ComplianceKit.AdvancedNotifications";
+
+		[Fact]
+		public void ChangedObjectMatchingARuleIsNotifiedAndLogged()
+		{
+			var test = Start();
+
+			Change(test.Vault.AsUser(1), 1, 1001, MFDataType.MFDatatypeText, "P-2");
+			test.RunTasks();
+
+			// The handler serves AfterCheckIn, AfterCheckInChanges and AfterCheckInChangesFinalize alike: one check-in
+			// is notified (and logged) once for each.
+			Assert.NotEmpty(test.Vault.SentNotifications);
+			Assert.All(test.Vault.SentNotifications, sent =>
+			{
+				Assert.Equal(new[] { "quality@example.com" }, sent.ToUsers);
+				Assert.Equal("Part changed: Bolt", sent.Subject);
+				Assert.Contains("P-2", sent.Body);
+			});
+			var log = Search(test.Vault, 102).First();
+			Assert.Equal("Part changed: Bolt", log.Properties.SearchForProperty(1114).TypedValue.DisplayValue);
+			Assert.Equal("quality@example.com", log.Properties.SearchForProperty(1119).TypedValue.DisplayValue);
+		}
+
+		[Fact]
+		public void AsynchronousProcessingBuildsTheNotificationInATask()
+		{
+			var test = Start(processAsync: true);
+
+			Change(test.Vault.AsUser(1), 1, 1001, MFDataType.MFDatatypeText, "P-2");
+			Assert.Empty(test.Vault.SentNotifications);
+			test.RunTasks();
+
+			Assert.NotEmpty(test.Vault.SentNotifications);
+			Assert.All(test.Vault.SentNotifications, sent => Assert.Equal("Part changed: Bolt", sent.Subject));
+			Assert.NotEmpty(Search(test.Vault, 102));
+		}
+
+		[Fact]
+		public void StateChangeRuleFiresOnlyWhenTheObjectEntersAState()
+		{
+			var test = Start();
+			var admin = test.Vault.AsUser(1);
+
+			var part = admin.ObjectOperations.CheckOut(new ObjID { Type = 0, ID = 1 });
+			Set(admin, part.ObjVer, 38, MFDataType.MFDatatypeLookup, 101);
+			Set(admin, part.ObjVer, 39, MFDataType.MFDatatypeLookup, 202);
+			admin.ObjectOperations.CheckIn(part.ObjVer);
+			test.RunTasks();
+			Change(admin, 1, 1001, MFDataType.MFDatatypeText, "P-2");
+			test.RunTasks();
+
+			var approvals = test.Vault.SentNotifications.Where(n => n.ToUsers.Contains("approvals@example.com")).ToList();
+			Assert.Equal("Approved: Bolt", Assert.Single(approvals).Subject);
+			Assert.Contains(test.Vault.SentNotifications, n => n.Body == "Code P-2");
+		}
+
+		[Fact]
+		public void DailyDigestSendsOneNotificationPerTargetOfEachDailyRule()
+		{
+			var test = Start();
+
+			test.Execute("SendDailyNotificationsNow");
+			test.RunTasks();
+
+			var sent = Assert.Single(test.Vault.SentNotifications);
+			Assert.Equal(new[] { "orders@example.com" }, sent.ToUsers);
+			Assert.Equal("Still open: Order 7", sent.Subject);
+			Assert.Equal("Please close Order 7.", sent.Body);
+			Assert.Single(Search(test.Vault, 102));
+			var lastRun = test.Vault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFNamedValueTypeRemote, ModuleKey + ".DailyCheck");
+			Assert.True(DateTime.UtcNow - DateTime.Parse((string)lastRun["Timestamp"]).ToUniversalTime() < TimeSpan.FromMinutes(1));
+		}
+
+		[Fact]
+		public void ProcessRuleSendsOneNotificationAtOnce()
+		{
+			var test = Start();
+
+			Assert.Equal("true", test.Execute("AdvancedNotifications.ProcessRule", "0-2-1", "101-1-1"));
+
+			var sent = Assert.Single(test.Vault.SentNotifications);
+			Assert.Equal("Part changed: Order 7", sent.Subject);
+			Assert.Equal(new[] { "quality@example.com" }, sent.ToUsers);
+			var log = Assert.Single(Search(test.Vault, 102));
+			Assert.Equal("101-1-1: Part changed", log.Properties.SearchForProperty(1103).TypedValue.DisplayValue);
+		}
+
+		[Fact]
+		public void RecipientCacheFollowsAccountChanges()
+		{
+			var test = Start();
+			var login = test.Vault.LoginAccountOperations.GetLoginAccount("jane");
+			login.EmailAddress = "jane.doe@example.com";
+
+			test.Vault.LoginAccountOperations.ModifyLoginAccount(login);
+			test.RunTasks();
+
+			Assert.Contains("jane.doe@example.com", test.Execute("AdvancedNotifications.RecipientCache.Resolve", "LoginAccount", "jane"));
+		}
+
+		[Fact]
+		public void RuleFilterCacheFollowsRuleChangesAndRefusesAnEnabledRuleWithoutFilters()
+		{
+			var test = Start(cachingEnabled: true);
+			var admin = test.Vault.AsUser(1);
+			var rule = admin.ObjectOperations.CheckOut(new ObjID { Type = 101, ID = 1 });
+
+			Set(admin, rule.ObjVer, 1121, MFDataType.MFDatatypeMultiLineText, "");
+			var error = Assert.ThrowsAny<Exception>(() => admin.ObjectOperations.CheckIn(rule.ObjVer));
+			Assert.Contains("Enabled rules must define filter conditions.", error.ToString());
+
+			Set(admin, rule.ObjVer, 1121, MFDataType.MFDatatypeMultiLineText, ClassFilter(2));
+			admin.ObjectOperations.CheckIn(rule.ObjVer);
+			test.RunTasks();
+			Change(admin, 2, 0, MFDataType.MFDatatypeText, "Order 8");
+			test.RunTasks();
+
+			Assert.Contains(test.Vault.SentNotifications, n => n.Subject == "Part changed: Order 8");
+		}
+
+		[Fact]
+		public void RulesAreCreatedEditedAndDeletedInTheAdminConsole()
+		{
+			var test = Start();
+			var admin = test.Vault.AsUser(1);
+
+			Admin(admin, "ANRules", "command", "__AddNewRule");
+			var domain = JObject.Parse(Admin(admin, "ANRules", "domain"));
+			var newNode = domain.SelectTokens("$..ID").Select(t => (string)t).Single(id => id.Contains(".New"));
+			Admin(admin, newNode.Substring(newNode.IndexOf("ANRules", StringComparison.Ordinal)), "save", JsonConvert.SerializeObject(new
+			{
+				Name = "Orders changed",
+				Enabled = true,
+				Subject = "Order changed: %PROPERTY_0%",
+				Body = "Changed.",
+				Recipients = new { Externals = "orders@example.com" },
+				FilterConditions = JArray.Parse(ClassFilter(2)),
+			}));
+			var edited = JObject.Parse(Admin(admin, "ANRules.Rule1", "configuration"));
+			edited["Subject"] = "Part edited: %PROPERTY_0%";
+			Admin(admin, "ANRules.Rule1", "save", edited.ToString());
+			Admin(admin, "ANRules.Rule2", "command", "__DeleteRule");
+
+			var rules = Search(test.Vault, 101);
+			Assert.Equal(new[] { "Part changed", "Part approved", "Orders changed" }, rules.Select(r => r.VersionData.Title));
+			var created = rules[2];
+			Assert.Equal("Order changed: %PROPERTY_0%", created.Properties.SearchForProperty(1116).TypedValue.DisplayValue);
+			Assert.Equal("orders@example.com", created.Properties.SearchForProperty(1118).TypedValue.DisplayValue);
+			Assert.Equal(1, created.Properties.SearchForProperty(25).TypedValue.GetLookupID());
+			Assert.Equal("Part edited: %PROPERTY_0%", rules[0].Properties.SearchForProperty(1116).TypedValue.DisplayValue);
+		}
+
+		[Fact]
+		public void ClientGetsTheTaskPaneCaptionAndPlaceholderChecks()
+		{
+			var test = Start();
+
+			Assert.Equal("Notify", (string)JObject.Parse(test.Execute("GetAdvancedNotificationsTaskPaneConfig"))["saveButtonCaption"]);
+			Assert.Equal("true", test.Execute("ValidatePlaceholder", "Part %PROPERTY_1001% of %RULE.PROPERTY_0%"));
+			var error = Assert.ThrowsAny<Exception>(() => test.Execute("ValidatePlaceholder", "Part %PROPERTY_NoSuchProperty%"));
+			Assert.Contains("NoSuchProperty", error.Message);
+		}
+
+		/// <summary>
+		/// Starts the module and waits until its recipient and rule-filter caches have loaded in the background (the
+		/// in-memory server serializes every vault call, so a user's action would otherwise hold them up).
+		/// </summary>
+		private static TestApplication Start(bool processAsync = false, bool cachingEnabled = false)
+		{
+			var test = TestApplication.Start("AdvancedNotifications.json").Configure(ModuleKey, new
+			{
+				Enabled = true,
+				EnableLogging = true,
+				ProcessAsync = processAsync,
+				CachingEnabled = cachingEnabled,
+				TaskpaneCommandButtonCaption = new { Default = "Notify" },
+				FooterText = "Sent by the vault.",
+			});
+			var module = test.Application.GetModule(ModuleKey);
+			foreach (var loader in new[] { "recipientCacheLoader", "filterCacheLoader" })
+			{
+				var cacheLoader = module.GetType().GetField(loader, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(module);
+				Assert.True(((Task)cacheLoader.GetType().GetMethod("GetCacheAsync").Invoke(cacheLoader, null)).Wait(10000));
+			}
+			return test;
+		}
+
+		private static string Admin(Vault vault, params string[] input)
+		{
+			return vault.ExtensionMethodOperations.ExecuteVaultExtensionMethod("AdvancedNotificationsRulesConfigurationRequest", JsonConvert.SerializeObject(input));
+		}
+
+		private static void Change(Vault vault, int id, int propertyDef, MFDataType dataType, object value)
+		{
+			var checkedOut = vault.ObjectOperations.CheckOut(new ObjID { Type = 0, ID = id });
+			Set(vault, checkedOut.ObjVer, propertyDef, dataType, value);
+			vault.ObjectOperations.CheckIn(checkedOut.ObjVer);
+		}
+
+		private static void Set(Vault vault, ObjVer objVer, int propertyDef, MFDataType dataType, object value)
+		{
+			var property = new PropertyValue { PropertyDef = propertyDef };
+			property.TypedValue.SetValue(dataType, value);
+			vault.ObjectPropertyOperations.SetProperty(objVer, property);
+		}
+
+		private static string ClassFilter(int classId)
+		{
+			return "[{\"ConditionType\":\"MFConditionTypeEqual\",\"Expression\":{\"Type\":\"MFExpressionTypePropertyValue\",\"PropertyDef\":100},"
+				+ "\"TypedValue\":{\"DataType\":\"MFDatatypeLookup\",\"Value\":" + classId + "}}]";
+		}
+
+		private static ObjectVersionAndProperties[] Search(Vault vault, int objectType)
+		{
+			var conditions = new SearchConditions();
+			var condition = new SearchCondition();
+			condition.ConditionType = MFConditionType.MFConditionTypeEqual;
+			condition.Expression.SetStatusValueExpression(MFStatusType.MFStatusTypeObjectTypeID);
+			condition.TypedValue.SetValue(MFDataType.MFDatatypeLookup, objectType);
+			conditions.Add(-1, condition);
+			return vault.ObjectSearchOperations.SearchForObjectsByConditions(conditions, MFSearchFlags.MFSearchFlagNone, false)
+				.Cast<ObjectVersion>()
+				.Select(o => vault.ObjectOperations.GetLatestObjectVersionAndProperties(o.ObjVer.ObjID, false))
+				.ToArray();
+		}
+	}
+}
