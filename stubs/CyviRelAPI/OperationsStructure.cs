@@ -65,8 +65,8 @@ namespace CyviRelAPI
 		public static StateAdmin State(this Server s, SState st)
 		{
 			var result = new StateAdminClass { ID = st.ID, Name = st.Name, Description = st.Description, Workflow = st.Workflow, SemanticAliases = SemanticAliases.Of(st.Aliases) };
-			foreach (var pv in st.SetProperties)
-				result.ActionSetProperties.Add(-1, pv.Clone());
+			foreach (PropertyValue pv in s.BuildProperties(st.SetProperties))
+				result.ActionSetProperties.Add(-1, pv);
 			result.Preconditions.PropertyConditionsDefinition = st.Preconditions.Clone();
 			result.Postconditions.PropertyConditionsDefinition = st.Postconditions.Clone();
 			return result;

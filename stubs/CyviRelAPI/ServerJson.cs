@@ -334,6 +334,8 @@ namespace CyviRelAPI
 				version.Set((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefCreated, MFDataType.MFDatatypeTimestamp, version.CreatedUtc);
 			if (version.Get((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModified) == null)
 				version.Set((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModified, MFDataType.MFDatatypeTimestamp, version.ModifiedUtc);
+			if (version.Get((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefDateModified) == null)
+				version.Set((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefDateModified, MFDataType.MFDatatypeTimestamp, version.ModifiedUtc);
 			this.ApplyWorkflowRules(obj, version, null);
 			if (o["checkedOutTo"] != null)
 			{

@@ -51,10 +51,13 @@ namespace CyviRelAPI
 		}
 
 		/// <summary>The properties of a version as the API hands them out (copies, lookups with display values).</summary>
-		public PropertyValues BuildProperties(SVersion version)
+		public PropertyValues BuildProperties(SVersion version) => this.BuildProperties(version.Properties);
+
+		/// <summary>Copies of the property values as the API hands them out (lookups with display values).</summary>
+		public PropertyValues BuildProperties(IEnumerable<PropertyValue> properties)
 		{
 			var result = new PropertyValues();
-			foreach (var pv in version.Properties)
+			foreach (var pv in properties)
 			{
 				var copy = pv.Clone();
 				int valueList = this.PropertyDefs.TryGetValue(pv.PropertyDef, out var pd) ? pd.ValueList : -1;
@@ -179,6 +182,7 @@ namespace CyviRelAPI
 				version.Set((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefCreatedBy, MFDataType.MFDatatypeLookup, userID);
 			}
 			version.Set((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModified, MFDataType.MFDatatypeTimestamp, now);
+			version.Set((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefDateModified, MFDataType.MFDatatypeTimestamp, now);
 			version.Set((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModifiedBy, MFDataType.MFDatatypeLookup, userID);
 		}
 
@@ -455,7 +459,12 @@ namespace CyviRelAPI
 				obj = this.Object(objVer.Type, objVer.ID);
 				var version = obj.Latest;
 				string stampBefore = version.Get((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModifiedBy)?.TypedValue.GetValueAsUnlocalizedText();
+				int transitionBefore = version.GetLookup((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefStateTransition);
 				change(version);
+				// The previous version's transition, saved back with its properties, is not taken again.
+				int transitionAfter = version.GetLookup((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefStateTransition);
+				if (transitionBefore < 0 && transitionAfter >= 0 && obj.Versions.Count > 1 && obj.Versions[obj.Versions.Count - 2].GetLookup((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefStateTransition) == transitionAfter)
+					version.Properties.RemoveAll(p => p.PropertyDef == (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefStateTransition);
 				if (version.Get((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModifiedBy)?.TypedValue.GetValueAsUnlocalizedText() == stampBefore)
 					this.Stamp(version, user, false);
 				this.ApplyWorkflowRules(obj, version, previousState);

@@ -108,7 +108,7 @@ namespace CyviRel.VAF.Common
 				env.LoginAccount = e.LoginAccount;
 				env.UserGroupAdmin = e.UserGroupAdmin;
 			}
-			if (env.Vault != null && env.CurrentUserID > 0)
+			if (env.Vault != null && (env.CurrentUserID > 0 || env.CurrentUserID == -102))
 			{
 				try
 				{

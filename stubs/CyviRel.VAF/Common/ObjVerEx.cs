@@ -763,7 +763,10 @@ namespace CyviRel.VAF.Common
 				Vault.ObjectFileOperations.RemoveFile(ObjVer, file.FileVer);
 			foreach (SourceObjectFile file in sourceFiles)
 				Vault.ObjectFileOperations.AddFile(ObjVer, file.Title, file.Extension, file.SourceFilePath);
+			// The files change; unsaved property changes stay in the working set.
+			var unsaved = properties;
 			Refresh();
+			properties = unsaved ?? properties;
 		}
 
 		/// <summary>
@@ -804,6 +807,12 @@ namespace CyviRel.VAF.Common
 		{
 			if (userId <= 0)
 				return;
+			if (!Info.ObjectCheckedOut)
+			{
+				// A checked-in version is not changed (saving would make a new version).
+				SetProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModifiedBy, MFDataType.MFDatatypeLookup, userId);
+				return;
+			}
 			SaveProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModifiedBy, MFDataType.MFDatatypeLookup, userId);
 		}
 

@@ -58,7 +58,7 @@ namespace CyviRel.VAF.Configuration
 			if (context == null)
 				return UserLevel.Undefined;
 			var session = context.CurrentUserSessionInfo;
-			if (session == null)
+			if (session == null || session.UserID <= 0)
 				return context.CurrentUserID <= 0 ? UserLevel.SystemAdmin : ResolveFromAccount(context);
 			if (IsServerAdministrator(context))
 				return UserLevel.SystemAdmin;

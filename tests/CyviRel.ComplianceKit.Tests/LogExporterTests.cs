@@ -1,0 +1,176 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using CyviRel.ComplianceKit.LogExporter;
+using CyviRel.ComplianceKit.LogExporter.Common;
+using CyviRel.ComplianceKit.LogExporter.Plugins.LocalFileExport;
+using CyviRelAPI;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using ObjFilter = CyviRel.AuditLogView.ObjFilter;
+
+namespace CyviRel.ComplianceKit.Tests
+{
+	/// <summary>
+	/// The log exporter with the local file provider; the setup shared by the other LogExporter test classes.
+	/// </summary>
+	public class LogExporterTests : IDisposable
+	{
+		internal const string VaultGuid = "{5E1A7C3B-2D4F-4B6A-9C8E-7F1D2A3B4C5D}";
+
+		private readonly string logPath = Path.Combine(Path.GetTempPath(), "le-test-" + Guid.NewGuid().ToString("N"));
+
+		public void Dispose()
+		{
+			if (Directory.Exists(logPath))
+				Directory.Delete(logPath, true);
+			if (File.Exists(logPath))
+				File.Delete(logPath);
+		}
+
+		[Fact]
+		public void EventsAreExportedToDatedFilesAndClearedFromTheLog()
+		{
+			var test = Start(LocalProvider(logPath));
+			var ids = CreateRecords(test.Vault, "First", "Second");
+			var events = XElement.Parse(test.Vault.EventLogOperations.ExportAll()).Elements("event").ToList();
+
+			test.RunTasks(LogExporterModule.QueueId);
+
+			var files = Directory.GetFiles(Path.Combine(logPath, VaultGuid), "*.xml", SearchOption.AllDirectories);
+			Assert.Equal(events.Count, files.Length);
+			var created = events.First(e => (string)e.Element("type") == "NewObject");
+			string day = DateTime.Parse((string)created.Element("timestamp")).ToUniversalTime().ToString("yyyy/MM/dd");
+			string expected = Path.Combine(logPath, VaultGuid, day, $"ID-{(long)created.Element("id"):0000000}.C-3.T-3.O-0-{ids[0]}.U1-admin.xml");
+			Assert.Contains(expected, files);
+			Assert.Equal(created.ToString(SaveOptions.DisableFormatting), XElement.Parse(File.ReadAllText(expected)).ToString(SaveOptions.DisableFormatting));
+
+			Assert.Equal((long)events.Last().Element("id"), (long)Status(test)["Position"]);
+			Assert.Empty(XElement.Parse(test.Vault.EventLogOperations.ExportAll()).Elements());
+		}
+
+		[Fact]
+		public void ExportedFilesAreReadBackWithFilters()
+		{
+			var test = Start(LocalProvider(logPath));
+			var ids = CreateRecords(test.Vault, "First", "Second");
+			Edit(test.Vault, ids[1]);
+			var events = XElement.Parse(test.Vault.EventLogOperations.ExportAll()).Elements("event").ToList();
+			test.RunTasks(LogExporterModule.QueueId);
+
+			var plugin = (LocalFileExportPlugin)new LocalFileExportConfig { LogPath = logPath }.CreatePlugin(test.Vault);
+			var access = new ExportedLogAccess(plugin.CreateLogAccess());
+			Assert.Equal(Tuple.Create((long)events.First().Element("id"), (long)events.Last().Element("id")), access.GetIdRange());
+			AssertFilters(access, events, ids[1]);
+		}
+
+		[Fact]
+		public void AFailedExportKeepsThePositionAndMailsTheGroupOnce()
+		{
+			File.WriteAllText(logPath, "a file, not a folder");
+			var test = Start(LocalProvider(logPath));
+			CreateRecords(test.Vault, "First");
+			long first = test.Vault.EventLogOperations.GetIDRange().MinID;
+
+			test.RunTasks(LogExporterModule.QueueId);
+			test.Execute("LogExporter.Restart");
+			test.RunTasks(LogExporterModule.QueueId);
+
+			var status = Status(test);
+			Assert.Equal(0, (long)status["Position"]);
+			var error = status["Status"]["Errors"].Single();
+			Assert.Equal("LocalFileExportPlugin", (string)error["plugin"]);
+			Assert.Equal(first, (long)error["id"]);
+			Assert.Equal(1, (int)error["count"]);
+			var mail = Assert.Single(test.Vault.SentNotifications);
+			Assert.Equal(new[] { "admin@example.com", "auditor@example.com" }, mail.ToUsers.OrderBy(u => u));
+			Assert.Equal(first, test.Vault.EventLogOperations.GetIDRange().MinID);
+		}
+
+		internal static TestApplication Start(object provider)
+		{
+			return TestApplication.Start("LogExporter.json").Configure(LogExporterModule.ConfigKey, new
+			{
+				Enabled = true,
+				ConfigVersion = "2.0",
+				IsMsmCompatible = true,
+				IntervalSeconds = 60,
+				FailureMailUserGroup = "Test.UserGroup.LogAdmins",
+				ExportProviders = new[] { provider },
+				MinCountToClear = 0,
+				EventCountToKeep = 0,
+				EventAgeToKeep = 0,
+				MinToClearAtOnce = 0
+			});
+		}
+
+		internal static object LocalProvider(string path)
+		{
+			return new { Enabled = true, ProviderType = "LocalFileExport", LocalFileExport = new { LogPath = path, MaxPerFolder = 0 } };
+		}
+
+		/// <summary>
+		/// Creates one record per title as the administrator (user 1); returns their IDs.
+		/// </summary>
+		internal static List<int> CreateRecords(Vault vault, params string[] titles)
+		{
+			var ids = new List<int>();
+			foreach (string title in titles)
+			{
+				var properties = new PropertyValues();
+				properties.Add(-1, Property(100, MFDataType.MFDatatypeLookup, 1));
+				properties.Add(-1, Property(0, MFDataType.MFDatatypeText, title));
+				ids.Add(vault.AsUser(1).ObjectOperations.CreateNewObjectEx(0, properties, null, false, true).ObjVer.ID);
+			}
+			return ids;
+		}
+
+		/// <summary>
+		/// Checks the object out and in again as the administrator.
+		/// </summary>
+		internal static void Edit(Vault vault, int id)
+		{
+			var admin = vault.AsUser(1);
+			admin.ObjectOperations.CheckIn(admin.ObjectOperations.CheckOut(new ObjID { Type = 0, ID = id }).ObjVer);
+		}
+
+		/// <summary>
+		/// Reads the exported events back with a category, a type and an object filter.
+		/// </summary>
+		internal static void AssertFilters(ExportedLogAccess access, List<XElement> events, int objectId)
+		{
+			Assert.Equal(Ids(events.Where(e => (int)e.Element("category").Attribute("id") == 3)),
+				Read(access, new EventFilters { Categories = new List<EventCategory> { EventCategory.NewObject } }));
+			Assert.Equal(Ids(events.Where(e => (int)e.Element("type").Attribute("id") == 5 || (int)e.Element("type").Attribute("id") == 6)),
+				Read(access, new EventFilters { Types = new List<EventType> { EventType.Checkout, EventType.Checkin } }));
+			Assert.Equal(Ids(events.Where(e => (int?)e.Element("data")?.Element("objectversion")?.Element("objver")?.Element("objid") == objectId)),
+				Read(access, new EventFilters { Objects = new List<ObjFilter> { new ObjFilter(0, objectId) } }));
+		}
+
+		private static List<long> Read(ExportedLogAccess access, EventFilters filters)
+		{
+			filters.DateStart = DateTime.UtcNow.AddDays(-1);
+			filters.DateEnd = DateTime.UtcNow.AddDays(1);
+			return Ids(access.Events(filters, false));
+		}
+
+		private static List<long> Ids(IEnumerable<XElement> events)
+		{
+			return events.Select(e => (long)e.Element("id")).OrderBy(id => id).ToList();
+		}
+
+		internal static JObject Status(TestApplication test)
+		{
+			return JObject.Parse(test.Execute("LogExporter.GetStatus"));
+		}
+
+		private static PropertyValue Property(int id, MFDataType type, object value)
+		{
+			var property = new PropertyValue { PropertyDef = id };
+			property.TypedValue.SetValue(type, value);
+			return property;
+		}
+	}
+}
