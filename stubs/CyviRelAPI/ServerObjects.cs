@@ -300,8 +300,9 @@ namespace CyviRelAPI
 				this.ApplyWorkflowRules(obj, version, null);
 				this.Touch(objType, id);
 				this.Objects[Key(objType, id)] = obj;
-				(uncommitted ?? (uncommitted = new HashSet<long>())).Add(Key(objType, id));
-				this.OnUndo(() => uncommitted?.Remove(Key(objType, id)));
+				var uncommitted = Current.Uncommitted;
+				uncommitted.Add(Key(objType, id));
+				this.OnUndo(() => uncommitted.Remove(Key(objType, id)));
 				this.Raise(MFEventHandlerType.MFEventHandlerBeforeCreateNewObjectFinalize, view, obj);
 				obj = this.Object(objType, id);
 				if (checkIn)

@@ -289,44 +289,98 @@ namespace CyviRelAPI
 
 		#region Undo scopes
 
-		[ThreadStatic]
-		private static Stack<List<Action>> undoScopes;
+		/// <summary>One transaction: its undo scopes, its cache and the objects being created. It belongs to the thread
+		/// that opened it and flows to the tasks that the thread starts, whose operations then join it.</summary>
+		private sealed class Transaction
+		{
+			public readonly Stack<List<Action>> Scopes = new Stack<List<Action>>();
+			public readonly HashSet<long> Uncommitted = new HashSet<long>();
+			public NamedValues Cache;
+		}
 
-		private static Stack<List<Action>> Scopes => undoScopes ?? (undoScopes = new Stack<List<Action>>());
+		private static readonly AsyncLocal<Transaction> transaction = new AsyncLocal<Transaction>();
+
+		/// <summary>The open transaction, or a new one.</summary>
+		private static Transaction Current => transaction.Value != null && transaction.Value.Scopes.Count > 0 ? transaction.Value : (transaction.Value = new Transaction());
+
+		private static Stack<List<Action>> Scopes => Current.Scopes;
 
 		/// <summary>The values the application keeps for one transaction (the outermost scope); null outside one.</summary>
-		[ThreadStatic]
-		public static NamedValues TransactionCache;
+		public static NamedValues TransactionCache => transaction.Value?.Scopes.Count > 0 ? transaction.Value.Cache : null;
 
 		/// <summary>Runs an operation in its own undo scope: on an exception every change made inside it is
 		/// undone; on success its undo steps join the enclosing scope.</summary>
 		public T Run<T>(Func<T> operation)
 		{
 			Monitor.Enter(this.Sync);
+			var tx = Current;
 			var scope = new List<Action>();
-			if (Scopes.Count == 0)
-				TransactionCache = new NamedValues();
-			Scopes.Push(scope);
+			if (tx.Scopes.Count == 0)
+				tx.Cache = new NamedValues();
+			tx.Scopes.Push(scope);
 			try
 			{
 				T result = operation();
-				Scopes.Pop();
-				if (Scopes.Count > 0)
-					Scopes.Peek().AddRange(scope);
+				tx.Scopes.Pop();
+				if (tx.Scopes.Count > 0)
+					tx.Scopes.Peek().AddRange(scope);
 				return result;
 			}
 			catch
 			{
-				Scopes.Pop();
+				tx.Scopes.Pop();
 				for (int i = scope.Count - 1; i >= 0; i--)
 					scope[i]();
 				throw;
 			}
 			finally
 			{
-				if (Scopes.Count == 0)
-					TransactionCache = null;
+				if (tx.Scopes.Count == 0)
+					tx.Cache = null;
 				Monitor.Exit(this.Sync);
+			}
+		}
+
+		/// <summary>Runs the caller's work as one transaction (Vault.RunInTransaction): like <see cref="Run{T}"/>, but the
+		/// server is locked only for each operation, so the tasks that the work starts can run theirs in the transaction.</summary>
+		public void RunTransaction(Action work)
+		{
+			Transaction tx;
+			var scope = new List<Action>();
+			lock (this.Sync)
+			{
+				tx = Current;
+				if (tx.Scopes.Count == 0)
+					tx.Cache = new NamedValues();
+				tx.Scopes.Push(scope);
+			}
+			try
+			{
+				work();
+				lock (this.Sync)
+				{
+					tx.Scopes.Pop();
+					if (tx.Scopes.Count > 0)
+						tx.Scopes.Peek().AddRange(scope);
+				}
+			}
+			catch
+			{
+				lock (this.Sync)
+				{
+					tx.Scopes.Pop();
+					for (int i = scope.Count - 1; i >= 0; i--)
+						scope[i]();
+				}
+				throw;
+			}
+			finally
+			{
+				lock (this.Sync)
+				{
+					if (tx.Scopes.Count == 0)
+						tx.Cache = null;
+				}
 			}
 		}
 
@@ -335,11 +389,8 @@ namespace CyviRelAPI
 		/// <summary>The objects whose creation is in progress: until it is done (committed), only the operation's own
 		/// transaction (the event handlers' view) finds them; searches through other sessions, such as the application's
 		/// permanent vault or the caller's own view, do not.</summary>
-		[ThreadStatic]
-		private static HashSet<long> uncommitted;
-
 		public static bool SeenBy(Vault view, SObject obj) =>
-			view.InTransaction || uncommitted == null || !uncommitted.Contains(Key(obj.Type, obj.ID));
+			view.InTransaction || transaction.Value == null || !transaction.Value.Uncommitted.Contains(Key(obj.Type, obj.ID));
 
 		/// <summary>Registers an undo step in the current scope.</summary>
 		public void OnUndo(Action undo)

@@ -80,7 +80,7 @@ namespace CyviRelAPI
 
 		/// <summary>Runs the work as one vault transaction: when it throws, every change made inside it is
 		/// undone and the exception passes on.</summary>
-		public void RunInTransaction(Action work) => this.Server.Run(work);
+		public void RunInTransaction(Action work) => this.Server.RunTransaction(work);
 
 		public virtual int CurrentLoggedInUserID => this.userID;
 

@@ -172,8 +172,6 @@ namespace CyviRel.ComplianceKit.ChangeRequest
 		{
 			// Keeps the target document in the affected list even when the target was set by
 			// another path.
-			System.Console.WriteLine("DBG ActOnChange v" + ObjVerEx.Version + " target=" + (TargetDocument == null ? "null" : TargetDocument.ObjVerEx.ToString()) + " affected=" + AffectedWorkingCopies.Count + " prop=" + ObjVerEx.GetPropertyText("M-Files.ChangeRequest.AffectedWorkingCopies") + " lookups=" + string.Join(",", ObjVerEx.GetLookups("M-Files.ChangeRequest.AffectedWorkingCopies").Cast<Lookup>().Select(l => l.Item + "/" + l.Version)));
-			if (ObjVerEx.Version > 8) throw new Exception("DBG stop");
 			if (TargetDocument != null && !AffectedWorkingCopies.Any())
 			{
 				AddToAffectedList(AffectedWorkingCopies, TargetDocument.ObjVerEx);

@@ -173,7 +173,9 @@ namespace CyviRel.VAF.Configuration
 			const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public;
 			var unmarked = type.GetProperties(flags).Where(p => p.PropertyType == typeof(MFIdentifier) && !p.IsDefined(typeof(MFStructureReferenceAttribute), true)).Select(p => p.Name).Take(2).ToList();
 			string refMember = !string.IsNullOrEmpty(classAttribute?.RefMember) ? classAttribute.RefMember : unmarked.Count == 1 ? unmarked[0] : null;
-			foreach (var member in type.GetProperties(flags).Where(p => p.GetIndexParameters().Length == 0).Cast<MemberInfo>().Concat(type.GetFields(flags)))
+			// Non-public fields count when they carry a reference attribute (settings kept out of the editor).
+			var attributedFields = type.GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(fl => fl.IsDefined(typeof(MFStructureReferenceAttribute), true));
+			foreach (var member in type.GetProperties(flags).Where(p => p.GetIndexParameters().Length == 0).Cast<MemberInfo>().Concat(type.GetFields(flags)).Concat(attributedFields))
 			{
 				if (member.IsDefined(typeof(MFSkipAttribute), true))
 					continue;
