@@ -36,6 +36,10 @@ namespace CyviRel.Server
 				&& Step("Start operations", () => application.StartOperations(vault));
 			foreach (var reported in CyviRel.VAF.Common.SysUtils.ReportedEvents)
 				Console.WriteLine("event log: " + reported);
+			if (!ok && application != null)
+				Console.WriteLine(application.License == null
+					? "Licence: the application has no licence manager (its licence key files could not be read), so its licence check refuses the start."
+					: "Licence: " + application.License.LicenseStatus + ".");
 			Console.WriteLine(ok ? "The application started." : "The application did not start.");
 			return ok ? 0 : 1;
 		}
