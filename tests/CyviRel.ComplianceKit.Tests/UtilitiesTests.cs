@@ -61,6 +61,33 @@ namespace CyviRel.ComplianceKit.Tests
 		}
 
 		[Fact]
+		public void FileVersionIsNumberedAndGuarded()
+		{
+			var test = TestApplication.Start("Utilities.json").Configure(Key, new { Enabled = true, FileVersionOptions = new { Enabled = true } });
+			var clerk = test.Vault.AsUser(1);
+			var path = System.IO.Path.GetTempFileName();
+			System.IO.File.WriteAllText(path, "draft");
+			var properties = new PropertyValues();
+			properties.Add(-1, Property(100, MFDataType.MFDatatypeLookup, 1));
+			properties.Add(-1, Property(0, MFDataType.MFDatatypeText, "Manual"));
+			properties.Add(-1, Property(1001, MFDataType.MFDatatypeInteger, null));
+			var files = new SourceObjectFiles();
+			files.Add(-1, new SourceObjectFile { SourceFilePath = path, Title = "Manual", Extension = "txt" });
+			var id = clerk.ObjectOperations.CreateNewObjectEx(0, properties, files, true, true).ObjVer.ObjID;
+			Func<string> fileVersion = () => ObjVerEx.Latest(clerk, id).GetPropertyText(1001);
+
+			// A new object starts at file version 1; a metadata-only save keeps it.
+			Assert.Equal("1", fileVersion());
+			clerk.ObjectPropertyOperations.SetProperty(ObjVerEx.Latest(clerk, id).ObjVer, Property(1002, MFDataType.MFDatatypeLookup, 2));
+			Assert.Equal("1", fileVersion());
+
+			// The user cannot set the file version himself.
+			var error = Assert.ThrowsAny<Exception>(() => clerk.ObjectPropertyOperations.SetProperty(ObjVerEx.Latest(clerk, id).ObjVer, Property(1001, MFDataType.MFDatatypeInteger, 5)));
+			Assert.Contains("File version", error.Message);
+			Assert.Equal("1", fileVersion());
+		}
+
+		[Fact]
 		public void PublicLinkSharingIsSwitchedOnAndOff()
 		{
 			// The module is left disabled: the switches stay available all the same.

@@ -1,0 +1,96 @@
+using System;
+using System.Linq;
+using CyviRelAPI;
+using Xunit;
+using static CyviRel.ComplianceKit.Tests.VersionControlTests;
+
+namespace CyviRel.ComplianceKit.Tests
+{
+	public class ChangeRequestTests
+	{
+		private const int ChangeRequestType = 110, AuthorizingChangeRequest = 1101, TargetWorkingCopy = 1103, AffectedWorkingCopies = 1105, ChangeRequestControlledDocument = 1102;
+
+		private const int ApprovedChangeRequest = 212, Cancelled = 214, Discarded = 6;
+
+		private static TestApplication Start()
+		{
+			return TestApplication.Start("ChangeRequest.json")
+				.Configure(ModuleKey, Configuration())
+				.Configure("M-Files.ComplianceKit.ChangeRequest", new
+				{
+					Enabled = true,
+					Classes = new { NewControlledDocument = new[] { new { Class = "Test.Class.NewDocumentChangeRequest" } } },
+					VersionControlledClasses = new[] { new { Class = "Test.Class.SOP", PreventNewDocumentCreationWithoutCR = true } }
+				});
+		}
+
+		[Fact]
+		public void NewControlledDocumentNeedsAnApprovedChangeRequest()
+		{
+			var test = Start();
+			var author = test.Vault.AsUser(1);
+			var changeRequest = CreateChangeRequest(author);
+
+			Assert.ThrowsAny<Exception>(() => CreateDocument(author, "SOP-1"));
+			Assert.ThrowsAny<Exception>(() => CreateAuthorizedDocument(author, "SOP-1", changeRequest));
+			Assert.Equal(0, Count(author, 9));
+
+			changeRequest = SetChangeRequestState(author, changeRequest, ApprovedChangeRequest);
+			var workingCopy = CreateAuthorizedDocument(author, "SOP-1", changeRequest);
+
+			changeRequest = Latest(author, changeRequest.ObjVer.ObjID);
+			Assert.Equal(workingCopy.ObjVer.ID, Lookup(changeRequest, TargetWorkingCopy));
+			Assert.Equal(new[] { workingCopy.ObjVer.ID }, Lookups(changeRequest, AffectedWorkingCopies));
+			Assert.Equal(Lookup(Latest(author, workingCopy.ObjVer.ObjID), ControlledDocument), Lookup(changeRequest, ChangeRequestControlledDocument));
+		}
+
+		[Fact]
+		public void CancelledChangeRequestDiscardsItsNewDocument()
+		{
+			var test = Start();
+			var author = test.Vault.AsUser(1);
+			var changeRequest = SetChangeRequestState(author, CreateChangeRequest(author), ApprovedChangeRequest);
+			var workingCopy = CreateAuthorizedDocument(author, "SOP-1", changeRequest);
+
+			changeRequest = SetChangeRequestState(author, changeRequest, Cancelled);
+
+			workingCopy = Latest(author, workingCopy.ObjVer.ObjID);
+			Assert.Equal(Discarded, Lookup(workingCopy, ControlledStatus));
+			var controlledDocument = Latest(author, new ObjID { Type = 9, ID = Lookup(workingCopy, ControlledDocument) });
+			Assert.Equal(Discarded, Lookup(controlledDocument, ControlledStatus));
+			var affected = changeRequest.Properties[changeRequest.Properties.IndexOf(AffectedWorkingCopies)].TypedValue.GetValueAsLookups();
+			Assert.NotEqual(-1, affected[1].Version);
+		}
+
+		private static ObjectVersionAndProperties CreateChangeRequest(Vault vault)
+		{
+			var properties = new PropertyValues();
+			properties.Add(-1, Property(100, MFDataType.MFDatatypeLookup, 11));
+			properties.Add(-1, Property(0, MFDataType.MFDatatypeText, "New SOP"));
+			return vault.ObjectOperations.CreateNewObjectEx(ChangeRequestType, properties, null, false, true);
+		}
+
+		private static ObjectVersionAndProperties SetChangeRequestState(Vault vault, ObjectVersionAndProperties changeRequest, int state)
+		{
+			var latest = Latest(vault, changeRequest.ObjVer.ObjID);
+			vault.ObjectPropertyOperations.SetWorkflowState(latest.ObjVer, 102, state);
+			return Latest(vault, changeRequest.ObjVer.ObjID);
+		}
+
+		private static ObjectVersionAndProperties CreateAuthorizedDocument(Vault vault, string title, ObjectVersionAndProperties changeRequest)
+		{
+			return CreateDocument(vault, title, 1, Property(AuthorizingChangeRequest, MFDataType.MFDatatypeLookup, changeRequest.ObjVer.ID));
+		}
+
+		private static int Count(Vault vault, int objectType)
+		{
+			var conditions = new SearchConditions();
+			var condition = new SearchCondition();
+			condition.ConditionType = MFConditionType.MFConditionTypeEqual;
+			condition.Expression.SetStatusValueExpression(MFStatusType.MFStatusTypeObjectTypeID);
+			condition.TypedValue.SetValue(MFDataType.MFDatatypeLookup, objectType);
+			conditions.Add(-1, condition);
+			return vault.ObjectSearchOperations.SearchForObjectsByConditions(conditions, MFSearchFlags.MFSearchFlagNone, false).Count;
+		}
+	}
+}
