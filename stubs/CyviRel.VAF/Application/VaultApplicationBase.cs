@@ -614,7 +614,7 @@ namespace CyviRel.VAF
 		{
 			if (attribute.ObjectType != null)
 			{
-				var objType = MetadataStructureValidatorHelper.ToIdentifier(attribute.ObjectType);
+				var objType = MFIdentifier.From(attribute.ObjectType);
 				if (env.ObjVer == null || objType == null)
 					return false;
 				if (!objType.IsResolved && !objType.IsID)
@@ -624,7 +624,7 @@ namespace CyviRel.VAF
 			}
 			if (attribute.Class != null)
 			{
-				var cls = MetadataStructureValidatorHelper.ToIdentifier(attribute.Class);
+				var cls = MFIdentifier.From(attribute.Class);
 				if (env.ObjVerEx == null || cls == null)
 					return false;
 				if (!cls.IsResolved && !cls.IsID)
@@ -684,30 +684,5 @@ namespace CyviRel.VAF
 		}
 
 		#endregion
-	}
-
-	/// <summary>
-	/// Turns attribute arguments into identifiers.
-	/// </summary>
-	internal static class MetadataStructureValidatorHelper
-	{
-		public static MFIdentifier ToIdentifier(object value)
-		{
-			switch (value)
-			{
-				case null:
-					return null;
-				case MFIdentifier identifier:
-					return identifier;
-				case string s:
-					return new MFIdentifier(s);
-				case Enum e:
-					return new MFIdentifier(Convert.ToInt32(e));
-				case int i:
-					return new MFIdentifier(i);
-				default:
-					return new MFIdentifier(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
-			}
-		}
 	}
 }

@@ -106,7 +106,7 @@ namespace CyviRel.VAF.Configuration
 			if (classAttribute != null && !string.IsNullOrEmpty(classAttribute.RefMember))
 			{
 				var refValue = GetStaticValue(type, classAttribute.RefMember);
-				var identifier = ToIdentifier(refValue);
+				var identifier = MFIdentifier.From(refValue);
 				if (identifier != null)
 				{
 					ok &= Check(vault, configuration, identifier, classAttribute, results, null);
@@ -208,7 +208,7 @@ namespace CyviRel.VAF.Configuration
 					int? valueList = null;
 					if (attribute is MFValueListItemAttribute vli && vli.ValueList != null)
 					{
-						var list = ToIdentifier(vli.ValueList);
+						var list = MFIdentifier.From(vli.ValueList);
 						if (list != null && list.Resolve(vault, typeof(ObjType), false).IsResolved)
 							valueList = list.ID;
 					}
@@ -270,7 +270,7 @@ namespace CyviRel.VAF.Configuration
 			}
 			if (attribute.ValueList != null)
 			{
-				var list = ToIdentifier(attribute.ValueList);
+				var list = MFIdentifier.From(attribute.ValueList);
 				if (list != null && list.Resolve(vault, typeof(ObjType), false).IsResolved && (!def.BasedOnValueList || def.ValueList != list.ID))
 				{
 					results.PropertyDefWrongValueList(item, identifier, list, attribute.Required, true);
@@ -282,7 +282,7 @@ namespace CyviRel.VAF.Configuration
 
 		private bool CheckClass(Vault vault, object item, MFIdentifier identifier, MFClassAttribute attribute, ValidationResultBase results)
 		{
-			var objType = ToIdentifier(attribute.ObjectType);
+			var objType = MFIdentifier.From(attribute.ObjectType);
 			if (objType == null || !objType.Resolve(vault, typeof(ObjType), false).IsResolved)
 				return true;
 			var cls = vault.ClassOperations.GetObjectClass(identifier.ID);
@@ -310,28 +310,6 @@ namespace CyviRel.VAF.Configuration
 
 		#region helpers
 
-		/// <summary>
-		/// An identifier from an attribute argument or member value (MFIdentifier, string, number or enum).
-		/// </summary>
-		internal static MFIdentifier ToIdentifier(object value)
-		{
-			switch (value)
-			{
-				case null:
-					return null;
-				case MFIdentifier identifier:
-					return identifier;
-				case string s:
-					return new MFIdentifier(s);
-				case Enum e:
-					return new MFIdentifier(Convert.ToInt32(e));
-				case int i:
-					return new MFIdentifier(i);
-				default:
-					return new MFIdentifier(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
-			}
-		}
-
 		private static IEnumerable<MFIdentifier> Identifiers(object value)
 		{
 			switch (value)
@@ -354,7 +332,7 @@ namespace CyviRel.VAF.Configuration
 					}
 					yield break;
 				default:
-					var converted = ToIdentifier(value);
+					var converted = MFIdentifier.From(value);
 					if (converted != null)
 						yield return converted;
 					yield break;
