@@ -530,10 +530,13 @@ namespace CyviRelAPI
 				this.Raise(MFEventHandlerType.MFEventHandlerBeforeDeleteObject, view, obj);
 				this.Touch(objID.Type, objID.ID);
 				obj = this.Object(objID.Type, objID.ID);
+				// The After event describes the object that was deleted: its version as it read before the deletion.
+				var deleted = this.BuildObjectVersion(obj, obj.Latest, user);
+				var deletedProperties = this.BuildProperties(obj.Latest);
 				obj.Deleted = true;
 				obj.Latest.Set((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefDeleted, MFDataType.MFDatatypeTimestamp, DateTime.UtcNow);
 				this.LogObject(user, 8, "ObjectDeleted", 4, "ObjectOperation", obj, obj.Latest);
-				this.Raise(MFEventHandlerType.MFEventHandlerAfterDeleteObject, view, obj);
+				this.Raise(MFEventHandlerType.MFEventHandlerAfterDeleteObject, view, obj, null, e => { e.ObjectVersion = deleted; e.PropertyValues = deletedProperties; });
 				obj = this.Object(objID.Type, objID.ID);
 				return this.BuildObjectVersion(obj, obj.Latest, user);
 			});

@@ -10,16 +10,16 @@ namespace CyviRel.ComplianceKit.Tests
 	{
 		private const int ChangeRequestType = 110, AuthorizingChangeRequest = 1101, TargetWorkingCopy = 1103, AffectedWorkingCopies = 1105, ChangeRequestControlledDocument = 1102;
 
-		private const int ApprovedChangeRequest = 212, Cancelled = 214, Discarded = 6;
+		private const int ApprovedChangeRequest = 212, Cancelled = 214, Discarded = 6, ChangeRequestStatus = 1108, CompletedStatus = 5;
 
-		private static TestApplication Start()
+		private static TestApplication Start(bool autoComplete = false)
 		{
 			return TestApplication.Start("ChangeRequest.json")
 				.Configure(ModuleKey, Configuration())
 				.Configure("M-Files.ComplianceKit.ChangeRequest", new
 				{
 					Enabled = true,
-					Classes = new { NewControlledDocument = new[] { new { Class = "Test.Class.NewDocumentChangeRequest" } } },
+					Classes = new { NewControlledDocument = new[] { new { Class = "Test.Class.NewDocumentChangeRequest", AutoComplete = autoComplete } } },
 					VersionControlledClasses = new[] { new { Class = "Test.Class.SOP", PreventNewDocumentCreationWithoutCR = true } }
 				});
 		}
@@ -60,6 +60,40 @@ namespace CyviRel.ComplianceKit.Tests
 			Assert.Equal(Discarded, Lookup(controlledDocument, ControlledStatus));
 			var affected = changeRequest.Properties[changeRequest.Properties.IndexOf(AffectedWorkingCopies)].TypedValue.GetValueAsLookups();
 			Assert.NotEqual(-1, affected[1].Version);
+		}
+
+		[Fact]
+		public void ApprovedChangeRequestCompletesWhenItsDocumentIsReleased()
+		{
+			var test = Start(autoComplete: true);
+			var author = test.Vault.AsUser(1);
+			var changeRequest = SetChangeRequestState(author, CreateChangeRequest(author), ApprovedChangeRequest);
+			var workingCopy = CreateAuthorizedDocument(author, "SOP-1", changeRequest);
+
+			SetState(author, workingCopy, ReleasedState);
+
+			var deadline = DateTime.UtcNow.AddSeconds(8);
+			while (Lookup(Latest(author, changeRequest.ObjVer.ObjID), ChangeRequestStatus) != CompletedStatus && DateTime.UtcNow < deadline)
+				System.Threading.Thread.Sleep(100);
+			Assert.Equal(CompletedStatus, Lookup(Latest(author, changeRequest.ObjVer.ObjID), ChangeRequestStatus));
+		}
+
+		[Fact]
+		public void OnlyTheVaultOwnerDeletesAChangeRequestBeforeItEnds()
+		{
+			var test = Start();
+			var owner = test.Vault.AsUser(1);
+			var user = test.Vault.AsUser(2);
+			var open = CreateChangeRequest(owner);
+			var cancelled = SetChangeRequestState(owner, SetChangeRequestState(owner, CreateChangeRequest(owner), ApprovedChangeRequest), Cancelled);
+
+			Assert.ThrowsAny<Exception>(() => user.ObjectOperations.DeleteObject(open.ObjVer.ObjID));
+			Assert.False(Latest(owner, open.ObjVer.ObjID).VersionData.Deleted);
+
+			user.ObjectOperations.DeleteObject(cancelled.ObjVer.ObjID);
+			owner.ObjectOperations.DeleteObject(open.ObjVer.ObjID);
+			Assert.True(Latest(owner, cancelled.ObjVer.ObjID).VersionData.Deleted);
+			Assert.True(Latest(owner, open.ObjVer.ObjID).VersionData.Deleted);
 		}
 
 		private static ObjectVersionAndProperties CreateChangeRequest(Vault vault)

@@ -635,7 +635,10 @@ namespace CyviRel.VAF
 			var options = attribute.FilterOptions;
 			if ((options & MFEventFilterOptions.UserInitiatedOnly) != 0 && env.CurrentUserID <= 0)
 				return false;
-			if ((options & MFEventFilterOptions.NonCreationEventsOnly) != 0 && env.ObjVer != null && env.ObjVer.Version <= 1)
+			// A creation event is raised by the object's creation; later events on its first version (its first
+			// check-in, its deletion) are none.
+			if ((options & MFEventFilterOptions.NonCreationEventsOnly) != 0
+				&& (env.EventType == MFEventHandlerType.MFEventHandlerBeforeCreateNewObjectFinalize || env.EventType == MFEventHandlerType.MFEventHandlerAfterCreateNewObjectFinalize))
 				return false;
 			return true;
 		}

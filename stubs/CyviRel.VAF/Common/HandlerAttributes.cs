@@ -22,7 +22,7 @@ namespace CyviRel.VAF.Common
 		UserInitiatedOnly = 1,
 
 		/// <summary>
-		/// Not the events of a new object's first version.
+		/// Not the events raised by a new object's creation.
 		/// </summary>
 		NonCreationEventsOnly = 2,
 
