@@ -109,7 +109,7 @@ namespace CyviRelAPI
 		MFEventHandlerAfterUndoCheckout = 30,
 		MFEventHandlerBeforeUndoCheckoutFinalize = 31,
 		MFEventHandlerAfterUndoCheckoutFinalize = 32,
-		MFEventHandlerAfterChangePropertiesOfObjectWithNoReturnValue = 33,
+		MFEventHandlerAfterChangePropertiesOfObjectWithNoReturnValue = 12,
 		MFEventHandlerAfterUpdateObjectPropertiesFinalize = 34,
 		MFEventHandlerAfterUpdateObjectPropertiesFinal = 34,
 		MFEventHandlerAfterUpdateObjectVersionAndProperties = 35,

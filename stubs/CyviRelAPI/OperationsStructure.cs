@@ -379,7 +379,9 @@ namespace CyviRelAPI
 
 		public NamedACLs GetNamedACLs() => this.Read(() => new NamedACLs(this.Server.NamedACLs.Values.OrderBy(n => n.ID).Select(n => this.Server.NamedACLAdmin(n).NamedACL)));
 
-		public int GetNamedACLIDByAlias(string alias) => this.Read(() => StructureBuilders.ByAlias(this.Server.NamedACLs.Values, alias));
+		/// <summary>The named ACL's ID, or -1000 when no named ACL has the alias (the application tests named ACL
+		/// look-ups against -1000).</summary>
+		public int GetNamedACLIDByAlias(string alias) => this.Read(() => this.Server.NamedACLs.Values.FirstOrDefault(n => n.HasAlias(alias))?.ID ?? -1000);
 
 		public int GetNamedACLIDByGUID(string guid) => this.Read(() => this.Server.NamedACLs.Values.FirstOrDefault(n => VaultPropertyDefOperations.SameGuid(n.Guid, guid))?.ID ?? -1);
 	}

@@ -100,16 +100,18 @@ namespace CyviRel.ComplianceKit.Tests
 		}
 
 		[Fact]
-		public void RecipientCacheFollowsAccountChanges()
+		public void RecipientCacheFollowsAccountAndPersonChanges()
 		{
 			var test = Start();
 			var login = test.Vault.LoginAccountOperations.GetLoginAccount("jane");
 			login.EmailAddress = "jane.doe@example.com";
 
 			test.Vault.LoginAccountOperations.ModifyLoginAccount(login);
+			Set(test.Vault, test.Vault.ObjectOperations.GetLatestObjectVersionAndProperties(new ObjID { Type = 104, ID = 1 }, false).ObjVer, 1104, MFDataType.MFDatatypeText, "jane.person@example.com");
 			test.RunTasks();
 
 			Assert.Contains("jane.doe@example.com", test.Execute("AdvancedNotifications.RecipientCache.Resolve", "LoginAccount", "jane"));
+			Assert.Contains("jane.person@example.com", test.Execute("AdvancedNotifications.RecipientCache.Resolve", "Person", "1"));
 		}
 
 		[Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using CyviRelAPI;
 using Xunit;
@@ -72,9 +73,26 @@ namespace CyviRel.ComplianceKit.Tests
 			Assert.Contains("EndedSuccessfullyTimestamp\":\"", (string)status["latest"]);
 		}
 
-		private static TestApplication Start()
+		[Fact]
+		public void PersonsAreKeptWithoutTheOptionalNamedACL()
 		{
-			return TestApplication.Start("UserSynchronization.json").Configure(ModuleKey, new { Enabled = true, ActiveSynchronization = true });
+			var vault = Start(withNamedAcl: false).Vault.AsUser(1);
+
+			vault.LoginAccountOperations.AddLoginAccount(new LoginAccount { AccountName = "bob", UserName = "bob", FullName = "Bob Baker" });
+			var bob = vault.UserOperations.AddOrUndeleteUserAccount(new UserAccount { LoginName = "bob" });
+
+			Assert.Equal("Bob Baker", Text(vault, Single(vault, bob.ID), FullName));
+		}
+
+		private static TestApplication Start(bool withNamedAcl = true)
+		{
+			string vaultFile = "UserSynchronization.json";
+			if (!withNamedAcl)
+			{
+				vaultFile = Path.Combine(Path.GetTempPath(), "UserSynchronizationNoNACL.json");
+				File.WriteAllText(vaultFile, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Vaults", "UserSynchronization.json")).Replace("M-Files.UserSynchronization.NACL", "Other.NACL"));
+			}
+			return TestApplication.Start(vaultFile).Configure(ModuleKey, new { Enabled = true, ActiveSynchronization = true });
 		}
 
 		private static ObjectVersion[] Persons(Vault vault, int userId)

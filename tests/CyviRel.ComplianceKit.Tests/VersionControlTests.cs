@@ -16,6 +16,8 @@ namespace CyviRel.ComplianceKit.Tests
 
 		internal const int Draft = 201, ApprovedState = 202, ReleasedState = 203;
 
+		internal const int Effective = 5, Retired = 3, EffectiveState = 212, SupersededState = 213, EffectiveVersions = 1013, Signatures = 1012, RetireDate = 1011;
+
 		internal static object Configuration(bool changeRequestClasses = false) => new
 		{
 			Enabled = true,
@@ -118,6 +120,60 @@ namespace CyviRel.ComplianceKit.Tests
 			Assert.Throws<UnauthorizedAccessException>(() => Execute(author, "Branch", ObjVerString(branch), "0", "1"));
 		}
 
+		[Fact]
+		public void MakingASecondReleaseEffectiveSupersedesTheFirstAndTheEffectiveVersionFollows()
+		{
+			var configuration = Newtonsoft.Json.Linq.JObject.FromObject(Configuration());
+			configuration["Classes"][0]["ReleasedVersionWorkflow"] = "Test.Workflow.Release";
+			configuration["Classes"][0]["AutoSupersedeState"] = "Test.State.Superseded";
+			configuration["Classes"][0]["EffectiveVersionsProperty"] = "Test.Property.EffectiveVersions";
+			((Newtonsoft.Json.Linq.JArray)configuration["Workflows"]).Add(Newtonsoft.Json.Linq.JObject.FromObject(new { Workflow = "Test.Workflow.Release", Released = new[] { "Test.State.Published" }, Effective = new[] { "Test.State.Effective" }, Retired = new[] { "Test.State.Superseded" } }));
+			var test = TestApplication.Start("VersionControl.json").Configure(ModuleKey, configuration);
+			var author = test.Vault.AsUser(1);
+			var workingCopy = SetState(author, CreateDocument(author, "SOP-1"), ReleasedState);
+			var controlledDocument = new ObjID { Type = 9, ID = Lookup(workingCopy, ControlledDocument) };
+			var first = Latest(author, new ObjID { Type = 0, ID = Lookups(Latest(author, controlledDocument), ReleasedVersions).Single() });
+
+			Assert.Equal(Effective, Lookup(SetState(author, first, EffectiveState, 102), ControlledStatus));
+			Assert.Equal(new[] { first.ObjVer.ID }, Lookups(Latest(author, controlledDocument), EffectiveVersions));
+
+			Execute(author, "Version", ObjVerString(Latest(author, workingCopy.ObjVer.ObjID)), "0");
+			SetState(author, workingCopy, ReleasedState);
+			var second = Latest(author, new ObjID { Type = 0, ID = Lookups(Latest(author, controlledDocument), ReleasedVersions).Single(id => id != first.ObjVer.ID) });
+			Assert.Equal(Released, Lookup(second, ControlledStatus));
+			SetState(author, second, EffectiveState, 102);
+
+			first = Latest(author, first.ObjVer.ObjID);
+			Assert.Equal(SupersededState, Lookup(first, 39));
+			Assert.Equal(Retired, Lookup(first, ControlledStatus));
+			var document = Latest(author, controlledDocument);
+			Assert.Equal(new[] { second.ObjVer.ID }, Lookups(document, EffectiveVersions));
+			Assert.Equal(Released, Lookup(document, ControlledStatus));
+		}
+
+		[Fact]
+		public void RetireAndResumeABranch()
+		{
+			var test = TestApplication.Start("VersionControl.json").Configure(ModuleKey, Configuration());
+			var author = test.Vault.AsUser(1);
+			var workingCopy = SetState(author, CreateDocument(author, "SOP-1"), ReleasedState);
+			var releasedVersion = new ObjID { Type = 0, ID = Lookups(Latest(author, new ObjID { Type = 9, ID = Lookup(workingCopy, ControlledDocument) }), ReleasedVersions).Single() };
+
+			Assert.Contains("promptDialogParams", Execute(author, "Retire", ObjVerString(workingCopy)));
+			Execute(author, "Retire", ObjVerString(workingCopy), DateTime.Today.AddDays(7).ToString("yyyy-MM-dd"));
+			workingCopy = Latest(author, workingCopy.ObjVer.ObjID);
+			Assert.Equal(Retired, Lookup(workingCopy, ControlledStatus));
+			Assert.Equal(-1, Lookup(workingCopy, 39));
+			Assert.Equal(DateTime.Today.AddDays(7), (DateTime)Latest(author, releasedVersion).Properties.SearchForProperty(RetireDate).TypedValue.Value);
+			Assert.DoesNotContain("\"Method\":\"Retire\"", Execute(author, "VersionControl.GetBranchActions", ObjVerString(workingCopy)));
+
+			Execute(author, "Resume", ObjVerString(workingCopy));
+			workingCopy = Latest(author, workingCopy.ObjVer.ObjID);
+			Assert.Equal(Released, Lookup(workingCopy, ControlledStatus));
+			Assert.Equal(ReleasedState, Lookup(workingCopy, 39));
+			Assert.True(Latest(author, releasedVersion).Properties.SearchForProperty(RetireDate).TypedValue.IsNULL());
+		}
+
 		/// <summary>
 		/// Calls a vault extension method as the user of the vault view.
 		/// </summary>
@@ -161,10 +217,24 @@ namespace CyviRel.ComplianceKit.Tests
 			Assert.True(Latest(author, new ObjID { Type = 0, ID = releasedVersion }).VersionData.Deleted);
 		}
 
-		internal static ObjectVersionAndProperties SetState(Vault vault, ObjectVersionAndProperties ovap, int state)
+		[Fact]
+		public void DeletingAReleasedVersionDeletesItsSignatures()
+		{
+			var test = TestApplication.Start("VersionControl.json").Configure(ModuleKey, Configuration());
+			var author = test.Vault.AsUser(1);
+			var workingCopy = SetState(author, CreateDocument(author, "SOP-1", 1, Property(Signatures, MFDataType.MFDatatypeLookup, 1)), ReleasedState);
+			var releasedVersion = new ObjID { Type = 0, ID = Lookups(Latest(author, new ObjID { Type = 9, ID = Lookup(workingCopy, ControlledDocument) }), ReleasedVersions).Single() };
+			Assert.Equal(new[] { 1 }, Lookups(Latest(author, releasedVersion), Signatures));
+
+			author.ObjectOperations.DeleteObject(releasedVersion);
+
+			Assert.True(Latest(author, new ObjID { Type = 110, ID = 1 }).VersionData.Deleted);
+		}
+
+		internal static ObjectVersionAndProperties SetState(Vault vault, ObjectVersionAndProperties ovap, int state, int workflow = 101)
 		{
 			var latest = Latest(vault, ovap.ObjVer.ObjID);
-			vault.ObjectPropertyOperations.SetWorkflowState(latest.ObjVer, 101, state);
+			vault.ObjectPropertyOperations.SetWorkflowState(latest.ObjVer, workflow, state);
 			return Latest(vault, ovap.ObjVer.ObjID);
 		}
 
