@@ -141,6 +141,9 @@ namespace CyviRelAPI
 
 		public static int ByAlias<T>(IEnumerable<T> items, string alias) where T : SItem =>
 			items.FirstOrDefault(i => i.HasAlias(alias))?.ID ?? -1;
+
+		public static int ByGuid<T>(IEnumerable<T> items, string guid) where T : SItem =>
+			items.FirstOrDefault(i => VaultPropertyDefOperations.SameGuid(i.Guid, guid))?.ID ?? -1;
 	}
 
 	public class VaultPropertyDefOperations : VaultOperationsBase
@@ -160,7 +163,7 @@ namespace CyviRelAPI
 		/// <summary>The ID of the property definition with the alias, or -1.</summary>
 		public int GetPropertyDefIDByAlias(string alias) => this.Read(() => StructureBuilders.ByAlias(this.Server.PropertyDefs.Values, alias));
 
-		public int GetPropertyDefIDByGUID(string guid) => this.Read(() => this.Server.PropertyDefs.Values.FirstOrDefault(p => SameGuid(p.Guid, guid))?.ID ?? -1);
+		public int GetPropertyDefIDByGUID(string guid) => this.Read(() => StructureBuilders.ByGuid(this.Server.PropertyDefs.Values, guid));
 
 		internal static bool SameGuid(string a, string b) => string.Equals((a ?? "").Trim('{', '}'), (b ?? "").Trim('{', '}'), StringComparison.OrdinalIgnoreCase);
 	}
@@ -186,7 +189,7 @@ namespace CyviRelAPI
 
 		public int GetObjectClassIDByAlias(string alias) => this.Read(() => StructureBuilders.ByAlias(this.Server.Classes.Values, alias));
 
-		public int GetObjectClassIDByGUID(string guid) => this.Read(() => this.Server.Classes.Values.FirstOrDefault(c => VaultPropertyDefOperations.SameGuid(c.Guid, guid))?.ID ?? -1);
+		public int GetObjectClassIDByGUID(string guid) => this.Read(() => StructureBuilders.ByGuid(this.Server.Classes.Values, guid));
 	}
 
 	public class VaultClassGroupOperations : VaultOperationsBase
@@ -223,7 +226,7 @@ namespace CyviRelAPI
 
 		public int GetObjectTypeIDByAlias(string alias) => this.Read(() => StructureBuilders.ByAlias(this.Server.ObjTypes.Values.Where(t => t.Real), alias));
 
-		public int GetObjectTypeIDByGUID(string guid) => this.Read(() => this.Server.ObjTypes.Values.FirstOrDefault(t => VaultPropertyDefOperations.SameGuid(t.Guid, guid))?.ID ?? -1);
+		public int GetObjectTypeIDByGUID(string guid) => this.Read(() => StructureBuilders.ByGuid(this.Server.ObjTypes.Values, guid));
 	}
 
 	public class VaultValueListOperations : VaultOperationsBase
@@ -244,7 +247,7 @@ namespace CyviRelAPI
 
 		public int GetValueListIDByAlias(string alias) => this.Read(() => StructureBuilders.ByAlias(this.Server.ObjTypes.Values, alias));
 
-		public int GetValueListIDByGUID(string guid) => this.Read(() => this.Server.ObjTypes.Values.FirstOrDefault(t => VaultPropertyDefOperations.SameGuid(t.Guid, guid))?.ID ?? -1);
+		public int GetValueListIDByGUID(string guid) => this.Read(() => StructureBuilders.ByGuid(this.Server.ObjTypes.Values, guid));
 	}
 
 	public class VaultValueListItemOperations : VaultOperationsBase
@@ -351,11 +354,11 @@ namespace CyviRelAPI
 
 		public int GetWorkflowStateTransitionIDByAlias(string alias) => this.Read(() => StructureBuilders.ByAlias(this.Server.Workflows.Values.SelectMany(w => w.Transitions), alias));
 
-		public int GetWorkflowIDByGUID(string guid) => this.Read(() => this.Server.Workflows.Values.FirstOrDefault(w => VaultPropertyDefOperations.SameGuid(w.Guid, guid))?.ID ?? -1);
+		public int GetWorkflowIDByGUID(string guid) => this.Read(() => StructureBuilders.ByGuid(this.Server.Workflows.Values, guid));
 
-		public int GetWorkflowStateIDByGUID(string guid) => this.Read(() => this.Server.Workflows.Values.SelectMany(w => w.States).FirstOrDefault(s => VaultPropertyDefOperations.SameGuid(s.Guid, guid))?.ID ?? -1);
+		public int GetWorkflowStateIDByGUID(string guid) => this.Read(() => StructureBuilders.ByGuid(this.Server.Workflows.Values.SelectMany(w => w.States), guid));
 
-		public int GetWorkflowStateTransitionIDByGUID(string guid) => this.Read(() => this.Server.Workflows.Values.SelectMany(w => w.Transitions).FirstOrDefault(s => VaultPropertyDefOperations.SameGuid(s.Guid, guid))?.ID ?? -1);
+		public int GetWorkflowStateTransitionIDByGUID(string guid) => this.Read(() => StructureBuilders.ByGuid(this.Server.Workflows.Values.SelectMany(w => w.Transitions), guid));
 
 		/// <summary>The signature settings of the transition between the two states.</summary>
 		public SignatureSettings GetStateTransitionSignatureSettings(int stateFrom, int stateTo) => this.Read(() =>
@@ -383,7 +386,7 @@ namespace CyviRelAPI
 		/// look-ups against -1000).</summary>
 		public int GetNamedACLIDByAlias(string alias) => this.Read(() => this.Server.NamedACLs.Values.FirstOrDefault(n => n.HasAlias(alias))?.ID ?? -1000);
 
-		public int GetNamedACLIDByGUID(string guid) => this.Read(() => this.Server.NamedACLs.Values.FirstOrDefault(n => VaultPropertyDefOperations.SameGuid(n.Guid, guid))?.ID ?? -1);
+		public int GetNamedACLIDByGUID(string guid) => this.Read(() => StructureBuilders.ByGuid(this.Server.NamedACLs.Values, guid));
 	}
 
 	public class VaultViewOperations : VaultOperationsBase
@@ -403,6 +406,6 @@ namespace CyviRelAPI
 			return new ViewClass { ID = v.ID, Name = v.Name, GUID = v.Guid, Parent = v.Parent, Common = v.Common, Visible = v.Visible };
 		});
 
-		public int GetViewIDByGUID(string guid) => this.Read(() => this.Server.Views.Values.FirstOrDefault(v => VaultPropertyDefOperations.SameGuid(v.Guid, guid))?.ID ?? -1);
+		public int GetViewIDByGUID(string guid) => this.Read(() => StructureBuilders.ByGuid(this.Server.Views.Values, guid));
 	}
 }

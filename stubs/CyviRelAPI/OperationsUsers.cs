@@ -151,7 +151,7 @@ namespace CyviRelAPI
 
 		public int GetUserGroupIDByAlias(string alias) => this.Read(() => StructureBuilders.ByAlias(this.Server.Groups.Values, alias));
 
-		public int GetUserGroupIDByGUID(string guid) => this.Read(() => this.Server.Groups.Values.FirstOrDefault(g => VaultPropertyDefOperations.SameGuid(g.Guid, guid))?.ID ?? -1);
+		public int GetUserGroupIDByGUID(string guid) => this.Read(() => StructureBuilders.ByGuid(this.Server.Groups.Values, guid));
 
 		public UserGroupAdmin AddUserGroupAdmin(UserGroupAdmin userGroupAdmin) => this.Server.Run(() =>
 		{
