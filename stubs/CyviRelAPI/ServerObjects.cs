@@ -186,9 +186,9 @@ namespace CyviRelAPI
 			version.Set((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModifiedBy, MFDataType.MFDatatypeLookup, userID);
 		}
 
-		/// <summary>Applies a state transition and fills in the workflow and its first state where the class
-		/// asks for them.</summary>
-		public void ApplyWorkflowRules(SObject obj, SVersion version, int? previousState)
+		/// <summary>Applies a state transition (unless takeTransition is false: already taken) and fills in the
+		/// workflow and its first state where the class asks for them.</summary>
+		public void ApplyWorkflowRules(SObject obj, SVersion version, int? previousState, bool takeTransition = true)
 		{
 			int cls = version.GetLookup((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClass);
 			int workflow = version.GetLookup((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefWorkflow);
@@ -198,11 +198,10 @@ namespace CyviRelAPI
 				version.Set((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefWorkflow, MFDataType.MFDatatypeLookup, workflow);
 			}
 			int transition = version.GetLookup((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefStateTransition);
-			if (transition >= 0 && (previousState == null || version.GetLookup((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefState) == previousState))
+			if (transition >= 0 && takeTransition && (previousState == null || version.GetLookup((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefState) == previousState))
 			{
 				var t = this.Transition(transition);
-				// A transition already taken in this (checked-out) version is not taken again when its properties are saved.
-				if (t.From > 0 && previousState.HasValue && previousState.Value != t.From && previousState.Value != t.To)
+				if (t.From > 0 && previousState.HasValue && previousState.Value != t.From)
 					throw Invalid($"The state transition {t.ID} ({t.Name}) does not start from the current state {previousState}.");
 				if (workflow != t.Workflow)
 				{
@@ -468,7 +467,8 @@ namespace CyviRelAPI
 					version.Properties.RemoveAll(p => p.PropertyDef == (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefStateTransition);
 				if (version.Get((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModifiedBy)?.TypedValue.GetValueAsUnlocalizedText() == stampBefore)
 					this.Stamp(version, user, false);
-				this.ApplyWorkflowRules(obj, version, previousState);
+				// A transition is taken by the save that sets it; a later save of the same version keeps it without taking it again.
+				this.ApplyWorkflowRules(obj, version, previousState, transitionAfter != transitionBefore);
 				// The handlers see the new values in the checked-out version; an exception undoes them.
 				this.Raise(MFEventHandlerType.MFEventHandlerBeforeSetProperties, view, obj);
 				obj = this.Object(objVer.Type, objVer.ID);

@@ -29,7 +29,9 @@ namespace CyviRel.ComplianceKit.Tests
 						{
 							new { Type = "Version", Transitions = new[] { "Test.Transition.Submit" }, Level = 2 },
 							new { Type = "Version", Transitions = new[] { "Test.Transition.Approve" }, Level = 1 },
-							new { Type = "Publish", States = new[] { "Test.State.Approved" } }
+							new { Type = "Publish", States = new[] { "Test.State.Approved" } },
+							new { Type = "Retire", Transitions = new[] { "Test.Transition.Retire" } },
+							new { Type = "Demote", Transitions = new[] { "Test.Transition.Demote" } }
 						}
 					}
 				},
@@ -42,7 +44,7 @@ namespace CyviRel.ComplianceKit.Tests
 						PublishedVersion = new
 						{
 							Class = "Test.Class.PublishedProcedure", Workflow = "Test.Workflow.Published", State = "Test.State.Effective", PublishOption = "SingleAndMulti",
-							SupersedeTransitions = new[] { "Test.Transition.Supersede" }, OriginalProperty = "Test.Property.Original", PublishedFromProperty = "Test.Property.PublishedFrom"
+							SupersedeTransitions = new[] { "Test.Transition.Supersede" }, RetireTransitions = new[] { "Test.Transition.RetirePublished" }, OriginalProperty = "Test.Property.Original", PublishedFromProperty = "Test.Property.PublishedFrom"
 						}
 					}
 				}
@@ -54,6 +56,7 @@ namespace CyviRel.ComplianceKit.Tests
 		{
 			var properties = new PropertyValues();
 			properties.Add(-1, Property(100, MFDataType.MFDatatypeLookup, 1));
+			properties.Add(-1, Property(38, MFDataType.MFDatatypeLookup, 101));
 			properties.Add(-1, Property(0, MFDataType.MFDatatypeText, "SOP-1"));
 			string path = System.IO.Path.GetTempFileName();
 			System.IO.File.WriteAllText(path, "procedure");
@@ -134,6 +137,16 @@ namespace CyviRel.ComplianceKit.Tests
 			Assert.Equal(second, Lookups(procedure, 1014).Single());
 			Assert.Equal(212, ObjVerEx.Latest(author, new ObjID { Type = 0, ID = first }).State);
 			Assert.Equal(211, ObjVerEx.Latest(author, new ObjID { Type = 0, ID = second }).State);
+
+			// Retire follows the published versions to their latest state: the effective one is retired, the superseded one stays.
+			procedure = Transition(author, procedure, 304);
+			Assert.Equal(212, ObjVerEx.Latest(author, new ObjID { Type = 0, ID = first }).State);
+			Assert.Equal(213, ObjVerEx.Latest(author, new ObjID { Type = 0, ID = second }).State);
+
+			// Demote takes the object out of version control and its workflow.
+			procedure = Transition(author, procedure, 305);
+			Assert.Equal(-1, procedure.Workflow);
+			Assert.False(procedure.HasProperty(1002));
 		}
 
 		[Fact]

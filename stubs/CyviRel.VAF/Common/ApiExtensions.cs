@@ -157,14 +157,14 @@ namespace CyviRelAPI
 		/// Adds the item to a (multi-select) lookup value unless there already.
 		/// </summary>
 		/// <returns>True if the value changed.</returns>
-		public static bool AddLookup(this PropertyValue propertyValue, int item)
+		public static bool AddLookup(this PropertyValue propertyValue, int item, int version = -1)
 		{
 			var lookups = propertyValue.TypedValue.IsNULL() ? new Lookups()
 				: propertyValue.TypedValue.DataType == MFDataType.MFDatatypeLookup ? Single(propertyValue.TypedValue.GetValueAsLookup())
 				: propertyValue.TypedValue.GetValueAsLookups();
 			if (lookups.Cast<Lookup>().Any(l => l.Item == item))
 				return false;
-			lookups.Add(-1, new Lookup { Item = item });
+			lookups.Add(-1, new Lookup { Item = item, Version = version });
 			propertyValue.TypedValue.SetValueToMultiSelectLookup(lookups);
 			return true;
 		}
@@ -236,10 +236,10 @@ namespace CyviRelAPI
 		}
 
 		/// <summary>
-		/// Adds the object to a multi-select lookup property (created when missing).
+		/// Adds the object (of the given version when exactVersion) to a multi-select lookup property (created when missing).
 		/// </summary>
 		/// <returns>True if the value changed.</returns>
-		public static bool AddLookup(this PropertyValues values, MFIdentifier propertyDef, ObjVer objVer)
+		public static bool AddLookup(this PropertyValues values, MFIdentifier propertyDef, ObjVer objVer, bool exactVersion = false)
 		{
 			var pv = GetProperty(values, propertyDef);
 			if (pv == null)
@@ -250,7 +250,7 @@ namespace CyviRelAPI
 				values.Add(-1, pv);
 				pv = GetProperty(values, propertyDef);
 			}
-			return pv.AddLookup(objVer.ID);
+			return pv.AddLookup(objVer.ID, exactVersion ? objVer.Version : -1);
 		}
 
 		/// <summary>

@@ -722,9 +722,9 @@ namespace CyviRel.VAF.Common
 			return true;
 		}
 
-		public bool AddLookup(MFIdentifier propertyDef, ObjVer objVer)
+		public bool AddLookup(MFIdentifier propertyDef, ObjVer objVer, bool exactVersion = false)
 		{
-			return AddLookup(propertyDef, objVer.ID, objVer.Version);
+			return AddLookup(propertyDef, objVer.ID, exactVersion ? objVer.Version : -1);
 		}
 
 		public bool AddLookup(MFIdentifier propertyDef, ObjVerEx objVerEx)
