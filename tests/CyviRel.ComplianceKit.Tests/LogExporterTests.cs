@@ -7,6 +7,7 @@ using CyviRel.ComplianceKit.LogExporter;
 using CyviRel.ComplianceKit.LogExporter.Common;
 using CyviRel.ComplianceKit.LogExporter.Plugins.LocalFileExport;
 using CyviRelAPI;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using ObjFilter = CyviRel.AuditLogView.ObjFilter;
@@ -89,6 +90,33 @@ namespace CyviRel.ComplianceKit.Tests
 			Assert.Equal(first, test.Vault.EventLogOperations.GetIDRange().MinID);
 		}
 
+		[Fact]
+		public void ExportedEventsAreReadBackThroughTheExtensionMethodsAndThePositionReset()
+		{
+			var test = Start(LocalProvider(logPath));
+			CreateRecords(test.Vault, "First");
+			CreateRecords(test.Vault, 3, "Second");
+			var events = XElement.Parse(test.Vault.EventLogOperations.ExportAll()).Elements("event").ToList();
+			test.RunTasks(LogExporterModule.QueueId);
+
+			var range = JObject.Parse(test.Execute(Texts.ExtensionGetIDRange));
+			Assert.Equal((long)events.First().Element("id"), (long)range["Item1"]);
+			Assert.Equal((long)events.Last().Element("id"), (long)range["Item2"]);
+			var created = events.Single(e => (string)e.Element("causedbyuser") == "clerk" && (int)e.Element("category").Attribute("id") == 3);
+			Assert.Equal(new[] { (long)created.Element("id") }, List(test, new EventFilters { UserNames = { "clerk" }, Categories = new List<EventCategory> { EventCategory.NewObject } }));
+			Assert.Equal(created.ToString(SaveOptions.DisableFormatting), test.Execute(Texts.ExtensionGetEventLogEntry, (string)created.Element("id")));
+
+			// The next export skips the events up to the reset position.
+			CreateRecords(test.Vault, "Third");
+			var skipped = Ids(XElement.Parse(test.Vault.EventLogOperations.ExportAll()).Elements("event"));
+			CreateRecords(test.Vault, "Fourth");
+			var exported = Ids(XElement.Parse(test.Vault.EventLogOperations.ExportAll()).Elements("event")).Except(skipped).ToList();
+			test.Execute(Texts.ExtensionPositionReset, skipped.Last().ToString());
+			test.Execute("LogExporter.Restart");
+			test.RunTasks(LogExporterModule.QueueId);
+			Assert.Equal(exported, List(test, new EventFilters { IDFrom = skipped.First() }));
+		}
+
 		internal static TestApplication Start(object provider)
 		{
 			return TestApplication.Start("LogExporter.json").Configure(LogExporterModule.ConfigKey, new
@@ -116,13 +144,21 @@ namespace CyviRel.ComplianceKit.Tests
 		/// </summary>
 		internal static List<int> CreateRecords(Vault vault, params string[] titles)
 		{
+			return CreateRecords(vault, 1, titles);
+		}
+
+		/// <summary>
+		/// Creates one record per title as the given user; returns their IDs.
+		/// </summary>
+		internal static List<int> CreateRecords(Vault vault, int userId, params string[] titles)
+		{
 			var ids = new List<int>();
 			foreach (string title in titles)
 			{
 				var properties = new PropertyValues();
 				properties.Add(-1, Property(100, MFDataType.MFDatatypeLookup, 1));
 				properties.Add(-1, Property(0, MFDataType.MFDatatypeText, title));
-				ids.Add(vault.AsUser(1).ObjectOperations.CreateNewObjectEx(0, properties, null, false, true).ObjVer.ID);
+				ids.Add(vault.AsUser(userId).ObjectOperations.CreateNewObjectEx(0, properties, null, false, true).ObjVer.ID);
 			}
 			return ids;
 		}
@@ -154,6 +190,16 @@ namespace CyviRel.ComplianceKit.Tests
 			filters.DateStart = DateTime.UtcNow.AddDays(-1);
 			filters.DateEnd = DateTime.UtcNow.AddDays(1);
 			return Ids(access.Events(filters, false));
+		}
+
+		/// <summary>
+		/// The IDs of the exported events that the filters select, through the extension method.
+		/// </summary>
+		private static List<long> List(TestApplication test, EventFilters filters)
+		{
+			filters.DateStart = DateTime.UtcNow.AddDays(-1);
+			filters.DateEnd = DateTime.UtcNow.AddDays(1);
+			return Ids(XElement.Parse(test.Execute(Texts.ExtensionGetList, JsonConvert.SerializeObject(filters))).Elements("event"));
 		}
 
 		private static List<long> Ids(IEnumerable<XElement> events)

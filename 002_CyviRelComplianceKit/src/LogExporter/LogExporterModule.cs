@@ -578,6 +578,83 @@ namespace CyviRel.ComplianceKit.LogExporter
 			});
 		}
 
+		[VaultExtensionMethod(Common.Texts.ExtensionPositionReset, RequiredVaultAccess = MFVaultAccess.MFVaultAccessFull)]
+		public string ResetExportPosition(EventHandlerEnvironment env)
+		{
+			if (env.InputParams == null || env.InputParams.Count < 2)
+				throw new ArgumentException("Two arguments expected. 1. MethodName, 2. ID of the last exported event");
+
+			long position = long.Parse(env.InputParams[1], CultureInfo.InvariantCulture);
+			lock (exportLock)
+				SetPosition(env.Vault, position);
+			return JsonConvert.SerializeObject(GetPosition(env.Vault));
+		}
+
+		[VaultExtensionMethod(Common.Texts.ExtensionLogAccessible, RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone)]
+		public string IsLogAccessible(EventHandlerEnvironment env)
+		{
+			return JsonConvert.SerializeObject(GetLogAccessSupport() != null);
+		}
+
+		[VaultExtensionMethod(Common.Texts.ExtensionGetIDRange, RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone)]
+		public string GetExportedIDRange(EventHandlerEnvironment env)
+		{
+			return JsonConvert.SerializeObject(CreateLogAccess().GetIdRange());
+		}
+
+		[VaultExtensionMethod(Common.Texts.ExtensionGetDateRange, RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone)]
+		public string GetExportedDateRange(EventHandlerEnvironment env)
+		{
+			return JsonConvert.SerializeObject(CreateLogAccess().GetDateRange());
+		}
+
+		/// <summary>
+		/// The headers of the exported events that the EventFilters (JSON) select, as &lt;events&gt;&lt;event&gt;...&lt;/event&gt;&lt;/events&gt;.
+		/// </summary>
+		[VaultExtensionMethod(Common.Texts.ExtensionGetList, RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone)]
+		public string GetExportedList(EventHandlerEnvironment env)
+		{
+			if (env.InputParams == null || env.InputParams.Count < 2)
+				throw new ArgumentException("Two arguments expected. 1. MethodName, 2. EventFilters");
+
+			var filters = JsonConvert.DeserializeObject<Common.EventFilters>(env.InputParams[1]);
+			return new XElement("events", CreateLogAccess().Events(filters, true)).ToString(SaveOptions.DisableFormatting);
+		}
+
+		/// <summary>
+		/// The exported event with the given ID, with its data; empty when there is none.
+		/// </summary>
+		[VaultExtensionMethod(Common.Texts.ExtensionGetEventLogEntry, RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone)]
+		public string GetExportedEventLogEntry(EventHandlerEnvironment env)
+		{
+			if (env.InputParams == null || env.InputParams.Count < 2)
+				throw new ArgumentException("Two arguments expected. 1. MethodName, 2. Event ID");
+
+			long id = long.Parse(env.InputParams[1], CultureInfo.InvariantCulture);
+			var filters = new Common.EventFilters { IDFrom = id, EventCount = 1, DateStart = DateTime.MinValue, DateEnd = DateTime.MaxValue };
+			var entry = CreateLogAccess().Events(filters, false).FirstOrDefault(e => GetEventId(e) == id);
+			return entry?.ToString(SaveOptions.DisableFormatting) ?? string.Empty;
+		}
+
+		/// <summary>
+		/// The first plug-in of the enabled providers that can read back what it exported; null when none can.
+		/// </summary>
+		private IExportedLogAccessSupport GetLogAccessSupport()
+		{
+			return plugins?.OfType<IExportedLogAccessSupport>().FirstOrDefault();
+		}
+
+		/// <summary>
+		/// Read access to the exported events; throws when no enabled plug-in offers it.
+		/// </summary>
+		private ExportedLogAccess CreateLogAccess()
+		{
+			var support = GetLogAccessSupport();
+			if (support == null)
+				throw new InvalidOperationException(TextResources.ExportedAccessNotEnabled);
+			return new ExportedLogAccess(support.CreateLogAccess());
+		}
+
 		public override List<IConfigurationDomainCommand> GetCustomCommands(ModuleConfigurationStatus status)
 		{
 			var commands = base.GetCustomCommands(status);
