@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -28,6 +30,34 @@ namespace CyviRel.ComplianceKit.Tests
 				Assert.Equal("ShowModalDashboard", (string)dashboard["Type"]);
 				Assert.Contains("kit.log", (string)dashboard["Content"]);
 				Assert.DoesNotContain("%DATA%", (string)dashboard["Content"]);
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("MFAPPLOGDIRROOT", null);
+				Directory.Delete(logRoot, true);
+			}
+		}
+
+		[Fact]
+		public void AdministratorDownloadsTheSelectedServerLogsAsAZip()
+		{
+			var logRoot = Path.Combine(Path.GetTempPath(), "core-logs-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(logRoot);
+			File.WriteAllText(Path.Combine(logRoot, "kit.log"), "started");
+			File.WriteAllText(Path.Combine(logRoot, "tasks.log"), "queued");
+			File.WriteAllText(Path.Combine(logRoot, "other.log"), "not selected");
+			Environment.SetEnvironmentVariable("MFAPPLOGDIRROOT", logRoot);
+			try
+			{
+				var test = TestApplication.Start("QMSCore.json");
+
+				var download = JObject.Parse(Request(test, "command", "__DownloadSelectedLogs", "kit.log", "tasks.log"))["Directives"][0];
+
+				using (var zip = new ZipArchive(new MemoryStream(Convert.FromBase64String((string)download["Content"]))))
+				{
+					Assert.Equal(new[] { "kit.log", "tasks.log" }, zip.Entries.Select(e => e.FullName).OrderBy(n => n));
+					Assert.Equal("queued", new StreamReader(zip.GetEntry("tasks.log").Open()).ReadToEnd());
+				}
 			}
 			finally
 			{

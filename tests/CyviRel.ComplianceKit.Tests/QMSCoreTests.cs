@@ -183,6 +183,54 @@ namespace CyviRel.ComplianceKit.Tests
 			Assert.Null(new CyviRel.VAF.Configuration.ConfigurationStorageInVault().ReadConfigurationData(vault, Uoe, "staged"));
 		}
 
+		[Fact]
+		public void StructurePreviewListsTheMissingClassAndTheModuleThatNeedsIt()
+		{
+			var test = TestApplication.Start("QMSCore.json");
+			StageReferencePackage();
+			AsAdmin(test, "ModuleConfiguration_Put", Uoe, JsonConvert.SerializeObject(new
+			{
+				Enabled = true,
+				UniqueObjects = new[] { new { Name = "Number", ObjType = "0", Class = "M-Files.QMS.ControlledDocument", UniqueProperties = new[] { "Test.Property.PartCode" } } }
+			}));
+
+			var preview = AsAdmin(test, "MetadataStructure_Preview");
+
+			Assert.Contains("Controlled document (M-Files.QMS.ControlledDocument): create, " + Uoe, preview);
+			Assert.Equal(-1, test.Vault.ClassOperations.GetObjectClassIDByAlias("M-Files.QMS.ControlledDocument"));
+		}
+
+		[Fact]
+		public void StructureInstallImportsTheReferenceStructureAndAnswers()
+		{
+			var test = TestApplication.Start("QMSCore.json");
+			StageReferencePackage();
+
+			var directives = JObject.Parse(AsAdmin(test, "MetadataStructure_Install"))["Directives"];
+
+			Assert.Equal("M-Files.ComplianceKit", (string)directives[0]["Domain"]["ID"]);
+			Assert.Equal(Resources.TextResources.ComplianceKit_ImportFullStructureComplete, (string)directives[1]["Message"]);
+			Assert.True(test.Vault.ClassOperations.GetObjectClassIDByAlias("M-Files.QMS.ControlledDocument") > 0);
+		}
+
+		[Fact]
+		public void RootDomainAndStatusDashboardShowTheLicenceAsNotValid()
+		{
+			var test = TestApplication.Start("QMSCore.json").Configure(Uoe, UoeConfiguration);
+
+			var domain = JObject.Parse(AsAdmin(test, "GetConfigurationDomain"));
+			Assert.Equal("M-Files.ComplianceKit", (string)domain["ID"]);
+			Assert.Empty(domain["SubDomains"]["Value"]);
+			Assert.Contains(Resources.TextResources.CoreDashboard_LicenseStatus_Invalid, AsAdmin(test, "GetStatusDashboard"));
+		}
+
+		private static void StageReferencePackage()
+		{
+			var package = Path.Combine(Directory.GetCurrentDirectory(), "ReferenceVault", "XML");
+			Directory.CreateDirectory(package);
+			File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Vaults", "QMSCoreReference.json"), Path.Combine(package, "index.xml"), true);
+		}
+
 		private static void SetClientSettingsEnabled(Vault vault, string value)
 		{
 			var values = new NamedValues();

@@ -14,9 +14,10 @@ namespace CyviRel.ComplianceKit.Tests
 {
 	/// <summary>
 	/// Starts QMSCore on a test vault behind the licence check: what QMSCore.InitializeImpl does once the licence has passed
-	/// (settings, configuration storage, modules loaded through CkModuleLoader, configurations loaded, modules started),
+	/// (the current server, settings, configuration storage, modules loaded through CkModuleLoader, configurations loaded, modules started),
 	/// leaving out only License.Evaluate and ResolveModuleLoadingRestrictions. The vault's events, extension-method calls and
-	/// tasks then reach the handlers as the framework delivers them, without CompatibilityLicenseAssert.
+	/// tasks then reach the handlers as the framework delivers them, without CompatibilityLicenseAssert. The licence key files
+	/// are absent, so QMSCore has no licence manager; it gets one that refuses (never valid, no content), as behind the check.
 	/// </summary>
 	public sealed class TestApplication
 	{
@@ -30,6 +31,8 @@ namespace CyviRel.ComplianceKit.Tests
 		{
 			Vault = vault;
 			Application = new QMSCore();
+			Application.License = new RefusingLicense();
+			typeof(QMSCore).GetProperty("CurrentServer", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, vault.GetVaultServerAttachments().GetCurrent());
 			Set("instanceStatus", new QMS_Core.CkStatus { Identifier = Application.EventSourceIdentifier });
 			Set("logController", new QMS_Core.CkLogController(vault));
 			var settings = ComplianceKitConfiguration.Load(vault);
@@ -91,6 +94,13 @@ namespace CyviRel.ComplianceKit.Tests
 		private void Call(string method, params object[] args)
 		{
 			typeof(QMSCore).GetMethod(method, Private).Invoke(Application, args);
+		}
+
+		/// <summary>
+		/// The framework's licence manager as it is: never valid, no content.
+		/// </summary>
+		private sealed class RefusingLicense : LicenseManagerBase<CKLicense>
+		{
 		}
 	}
 }

@@ -148,7 +148,7 @@ namespace CyviRel.ComplianceKit.Diagnostics
             long totalSize = 0;
             // The trailing separator stops a sibling folder such as "logs2" from passing the
             // prefix check for "logs".
-            var rootPrefix = rootPath.TrimEnd('\\') + "\\";
+            var rootPrefix = rootPath.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
 
             using (var zipStream = new MemoryStream())
             {
@@ -267,7 +267,7 @@ namespace CyviRel.ComplianceKit.Diagnostics
 
         /// <summary>
         /// Searches all subfolders. Relative paths are built by stripping the root prefix and the
-        /// surrounding backslashes, so they can be combined back with the root in DownloadLogs.
+        /// surrounding separators, so they can be combined back with the root in DownloadLogs.
         /// </summary>
         public List<LogFileInfo> ResolveLogFiles()
         {
@@ -286,7 +286,7 @@ namespace CyviRel.ComplianceKit.Diagnostics
                 logFiles.Add(new LogFileInfo
                 {
                     Size = logFile.Length,
-                    RelativePath = file.Substring(rootPath.Length).Trim('\\'),
+                    RelativePath = file.Substring(rootPath.Length).Trim('\\', '/'),
                     Created = logFile.CreationTimeUtc,
                     Modified = logFile.LastWriteTimeUtc,
                 });
