@@ -35,5 +35,7 @@ namespace CyviRelAPI
 		public ValueListItem ValueListItem { get; set; }
 		/// <summary>The file of file upload events.</summary>
 		public FileVer FileVer { get; set; }
+		/// <summary>Check-in-changes events raised by the creation of an object checked in.</summary>
+		public bool ByCreation { get; set; }
 	}
 }

@@ -303,7 +303,14 @@ namespace CyviRelAPI
 				var uncommitted = Current.Uncommitted;
 				uncommitted.Add(Key(objType, id));
 				this.OnUndo(() => uncommitted.Remove(Key(objType, id)));
-				this.Raise(MFEventHandlerType.MFEventHandlerBeforeCreateNewObjectFinalize, view, obj);
+				// A creation checked in is a check-in with changes: its check-in-changes events come around the creation's
+				// finalize events, on either side of the first version being kept.
+				Action<VaultEventArgs> byCreation = e => e.ByCreation = true;
+				if (checkIn)
+					this.Raise(MFEventHandlerType.MFEventHandlerBeforeCheckInChanges, view, obj, null, byCreation);
+				this.Raise(MFEventHandlerType.MFEventHandlerBeforeCreateNewObjectFinalize, view, this.Object(objType, id));
+				if (checkIn)
+					this.Raise(MFEventHandlerType.MFEventHandlerBeforeCheckInChangesFinalize, view, this.Object(objType, id), null, byCreation);
 				obj = this.Object(objType, id);
 				if (checkIn)
 				{
@@ -312,7 +319,11 @@ namespace CyviRelAPI
 					version.CheckedOutTo = 0;
 				}
 				this.LogObject(user, 3, "NewObject", 3, "NewObject", obj, obj.Latest);
-				this.Raise(MFEventHandlerType.MFEventHandlerAfterCreateNewObjectFinalize, view, obj);
+				if (checkIn)
+					this.Raise(MFEventHandlerType.MFEventHandlerAfterCheckInChanges, view, obj, null, byCreation);
+				this.Raise(MFEventHandlerType.MFEventHandlerAfterCreateNewObjectFinalize, view, this.Object(objType, id));
+				if (checkIn)
+					this.Raise(MFEventHandlerType.MFEventHandlerAfterCheckInChangesFinalize, view, this.Object(objType, id), null, byCreation);
 				obj = this.Object(objType, id);
 				uncommitted.Remove(Key(objType, id));
 				return this.BuildOVAP(view, obj, obj.Latest);
@@ -421,6 +432,12 @@ namespace CyviRelAPI
 			return this.Run(() =>
 			{
 				var obj = this.CheckedOutObject(objVer, force ? -102 : user);
+				// Undoing the check-out of an object never checked in cancels its creation.
+				if (obj.LatestCheckedIn == null)
+				{
+					this.Raise(MFEventHandlerType.MFEventHandlerBeforeCancelCreateNewObject, view, obj);
+					obj = this.Object(objVer.Type, objVer.ID);
+				}
 				this.Raise(MFEventHandlerType.MFEventHandlerBeforeUndoCheckout, view, obj);
 				this.Raise(MFEventHandlerType.MFEventHandlerBeforeUndoCheckoutFinalize, view, this.Object(objVer.Type, objVer.ID));
 				this.Touch(objVer.Type, objVer.ID);

@@ -50,8 +50,7 @@ namespace CyviRel.ComplianceKit.Tests
 		public void RetryPendingTargetsQueuesStuckObjectsOnce()
 		{
 			var test = Start();
-			var spec = CreateSpecification(test.Vault, "Valve V-7", Pending);
-			test.Vault.ObjectOperations.CheckOut(spec);
+			var spec = CreateSpecification(test.Vault, "Valve V-7", Pending, checkIn: false);
 
 			Assert.Contains(string.Format(Resources.TextResources.PdfRecreate_TasksAdded, 1), test.Execute("PDFProcessor.RetryPendingTargets"));
 			Assert.Contains(Escaped(Resources.TextResources.PdfRecreate_NoneFound), test.Execute("PDFProcessor.RetryPendingTargets"));
@@ -165,7 +164,7 @@ namespace CyviRel.ComplianceKit.Tests
 		/// <summary>
 		/// A specification that refers to the "Spec sheet" metadata rendition instruction, with an optional PDF status and text file.
 		/// </summary>
-		private static ObjID CreateSpecification(Vault vault, string title, int status = 0, string file = null)
+		private static ObjID CreateSpecification(Vault vault, string title, int status = 0, string file = null, bool checkIn = true)
 		{
 			var properties = new PropertyValues();
 			properties.Add(-1, Property(100, MFDataType.MFDatatypeLookup, 1));
@@ -181,7 +180,7 @@ namespace CyviRel.ComplianceKit.Tests
 				files = new SourceObjectFiles();
 				files.AddFile("Data", "txt", path);
 			}
-			return vault.ObjectOperations.CreateNewObjectEx(Specification, properties, files, false, true).ObjVer.ObjID;
+			return vault.ObjectOperations.CreateNewObjectEx(Specification, properties, files, false, checkIn).ObjVer.ObjID;
 		}
 
 		/// <summary>

@@ -17,10 +17,8 @@ namespace CyviRel.ComplianceKit.Tests
 		public void RuleGetsARecordForEachLearnerInTheBackground()
 		{
 			var test = Start();
+			// A new rule is queued when it is created.
 			var rule = CreateRule(test.Vault, 1, 2);
-			Assert.Empty(Records(test.Vault));
-
-			test.Execute("EnqueueTrainingItemForUpdates", rule.ObjID.Type + "-" + rule.ObjID.ID);
 			Assert.Empty(Records(test.Vault));
 			test.RunTasks();
 
@@ -87,8 +85,7 @@ namespace CyviRel.ComplianceKit.Tests
 		{
 			var test = Start();
 			Assert.Contains("\"Enabled\":true", test.Execute("TraceLoggingStatus", "true"));
-			var rule = CreateRule(test.Vault, 1, 2);
-			test.Execute("EnqueueTrainingItemForUpdates", rule.ObjID.Type + "-" + rule.ObjID.ID);
+			CreateRule(test.Vault, 1, 2);
 
 			var pending = JObject.Parse(test.Execute("GetTrainingStatus"));
 			Assert.Equal("Kitchen staff", (string)pending["Pending"].Single()["Title"]);

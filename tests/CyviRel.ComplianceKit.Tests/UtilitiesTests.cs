@@ -70,13 +70,13 @@ namespace CyviRel.ComplianceKit.Tests
 			var properties = new PropertyValues();
 			properties.Add(-1, Property(100, MFDataType.MFDatatypeLookup, 1));
 			properties.Add(-1, Property(0, MFDataType.MFDatatypeText, "Manual"));
-			properties.Add(-1, Property(1001, MFDataType.MFDatatypeInteger, null));
+			properties.Add(-1, Property(1001, MFDataType.MFDatatypeInteger, 1));
 			var files = new SourceObjectFiles();
 			files.Add(-1, new SourceObjectFile { SourceFilePath = path, Title = "Manual", Extension = "txt" });
 			var id = clerk.ObjectOperations.CreateNewObjectEx(0, properties, files, true, true).ObjVer.ObjID;
 			Func<string> fileVersion = () => ObjVerEx.Latest(clerk, id).GetPropertyText(1001);
 
-			// A new object starts at file version 1; a metadata-only save keeps it.
+			// A new object starts at file version 1 (the guard refuses an empty one at its check-in); a metadata-only save keeps it.
 			Assert.Equal("1", fileVersion());
 			clerk.ObjectPropertyOperations.SetProperty(ObjVerEx.Latest(clerk, id).ObjVer, Property(1002, MFDataType.MFDatatypeLookup, 2));
 			Assert.Equal("1", fileVersion());

@@ -635,10 +635,9 @@ namespace CyviRel.VAF
 			var options = attribute.FilterOptions;
 			if ((options & MFEventFilterOptions.UserInitiatedOnly) != 0 && env.CurrentUserID <= 0)
 				return false;
-			// A creation event is raised by the object's creation; later events on its first version (its first
-			// check-in, its deletion) are none.
-			if ((options & MFEventFilterOptions.NonCreationEventsOnly) != 0
-				&& (env.EventType == MFEventHandlerType.MFEventHandlerBeforeCreateNewObjectFinalize || env.EventType == MFEventHandlerType.MFEventHandlerAfterCreateNewObjectFinalize))
+			// The check-in-changes events that a creation checked in raises are left out; the creation events and the
+			// later events on the first version (the first check-in of an object created checked out) are not.
+			if ((options & MFEventFilterOptions.NonCreationEventsOnly) != 0 && env.ScriptEnvironment?.EventArgs?.ByCreation == true)
 				return false;
 			return true;
 		}
