@@ -131,6 +131,8 @@ namespace CyviRelAPI
 				item.Searchable = (bool?)p["searchable"] ?? true;
 				if (p["automaticValueType"] != null)
 					item.Automatic = ParseEnum<MFAutomaticValueType>(p["automaticValueType"]);
+				if ((bool?)p["automaticNumbering"] == true)
+					item.Automatic = MFAutomaticValueType.MFAutomaticValueTypeAutoNumberSimple;
 				this.PropertyDefs[item.ID] = item;
 			}
 			foreach (JObject c in Array(root, "classes"))

@@ -272,6 +272,25 @@ namespace CyviRelAPI
 			return copy;
 		}
 
+		/// <summary>Gives each automatically numbered property that a new object's version holds empty or 0 the next
+		/// number: one above the highest that any object holds.</summary>
+		private void NumberAutomatically(SVersion version)
+		{
+			foreach (var pv in version.Properties.ToList())
+			{
+				if (!this.PropertyDefs.TryGetValue(pv.PropertyDef, out var pd) || pd.Automatic != MFAutomaticValueType.MFAutomaticValueTypeAutoNumberSimple)
+					continue;
+				string text = pv.TypedValue.IsNULL() ? "" : pv.TypedValue.GetValueAsUnlocalizedText();
+				if (text != "" && text != "0")
+					continue;
+				int last = this.Objects.Values.SelectMany(o => o.Versions).Select(v => v.Get(pd.ID))
+					.Select(x => x != null && !x.TypedValue.IsNULL() && int.TryParse(x.TypedValue.GetValueAsUnlocalizedText(), out int n) ? n : 0)
+					.DefaultIfEmpty(0).Max();
+				bool isText = pd.DataType == MFDataType.MFDatatypeText || pd.DataType == MFDataType.MFDatatypeMultiLineText;
+				version.Set(pd.ID, pd.DataType, isText ? (object)(last + 1).ToString() : last + 1);
+			}
+		}
+
 		public ObjectVersionAndProperties CreateObject(Vault view, int objType, PropertyValues properties, SourceObjectFiles sourceFiles, bool singleFile, bool checkIn, AccessControlList acl)
 		{
 			int user = view.CurrentLoggedInUserID;
@@ -289,6 +308,7 @@ namespace CyviRelAPI
 					if (cls >= 0)
 						version.Set((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClass, MFDataType.MFDatatypeLookup, cls);
 				}
+				this.NumberAutomatically(version);
 				if (type.CanHaveFiles)
 					version.Set((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefSingleFileObject, MFDataType.MFDatatypeBoolean, singleFile);
 				if (sourceFiles != null)
@@ -416,6 +436,8 @@ namespace CyviRelAPI
 			var version = obj.Latest;
 			version.CheckedOut = false;
 			version.CheckedOutTo = 0;
+			if (previous == null)
+				this.NumberAutomatically(version);
 			this.LogObject(user, 6, "Checkin", 4, "ObjectOperation", obj, version);
 			int oldState = previous?.GetLookup((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefState) ?? -1;
 			int newState = version.GetLookup((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefState);

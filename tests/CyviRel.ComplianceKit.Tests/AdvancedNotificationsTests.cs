@@ -36,6 +36,20 @@ namespace CyviRel.ComplianceKit.Tests
 		}
 
 		[Fact]
+		public void NewObjectMatchingARuleIsNotified()
+		{
+			var test = Start();
+			var properties = new PropertyValues();
+			properties.Add(-1, new PropertyValue { PropertyDef = 100, TypedValue = new TypedValue(MFDataType.MFDatatypeLookup, 1) });
+			properties.Add(-1, new PropertyValue { PropertyDef = 0, TypedValue = new TypedValue(MFDataType.MFDatatypeText, "Nut") });
+
+			test.Vault.AsUser(1).ObjectOperations.CreateNewObjectEx(0, properties, null, false, true);
+			test.RunTasks();
+
+			Assert.Contains(test.Vault.SentNotifications, sent => sent.Subject == "Part changed: Nut");
+		}
+
+		[Fact]
 		public void AsynchronousProcessingBuildsTheNotificationInATask()
 		{
 			var test = Start(processAsync: true);

@@ -61,6 +61,10 @@ namespace CyviRel.ComplianceKit.Tests
 			var test = Start();
 			var first = JObject.Parse(Call(test, "ControlledPrinting.CreateControlledPrint", Sop, "SOP", "Audit"));
 			var second = JObject.Parse(Call(test, "ControlledPrinting.CreateControlledPrint", Sop, "SOP", "Training"));
+			// The server numbers the tracking items; the title shows the number.
+			Assert.Equal("1", Latest(test.Vault, (string)first["originalObject"]).GetPropertyText(1135));
+			Assert.Equal("2", Latest(test.Vault, (string)second["originalObject"]).GetPropertyText(1135));
+			Assert.StartsWith("Tracking Item - [2] - ", Latest(test.Vault, (string)second["originalObject"]).Title);
 
 			Call(test, "ControlledPrinting.ConfirmPrint", (string)first["originalObject"], "true");
 			Call(test, "ControlledPrinting.ConfirmPrint", (string)second["originalObject"], "false");

@@ -39,7 +39,7 @@ namespace CyviRel.ComplianceKit.Tests
 		}
 
 		[Fact]
-		public void TheLabelIsCalculatedOnCheckIn()
+		public void TheLabelIsCalculatedOnCheckInAndCreation()
 		{
 			var test = Start(autoCalculate: true);
 
@@ -48,6 +48,9 @@ namespace CyviRel.ComplianceKit.Tests
 			user.ObjectPropertyOperations.SetProperty(objVer, Value(1103, MFDataType.MFDatatypeText, "R9"));
 
 			Assert.Equal("DOC-R9", Label(test.Vault, 1));
+
+			// A new object gets its label when it is created.
+			Assert.Equal("DOC-R2", Label(test.Vault, CreateReport(user, "Second report", "R2", 1).ID));
 		}
 
 		[Fact]

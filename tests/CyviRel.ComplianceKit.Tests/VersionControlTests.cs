@@ -152,6 +152,23 @@ namespace CyviRel.ComplianceKit.Tests
 		}
 
 		[Fact]
+		public void UndoCheckOutOfAWorkingCopyWorksButItsCreationCannotBeCancelled()
+		{
+			var test = TestApplication.Start("VersionControl.json").Configure(ModuleKey, Configuration());
+			var author = test.Vault.AsUser(1);
+			var workingCopy = CreateDocument(author, "SOP-1");
+
+			author.ObjectOperations.UndoCheckout(author.ObjectOperations.CheckOut(workingCopy.ObjVer.ObjID).ObjVer);
+			Assert.False(author.ObjectOperations.IsObjectCheckedOut(workingCopy.ObjVer.ObjID));
+
+			var properties = new PropertyValues();
+			properties.Add(-1, Property(100, MFDataType.MFDatatypeLookup, 1));
+			properties.Add(-1, Property(0, MFDataType.MFDatatypeText, "SOP-2"));
+			var draft = author.ObjectOperations.CreateNewObjectEx(0, properties, null, false, false);
+			Assert.Contains("cannot be cancelled", Assert.ThrowsAny<Exception>(() => author.ObjectOperations.UndoCheckout(draft.ObjVer)).Message);
+		}
+
+		[Fact]
 		public void RetireAndResumeABranch()
 		{
 			var test = TestApplication.Start("VersionControl.json").Configure(ModuleKey, Configuration());
