@@ -271,6 +271,25 @@ namespace CyviRelAPI
 			return copy;
 		}
 
+		/// <summary>Gives each automatically numbered property that a new object's version holds empty or 0 the next
+		/// number: one above the highest that any object holds.</summary>
+		private void NumberAutomatically(SVersion version)
+		{
+			foreach (var pv in version.Properties.ToList())
+			{
+				if (!this.PropertyDefs.TryGetValue(pv.PropertyDef, out var pd) || pd.Automatic != MFAutomaticValueType.MFAutomaticValueTypeAutoNumberSimple)
+					continue;
+				string text = pv.TypedValue.IsNULL() ? "" : pv.TypedValue.GetValueAsUnlocalizedText();
+				if (text != "" && text != "0")
+					continue;
+				int last = this.Objects.Values.SelectMany(o => o.Versions).Select(v => v.Get(pd.ID))
+					.Select(x => x != null && !x.TypedValue.IsNULL() && int.TryParse(x.TypedValue.GetValueAsUnlocalizedText(), out int n) ? n : 0)
+					.DefaultIfEmpty(0).Max();
+				bool isText = pd.DataType == MFDataType.MFDatatypeText || pd.DataType == MFDataType.MFDatatypeMultiLineText;
+				version.Set(pd.ID, pd.DataType, isText ? (object)(last + 1).ToString() : last + 1);
+			}
+		}
+
 		public ObjectVersionAndProperties CreateObject(Vault view, int objType, PropertyValues properties, SourceObjectFiles sourceFiles, bool singleFile, bool checkIn, AccessControlList acl)
 		{
 			int user = view.CurrentLoggedInUserID;
@@ -288,6 +307,7 @@ namespace CyviRelAPI
 					if (cls >= 0)
 						version.Set((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClass, MFDataType.MFDatatypeLookup, cls);
 				}
+				this.NumberAutomatically(version);
 				if (type.CanHaveFiles)
 					version.Set((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefSingleFileObject, MFDataType.MFDatatypeBoolean, singleFile);
 				if (sourceFiles != null)
@@ -302,7 +322,14 @@ namespace CyviRelAPI
 				var uncommitted = Current.Uncommitted;
 				uncommitted.Add(Key(objType, id));
 				this.OnUndo(() => uncommitted.Remove(Key(objType, id)));
-				this.Raise(MFEventHandlerType.MFEventHandlerBeforeCreateNewObjectFinalize, view, obj);
+				// A creation checked in is a check-in with changes: its check-in-changes events come around the creation's
+				// finalize events, on either side of the first version being kept.
+				Action<VaultEventArgs> byCreation = e => e.ByCreation = true;
+				if (checkIn)
+					this.Raise(MFEventHandlerType.MFEventHandlerBeforeCheckInChanges, view, obj, null, byCreation);
+				this.Raise(MFEventHandlerType.MFEventHandlerBeforeCreateNewObjectFinalize, view, this.Object(objType, id));
+				if (checkIn)
+					this.Raise(MFEventHandlerType.MFEventHandlerBeforeCheckInChangesFinalize, view, this.Object(objType, id), null, byCreation);
 				obj = this.Object(objType, id);
 				if (checkIn)
 				{
@@ -311,7 +338,11 @@ namespace CyviRelAPI
 					version.CheckedOutTo = 0;
 				}
 				this.LogObject(user, 3, "NewObject", 3, "NewObject", obj, obj.Latest);
-				this.Raise(MFEventHandlerType.MFEventHandlerAfterCreateNewObjectFinalize, view, obj);
+				if (checkIn)
+					this.Raise(MFEventHandlerType.MFEventHandlerAfterCheckInChanges, view, obj, null, byCreation);
+				this.Raise(MFEventHandlerType.MFEventHandlerAfterCreateNewObjectFinalize, view, this.Object(objType, id));
+				if (checkIn)
+					this.Raise(MFEventHandlerType.MFEventHandlerAfterCheckInChangesFinalize, view, this.Object(objType, id), null, byCreation);
 				obj = this.Object(objType, id);
 				uncommitted.Remove(Key(objType, id));
 				return this.BuildOVAP(view, obj, obj.Latest);
@@ -404,6 +435,8 @@ namespace CyviRelAPI
 			var version = obj.Latest;
 			version.CheckedOut = false;
 			version.CheckedOutTo = 0;
+			if (previous == null)
+				this.NumberAutomatically(version);
 			this.LogObject(user, 6, "Checkin", 4, "ObjectOperation", obj, version);
 			int oldState = previous?.GetLookup((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefState) ?? -1;
 			int newState = version.GetLookup((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefState);
@@ -420,6 +453,12 @@ namespace CyviRelAPI
 			return this.Run(() =>
 			{
 				var obj = this.CheckedOutObject(objVer, force ? -102 : user);
+				// Undoing the check-out of an object never checked in cancels its creation.
+				if (obj.LatestCheckedIn == null)
+				{
+					this.Raise(MFEventHandlerType.MFEventHandlerBeforeCancelCreateNewObject, view, obj);
+					obj = this.Object(objVer.Type, objVer.ID);
+				}
 				this.Raise(MFEventHandlerType.MFEventHandlerBeforeUndoCheckout, view, obj);
 				this.Raise(MFEventHandlerType.MFEventHandlerBeforeUndoCheckoutFinalize, view, this.Object(objVer.Type, objVer.ID));
 				this.Touch(objVer.Type, objVer.ID);
