@@ -167,6 +167,24 @@ namespace CyviRel.ComplianceKit.Tests
 		}
 
 		[Fact]
+		public void RuleWithAnIndividualRecipientIsSavedInTheAdminConsole()
+		{
+			var test = Start();
+			var admin = test.Vault.AsUser(1);
+
+			var edited = JObject.Parse(Admin(admin, "ANRules.Rule1", "configuration"));
+			edited["Recipients"]["IndividualUsers"] = new JArray("(104-1)");
+			Admin(admin, "ANRules.Rule1", "save", edited.ToString());
+			test.RunTasks();
+			Change(admin, 1, 1001, MFDataType.MFDatatypeText, "P-2");
+			test.RunTasks();
+
+			var rule = test.Vault.ObjectOperations.GetLatestObjectVersionAndProperties(new ObjID { Type = 101, ID = 1 }, false);
+			Assert.Equal(1, rule.Properties.SearchForProperty(1113).TypedValue.GetValueAsLookups()[1].Item);
+			Assert.Contains(test.Vault.SentNotifications, n => n.ToUsers.Contains("jane@example.com"));
+		}
+
+		[Fact]
 		public void ClientGetsTheTaskPaneCaptionAndPlaceholderChecks()
 		{
 			var test = Start();
