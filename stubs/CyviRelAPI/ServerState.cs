@@ -386,6 +386,22 @@ namespace CyviRelAPI
 
 		public void Run(Action operation) => this.Run<object>(() => { operation(); return null; });
 
+		/// <summary>Runs the caller's work as a transaction of its own (Vault.RunInNewTransaction): apart from the open one,
+		/// which neither it joins nor it undoes; what it changed stays when it ends, whatever the open one does later.</summary>
+		public void RunNewTransaction(Action work)
+		{
+			var outer = transaction.Value;
+			transaction.Value = null;
+			try
+			{
+				this.RunTransaction(work);
+			}
+			finally
+			{
+				transaction.Value = outer;
+			}
+		}
+
 		/// <summary>The objects whose creation is in progress: until it is done (committed), only the operation's own
 		/// transaction (the event handlers' view) finds them; searches through other sessions, such as the application's
 		/// permanent vault or the caller's own view, do not.</summary>

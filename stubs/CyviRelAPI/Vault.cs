@@ -82,6 +82,10 @@ namespace CyviRelAPI
 		/// undone and the exception passes on.</summary>
 		public void RunInTransaction(Action work) => this.Server.RunTransaction(work);
 
+		/// <summary>Runs the work as a transaction of its own, apart from any open transaction: when it throws, its changes
+		/// are undone; when it ends, they are committed, even if the open transaction is undone later.</summary>
+		public void RunInNewTransaction(Action work) => this.Server.RunNewTransaction(work);
+
 		public virtual int CurrentLoggedInUserID => this.userID;
 
 		public virtual string Name => this.Server.VaultName;

@@ -74,6 +74,19 @@ namespace CyviRel.ComplianceKit.Tests
 		}
 
 		[Fact]
+		public void FailedSynchronizationShowsItsFailureInTheDashboard()
+		{
+			var test = TestApplication.Start("UserSynchronization.json").Configure(ModuleKey, new { Enabled = true, ActiveSynchronization = true, TestMode = new { Enabled = true, ForceOutcome = "Abort" } });
+
+			test.Execute("SynchronizeAllUserAccounts");
+			test.RunTasks("M-Files.ComplianceKit.UserSynchronization");
+
+			string dashboard = test.Execute("UserSynchronization_GetBackgroundSyncStatus");
+			Assert.Contains("The synchronization failed", dashboard);
+			Assert.Contains("Test mode forced outcome.", dashboard);
+		}
+
+		[Fact]
 		public void PersonsAreKeptWithoutTheOptionalNamedACL()
 		{
 			var vault = Start(withNamedAcl: false).Vault.AsUser(1);

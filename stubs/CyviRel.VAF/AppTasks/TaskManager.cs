@@ -371,19 +371,21 @@ namespace CyviRel.VAF.AppTasks
 			}
 
 			Exception failure = null;
+			Exception processorFailure = null;
+			var jobType = typeof(TaskProcessingJob<>).MakeGenericType(processor.DirectiveType);
+			object job = null;
 			try
 			{
 				Action run = () =>
 				{
-					var jobType = typeof(TaskProcessingJob<>).MakeGenericType(processor.DirectiveType);
-					var job = Activator.CreateInstance(jobType, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new object[] { this, Vault, taskInfo, directive }, null);
+					job = Activator.CreateInstance(jobType, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new object[] { this, Vault, taskInfo, directive }, null);
 					try
 					{
 						processor.Method.Invoke(processor.Target, new[] { job });
 					}
 					catch (TargetInvocationException ex) when (ex.InnerException != null)
 					{
-						jobType.GetMethod("RaiseFailed", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(job, new object[] { ex.InnerException });
+						processorFailure = ex.InnerException;
 						System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
 					}
 					finally
@@ -399,6 +401,20 @@ namespace CyviRel.VAF.AppTasks
 			catch (Exception ex)
 			{
 				failure = ex;
+			}
+
+			if (processorFailure != null)
+			{
+				// The failure handlers run once the task's own work has been undone, in a transaction of their own, so what
+				// they record about the failure is kept.
+				try
+				{
+					Vault.RunInNewTransaction(() => jobType.GetMethod("RaiseFailed", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(job, new object[] { processorFailure }));
+				}
+				catch (TargetInvocationException ex) when (ex.InnerException != null)
+				{
+					failure = ex.InnerException;
+				}
 			}
 
 			lock (cancellationRequests)

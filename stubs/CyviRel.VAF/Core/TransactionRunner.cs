@@ -15,7 +15,8 @@ namespace CyviRel.VAF.Core
 	}
 
 	/// <summary>
-	/// Runs work in a transaction of the given vault.
+	/// Runs work in a transaction of its own on the given vault: it does not join a transaction that is open (a task's,
+	/// an event's), and what it changed is committed when it ends.
 	/// </summary>
 	public class VaultTransactionRunner : IVaultTransactionRunner
 	{
@@ -29,14 +30,14 @@ namespace CyviRel.VAF.Core
 		public void Run(Action<Vault> work)
 		{
 			var v = vault();
-			v.RunInTransaction(() => work(v));
+			v.RunInNewTransaction(() => work(v));
 		}
 
 		public T Run<T>(Func<Vault, T> work)
 		{
 			var v = vault();
 			T result = default(T);
-			v.RunInTransaction(() => { result = work(v); });
+			v.RunInNewTransaction(() => { result = work(v); });
 			return result;
 		}
 	}
