@@ -16,8 +16,10 @@ namespace CyviRel.ComplianceKit.Tests
 			Assert.DoesNotContain(findings, f => (string)f["Type"] == "Error");
 			Assert.Contains(findings, f => (string)f["Reference"] == "M-Files.QMS.Signature.Class.Empty" && (string)f["Type"] != "Error");
 
-			var error = Assert.ThrowsAny<Exception>(() => TestApplication.Start("Basic.json").Configure(ModuleKey, new { Enabled = true }));
-			Assert.Contains(ModuleKey, error.Message);
+			// A vault without the structure: the configuration is refused and the module stays in error.
+			var refused = TestApplication.Start("Basic.json").Configure(ModuleKey, new { Enabled = true });
+			Assert.True(refused.Application.ModulesInError);
+			Assert.Contains(JArray.Parse(refused.Execute("ModuleConfiguration_List")), m => (string)m["configKey"] == ModuleKey && !(bool)m["isValid"]);
 		}
 	}
 }

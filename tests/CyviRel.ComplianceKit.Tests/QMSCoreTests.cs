@@ -40,6 +40,28 @@ namespace CyviRel.ComplianceKit.Tests
 		}
 
 		[Fact]
+		public void CorrectedConfigurationIsAppliedAfterARefusedOne()
+		{
+			var test = TestApplication.Start("QMSCore.json");
+			AsAdmin(test, "ModuleConfiguration_Put", Uoe, JsonConvert.SerializeObject(new
+			{
+				Enabled = true,
+				UniqueObjects = new[] { new { Name = "Number", ObjType = "0", Class = "Missing.Class", UniqueProperties = new[] { "Test.Property.PartCode" } } }
+			}));
+			AsAdmin(test, "ModuleConfiguration_Apply");
+			Assert.True(test.Application.ModulesInError);
+			Assert.False((bool)ListEntry(test, Uoe)["isValid"]);
+
+			AsAdmin(test, "ModuleConfiguration_Put", Uoe, JsonConvert.SerializeObject(UoeConfiguration));
+			AsAdmin(test, "ModuleConfiguration_Apply");
+
+			Assert.False(test.Application.ModulesInError);
+			var entry = ListEntry(test, Uoe);
+			Assert.True((bool)entry["isValid"]);
+			Assert.True((bool)entry["running"]);
+		}
+
+		[Fact]
 		public void LogExporterPasswordIsStrippedFromTheConfigurationShown()
 		{
 			var test = TestApplication.Start("QMSCore.json");

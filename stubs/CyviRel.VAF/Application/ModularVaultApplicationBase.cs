@@ -138,12 +138,22 @@ namespace CyviRel.VAF
 
 		/// <summary>
 		/// Loads the modules and their configurations again (after a configuration change): the modules are stopped,
-		/// then initialized as by <see cref="InitializeFramework"/>.
+		/// then initialized as by <see cref="InitializeFramework"/>, without the application's own checks (the
+		/// licence). An invalid configuration is kept as the initialization error, as the application's
+		/// initialization keeps it: reported to the event log, its modules stay in error (ModulesInError), the others
+		/// run, and the reload goes on.
 		/// </summary>
 		public virtual void Reload(Vault vault)
 		{
 			StopFramework();
-			InitializeFramework(vault ?? PermanentVault);
+			try
+			{
+				InitializeFramework(vault ?? PermanentVault);
+			}
+			catch (ModuleValidationException ex)
+			{
+				SysUtils.ReportWarningToEventLog(EventSourceIdentifier, "", ex);
+			}
 		}
 
 		#endregion
