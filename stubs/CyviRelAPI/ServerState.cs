@@ -386,8 +386,8 @@ namespace CyviRelAPI
 
 		public void Run(Action operation) => this.Run<object>(() => { operation(); return null; });
 
-		/// <summary>Runs the caller's work as a transaction of its own (Vault.RunInNewTransaction): apart from the open one,
-		/// which neither it joins nor it undoes; what it changed stays when it ends, whatever the open one does later.</summary>
+		/// <summary>Runs the caller's work as a transaction of its own (Vault.RunInNewTransaction), apart from the open one:
+		/// it does not join it, and an undo of the open one sets back only what the open one had changed.</summary>
 		public void RunNewTransaction(Action work)
 		{
 			var outer = transaction.Value;
