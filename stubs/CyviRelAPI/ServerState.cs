@@ -295,6 +295,9 @@ namespace CyviRelAPI
 		{
 			public readonly Stack<List<Action>> Scopes = new Stack<List<Action>>();
 			public readonly HashSet<long> Uncommitted = new HashSet<long>();
+			/// <summary>The objects this transaction changed, and those that a transaction of its own, run inside it, committed:
+			/// an undo of this one leaves the latter as committed.</summary>
+			public readonly HashSet<long> Touched = new HashSet<long>(), KeptApart = new HashSet<long>();
 			public NamedValues Cache;
 		}
 
@@ -387,7 +390,7 @@ namespace CyviRelAPI
 		public void Run(Action operation) => this.Run<object>(() => { operation(); return null; });
 
 		/// <summary>Runs the caller's work as a transaction of its own (Vault.RunInNewTransaction), apart from the open one:
-		/// it does not join it, and an undo of the open one sets back only what the open one had changed.</summary>
+		/// it does not join it, and an undo of the open one leaves the objects that this one committed as they were committed.</summary>
 		public void RunNewTransaction(Action work)
 		{
 			var outer = transaction.Value;
@@ -395,6 +398,7 @@ namespace CyviRelAPI
 			try
 			{
 				this.RunTransaction(work);
+				outer?.KeptApart.UnionWith(transaction.Value.Touched);
 			}
 			finally
 			{
@@ -419,13 +423,15 @@ namespace CyviRelAPI
 		public void Touch(int type, int id)
 		{
 			long key = Key(type, id);
+			var tx = Current;
+			tx.Touched.Add(key);
 			if (this.Objects.TryGetValue(key, out SObject obj))
 			{
 				var copy = obj.Clone();
-				this.OnUndo(() => this.Objects[key] = copy);
+				this.OnUndo(() => { if (!tx.KeptApart.Contains(key)) this.Objects[key] = copy; });
 			}
 			else
-				this.OnUndo(() => this.Objects.Remove(key));
+				this.OnUndo(() => { if (!tx.KeptApart.Contains(key)) this.Objects.Remove(key); });
 		}
 
 		public void TouchNamedValues(string storeKey)

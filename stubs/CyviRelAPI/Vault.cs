@@ -83,8 +83,8 @@ namespace CyviRelAPI
 		public void RunInTransaction(Action work) => this.Server.RunTransaction(work);
 
 		/// <summary>Runs the work as a transaction of its own, apart from any open transaction: when it throws, its changes
-		/// are undone; when it ends, they are committed, and a later undo of the open transaction sets back only what
-		/// that transaction had changed (an object, named values or a task queue that both changed is set back).</summary>
+		/// are undone; when it ends, they are committed, and a later undo of the open transaction leaves the objects that it
+		/// committed as they are (named values or a task queue that both changed are set back).</summary>
 		public void RunInNewTransaction(Action work) => this.Server.RunNewTransaction(work);
 
 		public virtual int CurrentLoggedInUserID => this.userID;

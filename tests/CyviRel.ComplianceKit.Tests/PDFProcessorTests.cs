@@ -25,6 +25,7 @@ namespace CyviRel.ComplianceKit.Tests
 		private const int Specification = 102;
 		private const int PdfStatus = 1101;
 		private const int Pending = 1;
+		private const int Failed = 3;
 		private const int Completed = 5;
 
 		[Fact]
@@ -58,6 +59,18 @@ namespace CyviRel.ComplianceKit.Tests
 
 			Assert.Equal(Completed, Status(test.Vault, spec));
 			Assert.Equal("Spec sheet: Valve V-7", Reports(test.Vault).Single().Title);
+		}
+
+		[Fact]
+		public void AFailedRenditionLeavesTheObjectFailedAndCheckedIn()
+		{
+			var test = Start();
+			var spec = CreateSpecification(test.Vault, "Gauge G-3", file: "not a document", extension: "xyz", instruction: 2);
+
+			RunPdfTasks(test);
+
+			Assert.False(test.Vault.ObjectOperations.IsObjectCheckedOut(spec));
+			Assert.Equal(Failed, Status(test.Vault, spec));
 		}
 
 		[Fact]
@@ -164,12 +177,12 @@ namespace CyviRel.ComplianceKit.Tests
 		/// <summary>
 		/// A specification that refers to the "Spec sheet" metadata rendition instruction, with an optional PDF status and text file.
 		/// </summary>
-		private static ObjID CreateSpecification(Vault vault, string title, int status = 0, string file = null, bool checkIn = true)
+		private static ObjID CreateSpecification(Vault vault, string title, int status = 0, string file = null, bool checkIn = true, string extension = "txt", int instruction = 1)
 		{
 			var properties = new PropertyValues();
 			properties.Add(-1, Property(100, MFDataType.MFDatatypeLookup, 1));
 			properties.Add(-1, Property(0, MFDataType.MFDatatypeText, title));
-			properties.Add(-1, Property(1100, MFDataType.MFDatatypeMultiSelectLookup, new[] { 1 }));
+			properties.Add(-1, Property(1100, MFDataType.MFDatatypeMultiSelectLookup, new[] { instruction }));
 			if (status != 0)
 				properties.Add(-1, Property(PdfStatus, MFDataType.MFDatatypeLookup, status));
 			SourceObjectFiles files = null;
@@ -178,7 +191,7 @@ namespace CyviRel.ComplianceKit.Tests
 				string path = Path.GetTempFileName();
 				File.WriteAllText(path, file);
 				files = new SourceObjectFiles();
-				files.AddFile("Data", "txt", path);
+				files.AddFile("Data", extension, path);
 			}
 			return vault.ObjectOperations.CreateNewObjectEx(Specification, properties, files, false, checkIn).ObjVer.ObjID;
 		}
