@@ -66,13 +66,13 @@ namespace CyviRel.VAF.Configuration
 				case "ValueListItem":
 				case "Object":
 					if (isId) return id;
-					if (TryParseTypeAndId(text, out int itemType, out int itemId))
+					if (Common.MFUtils.TryParseObjVerString(text, out ObjVer item))
 					{
 						// "(type-id)", the form that MFIdentifier(ObjID) writes: the item or object of that value list or type.
-						if (!Exists(() => vault.ValueListItemOperations.GetValueListItemByID(itemType, itemId)))
+						if (!Exists(() => vault.ValueListItemOperations.GetValueListItemByID(item.Type, item.ID)))
 							return -1;
-						objID = new ObjID(itemType, itemId);
-						return itemId;
+						objID = new ObjID(item.Type, item.ID);
+						return item.ID;
 					}
 					if (!isGuid) return -1;
 					objID = vault.ObjectOperations.GetObjIDByGUID(guidText);
@@ -111,20 +111,6 @@ namespace CyviRel.VAF.Configuration
 				case "ObjectVersion": case "ObjVer": case "ObjID": return "Object";
 				default: return name;
 			}
-		}
-
-		/// <summary>
-		/// Reads "(type-id)", e.g. "(153-1)".
-		/// </summary>
-		private static bool TryParseTypeAndId(string text, out int type, out int id)
-		{
-			type = id = -1;
-			if (text.Length < 5 || text[0] != '(' || text[text.Length - 1] != ')')
-				return false;
-			string[] parts = text.Substring(1, text.Length - 2).Split('-');
-			return parts.Length == 2
-				&& int.TryParse(parts[0], NumberStyles.None, CultureInfo.InvariantCulture, out type)
-				&& int.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out id);
 		}
 
 		private static bool Exists(Func<object> get)
