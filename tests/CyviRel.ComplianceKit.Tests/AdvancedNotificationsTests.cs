@@ -100,6 +100,15 @@ namespace CyviRel.ComplianceKit.Tests
 		}
 
 		[Fact]
+		public void DailyCheckTimeWithAOneDigitHourIsKept()
+		{
+			var config = new AdvancedNotifications.AdvancedNotificationsConfiguration { DailyCheckTime = "7:30:00" };
+
+			Assert.Equal(new TimeSpan(7, 30, 0), config.GetDailyCheckTimeSpan());
+			Assert.Equal("7:30:00", config.DailyCheckTime);
+		}
+
+		[Fact]
 		public void ProcessRuleSendsOneNotificationAtOnce()
 		{
 			var test = Start();

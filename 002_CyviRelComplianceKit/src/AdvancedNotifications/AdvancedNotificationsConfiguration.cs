@@ -77,14 +77,13 @@ namespace CyviRel.ComplianceKit.AdvancedNotifications
             get
             {
                 DateTime result;
-                // TryParseExact with "HH:mm:ss" needs two-digit hours, while DailyCheckFormat also
-                // accepts a single digit such as "7:30:00"; that value passes the editor mask but
-                // fails here and falls through to the reset below.
+                // TryParseExact with "H:mm:ss" takes one- or two-digit hours, matching
+                // DailyCheckFormat, which accepts both "7:30:00" and "07:30:00".
                 if (
                     !string.IsNullOrEmpty(DailyCheckTime) &&
                     DateTime.TryParseExact(
                         DailyCheckTime,
-                        "HH:mm:ss",
+                        "H:mm:ss",
                         CultureInfo.CurrentUICulture,
                         DateTimeStyles.None,
                         out result))
