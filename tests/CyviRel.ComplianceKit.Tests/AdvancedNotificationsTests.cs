@@ -50,6 +50,30 @@ namespace CyviRel.ComplianceKit.Tests
 		}
 
 		[Fact]
+		public void NewObjectCreatedInAStateFiresTheStateChangeRuleAndACheckedOutOneWaitsForItsCheckIn()
+		{
+			var test = Start();
+			var admin = test.Vault.AsUser(1);
+			var properties = new PropertyValues();
+			properties.Add(-1, new PropertyValue { PropertyDef = 100, TypedValue = new TypedValue(MFDataType.MFDatatypeLookup, 1) });
+			properties.Add(-1, new PropertyValue { PropertyDef = 0, TypedValue = new TypedValue(MFDataType.MFDatatypeText, "Nut") });
+			properties.Add(-1, new PropertyValue { PropertyDef = 38, TypedValue = new TypedValue(MFDataType.MFDatatypeLookup, 101) });
+			properties.Add(-1, new PropertyValue { PropertyDef = 39, TypedValue = new TypedValue(MFDataType.MFDatatypeLookup, 202) });
+
+			admin.ObjectOperations.CreateNewObjectEx(0, properties, null, false, true);
+			test.RunTasks();
+			Assert.Contains(test.Vault.SentNotifications, n => n.Subject == "Approved: Nut");
+
+			properties.SearchForProperty(0).TypedValue.SetValue(MFDataType.MFDatatypeText, "Washer");
+			var washer = admin.ObjectOperations.CreateNewObjectEx(0, properties, null, false, false);
+			test.RunTasks();
+			Assert.DoesNotContain(test.Vault.SentNotifications, n => n.Subject.Contains("Washer"));
+			admin.ObjectOperations.CheckIn(washer.ObjVer);
+			test.RunTasks();
+			Assert.Contains(test.Vault.SentNotifications, n => n.Subject == "Approved: Washer");
+		}
+
+		[Fact]
 		public void AsynchronousProcessingBuildsTheNotificationInATask()
 		{
 			var test = Start(processAsync: true);

@@ -414,7 +414,7 @@ namespace CyviRel.ComplianceKit.AdvancedNotifications
         private bool CanProcessObject(EventHandlerEnvironment env)
         {
             if (env.ObjVerEx.Version == 1 &&
-                env.EventType == MFEventHandlerType.MFEventHandlerAfterCreateNewObjectFinalize)
+                env.EventType == MFEventHandlerType.MFEventHandlerAfterCheckIn)
             {
                 if (!env.Vault.NamedValueStorageOperations
                         .GetNamedValues(MFNamedValueType.MFSystemUserNamedValue, CreatedAsCheckedOutNamespace)
@@ -429,7 +429,7 @@ namespace CyviRel.ComplianceKit.AdvancedNotifications
             }
 
             // ignore newly created checked out objects until they are checked in
-            if (env.EventType == MFEventHandlerType.MFEventHandlerAfterCheckIn && env.ObjVerEx.Info.ObjectCheckedOut)
+            if (env.EventType == MFEventHandlerType.MFEventHandlerAfterCreateNewObjectFinalize && env.ObjVerEx.Info.ObjectCheckedOut)
             {
                 env.Vault.NamedValueStorageOperations.SetNamedValues(
                     MFNamedValueType.MFSystemUserNamedValue,
