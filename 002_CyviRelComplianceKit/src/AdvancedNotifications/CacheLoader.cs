@@ -129,21 +129,24 @@ namespace CyviRel.ComplianceKit.AdvancedNotifications
         {
             lock (lockObj)
             {
+                TCache cache = null;
+                bool replayed = false;
                 try
                 {
                     // If the load failed or was cancelled, Result throws here. The finally block
                     // still clears loadingTask and patchQueue, so a later SetRefreshing is not
                     // blocked forever.
-                    var cache = task.Result;
+                    cache = task.Result;
                     while (patchQueue.Count > 0) cache.Update(patchQueue.Dequeue());
+                    replayed = true;
                     return cache;
                 }
                 finally
                 {
-                    // On success this becomes the completed continuation whose result is the
-                    // patched cache. On failure the active task ends faulted, and later waiters
-                    // see the exception.
-                    activeTask = loadingTask;
+                    // On success this becomes an already completed task whose result is the
+                    // patched cache. On a failed first load the active task ends faulted, and later
+                    // waiters see the exception. A failed refresh keeps the old cache.
+                    if (replayed) activeTask = Task.FromResult(cache);
                     loadingTask = null;
                     patchQueue = null;
                 }
