@@ -133,6 +133,22 @@ namespace CyviRel.ComplianceKit.Tests
 		}
 
 		[Fact]
+		public void DailyRunInTheHourSkippedBySpringForwardIsScheduled()
+		{
+			// Standard time UTC+1; summer time from the last Sunday of March, 02:00, to the last Sunday of October, 03:00.
+			var rule = TimeZoneInfo.AdjustmentRule.CreateAdjustmentRule(DateTime.MinValue.Date, DateTime.MaxValue.Date, TimeSpan.FromHours(1),
+				TimeZoneInfo.TransitionTime.CreateFloatingDateRule(new DateTime(1, 1, 1, 2, 0, 0), 3, 5, DayOfWeek.Sunday),
+				TimeZoneInfo.TransitionTime.CreateFloatingDateRule(new DateTime(1, 1, 1, 3, 0, 0), 10, 5, DayOfWeek.Sunday));
+			var zone = TimeZoneInfo.CreateCustomTimeZone("Test", TimeSpan.FromHours(1), "Test", "Test", "Test summer", new[] { rule });
+			var scheduler = new AdvancedNotifications.DailyNotificationScheduler(new TimeSpan(2, 30, 0), zone);
+
+			var next = scheduler.CalculateNextScheduledRunTimeUtc(new DateTime(2026, 3, 28, 1, 30, 0, DateTimeKind.Utc), new DateTime(2026, 3, 28, 12, 0, 0, DateTimeKind.Utc));
+
+			Assert.Equal(new DateTime(2026, 3, 29, 1, 30, 0, DateTimeKind.Utc), next);
+			Assert.True(scheduler.CanRunScheduledDailySendNow(new DateTime(2026, 3, 28, 1, 30, 0, DateTimeKind.Utc), next, next.AddMinutes(1)));
+		}
+
+		[Fact]
 		public void ProcessRuleSendsOneNotificationAtOnce()
 		{
 			var test = Start();

@@ -79,8 +79,12 @@ namespace CyviRel.ComplianceKit.AdvancedNotifications
         {
             var localRunTime = CalculateNextScheduledRunTimeLocal(lastRunUtc, utcNow);
             // The day steps are done on local wall-clock time, so the run keeps its local time of
-            // day across daylight-saving changes. An invalid or ambiguous local time is resolved
-            // by ConvertTimeToUtc.
+            // day across daylight-saving changes. An ambiguous local time is resolved by
+            // ConvertTimeToUtc; an invalid local time is converted with the standard offset.
+            if (TimeZone.IsInvalidTime(localRunTime))
+            {
+                return DateTime.SpecifyKind(localRunTime - TimeZone.GetUtcOffset(localRunTime), DateTimeKind.Utc);
+            }
             return LocalTimeToUtc(localRunTime);
         }
 
@@ -111,6 +115,11 @@ namespace CyviRel.ComplianceKit.AdvancedNotifications
             // Compares exact time of day, including seconds and ticks. A run time off by even one
             // second is invalid.
             var timeOfDay = runTimeLocal - runTimeLocal.Date;
+            // A check time in the hour skipped by a daylight-saving change is valid at the time
+            // that CalculateNextScheduledRunTimeUtc resolves it to.
+            var checkTimeLocal = runTimeLocal.Date.Add(CheckTime);
+            if (TimeZone.IsInvalidTime(checkTimeLocal))
+                return runTimeUtc == checkTimeLocal - TimeZone.GetUtcOffset(checkTimeLocal);
             return CheckTime == timeOfDay;
         }
     }
