@@ -182,6 +182,8 @@ namespace CyviRel.ComplianceKit.AdvancedNotifications.Models
 				var item = new PersonExItem(personEx, this.userAccountProperty, this.emailAddressProperty);
 
 				this.UpdateDictionary(this.personCache, personEx.ID, item);
+				if (this.personObjectToUserAccountCache.TryRemove(personEx.ID, out var oldUserId))
+					((ICollection<KeyValuePair<int, int>>)this.userAccountToPersonObjectCache).Remove(new KeyValuePair<int, int>(oldUserId, personEx.ID));
 				if (personEx.HasValue(this.userAccountProperty))
 				{
 					var userId = personEx.GetLookupID(this.userAccountProperty);
