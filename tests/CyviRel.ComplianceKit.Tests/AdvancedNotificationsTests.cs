@@ -74,6 +74,36 @@ namespace CyviRel.ComplianceKit.Tests
 		}
 
 		[Fact]
+		public void RuleWithAnEmptyIndividualRecipientIsSavedInTheAdminConsole()
+		{
+			var test = Start();
+			var admin = test.Vault.AsUser(1);
+
+			Admin(admin, "ANRules", "command", "__AddNewRule");
+			var domain = JObject.Parse(Admin(admin, "ANRules", "domain"));
+			var newNode = domain.SelectTokens("$..ID").Select(t => (string)t).Single(id => id.Contains(".New"));
+			Admin(admin, newNode.Substring(newNode.IndexOf("ANRules", StringComparison.Ordinal)), "save", JsonConvert.SerializeObject(new
+			{
+				Name = "Orders changed",
+				Enabled = true,
+				Subject = "Order changed: %PROPERTY_0%",
+				Body = "Changed.",
+				Recipients = new { Externals = "orders@example.com", IndividualUsers = new string[] { null } },
+				FilterConditions = JArray.Parse(ClassFilter(2)),
+			}));
+			var edited = JObject.Parse(Admin(admin, "ANRules.Rule1", "configuration"));
+			edited["Recipients"]["IndividualUsers"] = new JArray("(104-1)");
+			Admin(admin, "ANRules.Rule1", "save", edited.ToString());
+			edited["Recipients"]["IndividualUsers"] = new JArray(JValue.CreateNull());
+			Admin(admin, "ANRules.Rule1", "save", edited.ToString());
+
+			var rules = Search(test.Vault, 101);
+			Assert.Equal("Orders changed", rules[3].VersionData.Title);
+			Assert.Equal(0, rules[3].Properties.SearchForProperty(1113).TypedValue.GetValueAsLookups().Count);
+			Assert.Equal(0, rules[0].Properties.SearchForProperty(1113).TypedValue.GetValueAsLookups().Count);
+		}
+
+		[Fact]
 		public void AsynchronousProcessingBuildsTheNotificationInATask()
 		{
 			var test = Start(processAsync: true);

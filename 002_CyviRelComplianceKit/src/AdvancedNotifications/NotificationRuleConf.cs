@@ -213,6 +213,8 @@ namespace CyviRel.ComplianceKit.AdvancedNotifications
 
             foreach(var id in identifiers)
             {
+                if (id == null)
+                    continue;
                 Lookup lkp = new Lookup();
                 // The object type comes from ObjID.Type and the item comes from ID, so each
                 // identifier must already be resolved.
@@ -286,7 +288,7 @@ namespace CyviRel.ComplianceKit.AdvancedNotifications
 				// The lengths already match here, so both lists are null or have the same count.
 				for (int i = 0; i < (IndividualUsers?.Count ?? 0); i++)
 				{
-					if (this.IndividualUsers[i].ID != other.IndividualUsers[i].ID)
+					if (this.IndividualUsers[i]?.ID != other.IndividualUsers[i]?.ID)
 						return false;
 				}
 			}
@@ -299,7 +301,7 @@ namespace CyviRel.ComplianceKit.AdvancedNotifications
 			{
 				for (int i = 0; i < (NoticationGroups?.Count ?? 0); i++)
 				{
-					if (this.NoticationGroups[i].ID != other.NoticationGroups[i].ID)
+					if (this.NoticationGroups[i]?.ID != other.NoticationGroups[i]?.ID)
 						return false;
 				}
 			}
