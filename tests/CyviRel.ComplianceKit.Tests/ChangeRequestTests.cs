@@ -79,6 +79,20 @@ namespace CyviRel.ComplianceKit.Tests
 		}
 
 		[Fact]
+		public void AChangeRequestWhoseStatusIsRemovedIsStillSaved()
+		{
+			var test = Start();
+			var author = test.Vault.AsUser(1);
+			var changeRequest = CreateChangeRequest(author);
+
+			var checkedOut = author.ObjectOperations.CheckOut(changeRequest.ObjVer.ObjID);
+			author.ObjectPropertyOperations.RemoveProperty(checkedOut.ObjVer, ChangeRequestStatus);
+			author.ObjectOperations.CheckIn(checkedOut.ObjVer);
+
+			Assert.Equal(-1, Lookup(Latest(author, changeRequest.ObjVer.ObjID), ChangeRequestStatus));
+		}
+
+		[Fact]
 		public void OnlyTheVaultOwnerDeletesAChangeRequestBeforeItEnds()
 		{
 			var test = Start();

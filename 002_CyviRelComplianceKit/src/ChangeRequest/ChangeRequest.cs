@@ -346,7 +346,7 @@ namespace CyviRel.ComplianceKit.ChangeRequest
         {
             // Skip(1) leaves out the first history entry. The result is null when no other version
             // carries the matching status. The GUID is compared as an exact string.
-            return this.ObjVerEx.History.Skip(1).FirstOrDefault(version => version.GetProperty(new MFIdentifier("M-Files.ChangeRequest.ChangeRequestStatuses")).TypedValue.GetValueAsLookup().ItemGUID == "{43CA9A34-72FC-4894-A7DD-B2BC7092398B}");
+            return this.ObjVerEx.History.Skip(1).FirstOrDefault(version => version.GetProperty(new MFIdentifier("M-Files.ChangeRequest.ChangeRequestStatuses"))?.TypedValue.GetValueAsLookup().ItemGUID == "{43CA9A34-72FC-4894-A7DD-B2BC7092398B}");
         }
 
         /// <summary>

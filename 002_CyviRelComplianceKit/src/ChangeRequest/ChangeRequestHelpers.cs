@@ -60,7 +60,7 @@ namespace CyviRel.ComplianceKit.ChangeRequest
                     return GetStatusFromTypedValue(setPropertyValue);
 
                 //If no Status is set by any state, read the status from the creation property value
-                if (!changeRequestObjVerEx.GetProperty(statusPropertyDefId).TypedValue.IsNULL())
+                if (changeRequestObjVerEx.GetProperty(statusPropertyDefId)?.TypedValue.IsNULL() == false)
                     return GetStatusFromTypedValue(changeRequestObjVerEx.GetProperty(statusPropertyDefId).TypedValue);
 
                 return ChangeRequestStatus.Unknown;
@@ -84,12 +84,17 @@ namespace CyviRel.ComplianceKit.ChangeRequest
                     // A status already stored on the previous version with the same lookup item is
                     // not treated as set by this transition; the current stored value is returned
                     // instead.
-                    if (oldPropertyValue.TypedValue.IsNULL() || setPropertyValue.GetValueAsLookup().Item != oldPropertyValue.TypedValue.GetValueAsLookup().Item)
+                    if (oldPropertyValue == null || oldPropertyValue.TypedValue.IsNULL() || setPropertyValue.GetValueAsLookup().Item != oldPropertyValue.TypedValue.GetValueAsLookup().Item)
                         return GetStatusFromTypedValue(setPropertyValue);
                 }
             }
 
-            return GetStatusFromTypedValue(changeRequestObjVerEx.GetProperty(statusPropertyDefId).TypedValue);
+            var statusProperty = changeRequestObjVerEx.GetProperty(statusPropertyDefId);
+
+            if (statusProperty == null)
+                return ChangeRequestStatus.Unknown;
+
+            return GetStatusFromTypedValue(statusProperty.TypedValue);
         }
 
         public static bool HasChangeRequestStatusChanged(ChangeRequest changeRequest)

@@ -81,7 +81,7 @@ namespace CyviRel.ComplianceKit.ChangeRequest
 			// Runs only for saves of an existing request whose status is not InProgress.
 			if (this.Status != ChangeRequestStatus.InProgress && this.ObjVerEx.PreviousVersion != null)
 			{
-				var previousStatus = this.ObjVerEx.PreviousVersion.GetProperty((MFIdentifier)"M-Files.ChangeRequest.ChangeRequestStatuses").TypedValue.GetValueAsLookup();
+				var previousStatus = this.ObjVerEx.PreviousVersion.GetProperty((MFIdentifier)"M-Files.ChangeRequest.ChangeRequestStatuses")?.TypedValue.GetValueAsLookup();
 
 				//If the target working copy has been changed after approval, then throw an exception.
 				//here we hard code "New" status Mfid and since it cannot be moved back to New status
