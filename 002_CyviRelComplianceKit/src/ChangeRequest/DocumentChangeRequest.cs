@@ -269,6 +269,11 @@ namespace CyviRel.ComplianceKit.ChangeRequest
 					throw new Exception(TextResources.CannotDiscardTarget);
 				}
 
+				if (objVerEx == null)
+				{
+					continue;
+				}
+
 				var workingCopy = this.GetRefreshedObjectAsWorkingCopy(objVerEx);
 				// The working copy is checked out only for the cancel and removal, then released
 				// with EndRequireCheckedOut.
