@@ -103,9 +103,9 @@ namespace CyviRel.ComplianceKit.ChangeRequest
 				foreach (var awc in AffectedWorkingCopies)
 				{
 					var wc = GetRefreshedObjectAsWorkingCopy(awc);
-					if (wc.Status != VersionControlStatus.Released)
+					if (wc.Status != VersionControlStatus.Released && awc.ID != wcObjID.ID)
 					{
-						return awc.ID != wcObjID.ID;
+						return false;
 					}
 				}
 			}
