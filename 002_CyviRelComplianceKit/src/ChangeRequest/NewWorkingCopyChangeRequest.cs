@@ -79,15 +79,14 @@ namespace CyviRel.ComplianceKit.ChangeRequest
 				if (AffectedWorkingCopies.Count == 0)
 					return false;
 
-				// Returns at the first unreleased working copy: completion is allowed only when
-				// that copy is the one being released now, e.g. copies A released, B unreleased
-				// and wcObjID = B gives false.
+				// Completion is allowed only when every unreleased working copy is the one being
+				// released now, e.g. copies A released, B unreleased and wcObjID = B completes.
 				foreach (var awc in AffectedWorkingCopies)
 				{
 					var wc = GetRefreshedObjectAsWorkingCopy(awc);
-					if (wc.Status != VersionControlStatus.Released)
+					if (wc.Status != VersionControlStatus.Released && awc.ID != wcObjID.ID)
 					{
-						return awc.ID != wcObjID.ID;
+						return false;
 					}
 				}
 			}
