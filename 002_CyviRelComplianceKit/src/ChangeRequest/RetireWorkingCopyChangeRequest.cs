@@ -109,8 +109,8 @@ namespace CyviRel.ComplianceKit.ChangeRequest
 		}
 
 		/// <summary>
-		/// With auto-complete on, returns true while any affected released version is not yet
-		/// retired, and false if nothing was ever retired.
+		/// With auto-complete on, returns false while any affected released version is not yet
+		/// retired, and also if nothing was ever retired.
 		/// </summary>
 		public override bool AutoComplete(ObjID wcObjID, int currentUserID)
 		{
@@ -122,7 +122,7 @@ namespace CyviRel.ComplianceKit.ChangeRequest
 				foreach (ObjVerEx releasedObjVer in this.AffectedReleasedVersions)
 				{
 					if(GetRefreshedObjectAsReleasedVersion(releasedObjVer).Status != VersionControlStatus.Retired)
-						return true;
+						return false;
 				}
 			}
 			return base.AutoComplete(wcObjID, currentUserID);
