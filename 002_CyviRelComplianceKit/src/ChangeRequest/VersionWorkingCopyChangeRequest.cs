@@ -62,10 +62,10 @@ namespace CyviRel.ComplianceKit.ChangeRequest
 
                 foreach (var affectedWc in AffectedWorkingCopies)
                 {
-                    //the first affected working copy that is not released decides the result
-                    if (GetRefreshedObjectAsWorkingCopy(affectedWc).Status != VersionControlStatus.Released)
+                    //any other affected working copy that is not released blocks completion
+                    if (affectedWc.ID != wcObjID.ID && GetRefreshedObjectAsWorkingCopy(affectedWc).Status != VersionControlStatus.Released)
                     {
-                        return affectedWc.ID != wcObjID.ID;
+                        return false;
                     }
                 }
             }
