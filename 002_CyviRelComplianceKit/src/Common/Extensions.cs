@@ -86,6 +86,9 @@ namespace CyviRel.ComplianceKit.Common
                     if (condition.ConditionType != MFConditionType.MFConditionTypeEqual)
                         continue;
 
+                    if (condition.Expression.Type != MFExpressionType.MFExpressionTypePropertyValue)
+                        continue;
+
                     if (!condition.TypedValue.IsNULL())
                         continue;
 
@@ -112,7 +115,7 @@ namespace CyviRel.ComplianceKit.Common
         public static bool TestMatchBySearch(this SearchConditions conditions, ObjVerEx objVerEx, Vault vault = null)
         {
             conditions = conditions.Clone();
-            conditions.AddStatusCondition(MFStatusType.MFStatusTypeObjectTypeID, MFConditionType.MFConditionTypeEqual, MFDataType.MFDatatypeLookup, objVerEx.ToLookup());
+            conditions.AddStatusCondition(MFStatusType.MFStatusTypeObjectID, MFConditionType.MFConditionTypeEqual, MFDataType.MFDatatypeLookup, objVerEx.ToLookup());
             vault = vault ?? objVerEx.Vault;
             return vault.ObjectSearchOperations.GetObjectCountInSearch(conditions) > 0;
         }
