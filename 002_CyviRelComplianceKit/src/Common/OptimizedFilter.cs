@@ -148,8 +148,11 @@ namespace CyviRel.ComplianceKit.Common
                         {
                             if (this.OneOfs == null)
                                 this.OneOfs = new Dictionary<int, HashSet<int>>();
-                            this.OneOfs.Add(propId, lookups);
-                            continue;
+                            if (this.OneOfs.ContainsKey(propId) == false)
+                            {
+                                this.OneOfs.Add(propId, lookups);
+                                continue;
+                            }
                         }
                     }
                 }
