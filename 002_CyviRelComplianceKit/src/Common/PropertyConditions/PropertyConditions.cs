@@ -394,7 +394,9 @@ namespace CyviRel.ComplianceKit.Common.PropertyConditions
                         dataType = vault.PropertyDefOperations.GetPropertyDef(propertyCondition.Property.ID).DataType;
                     }
 
-                    if (dataType == MFDataType.MFDatatypeMultiSelectLookup || dataType == MFDataType.MFDatatypeLookup)
+                    if ((dataType == MFDataType.MFDatatypeMultiSelectLookup || dataType == MFDataType.MFDatatypeLookup)
+                        && propertyCondition.Type != ConditionType.IsMissing
+                        && propertyCondition.Type != ConditionType.IsNotMissing)
                     {
                         AssertAtLeastOneValue(propertyCondition);
                         // A single lookup value is stored as a Lookup, and several values as a
