@@ -34,7 +34,7 @@ namespace CyviRel.ComplianceKit
 		/// Install vault icon mechanism?
 		/// </summary>
 		[DataMember(Order = 1), DefaultValue(true)]
-		public bool InstallVaultIcon { get; set; }
+		public bool InstallVaultIcon { get; set; } = true;
 
 		/// <summary>
 		/// Kept only so that old stored JSON still deserializes; Load clears it.
