@@ -172,6 +172,10 @@ namespace CyviRel.ComplianceKit.ControlledPrinting
                         {
                             dispNameInvalid = rule.RuleDisplayName.Validate(validationResult, Configuration, TextResources.CustomFailureTypeConfiguration, $"{dispNamePrefix}.{dispNamePostfix}");
                         }
+                        else
+                        {
+                            validationResult.MissingValue(Configuration, $"{dispNamePrefix}.{dispNamePostfix}");
+                        }
                         if (!dispNameInvalid)
                         {
                             invalid = true;
