@@ -138,7 +138,7 @@ namespace CyviRel.ComplianceKit.ControlledPrinting
             // Only a custom class needs its name property filled explicitly; the name is written
             // only when that property holds text, since other data types can't take the title
             // string.
-            if (confRule.TrackingItemClass != null && !confRule.TrackingItemClass.IsEmpty)
+            if (!confRule.TrackingItemClass.IsNullOrUnresolved())
             {
                 var objClass = vaultReference.ClassOperations.GetObjectClass((int)confRule.TrackingItemClass);
                 var namePdType = vaultReference.PropertyDefOperations.GetPropertyDef(objClass.NamePropertyDef).DataType;
