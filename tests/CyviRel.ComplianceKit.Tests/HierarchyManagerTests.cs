@@ -110,6 +110,9 @@ namespace CyviRel.ComplianceKit.Tests
 			Approve(test.Vault.AsUser(1));
 			test.RunTasks();
 
+			Assert.ThrowsAny<UnauthorizedAccessException>(() => test.Vault.AsUser(2).ExtensionMethodOperations.ExecuteVaultExtensionMethod("HierarchyManager.ClearFailedTransitions", "[]"));
+			Assert.Contains("Child B", test.Execute("HierarchyManager.GetFailedTransitions"));
+
 			test.Execute("HierarchyManager.ClearFailedTransitions");
 
 			Assert.Equal("[]", test.Execute("HierarchyManager.GetFailedTransitions"));

@@ -496,6 +496,10 @@ namespace CyviRel.ComplianceKit.HierarchyManager
 
             if (sourceObjIdStr == null)
             {
+                if (env.CurrentUserSessionInfo == null || !env.CurrentUserSessionInfo.CheckVaultAccess(MFVaultAccess.MFVaultAccessChangeFullControlRole))
+                {
+                    throw new UnauthorizedAccessException();
+                }
                 RuleExecutor.ClearAllFailedTransitionsFromNvs();
             }
             else
