@@ -542,6 +542,7 @@ namespace CyviRel.ComplianceKit.HierarchyManager
                     src.Source = failedInfo;
                     List<HierarchyRuleErrorInfo> candidates = new List<HierarchyRuleErrorInfo>();
                     candidates.Add(src.Source); // initialize candidate
+                    var visitedSources = new HashSet<string> { src.Source.TriggeringObject };
                     while (true) // parse up
                     {
                         // The climb stops when the triggering object no longer exists in the
@@ -553,7 +554,7 @@ namespace CyviRel.ComplianceKit.HierarchyManager
                         }
 
                         // how many children do we have?                    
-                        if (IsInFailedCollection(testObj, failedTransitions, out candidates))
+                        if (IsInFailedCollection(testObj, failedTransitions, out candidates) && visitedSources.Add(candidates.First().TriggeringObject))
                         {
                             src.Children.Add(src.Source); // add result to the mix
                             src.Source = candidates.First(); // promote candidate
