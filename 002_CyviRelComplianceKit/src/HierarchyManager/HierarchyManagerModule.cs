@@ -303,8 +303,8 @@ namespace CyviRel.ComplianceKit.HierarchyManager
             var relatedObjVers = new Dictionary<string, TransitionRule>();
             var transitionRuleTargets = new Dictionary<int, List<string>>();
             var preventLoopingList = env.TransactionCache.Contains(TransactionCacheKeyPreventLoop)
-                ? (Dictionary<int, Tuple<int, StateTransition>>)env.TransactionCache[TransactionCacheKeyPreventLoop]
-                : new Dictionary<int, Tuple<int, StateTransition>>();
+                ? (Dictionary<int, Tuple<int, StateTransition, string>>)env.TransactionCache[TransactionCacheKeyPreventLoop]
+                : new Dictionary<int, Tuple<int, StateTransition, string>>();
             // Find the current state of the source object among all Hierarchy Rules
             foreach (var hr in Config.HierarchyRules)
             {

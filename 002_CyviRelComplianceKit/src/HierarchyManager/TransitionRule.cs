@@ -124,7 +124,7 @@ namespace CyviRel.ComplianceKit.HierarchyManager
 		/// targetObjStrList. With throwOnError false, problems are stored as failure records and
 		/// the method returns false; with it true, they are thrown instead.
 		/// </summary>
-		internal bool CheckTransitionRule(Vault vault, ObjVerEx sourceObj, int userId, int triggeringTransitionId, HierarchyRule hierarchyRule, Dictionary<string, TransitionRule> objTransitionRules, RuleExecutionManager ruleExecutor, out List<string> targetObjStrList, bool throwOnError = false, Dictionary<int, Tuple<int, StateTransition>> transitionsWithinTransaction = null)
+		internal bool CheckTransitionRule(Vault vault, ObjVerEx sourceObj, int userId, int triggeringTransitionId, HierarchyRule hierarchyRule, Dictionary<string, TransitionRule> objTransitionRules, RuleExecutionManager ruleExecutor, out List<string> targetObjStrList, bool throwOnError = false, Dictionary<int, Tuple<int, StateTransition, string>> transitionsWithinTransaction = null)
 		{
             if (vault == null)
             {
@@ -306,17 +306,18 @@ namespace CyviRel.ComplianceKit.HierarchyManager
                     }
 
                     // Catches the case where this rule has already applied the same transition to
-                    // the same object within this transaction. When throwOnError is false, the
-                    // repeat passes silently.
+                    // the same object within this transaction, for another version of the source
+                    // (both before-check-in events of one check-in pass here with the same source
+                    // version). When throwOnError is false, the repeat passes silently.
                     if (transitionsWithinTransaction != null)
                     {
-                        if (transitionsWithinTransaction.ContainsKey(targetObjInfo.ID) && transitionsWithinTransaction[targetObjInfo.ID].Item1 == TransitionRuleId && transitionsWithinTransaction[targetObjInfo.ID].Item2 == targetStateTransition)
+                        if (transitionsWithinTransaction.ContainsKey(targetObjInfo.ID) && transitionsWithinTransaction[targetObjInfo.ID].Item1 == TransitionRuleId && transitionsWithinTransaction[targetObjInfo.ID].Item2 != null && transitionsWithinTransaction[targetObjInfo.ID].Item2.ID == targetStateTransition.ID && transitionsWithinTransaction[targetObjInfo.ID].Item3 != MFUtils.ObjVerString(sourceObj.ObjVer))
                         {
                             if (throwOnError)
                                 throw new Exception(string.Format(Resources.TextResources.HierarchyManager_Error_TransitionLoopDetected, TransitionRuleName, targetObjInfo.Info.Title));
                         }
                         else
-                            transitionsWithinTransaction[targetObjInfo.ID] = new Tuple<int, StateTransition>(TransitionRuleId, targetStateTransition);
+                            transitionsWithinTransaction[targetObjInfo.ID] = new Tuple<int, StateTransition, string>(TransitionRuleId, targetStateTransition, MFUtils.ObjVerString(sourceObj.ObjVer));
                     }
 
 					// Another rule has already claimed this object. A conflict exists only if that
