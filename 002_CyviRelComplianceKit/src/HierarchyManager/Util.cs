@@ -179,8 +179,8 @@ namespace CyviRel.ComplianceKit.HierarchyManager
 		}
 
 		/// <summary>
-		/// Returns null when the id string cannot be parsed or the object cannot be loaded. The
-		/// result of IsCyviRelNotFoundError is not used, so any other error also returns null.
+		/// Returns null when the id string cannot be parsed or the object is not found. Any other
+		/// error is rethrown.
 		/// </summary>
 		internal static ObjVerEx GetExistingObject(Vault vault, string objectIdString)
 		{
@@ -201,9 +201,10 @@ namespace CyviRel.ComplianceKit.HierarchyManager
 			}
 			catch (Exception e)
 			{
-				MFUtils.IsCyviRelNotFoundError(e);
+				if (MFUtils.IsCyviRelNotFoundError(e))
+					return null;
 
-				return null;
+				throw;
 			}
 		}
     }
