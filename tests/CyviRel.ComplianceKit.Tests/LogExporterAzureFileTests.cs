@@ -25,13 +25,7 @@ namespace CyviRel.ComplianceKit.Tests
 		[Fact]
 		public void EventsAreWrittenToTheShareAndReadBackWithFilters()
 		{
-			var config = new AzureFileServicePluginConfiguration
-			{
-				ConnectionString = $"DefaultEndpointsProtocol=http;AccountName=devstoreaccount1;AccountKey={LogExporterAzureBlobTests.DevAccountKey};FileEndpoint={service.Endpoint};",
-				ShareName = "auditlog",
-				LogDirectory = "exports",
-				MaxPerFolder = 1000
-			};
+			var config = Config();
 			var test = LogExporterTests.Start(new { Enabled = true, ProviderType = "AzureFileService", AzureFileExport = config });
 			var ids = LogExporterTests.CreateRecords(test.Vault, "First", "Second");
 			LogExporterTests.Edit(test.Vault, ids[1]);
@@ -54,6 +48,28 @@ namespace CyviRel.ComplianceKit.Tests
 			var access = new ExportedLogAccess(new AzureFileAccess(config, LogExporterTests.VaultGuid));
 			Assert.Equal(Tuple.Create((long)events.First().Element("id"), (long)events.Last().Element("id")), access.GetIdRange());
 			LogExporterTests.AssertFilters(access, events, ids[1]);
+		}
+
+		[Fact]
+		public void EventsOfSeveralUsersAreReadBack()
+		{
+			var config = Config();
+			var test = LogExporterTests.Start(new { Enabled = true, ProviderType = "AzureFileService", AzureFileExport = config });
+			var events = LogExporterTests.CreateRecordsOfThreeUsers(test);
+			test.RunTasks(LogExporterModule.QueueId);
+
+			LogExporterTests.AssertUserFilter(new ExportedLogAccess(new AzureFileAccess(config, LogExporterTests.VaultGuid)), events);
+		}
+
+		private AzureFileServicePluginConfiguration Config()
+		{
+			return new AzureFileServicePluginConfiguration
+			{
+				ConnectionString = $"DefaultEndpointsProtocol=http;AccountName=devstoreaccount1;AccountKey={LogExporterAzureBlobTests.DevAccountKey};FileEndpoint={service.Endpoint};",
+				ShareName = "auditlog",
+				LogDirectory = "exports",
+				MaxPerFolder = 1000
+			};
 		}
 	}
 }

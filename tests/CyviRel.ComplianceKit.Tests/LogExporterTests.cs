@@ -164,6 +164,17 @@ namespace CyviRel.ComplianceKit.Tests
 		}
 
 		/// <summary>
+		/// Creates a record as each of admin, auditor and clerk; returns the vault's events.
+		/// </summary>
+		internal static List<XElement> CreateRecordsOfThreeUsers(TestApplication test)
+		{
+			CreateRecords(test.Vault, "First");
+			CreateRecords(test.Vault, 2, "Second");
+			CreateRecords(test.Vault, 3, "Third");
+			return XElement.Parse(test.Vault.EventLogOperations.ExportAll()).Elements("event").ToList();
+		}
+
+		/// <summary>
 		/// Checks the object out and in again as the administrator.
 		/// </summary>
 		internal static void Edit(Vault vault, int id)
@@ -183,6 +194,15 @@ namespace CyviRel.ComplianceKit.Tests
 				Read(access, new EventFilters { Types = new List<EventType> { EventType.Checkout, EventType.Checkin } }));
 			Assert.Equal(Ids(events.Where(e => (int?)e.Element("data")?.Element("objectversion")?.Element("objver")?.Element("objid") == objectId)),
 				Read(access, new EventFilters { Objects = new List<ObjFilter> { new ObjFilter(0, objectId) } }));
+		}
+
+		/// <summary>
+		/// Reads the exported events back with a filter on two users, one given by name and one by ID.
+		/// </summary>
+		internal static void AssertUserFilter(ExportedLogAccess access, List<XElement> events)
+		{
+			Assert.Equal(Ids(events.Where(e => (string)e.Element("causedbyuser") == "auditor" || (string)e.Element("causedbyuser") == "clerk")),
+				Read(access, new EventFilters { UserNames = { "auditor", "Clerk (ID 3)" } }));
 		}
 
 		private static List<long> Read(ExportedLogAccess access, EventFilters filters)

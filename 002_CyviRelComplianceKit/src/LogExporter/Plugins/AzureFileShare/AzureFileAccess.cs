@@ -173,7 +173,9 @@ namespace CyviRel.ComplianceKit.LogExporter.Plugins.AzureFileShare
 			var filesToRead = Files
 				.Where(file => (ascending ? file.Key >= idFrom : idFrom == 0 || file.Key <= idFrom)
 				               && System.Text.RegularExpressions.Regex.Match(file.Value.Name, searchString).Success
-				               && LogExporterUtil.IsMatch(file.Value.Name, categories, types, objects))
+				               && LogExporterUtil.IsMatch(file.Value.Name, categories, types, objects)
+				               && (userNames == null || userNames.Count < 2
+				                   || userNames.Any(name => System.Text.RegularExpressions.Regex.Match(file.Value.Name, SearchPatternUser(new List<string> { name })).Success)))
 				.OrderBy(item => ascending ? item.Key : -item.Key )
 				.Take(eventCount);
 
