@@ -51,7 +51,7 @@ namespace CyviRel.ComplianceKit.Tests
 		}
 
 		[Fact]
-		public void EventsOfSeveralUsersAreReadBack()
+		public void EventsOfSeveralUsersAndTheExportedNamesAreReadBack()
 		{
 			var config = Config();
 			var test = LogExporterTests.Start(new { Enabled = true, ProviderType = "AzureFileService", AzureFileExport = config });
@@ -59,6 +59,10 @@ namespace CyviRel.ComplianceKit.Tests
 			test.RunTasks(LogExporterModule.QueueId);
 
 			LogExporterTests.AssertUserFilter(new ExportedLogAccess(new AzureFileAccess(config, LogExporterTests.VaultGuid)), events);
+			var plugin = (AzureFileServicePlugin)config.CreatePlugin(test.Vault);
+			plugin.LoggingStart();
+			Assert.Equal(events.Count, plugin.GetExportedNames((long)events.First().Element("id"), (long)events.Last().Element("id")).Count());
+			Assert.Equal(events.Count, plugin.GetExportedNames(DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(1)).Count());
 		}
 
 		private AzureFileServicePluginConfiguration Config()

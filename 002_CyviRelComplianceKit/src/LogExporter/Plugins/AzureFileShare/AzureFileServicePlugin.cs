@@ -468,13 +468,13 @@ namespace CyviRel.ComplianceKit.LogExporter.Plugins.AzureFileShare
 		}
 
 		/// <summary>
-		/// Lists only the top level of the vault directory, so files in the date subfolders are not
+		/// Lists the vault directory and all of its subfolders, so files in the date subfolders are
 		/// returned. Each file costs one extra request to fetch its metadata. A file without
 		/// EventID metadata throws.
 		/// </summary>
 		public IEnumerable<string> GetExportedNames(long lowerId, long upperId)
 		{
-			var result = VaultSpecificDirectory.ListFilesAndDirectories();
+			var result = ListAllFiles(VaultSpecificDirectory);
 
 			foreach (var item in result)
 			{
@@ -491,7 +491,7 @@ namespace CyviRel.ComplianceKit.LogExporter.Plugins.AzureFileShare
 
 		public IEnumerable<string> GetExportedNames(DateTime fromDate, DateTime toDate)
 		{
-			var result = VaultSpecificDirectory.ListFilesAndDirectories();
+			var result = ListAllFiles(VaultSpecificDirectory);
 
 			foreach (var item in result)
 			{
@@ -528,6 +528,25 @@ namespace CyviRel.ComplianceKit.LogExporter.Plugins.AzureFileShare
 			}
 
 			return dir;
+		}
+
+		/// <summary>
+		/// Returns the items of the given directory and of all its sub directories, without the directories themselves.
+		/// </summary>
+		private IEnumerable<IListFileItem> ListAllFiles(CloudFileDirectory dir)
+		{
+			foreach (var item in dir.ListFilesAndDirectories())
+			{
+				if (item is CloudFileDirectory subDir)
+				{
+					foreach (var subItem in ListAllFiles(subDir))
+						yield return subItem;
+				}
+				else
+				{
+					yield return item;
+				}
+			}
 		}
 
 		public IExportedLogAccess CreateLogAccess()
