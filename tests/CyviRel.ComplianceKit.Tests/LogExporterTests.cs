@@ -68,6 +68,17 @@ namespace CyviRel.ComplianceKit.Tests
 		}
 
 		[Fact]
+		public void ExportedFilesAreReadBackForSeveralUsers()
+		{
+			var test = Start(LocalProvider(logPath));
+			var events = CreateRecordsOfThreeUsers(test);
+			test.RunTasks(LogExporterModule.QueueId);
+
+			var plugin = (LocalFileExportPlugin)new LocalFileExportConfig { LogPath = logPath }.CreatePlugin(test.Vault);
+			AssertUserFilter(new ExportedLogAccess(plugin.CreateLogAccess()), events);
+		}
+
+		[Fact]
 		public void AFailedExportKeepsThePositionAndMailsTheGroupOnce()
 		{
 			File.WriteAllText(logPath, "a file, not a folder");

@@ -165,7 +165,8 @@ namespace CyviRel.ComplianceKit.LogExporter
             var browser = new DirectoryBrowser(FileConfig.LogPathForVault, timeStart, timeEnd, FileConfig.MaxPerFolder, ascending, idFrom);
             // The search pattern can narrow the files only for single-value filters. IsMatch then
             // applies the full category, type and object lists.
-            foreach (var file in browser.EnumerateFiles(searchPattern).Where(f => Plugins.Common.LogExporterUtil.IsMatch(f, categories, types, objects)))
+            foreach (var file in browser.EnumerateFiles(searchPattern).Where(f => Plugins.Common.LogExporterUtil.IsMatch(f, categories, types, objects)
+                && (userNames == null || userNames.Count < 2 || userNames.Any(name => Regex.IsMatch(Path.GetFileName(f), Regex.Escape(SearchPatternUser(new List<string> { name })).Replace(@"\*", ".*"), RegexOptions.IgnoreCase)))))
             {
                 string xmlString = ReadAllText(file);
                 XElement element = XDocument.Parse(xmlString).Root;

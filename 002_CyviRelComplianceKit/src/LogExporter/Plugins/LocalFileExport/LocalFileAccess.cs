@@ -6,7 +6,9 @@ using CyviRel.ComplianceKit.Resources;
 using CyviRel.VAF.Common;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using System.Xml.XPath;
 
@@ -197,7 +199,8 @@ namespace CyviRel.ComplianceKit.LogExporter.Plugins.LocalFileExport
             int events = 0;
             DirectoryBrowser browser = new DirectoryBrowser(LogPathForVault, timeStart, timeEnd, Config.MaxPerFolder, ascending, idFrom);
             
-            foreach (string f in browser.EnumerateFiles(pattern).Where(f => LogExporterUtil.IsMatch(f, categories, types, objects)))
+            foreach (string f in browser.EnumerateFiles(pattern).Where(f => LogExporterUtil.IsMatch(f, categories, types, objects)
+                && (userNames == null || userNames.Count < 2 || userNames.Any(name => Regex.IsMatch(Path.GetFileName(f), Regex.Escape(SearchPatternUser(new List<string> { name })).Replace(@"\*", ".*"), RegexOptions.IgnoreCase)))))
             {
                 XElement element = GetFileRootElement(f);
                 if (headerOnly)
