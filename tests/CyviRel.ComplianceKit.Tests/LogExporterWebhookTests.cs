@@ -10,6 +10,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using CyviRel.ComplianceKit.LogExporter;
+using CyviRel.ComplianceKit.Resources;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -53,6 +54,15 @@ namespace CyviRel.ComplianceKit.Tests
 			var created = received.Single(p => XElement.Parse((string)p["Xml"]).Element("type").Value == "NewObject");
 			Assert.Equal(1, (int)created["UserId"]);
 			Assert.Equal(events.Last().Element("id").Value, LogExporterTests.Status(test)["Position"].ToString());
+		}
+
+		[Fact]
+		public void AnEmptyEndpointFailsTheValidation()
+		{
+			var test = LogExporterTests.Start(new { Enabled = true, ProviderType = "Webhook", WebhookExport = new { } });
+
+			var findings = JArray.Parse(test.Execute("ValidateVault", LogExporterModule.ConfigKey));
+			Assert.Contains(findings, f => (string)f["Type"] == "Error" && (string)f["Message"] == string.Format(TextResources.Validation_EndpointMustUseHTTPS, ""));
 		}
 
 		/// <summary>

@@ -88,7 +88,7 @@ namespace CyviRel.ComplianceKit.LogExporter.Plugins.Webhook
             validationResult.ReportCustomFailure(moduleConfig, TextResources.CustomFailureTypeConfiguration, Name,
                 TextResources.LogExporter_PluginForTestingOnly, false);
 
-            string endpoint = Config.Endpoint.OriginalString;
+            string endpoint = Config.Endpoint?.OriginalString ?? string.Empty;
             // The check is only a case-insensitive prefix test on the raw text. A non-HTTPS
             // endpoint blocks saving the configuration.
             if (!endpoint.ToLower().StartsWith("https"))
