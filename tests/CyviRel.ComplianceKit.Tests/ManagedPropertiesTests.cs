@@ -89,7 +89,18 @@ namespace CyviRel.ComplianceKit.Tests
 			Assert.Null(Label(test.Vault, 1));
 		}
 
-		private static TestApplication Start(bool autoCalculate = false)
+		[Fact]
+		public void UpgradingATemplateStringRuleKeepsTheOtherRules()
+		{
+			// The legacy rule with a template string is converted on load; the rule "From code" stays and applies first.
+			var test = Start(autoCalculate: true, new { Name = "Legacy", Priority = 2, CanAddProperty = true, TemplateString = "OLD-%PROPERTY_{MP.Property.Code}%" });
+
+			Assert.Equal("true", test.Execute("UpdateAutomaticProperties", "0-1"));
+
+			Assert.Equal("DOC-R1", Label(test.Vault, 1));
+		}
+
+		private static TestApplication Start(bool autoCalculate = false, object legacyRule = null)
 		{
 			return TestApplication.Start("ManagedProperties.json").Configure(ModuleKey, new
 			{
@@ -106,8 +117,9 @@ namespace CyviRel.ComplianceKit.Tests
 						Description = "Label",
 						CalculationRules = new[]
 						{
-							new { Name = "From code", Priority = 1, CanAddProperty = true, Value = new { Mode = 4, DynamicValue = "DOC-%PROPERTY_{MP.Property.Code}%" } }
-						}
+							new { Name = "From code", Priority = 1, CanAddProperty = true, Value = new { Mode = 4, DynamicValue = "DOC-%PROPERTY_{MP.Property.Code}%" } },
+							legacyRule
+						}.Where(rule => rule != null)
 					}
 				}
 			});

@@ -271,6 +271,8 @@ namespace CyviRel.ComplianceKit.ManagedProperties
 							upgradedRulesList.Add(rule);
 							didUpgrade = true;
 						}
+						else
+							upgradedRulesList.Add(rule);
 					}
 					catch(Exception)
 					{
@@ -283,8 +285,8 @@ namespace CyviRel.ComplianceKit.ManagedProperties
 			
 			if (didUpgrade)
 			{
-				// After an upgrade CalculationRules holds only the converted rules; rules without
-				// a TemplateString, or whose conversion threw, are not included.
+				// After an upgrade CalculationRules holds the converted rules and the rules without
+				// a TemplateString; rules whose conversion threw are not included.
 				acpToken["CalculationRules"] = JToken.FromObject(upgradedRulesList);
 				if (failedRulesList.Count > 0)
 					acpToken["LegacyCalculationRules"] = JToken.FromObject(failedRulesList);
