@@ -151,8 +151,6 @@ namespace CyviRel.ComplianceKit.ManagedProperties
 
                 });
             }
-            // Wait for the current job to complete.
-            this.activeTask.Wait();
         }
 
 
