@@ -185,7 +185,7 @@ namespace CyviRel.ComplianceKit.ManagedProperties
 
                         // Lookup and MultiselectLookup properties supports using lookup more than one time.
                         // Lookup properties does not support storing the same value more than once.
-                        var lookupValues = targetEx.ExpandPlaceholders(Value.DynamicValue, null).GetExpandedValues<Lookup>().GroupBy(l => l.Item).Select(g => g.First());
+                        var lookupValues = targetEx.ExpandPlaceholders(Value.DynamicValue, null).GetExpandedValues<Lookup>().Where(l => l != null).GroupBy(l => l.Item).Select(g => g.First());
 
                         if (propertyDef.DataType == MFDataType.MFDatatypeLookup)
                         {
