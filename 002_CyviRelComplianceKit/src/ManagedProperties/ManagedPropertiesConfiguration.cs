@@ -83,9 +83,8 @@ namespace CyviRel.ComplianceKit.ManagedProperties
             // as an error, so a vault problem surfaces only as a false return.
             try
             {
-                // A null Properties list throws here; the catch below turns that into a failed
-                // validation with no failure reported.
-                if (Properties.Any())
+                // A null Properties list is treated as having no bindings.
+                if (Properties != null && Properties.Any())
 				{
                     for (var i = 0; i < Properties.Count; i++)
                     {
