@@ -12,9 +12,9 @@ namespace CyviRel.ComplianceKit.Tests
 	public class ObjectCreatorTests
 	{
 		// Vault: parts Bolt (0-1, a txt and a pdf file) and Nut (0-2); assembly Kit (0-3) whose Parts are Bolt and Nut.
-		private static TestApplication Start(string partRuleType = "AllowCopy")
+		private static TestApplication Start(string partRuleType = "AllowCopy", Action<JObject> change = null)
 		{
-			return TestApplication.Start("ObjectCreator.json").Configure("M-Files.ComplianceKit.ObjectCreator", new
+			var configuration = JObject.FromObject(new
 			{
 				Enabled = true,
 				PanelGroups = new[] { new { Key = "g1", Title = new { Default = "Group" } } },
@@ -56,6 +56,8 @@ namespace CyviRel.ComplianceKit.Tests
 					}
 				}
 			});
+			change?.Invoke(configuration);
+			return TestApplication.Start("ObjectCreator.json").Configure("M-Files.ComplianceKit.ObjectCreator", configuration.ToString(Formatting.None));
 		}
 
 		private static string Selection(TestApplication test, string extra, params int[] ids)
@@ -144,6 +146,23 @@ namespace CyviRel.ComplianceKit.Tests
 			Assert.Equal("bolt", System.Text.Encoding.UTF8.GetString(test.Vault.ObjectFileOperations.DownloadFileInBlocks(files[0].ID, files[0].Version)));
 			Assert.Equal(boltCopy.ObjID.ID, ObjVerEx.Parse(test.Vault, (string)result["Show"]).ID);
 			Assert.Equal(new[] { 1, 2 }, Parts(ObjVerEx.Latest(test.Vault, new ObjID { Type = 0, ID = 3 })));
+		}
+
+		[Fact]
+		public void AnInteractiveCopyAskedForTwiceIsKeptOnConfirmation()
+		{
+			var test = Start(change: c => c["CopyRules"][0]["Interactive"] = true);
+
+			var first = JObject.Parse(test.Execute("ObjectCopy.Copy", Selection(test, null, 3)));
+			Assert.NotNull((string)first["Interactive"]);
+			// The user closes the dialog without answering and copies again.
+			test.Execute("ObjectCopy.Copy", Selection(test, null, 3));
+
+			var confirm = JObject.Parse(Selection(test, null, 3));
+			confirm["Confirm"] = true;
+			var result = JObject.Parse(test.Execute("ObjectCopy.Copy", confirm.ToString(Formatting.None)));
+			Assert.True((bool)result["Copied"]);
+			Assert.Equal("Copy of Kit", Latest(test, (string)result["NewObject"]).Title);
 		}
 
 		[Fact]

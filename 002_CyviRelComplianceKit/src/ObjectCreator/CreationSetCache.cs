@@ -32,9 +32,11 @@ namespace CyviRel.ComplianceKit.ObjectCreator
 
         public void Push(ObjVerEx objVer, string ruleKey, int userId, List<CopyElement> creationSet)
         {
-            // Add throws if an entry with an equal key (same object version, rule and user) is
-            // still present.
-            cache.Add(new CacheKey(objVer, ruleKey, userId), creationSet);
+            // An entry with an equal key (same object version, rule and user) that is still
+            // present is replaced, together with its creation time.
+            var cacheKey = new CacheKey(objVer, ruleKey, userId);
+            cache.Remove(cacheKey);
+            cache.Add(cacheKey, creationSet);
         }
 
         private void CleanUp()
