@@ -166,6 +166,32 @@ namespace CyviRel.ComplianceKit.Tests
 		}
 
 		[Fact]
+		public void AConfigurationOfAnOlderVersionIsUpgradedWhenLoaded()
+		{
+			JObject old = null;
+			var test = Start(change: c => old = (JObject)c.DeepClone());
+			// Old property/value entries beside a current one, and a copy rule without DefaultPropertyActionIsCopy,
+			// stored as an older version left them.
+			var setProperties = (JArray)old.SelectToken("CreateRules[0].Create.SetProperties");
+			setProperties[1] = JObject.FromObject(new { Property = "Test.Property.Parts", Value = "%RULE_{newAssembly}%" });
+			setProperties.Add(JObject.FromObject(new { Property = "Test.Property.Checked", Value = "1" }));
+			((JObject)old.SelectToken("CopyRules[1].Create")).Remove("DefaultPropertyActionIsCopy");
+			var stored = test.Vault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFConfigurationValue, "M-Files.ComplianceKit.ObjectCreator");
+			foreach (string name in stored.Names.Cast<string>().ToList())
+				stored[name] = old.ToString(Formatting.None);
+			test.Vault.NamedValueStorageOperations.SetNamedValues(MFNamedValueType.MFConfigurationValue, "M-Files.ComplianceKit.ObjectCreator", stored);
+			test.Execute("ModuleConfiguration_Apply");
+
+			var created = Latest(test, (string)JObject.Parse(test.Execute("ObjectCreator.Create", Selection(test, "newAssembly", 1, 2)))["NewObject"]);
+			Assert.Equal("Assembly of Bolt", created.Title);
+			Assert.Equal(new[] { 1, 2 }, Parts(created));
+			Assert.True((bool)created.GetProperty(1003).TypedValue.Value);
+
+			var copy = Latest(test, (string)JObject.Parse(test.Execute("ObjectCopy.Copy", Selection(test, "copyPart", 1)))["NewObject"]);
+			Assert.Equal("P-1", copy.GetPropertyText(1001));
+		}
+
+		[Fact]
 		public void RefusedCreationsAndCopiesLeaveTheVaultAsItWas()
 		{
 			var test = Start("PreventCopy");

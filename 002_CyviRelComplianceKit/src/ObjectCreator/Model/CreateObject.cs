@@ -191,7 +191,8 @@ namespace CyviRel.ComplianceKit.ObjectCreator.Model
                 switch (datatype)
                 {
                     case MFDataType.MFDatatypeBoolean:
-                        setter.TypedValue.Value = Convert.ToBoolean(value);
+                        int boolint;
+                        setter.TypedValue.Value = int.TryParse(value, out boolint) ? boolint != 0 : Convert.ToBoolean(value);
                         break;
                     case MFDataType.MFDatatypeFloating:
                         setter.TypedValue.Value = Convert.ToDouble(value);
@@ -251,6 +252,7 @@ namespace CyviRel.ComplianceKit.ObjectCreator.Model
             foreach (var setPropertyType in setPropertyTypes)
             {
                 List<PropertyValueSetter> pvsList = new List<PropertyValueSetter>();
+                var newItems = new JArray();
                 // Rules without a Create section are left untouched and report no change.
                 var createToken = ruleToken.SelectToken("$.Create");
                 if (createToken != null)
@@ -269,6 +271,11 @@ namespace CyviRel.ComplianceKit.ObjectCreator.Model
                             isPvs = false;
                         }
 
+                        if (isPvs)
+                        {
+                            newItems.Add(item.DeepClone());
+                        }
+
                         if (!isPvs)
                         {
                             // An old entry with an array of values becomes one setter per value,
@@ -283,6 +290,7 @@ namespace CyviRel.ComplianceKit.ObjectCreator.Model
                                     if (convertedPvs != null)
                                     {
                                         pvsList.Add(convertedPvs);
+                                        newItems.Add(JToken.FromObject(convertedPvs));
                                     }
                                 }
                             }
@@ -292,6 +300,7 @@ namespace CyviRel.ComplianceKit.ObjectCreator.Model
                                 if (convertedPvs != null)
                                 {
                                     pvsList.Add(convertedPvs);
+                                    newItems.Add(JToken.FromObject(convertedPvs));
                                 }
                             }
                         }
@@ -299,9 +308,9 @@ namespace CyviRel.ComplianceKit.ObjectCreator.Model
 
                     if (pvsList.Any())
                     {
-                        // The whole list is replaced by the converted entries only, so entries
-                        // that were already current are not carried into the new array.
-                        createToken[setPropertyType] = JArray.FromObject(pvsList);
+                        // The whole list is replaced by the converted entries together with the
+                        // entries that were already current, in their original order.
+                        createToken[setPropertyType] = newItems;
                     }
                 }
 
