@@ -67,11 +67,13 @@ namespace CyviRel.ComplianceKit.ObjectCreator
         }
         public int CompareTo(CopyElement other)
         {
-            // When either side has no copy rule the result is always 1, so this ordering is not
-            // symmetric for create-only elements.
+            // An element equals itself; elements without a copy rule sort after those with one
+            // and count as equal to each other.
+            if (ReferenceEquals(this, other)) return 0;
             if (CopyRule == null || other.CopyRule == null)
             {
-                return 1;
+                if (CopyRule == null && other.CopyRule == null) return 0;
+                return CopyRule == null ? 1 : -1;
             }
             else
             {
