@@ -108,6 +108,22 @@ namespace CyviRel.ComplianceKit.Tests
 		}
 
 		[Fact]
+		public void AFilterThatRepeatsAConditionThroughAReferenceIsMatched()
+		{
+			// An assembly with a part whose part code is P-1, given twice.
+			var condition = JObject.FromObject(new
+			{
+				ConditionType = "MFConditionTypeEqual",
+				Expression = new { Type = "MFExpressionTypePropertyValue", PropertyDef = "Test.Property.PartCode", IndirectionLevels = new[] { "Test.Property.Parts" } },
+				TypedValue = new { DataType = "MFDatatypeText", Value = "P-1" }
+			});
+			var test = Start(change: c => c["CopyRules"][0]["Source"]["FilterConditions"] = new JArray(condition, condition.DeepClone()));
+
+			var kit = JArray.Parse(test.Execute("ObjectCopy.IsEnabled", Selection(test, null, 3)));
+			Assert.Equal(new[] { false, true }, kit.Select(r => (bool)r["IsMatch"]));
+		}
+
+		[Fact]
 		public void CreateMakesAnObjectFilledFromTheSelection()
 		{
 			var test = Start();

@@ -350,8 +350,12 @@ namespace CyviRel.ComplianceKit.ObjectCreator
                 {
                     // Search failures leave FailedTarget unset, because a count cannot show which
                     // object failed.
-                    MatchResult conditionResult = EvaluateConditionWithSearch(targetsAsLookups, singleConditionSearch);
-                    conditionResultCache.Add(conditionString, conditionResult);
+                    MatchResult conditionResult;
+                    if (!conditionResultCache.TryGetValue(conditionString, out conditionResult))
+                    {
+                        conditionResult = EvaluateConditionWithSearch(targetsAsLookups, singleConditionSearch);
+                        conditionResultCache.Add(conditionString, conditionResult);
+                    }
 
                     if (!conditionResult.IsMatch)
                     {
