@@ -274,7 +274,7 @@ namespace CyviRel.ComplianceKit.ObjectCreator.UpgradeActions
                     if (commandToken != null)
                     {
                         var iconFileToken = commandToken.SelectToken("IconFile");
-                        if (iconFileToken != null)
+                        if (iconFileToken != null && !((IDictionary<string, JToken>)commandToken).ContainsKey("IconType"))
                         {
                             string comments = string.Empty;
                             int? iconFileID = null;
@@ -318,7 +318,7 @@ namespace CyviRel.ComplianceKit.ObjectCreator.UpgradeActions
                 }
                 // Details include entries from earlier actions, so this can be true even when this
                 // action changed nothing.
-                if (details.Any())
+                if (details.Any() || !JToken.DeepEquals(configJObj, JObject.Parse(configJson)))
                 {
                     actionResult.State = UpgradeState.Success;
                     actionResult.UpgradedJson = configJObj.ToString(Formatting.Indented);
