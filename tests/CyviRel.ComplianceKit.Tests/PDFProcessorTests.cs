@@ -107,6 +107,26 @@ namespace CyviRel.ComplianceKit.Tests
 		}
 
 		[Fact]
+		public void AReportPartReportsTheReferencedObjects()
+		{
+			string xslt = Path.GetTempFileName();
+			File.WriteAllText(xslt, "<xsl:stylesheet version=\"1.0\" xmlns:xsl=\"http://www.w3.org/1999/XSL/Transform\"><xsl:template match=\"/\"><Pdf><Section><Text>Object: <xsl:value-of select=\"/object/@display-name\"/></Text></Section></Pdf></xsl:template></xsl:stylesheet>");
+			var test = Start(new
+			{
+				Enabled = true,
+				Renditions = new[] { new { Key = "Instructions", Name = "Instructions", OutputClass = "2", NameFormat = "{0} - {1}", Parts = new[] { new { Mode = "Report", Xslt = xslt, Reference = new[] { new { Property = "1100" } } } } } }
+			});
+			var spec = CreateSpecification(test.Vault, "Pump P-100");
+
+			AsUser(test, "ComboRendition.CreateRendition", "102-" + spec.ID + "-1", "Instructions");
+			File.Delete(xslt);
+
+			var text = PdfText(test.Vault, Reports(test.Vault).Single().ObjVer);
+			Assert.Contains("Object: Spec sheet", text);
+			Assert.DoesNotContain("Pump P-100", text);
+		}
+
+		[Fact]
 		public void ReportAndConcatenationAreWrittenToTheGivenPaths()
 		{
 			var test = Start();

@@ -346,10 +346,9 @@ namespace CyviRel.ComplianceKit.PDFProcessor
                         {
                             var reportProcessor = new StandaloneReportProcessor(PdfProcessor);
                             XMLProcessConfig xmlProcessConfig = new XMLProcessConfig() { StoreIntoVault = false, UsePdfTronForConcatenation = this.UsePdfTronForConcatenation };
-                            // The report is built from the properties of the source object, not of
-                            // the target, so every target of a Report part gets the same
-                            // properties.
-                            var xmlDoc = Utilities.GetPropertyXml(sourceObject, xmlProcessConfig, loginAccount);
+                            // The report is built from the properties of each target, so every
+                            // target of a Report part gets its own properties.
+                            var xmlDoc = Utilities.GetPropertyXml(target, xmlProcessConfig, loginAccount);
                             var xslt = "RecursiveAllProperties.xslt";
                             if (!string.IsNullOrEmpty(part.Xslt))
                             {
@@ -374,11 +373,14 @@ namespace CyviRel.ComplianceKit.PDFProcessor
                         {
                             // Nested combo rendition
                             var innerRendition = PdfProcessor.Config.Renditions.Find(item => item.Key == localRenditionKey);
+                            if (innerRendition == null)
+                            {
+                                throw new PDFProcessorException(string.Format(TextResources.UndefinedReport, localRenditionKey));
+                            }
                             string innerSourceFileName;
                             // A nested rendition re-enters ProcessToTemp with the same tracker.
                             // The tracker sees every EnterRendition and ExitRendition pair, so a
-                            // rendition that contains itself passes through it again. If the key
-                            // matches no configured rendition, innerRendition is null.
+                            // rendition that contains itself passes through it again.
                             AutoTempFile tempPartFile = this.ProcessToTemp(localTarget, localRenditionInstructions, innerRendition, loginAccount, renditionTracker, out innerSourceFileName);
                             partFiles.Add(tempPartFile);
                         }
