@@ -340,9 +340,8 @@ namespace CyviRel.ComplianceKit.PDFProcessor
                     {
                         // Counts every entry with the same key, this one included, so exactly one
                         // match means unique. Two renditions sharing a key are each reported, once
-                        // per duplicate. A null entry in Renditions would throw inside this
-                        // lambda, because the outer filter does not guard it.
-                        if (Renditions.FindAll(r => r.Key == rendition.Key).Count != 1)
+                        // per duplicate. Null entries in Renditions are skipped by this lambda.
+                        if (Renditions.FindAll(r => r != null && r.Key == rendition.Key).Count != 1)
                         {
                             // A Rendition identified with Key exists more than once:
                             validationResult.ReportCustomFailure(this, Resources.TextResources.CustomFailureTypeRendition, rendition.Key, Resources.TextResources.DuplicateRenditionKey, true);
@@ -373,7 +372,7 @@ namespace CyviRel.ComplianceKit.PDFProcessor
                                         validationResult.ReportCustomFailure(this, Resources.TextResources.CustomFailureTypeConfiguration, (MFIdentifier)"RenditionInstruction", string.Format(Resources.TextResources.PDFCustomPartModeNeedsRendition, rendition.Key, c), true);
                                         failed = true;
                                     }
-                                    else if (!string.IsNullOrEmpty(part.RenditionKey) && !Renditions.Any((item) => item.Key == part.RenditionKey))
+                                    else if (!string.IsNullOrEmpty(part.RenditionKey) && !Renditions.Any((item) => item != null && item.Key == part.RenditionKey))
                                     {
                                         /*
                                         * Does not exist in Renditions.
@@ -399,7 +398,7 @@ namespace CyviRel.ComplianceKit.PDFProcessor
                                         validationResult.ReportCustomFailure(this, Resources.TextResources.CustomFailureTypeConfiguration, (MFIdentifier)"AltRenditionInstruction", string.Format(Resources.TextResources.PDFCustomPartAltCondNeedsAltRendition, rendition.Key, c), true);
                                         failed = true;
                                     }
-                                    else if (!string.IsNullOrEmpty(part.AltRenditionKey) && !Renditions.Any((item) => item.Key == part.AltRenditionKey))
+                                    else if (!string.IsNullOrEmpty(part.AltRenditionKey) && !Renditions.Any((item) => item != null && item.Key == part.AltRenditionKey))
                                     {
                                         /*
                                         * Does not exist in Renditions.
