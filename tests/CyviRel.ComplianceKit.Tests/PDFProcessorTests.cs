@@ -48,6 +48,23 @@ namespace CyviRel.ComplianceKit.Tests
 		}
 
 		[Fact]
+		public void AVaultWithoutTheValidWorkflowsPropertyStillRendersNewObjects()
+		{
+			var vault = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Vaults", "PDFProcessor.json")));
+			vault["propertyDefs"].Where(p => (int)p["id"] == 1109 || (int)p["id"] == 1110).ToList().ForEach(p => p.Remove());
+			string path = Path.GetTempFileName();
+			File.WriteAllText(path, vault.ToString());
+			var test = TestApplication.Start(path).Configure(PDFProcessorModule.ConfigKey, new { Enabled = true });
+			File.Delete(path);
+			var spec = CreateSpecification(test.Vault, "Pump P-100");
+
+			RunPdfTasks(test);
+
+			Assert.Equal(Completed, Status(test.Vault, spec));
+			Assert.Equal("Spec sheet: Pump P-100", Reports(test.Vault).Single().Title);
+		}
+
+		[Fact]
 		public void RetryPendingTargetsQueuesStuckObjectsOnce()
 		{
 			var test = Start();

@@ -520,6 +520,7 @@ namespace CyviRel.ComplianceKit.PDFProcessor
 	            {
 	                TypeNameHandling = TypeNameHandling.Objects,
 	                TypeNameAssemblyFormatHandling = TypeNameAssemblyFormatHandling.Full,
+	                SerializationBinder = new CommitActivitiesBinder(),
 	                Formatting = Newtonsoft.Json.Formatting.Indented
 	            });
 
@@ -531,6 +532,39 @@ namespace CyviRel.ComplianceKit.PDFProcessor
 	        commits.ExecuteAll(env.Vault);
 	        return "";
 	    }
+
+		private sealed class CommitActivitiesBinder : Newtonsoft.Json.Serialization.DefaultSerializationBinder
+		{
+			public override Type BindToType(string assemblyName, string typeName)
+			{
+				var type = base.BindToType(assemblyName, typeName);
+				if (!IsPermitted(type))
+				{
+					throw new JsonSerializationException($"Type {typeName} is not permitted.");
+				}
+				return type;
+			}
+
+			private static bool IsPermitted(Type type)
+			{
+				if (type.IsArray)
+				{
+					return IsPermitted(type.GetElementType());
+				}
+				if (type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(decimal) || type == typeof(DateTime) || type == typeof(Guid))
+				{
+					return true;
+				}
+				if (type.IsGenericType && !type.IsGenericTypeDefinition)
+				{
+					var definition = type.GetGenericTypeDefinition();
+					bool frameworkContainer = definition.Assembly == typeof(object).Assembly
+						&& (definition.Namespace == "System" || definition.Namespace == "System.Collections.Generic");
+					return (frameworkContainer || IsPermitted(definition)) && type.GetGenericArguments().All(IsPermitted);
+				}
+				return type.Assembly.GetName().Name.StartsWith("CyviRel", StringComparison.Ordinal);
+			}
+		}
 
 		/// <summary>
 		/// Cause the processing of the single object.
@@ -830,6 +864,10 @@ namespace CyviRel.ComplianceKit.PDFProcessor
 			var targetEx = new ObjVerEx(env.Vault, MFUtils.ParseObjVerString(env.InputParams[1]));
 			var processingInstructionEx = new ObjVerEx(env.Vault, MFUtils.ParseObjVerString(env.InputParams[2]));
 			var targetFile = env.InputParams[3];
+			if (!IsInTempDirectory(targetFile))
+			{
+				throw new ArgumentException();
+			}
 
 			processingInstructionEx = new ObjVerEx(env.Vault,
 				env.Vault.ObjectOperations.GetLatestObjVerEx(processingInstructionEx.ObjID, false, false, false));
@@ -884,6 +922,10 @@ namespace CyviRel.ComplianceKit.PDFProcessor
 			}
 
 			var targetFile = env.InputParams[1];
+			if (!IsInTempDirectory(targetFile))
+			{
+				throw new ArgumentException();
+			}
 
 			if (File.Exists(targetFile))
 			{
@@ -895,6 +937,10 @@ namespace CyviRel.ComplianceKit.PDFProcessor
 			for (int p = 2; p < env.InputParams.Count; p++)
 			{
 				string pdfFile = env.InputParams[p];
+				if (!IsInTempDirectory(pdfFile))
+				{
+					throw new ArgumentException();
+				}
 				if (System.IO.Path.GetExtension(pdfFile).ToLower() != ".pdf")
 				{
 					throw new Exception($"The source file ({pdfFile}) is not a PDF.");
@@ -926,6 +972,12 @@ namespace CyviRel.ComplianceKit.PDFProcessor
 					OutputFile = targetFile
 				};
 			return JsonConvert.SerializeObject(output);
+		}
+
+		private static bool IsInTempDirectory(string path)
+		{
+			var tempRoot = System.IO.Path.GetFullPath(System.IO.Path.GetTempPath());
+			return System.IO.Path.GetFullPath(path).StartsWith(tempRoot, StringComparison.OrdinalIgnoreCase);
 		}
 
 		public AutoTempFile ProcessToTemp(ObjVerEx targetObject, ObjVerEx processingInstruction, LoginAccount loginAccount, RenditionTracker renditionTracker)
@@ -1096,6 +1148,10 @@ namespace CyviRel.ComplianceKit.PDFProcessor
 								}
 							}
 						}
+					}
+					else
+					{
+						validInstructions.Add(instruction);
 					}
 				}
 			}
