@@ -100,10 +100,10 @@ namespace CyviRel.ComplianceKit.PDFProcessor
 							string nameToSet = file.Item2;
 							if (this.FileNamesAndPaths.Count == 1 && !string.IsNullOrEmpty(this.Title))
 								nameToSet = this.Title;
-							// The file is renamed to its own title with a pdf extension; nameToSet
-							// only decides whether a rename happens.
+							// The file is renamed to nameToSet with a pdf extension when either
+							// differs from the current file.
 							if (nameToSet != oldFile.Title || oldFile.Extension != "pdf")
-								vault.ObjectFileOperations.RenameFile(ExistingObject.ObjVer, oldFile.FileVer, file.Item2, "pdf", false);
+								vault.ObjectFileOperations.RenameFile(ExistingObject.ObjVer, oldFile.FileVer, nameToSet, "pdf", false);
 							modified = true;
 							break;
 						}
