@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using CyviRelAPI;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace CyviRel.ComplianceKit.Tests
@@ -54,14 +55,22 @@ namespace CyviRel.ComplianceKit.Tests
 			Assert.Equal(new DateTime(2026, 1, 1), Date(reopened, 1204));
 		}
 
-		private static TestApplication Start()
+		[Fact]
+		public void ANullProcessingRuleEntryPassesTheValidation()
+		{
+			var findings = JArray.Parse(Start((object)null).Execute("ValidateVault", ModuleKey));
+
+			Assert.DoesNotContain(findings, f => (string)f["Type"] == "Error");
+		}
+
+		private static TestApplication Start(params object[] otherRules)
 		{
 			return TestApplication.Start("PeriodicTask.json").Configure(ModuleKey, new
 			{
 				Enabled = true,
 				TaskProcessingRules = new[]
 				{
-					new
+					(object)new
 					{
 						RuleName = "Reviews",
 						ObjType = "0",
@@ -74,7 +83,7 @@ namespace CyviRel.ComplianceKit.Tests
 						NewTaskPreservedProperties = new[] { "PT.Property.ReviewedDocument" },
 						NewTaskInitialState = "PT.State.Scheduled"
 					}
-				},
+				}.Concat(otherRules),
 				InitialTaskCreationRules = new[]
 				{
 					new

@@ -170,11 +170,12 @@ namespace CyviRel.ComplianceKit.PeriodicTask
                                 // Each other rule is resolved again here, so this check also works
                                 // for rules later in the list than the current one. Two rules
                                 // conflict when object type and workflow match and their classes
-                                // overlap, where an empty class list overlaps everything. A
-                                // conflicting pair is reported once for each of its two rules.
-                                if (TaskProcessingRules.Any(pt => pt.ObjType.Resolve(vault, typeof(CyviRelAPI.ObjType)).ID == task.ObjType.ID &&
+                                // overlap, where an empty class list overlaps everything. A null
+                                // workflow counts as an empty one. A conflicting pair is reported
+                                // once for each of its two rules.
+                                if (TaskProcessingRules.Any(pt => pt != null && pt.ObjType.Resolve(vault, typeof(CyviRelAPI.ObjType)).ID == task.ObjType.ID &&
                                         pt != task && // We found a different configuration...
-                                        pt.Workflow.Resolve(vault, typeof(CyviRelAPI.Workflow)).ID == task.Workflow.ID &&
+                                        (pt.Workflow?.Resolve(vault, typeof(CyviRelAPI.Workflow)).ID ?? -1) == (task.Workflow?.ID ?? -1) &&
                                         this.DoClassConflict(pt, task)))
                                 {
                                     validationResult.ReportCustomFailure(this, TextResources.CustomFailureTypeConfiguration, task.ObjType,
@@ -273,11 +274,10 @@ namespace CyviRel.ComplianceKit.PeriodicTask
                                 initialCreationRule.ActivationTimeUnit.Resolve(vault, typeof(CyviRelAPI.ValueListItem));
                             }
 
-                            // ActivationTimeUnit is dereferenced without a null check, so an
-                            // explicit null in the configuration lands in the catch below. The
+                            // An unset ActivationTimeUnit is treated as not resolved. The
                             // default TimeToComplete of -1 fails only when an activation unit is
                             // set.
-                            if (initialCreationRule.ActivationTimeUnit.IsResolved && initialCreationRule.TimeToComplete < 0)
+                            if (!initialCreationRule.ActivationTimeUnit.IsNullOrUnresolved() && initialCreationRule.TimeToComplete < 0)
                             {
                                 validationResult.ReportCustomFailure(this, TextResources.CustomFailureTypeConfiguration, initialCreationRule.RuleName,
                                     TextResources.PeriodicTask_InvalidTimeToCompleteInConfiguration);
