@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using CyviRel.VAF.Module.ConfigurationUpgrader;
 using CyviRelAPI;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -179,6 +180,22 @@ namespace CyviRel.ComplianceKit.Tests
 		}
 
 		[Fact]
+		public void ConfigurationUpgradeActionsBuildOnEachOtherAndAFailureKeepsItsReason()
+		{
+			var upgrader = new QMS_Core.ConfigurationUpgrader.ConfigurationUpgrader(Uoe);
+			upgrader.RegisterActions(new[] { new AddMemberUpgrade("First"), new AddMemberUpgrade("Second") });
+
+			var upgraded = JObject.Parse(upgrader.Upgrade(null, "{}").UpgradedJson);
+			Assert.True((bool)upgraded["First"]);
+			Assert.True((bool)upgraded["Second"]);
+
+			upgrader.RegisterAction(new AddMemberUpgrade(null));
+			var failed = upgrader.Upgrade(null, "{}");
+			Assert.Equal(UpgradeState.Failed, failed.State);
+			Assert.Equal("No member to add.", Assert.Single(failed.ActionResults, r => r.State == UpgradeState.Failed).FailureReason);
+		}
+
+		[Fact]
 		public void VaultSettingsChangeNotificationDropsTheCachedClientSettings()
 		{
 			var test = TestApplication.Start("QMSCore.json");
@@ -244,6 +261,34 @@ namespace CyviRel.ComplianceKit.Tests
 			Assert.Equal("M-Files.ComplianceKit", (string)domain["ID"]);
 			Assert.Empty(domain["SubDomains"]["Value"]);
 			Assert.Contains(Resources.TextResources.CoreDashboard_LicenseStatus_Invalid, AsAdmin(test, "GetStatusDashboard"));
+		}
+
+		/// <summary>
+		/// An upgrade step that adds one member to the configuration, or fails when it has none to add.
+		/// </summary>
+		private sealed class AddMemberUpgrade : QMS_Core.ConfigurationUpgrader.ConfigurationUpgradeAction
+		{
+			private readonly string member;
+
+			public AddMemberUpgrade(string member) : base(Uoe, "Add" + member)
+			{
+				this.member = member;
+			}
+
+			public override string ActionSummary { get; set; }
+
+			public override bool IsUpgradeRequired(Vault vault, string configJson) => true;
+
+			public override QMS_Core.ConfigurationUpgrader.ConfigurationUpgradeActionResult Upgrade(Vault vault, string configJson, QMS_Core.ConfigurationUpgrader.ConfigurationUpgradeActionResult actionResult)
+			{
+				if (member == null)
+					throw new InvalidOperationException("No member to add.");
+				var configuration = JObject.Parse(configJson);
+				configuration[member] = true;
+				actionResult.UpgradedJson = configuration.ToString();
+				actionResult.State = UpgradeState.Changes;
+				return actionResult;
+			}
 		}
 
 		private static void StageReferencePackage()

@@ -79,16 +79,15 @@ namespace CyviRel.ComplianceKit.QMS_Core.ConfigurationUpgrader
 
 				try
 				{
-					// Each action is given the original configJson and not
-					// overallResult.UpgradedJson, so one action's output is not passed on to the
-					// next action.
-					actionResult = upgradeAction.Upgrade(vault, configJson);
+					// Each action is given overallResult.UpgradedJson, so one action's output is
+					// passed on to the next action.
+					actionResult = upgradeAction.Upgrade(vault, overallResult.UpgradedJson);
 					actionResults.Add(actionResult);
 				}
 				catch (Exception e)
 				{
-					// A thrown exception becomes a Failed result, but it is never added to
-					// actionResults. It only sets the overall state, which then stops the loop.
+					// A thrown exception becomes a Failed result, which is added to
+					// actionResults. It also sets the overall state, which then stops the loop.
 					actionResult = new ConfigurationUpgradeActionResult()
 					{
 						FailureReason = e.Message,
@@ -102,6 +101,7 @@ namespace CyviRel.ComplianceKit.QMS_Core.ConfigurationUpgrader
 							 string.Join("\n", ExceptionForDisplay(e) ), UpgradeState.Failed)
 						}
 					};
+					actionResults.Add(actionResult);
 				}
 
 				//update the overall state
