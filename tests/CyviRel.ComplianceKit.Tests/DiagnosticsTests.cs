@@ -66,6 +66,17 @@ namespace CyviRel.ComplianceKit.Tests
 			}
 		}
 
+		[Fact]
+		public void LoggingDashboardRefreshesThroughItsUpdateCommand()
+		{
+			var test = TestApplication.Start("QMSCore.json");
+			Assert.Contains("data-update-command=\"RefreshAll\"", Request(test, "dashboard"));
+
+			var refreshed = JObject.Parse(Request(test, "command", "RefreshAll"))["Directives"];
+
+			Assert.Contains(refreshed, d => (string)d["Type"] == "UpdateDashboardContent");
+		}
+
 		private static string Request(TestApplication test, params string[] input)
 		{
 			var args = new string[input.Length + 1];

@@ -92,6 +92,8 @@ namespace CyviRel.ComplianceKit.QMS_Core
         {
             logger.Debug($"Providing commands for user {context.CurrentUserID}.");
 
+            yield return this.RefreshAllCommand;
+
             foreach (var cmd in downloadDashboard.GetCommands(context))
                 yield return cmd;
         }
