@@ -180,6 +180,25 @@ namespace CyviRel.ComplianceKit.Tests
 		}
 
 		[Fact]
+		public void TaskOverridesAreSavedAndAPartialSettingKeepsWhatItLeavesOut()
+		{
+			// The training module brings a queue with a task processor.
+			var test = TestApplication.Start("Training.json").Configure("M-Files.ComplianceKit.Training", new { Enabled = true });
+			var queue = JObject.Parse(AsAdmin(test, "GetTaskManagerSettings"))["Queues"].First(q => q["Tasks"] != null && q["Tasks"].Any());
+			string queueId = (string)queue["Queue"], taskType = (string)queue["Tasks"][0]["TaskType"];
+
+			AsAdmin(test, "SetTaskManagerSettings", JsonConvert.SerializeObject(new { Queues = new[] { new { Queue = queueId, Tasks = new[] { new { TaskType = taskType, RestoreToWaitingTimeoutInMinutes = 5 } } } } }));
+			AsAdmin(test, "SetTaskManagerSettings", JsonConvert.SerializeObject(new { Queues = new[] { new { Queue = queueId, Tasks = new[] { new { TaskType = taskType, MaxRetries = 7 } } } } }));
+
+			var task = JObject.Parse(AsAdmin(test, "GetTaskManagerSettings"))["Queues"].Single(q => (string)q["Queue"] == queueId)["Tasks"].Single(t => (string)t["TaskType"] == taskType);
+			Assert.Equal(7, (int)task["MaxRetries"]);
+			Assert.Equal(5, (int)task["RestoreToWaitingTimeoutInMinutes"]);
+			var saved = JObject.Parse((string)test.Vault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFConfigurationValue, "M-Files.ComplianceKit.TaskManager")["settings"]);
+			Assert.Null(saved["Queues"][0]["MaxConcurrency"]);
+			Assert.Equal(7, (int)saved["Queues"][0]["Tasks"][0]["MaxRetries"]);
+		}
+
+		[Fact]
 		public void ConfigurationUpgradeActionsBuildOnEachOtherAndAFailureKeepsItsReason()
 		{
 			var upgrader = new QMS_Core.ConfigurationUpgrader.ConfigurationUpgrader(Uoe);

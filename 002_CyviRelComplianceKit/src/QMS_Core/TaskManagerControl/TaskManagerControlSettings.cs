@@ -20,7 +20,7 @@ namespace CyviRel.ComplianceKit.QMS_Core.TaskManagerControl
 		public string Queue { get; set; }
 
 		[DataMember(EmitDefaultValue = false)]
-		public int? MaxConcurrency { get; set; } = 1;
+		public int? MaxConcurrency { get; set; }
 
 		[DataMember(EmitDefaultValue = false)]
 		public int? BroadcastPollIntervalSeconds { get; set; }
@@ -28,6 +28,7 @@ namespace CyviRel.ComplianceKit.QMS_Core.TaskManagerControl
 		[DataMember(EmitDefaultValue = false)]
 		public int? TaskPollIntervalSeconds { get; set; }
 
+		[DataMember(EmitDefaultValue = false)]
 		public List<TaskProcessorControlSettings> Tasks { get; set; } = new List<TaskProcessorControlSettings>();
 
 		public static QueueProcessorControlSettings Load(ITaskQueueProcessor queue)
@@ -92,12 +93,8 @@ namespace CyviRel.ComplianceKit.QMS_Core.TaskManagerControl
 		[DataMember(EmitDefaultValue = false)]
 		public int? RequeueDelaySeconds { get; set; }
 
-		/// <summary>
-		/// Defaults to 2 when the member is absent from the JSON, so Apply sets this timeout even
-		/// if the file omits it.
-		/// </summary>
 		[DataMember(EmitDefaultValue = false)]
-		public int? RestoreToWaitingTimeoutInMinutes { get; set; } = 2;
+		public int? RestoreToWaitingTimeoutInMinutes { get; set; }
 
 		public static TaskProcessorControlSettings Load(TaskProcessor taskProcessor)
 		{   // Load current settings...
