@@ -697,9 +697,9 @@ namespace CyviRel.ComplianceKit
 			// Document collections share their classes with object type 0, so their lookup is
 			// redirected to that key.
 			if (objTypeID == (int)MFBuiltInObjectType.MFBuiltInObjectTypeDocumentCollection) objTypeID = 0;
-			// When the pre-built index exists, an object type with no classes makes the indexer
-			// throw. The fallback path returns an empty sequence instead.
-			return _classIDsByObjTypeID != null ? _classIDsByObjTypeID[objTypeID] :
+			// An object type with no classes yields an empty sequence, both from the pre-built
+			// index and from the fallback path.
+			return _classIDsByObjTypeID != null ? (_classIDsByObjTypeID.ContainsKey(objTypeID) ? _classIDsByObjTypeID[objTypeID] : new List<int>()) :
 						GetObjectClassesAdmin().Cast<ObjectClassAdmin>().Where(oc => oc.ObjectType == objTypeID)
 								.Select(c => c.ID);
 		}

@@ -166,6 +166,17 @@ namespace CyviRel.ComplianceKit.Tests
 		}
 
 		[Fact]
+		public void AFullStructureExportListsAnObjectTypeWithoutClasses()
+		{
+			var test = TestApplication.Start("QMSCore.json");
+
+			var structure = JObject.Parse(AsAdmin(test, "SerializeStructure", "[]"));
+
+			Assert.Empty(structure["ObjTypes"].Single(t => (int)t["ID"] == 10)["ClassIDs"]);
+			Assert.Contains("Test.Class.Part", structure["Classes"].ToString());
+		}
+
+		[Fact]
 		public void TaskManagerSettingsAreSavedAndApplied()
 		{
 			var test = TestApplication.Start("QMSCore.json");
