@@ -102,6 +102,29 @@ namespace CyviRel.ComplianceKit.Tests
 			Assert.Contains("<", (string)dashboard.SelectToken("$..Content"));
 		}
 
+		[Fact]
+		public void ShiftHistoryIsKeptForItsRetentionTimeOnAServerOutsideUtc()
+		{
+			string zone = Environment.GetEnvironmentVariable("TZ");
+			Environment.SetEnvironmentVariable("TZ", "America/New_York");
+			TimeZoneInfo.ClearCachedData();
+			try
+			{
+				var test = Start();
+				CreateRule(test.Vault, 1);
+				test.RunTasks();
+
+				// The retention time is a minute: the shift that just ran stays in the history.
+				var history = test.Vault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFNamedValueTypeExtendedJson, "M-Files.ComplianceKit.Training.History");
+				Assert.NotEmpty(history.Names.Cast<string>());
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("TZ", zone);
+				TimeZoneInfo.ClearCachedData();
+			}
+		}
+
 		private static TestApplication Start()
 		{
 			return TestApplication.Start("Training.json").Configure(ModuleKey, new

@@ -96,7 +96,7 @@ namespace CyviRel.ComplianceKit.Training
             {
                 // Names must parse as dates; any other key in this namespace makes the parse throw
                 // and stops the cleanup.
-                DateTime t = DateTime.Parse(name);
+                DateTime t = DateTime.Parse(name, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind);
                 if (t < cut)
                 {
                     toRemove.Add(-1, name);
