@@ -72,12 +72,13 @@ namespace CyviRel.ComplianceKit.Training
 		{
 			AssertInitialized();
 			var changes = new VAF.Common.ObjVerChanges(ObjVerEx);
-			// The loop variable is not used inside, so the same definitions are checked on each
-			// pass; the result is true if any pass reports a change.
+			// Each membership property is checked together with the shared definitions; the
+			// result is true if any pass reports a change.
 			foreach(var property in Def.PropertyDef)
 			{
 				var defs = new List<object>
 				{
+					property,
 					Def.Current,
 					GetBestPropertyDef(Vault, ObjVerEx)
 				}.Concat(
