@@ -103,8 +103,8 @@ namespace CyviRel.ComplianceKit.Training
 			// property that keeps it current.
 			if ( Current )
 			{
-				var currentDef = Vault.PropertyDefOperations.GetPropertyDef( Def.Current.ID );
-				throw new Exception( string.Format( TextResources.CannotDeleteStillCurrent, currentDef.Name ) );
+				var currentName = Def.Current != null ? Vault.PropertyDefOperations.GetPropertyDef( Def.Current.ID ).Name : string.Empty;
+				throw new Exception( string.Format( TextResources.CannotDeleteStillCurrent, currentName ) );
 			}
 		}
 
