@@ -409,6 +409,8 @@ namespace CyviRel.ComplianceKit.Training
                 {
                     var objVer = ObjVerEx.Parse(job.Vault, job.Directive.ObjId);
                     shift.TrainingObject = TrainingObjectCache.Create(Config, objVer);
+                    if (shift.TrainingObject == null)
+                        throw new Exception(string.Format(TextResources.InvalidObjectInTrainingQueue, objVer.ToString(true)));
                 }
                 catch (Exception e)
                 {

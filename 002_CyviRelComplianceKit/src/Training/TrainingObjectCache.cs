@@ -20,6 +20,10 @@ namespace CyviRel.ComplianceKit.Training
         {
             TrainingObjectCache cache = new TrainingObjectCache();
             ITrainingObject obj = TrainingObjectFactory.Create(conf, objVerEx);
+            if (obj is null)
+            {
+                return obj;
+            }
             obj.Cache = cache;
             cache.objsByObjTypeId[objVerEx.Type] = new ConcurrentDictionary<ObjVerEx, ITrainingObject>();
             cache.objsByObjTypeId[objVerEx.Type][objVerEx] = obj;
@@ -30,6 +34,10 @@ namespace CyviRel.ComplianceKit.Training
         {
             TrainingObjectCache cache = new TrainingObjectCache();
             T obj = cache.GetTrainingObject<T>(conf, objVerEx);
+            if (obj is null)
+            {
+                return obj;
+            }
             obj.Cache = cache;
             return obj;
         }
