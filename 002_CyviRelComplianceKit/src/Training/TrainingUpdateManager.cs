@@ -120,7 +120,7 @@ namespace CyviRel.ComplianceKit.Training
             {
                 PollTasksOnJobCompletion = true, // Upon completion of each cancellation, look for the next.
                 MaxConcurrentJobs = 1,
-                GetTraceInfo = ResolveTraceInfo,
+                GetTraceInfo = ResolveCancellationTraceInfo,
                 PermanentVault = PermanentVault,
                 EnableAutomaticTaskUpdates = true,
                 QueueDef = new TaskQueueDef
@@ -150,6 +150,23 @@ namespace CyviRel.ComplianceKit.Training
             lock (shiftsByUpdatingObjID)
             {
                 shiftsByUpdatingObjID.TryGetValue(ParseQto(appTask).ObjID, out result);
+            }
+            if (result != null && result.HasTraceLog)
+                return result.GetTraceLog();
+            return null;
+        }
+
+        /// <summary>
+        /// Finds the trace log of the shift running on the object named by a cancellation
+        /// directive, or null when no shift is running or it has no trace log.
+        /// </summary>
+        TrainingTraceContext ResolveCancellationTraceInfo(CyviRel.VAF.Common.ApplicationTaskQueue.ApplicationTask appTask)
+        {
+            var directive = JsonConvert.DeserializeObject<TrainingCancellationTaskDirective>(appTask.Data.AsString(Encoding.UTF8));
+            TrainingWorkShift result;
+            lock (shiftsByUpdatingObjID)
+            {
+                shiftsByUpdatingObjID.TryGetValue(MFUtils.ParseObjIDString(directive.ObjID), out result);
             }
             if (result != null && result.HasTraceLog)
                 return result.GetTraceLog();
@@ -239,7 +256,7 @@ namespace CyviRel.ComplianceKit.Training
             // task completes without effect.
             lock (shiftsByUpdatingObjID)
             {
-                if (shiftsByUpdatingObjID.TryGetValue(MFUtils.ParseObjIDString(directive.ObjID), out var foundShift))
+                if (shiftsByUpdatingObjID.TryGetValue(MFUtils.ParseObjIDString(directive.ObjID), out var foundShift) && foundShift.TaskId == directive.TaskID)
                     foundShift.Cancel();
             }
         }
@@ -592,11 +609,11 @@ namespace CyviRel.ComplianceKit.Training
                     // after the configured delay. A value of 0 or less turns requeuing off.
                     if (itemsToRequeue.Length == 0)
                     {
-                        var message = string.Format(CyviRel.ComplianceKit.Resources.TextResources.ProcessingTrainingItemFailed, shift.TrainingObject.GetType().Name, shift.TrainingObject.ObjVerEx.ToString(true));
+                        var message = string.Format(CyviRel.ComplianceKit.Resources.TextResources.ProcessingTrainingItemFailed, shift.TrainingObject?.GetType().Name, shift.TrainingObject?.ObjVerEx.ToString(true) ?? qto.ObjIDStr);
                         SysUtils.ReportErrorMessageToEventLog(QMSCore.EventSourceId, message, failure, EventLogEntryType.Error);
                         completeBannerMessage = message;
                         UpdateInTaskQueue(job, qto, shift, job.FailureException, message);
-                        if (Conf.RequeueFaultedTrainingObjectMinutes > 0)
+                        if (Conf.RequeueFaultedTrainingObjectMinutes > 0 && shift.TrainingObject != null)
                         {
                             Enqueue(PermanentVault, shift.TrainingObject, qto.LastModifiedByUserID, DateTime.Now.AddMinutes(Conf.RequeueFaultedTrainingObjectMinutes));
                             var message2 = string.Format(CyviRel.ComplianceKit.Resources.TextResources.RequeuingTrainingObject, shift.TrainingObject.ObjVerEx.ToString(true));
