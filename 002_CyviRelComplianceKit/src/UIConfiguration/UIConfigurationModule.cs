@@ -54,7 +54,7 @@ namespace CyviRel.ComplianceKit.UIConfiguration
             return JsonConvert.SerializeObject(response);
         }
 
-        [VaultExtensionMethod(ExtMethodUpdateUiAppInstallation, RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone)]
+        [VaultExtensionMethod(ExtMethodUpdateUiAppInstallation, RequiredVaultAccess = MFVaultAccess.MFVaultAccessChangeFullControlRole)]
         public string UpdateUiAppInstallation(EventHandlerEnvironment env)
         {
             if (env.InputParams.Count < 2)
