@@ -27,6 +27,22 @@ namespace CyviRel.ComplianceKit.Tests
 		}
 
 		[Fact]
+		public void EmptyEntryInTheRuleListIsSkipped()
+		{
+			var test = TestApplication.Start("Basic.json").Configure("M-Files.ComplianceKit.UniqueObjectEnforcement", new
+			{
+				Enabled = true,
+				UniqueObjects = new object[] { null, new { Name = "Part code", ObjType = "0", Class = "Test.Class.Part", UniqueProperties = new[] { "Test.Property.PartCode" } } }
+			});
+
+			var first = Create(test.Vault, "First", "P-1");
+			Assert.Contains("First", Assert.ThrowsAny<Exception>(() => Create(test.Vault, "Second", "P-1")).Message);
+			test.Vault.ObjectOperations.DeleteObject(first.ObjVer.ObjID);
+			test.Vault.ObjectOperations.UndeleteObject(first.ObjVer.ObjID);
+			Assert.Equal(1, CountParts(test.Vault));
+		}
+
+		[Fact]
 		public void MissingAndEmptyUniqueValuesFollowTheRuleBehaviour()
 		{
 			var test = TestApplication.Start("Basic.json");

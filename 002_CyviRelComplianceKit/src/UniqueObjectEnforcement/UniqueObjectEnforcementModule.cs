@@ -26,7 +26,7 @@ namespace CyviRel.ComplianceKit.UniqueObjectEnforcement
             if (Config.UniqueObjects == null)
                 return;
 
-            foreach (var index in Config.UniqueObjects)
+            foreach (var index in Config.UniqueObjects.Where(x => x != null))
                 index.AddMissingIndexProperties(env.ObjVerEx);
             }
 
@@ -41,7 +41,7 @@ namespace CyviRel.ComplianceKit.UniqueObjectEnforcement
             if (Config.UniqueObjects == null)
                 return;
 
-            foreach (var index in Config.UniqueObjects)
+            foreach (var index in Config.UniqueObjects.Where(x => x != null))
                 index.HandleDuplicates(env.ObjVerEx);
             }
 
@@ -58,7 +58,7 @@ namespace CyviRel.ComplianceKit.UniqueObjectEnforcement
 			bool changes = false;
 
 			//Add Missing Index Properties
-			foreach (var index in Config.UniqueObjects)
+			foreach (var index in Config.UniqueObjects.Where(x => x != null))
 			{
 				changes = index.AddMissingIndexProperties(env.ObjVerEx, false) || changes;
 				index.HandleDuplicates(env.ObjVerEx);
@@ -74,7 +74,7 @@ namespace CyviRel.ComplianceKit.UniqueObjectEnforcement
             env.ObjVerEx.CheckOut();
             // Adds the properties again, this time saved, on the checked-out version. The earlier
             // in-memory changes are not applied to this version.
-            foreach (var index in Config.UniqueObjects)
+            foreach (var index in Config.UniqueObjects.Where(x => x != null))
 				index.AddMissingIndexProperties(env.ObjVerEx);
             env.ObjVerEx.CheckIn("", -1);
 
