@@ -42,9 +42,8 @@ namespace CyviRel.ComplianceKit.Utilities.UpgradeActions
             // Parse for assignment class permissions
             if (!string.IsNullOrWhiteSpace(configJson))
             {
-                // This reads "AssignmentPermissions", while Upgrade reads and writes
-                // "AssignmentClassPermissions".
-                JToken assignmentClassPermissions = JObject.Parse(configJson)["AssignmentPermissions"];
+                // This reads "AssignmentClassPermissions", the key Upgrade reads and writes.
+                JToken assignmentClassPermissions = JObject.Parse(configJson)["AssignmentClassPermissions"];
                 foreach (ObjectClass objectClass in vault.ClassOperations.GetObjectClasses((int)MFBuiltInObjectType.MFBuiltInObjectTypeAssignment))
                 {
                     RegistryKey rVaultOptions = RegistryHelper.VaultOptions(vault);
@@ -113,15 +112,15 @@ namespace CyviRel.ComplianceKit.Utilities.UpgradeActions
                         bool modified = false;
                         foreach (PropertyInfo pInfo in propertyInfos)
                         {
-                            // exists turns true when any entry has permissions, and valExists when
-                            // any entry has this property, whatever its class.
+                            // exists turns true when an entry for this class has permissions, and
+                            // valExists when that entry has this property.
                             JArray apc = (JArray)configuration["AssignmentClassPermissions"];
                             bool exists = false;
                             bool valExists = false;
                             if (apc != null)
                                 foreach (JObject jObject in apc)
                                 {
-                                    if (jObject["AssignmentPermissions"] != null)
+                                    if (jObject["AssignmentPermissions"] != null && jObject.ToObject<AssignmentClassPermissions>().Class?.ID == objectClass.ID)
                                     {
                                         exists = true;
                                         if (jObject["AssignmentPermissions"][pInfo.Name] != null)
@@ -130,8 +129,8 @@ namespace CyviRel.ComplianceKit.Utilities.UpgradeActions
                                         }
                                     }
                                 }
-                            // Registry values are copied only while no configured entry has
-                            // permissions at all; a missing DWORD reads as 1.
+                            // Registry values are copied only while no configured entry for this
+                            // class has permissions; a missing DWORD reads as 1.
                             if (!(exists) && RegistryHelper.ValueExists(rAssignmentClassOptions, pInfo.Name))
                             {
                                 modified = true;
