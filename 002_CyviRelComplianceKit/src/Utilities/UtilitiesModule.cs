@@ -670,6 +670,7 @@ namespace CyviRel.ComplianceKit.Utilities
                         if (targetObjectVerEx.IsTemplate)
                         {
                             bool bTemplateInstancesEnableSequencing = false;
+                            if (sequenceDef.FilterConditions != null)
                             foreach (SearchConditionJA condition in sequenceDef.FilterConditions)
                             {
                                 if (condition.Expression.PropertyDef?.ID == (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefIsTemplate)
