@@ -192,7 +192,7 @@ namespace CyviRel.ComplianceKit.VersionControl
 					foreach (ReleasedVersion version in ReleasedVersions)
 					{
 						// Only current released versions receive synced values.
-						if((skippedVersion != null && version.ObjVerEx.ID != skippedVersion.ObjVerEx.ID) || !version.Current)
+						if((skippedVersion != null && version.ObjVerEx.ID == skippedVersion.ObjVerEx.ID) || !version.Current)
 							continue;
 
 						version.ObjVerEx.SaveProperties(versionPropertyUpdater.Values);
