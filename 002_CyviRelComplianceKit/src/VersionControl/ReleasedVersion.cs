@@ -28,7 +28,7 @@ namespace CyviRel.ComplianceKit.VersionControl
 		/// Null when none of the controlled document's working copies has the ID of
 		/// WorkingCopyVersion.
 		/// </summary>
-		public WorkingCopy WorkingCopy { get { return this.ControlledDoc.WorkingCopies.FirstOrDefault (b => this.WorkingCopyVersion.ID == b.ObjVerEx.ID); } }
+		public WorkingCopy WorkingCopy { get { var wcv = this.WorkingCopyVersion; return wcv == null ? null : this.ControlledDoc.WorkingCopies.FirstOrDefault (b => wcv.ID == b.ObjVerEx.ID); } }
 
 		ObjVerEx original;
 		public ObjVerEx WorkingCopyVersion
