@@ -184,7 +184,7 @@ namespace CyviRel.ComplianceKit.VersionControl
         {
             if (objVerEx.HasClass(VersionControl.Class.Branch))
                 return true;
-            foreach (var vcClass in Classes)
+            foreach (var vcClass in Classes ?? Enumerable.Empty<VersionControlledClass>())
                 if (vcClass.WorkingCopyClass != null && !vcClass.WorkingCopyClass.IsEmpty && objVerEx.HasClass(vcClass.WorkingCopyClass))
                     return true;
             return false;
@@ -194,7 +194,7 @@ namespace CyviRel.ComplianceKit.VersionControl
         {
             if (objVerEx.HasClass((MFIdentifier)VersionControl.Class.Released))
                 return true;
-            foreach (var vcClass in Classes)
+            foreach (var vcClass in Classes ?? Enumerable.Empty<VersionControlledClass>())
                 if (vcClass.ReleasedVersionClass != null && !vcClass.ReleasedVersionClass.IsEmpty && objVerEx.HasClass(vcClass.ReleasedVersionClass))
                     return true;
             return false;
