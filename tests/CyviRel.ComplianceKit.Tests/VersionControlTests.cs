@@ -209,8 +209,8 @@ namespace CyviRel.ComplianceKit.Tests
 
 			Assert.Equal("[2]", Execute(author, "VersionControl.GetBranchClasses"));
 			var elements = Newtonsoft.Json.Linq.JObject.Parse(Execute(author, "VersionControl.GetVersionControlElements"));
-			Assert.Equal(new[] { 2, 1 }, elements["ControlledDocumentClasses"].ToObject<int[]>());
-			Assert.Equal(new[] { 3 }, elements["WorkingCopyClasses"].ToObject<int[]>());
+			Assert.Equal(new[] { 1 }, elements["ControlledDocumentClasses"].ToObject<int[]>());
+			Assert.Equal(new[] { 2, 3 }, elements["WorkingCopyClasses"].ToObject<int[]>());
 			Assert.Equal(WorkingCopies, (int)elements["WorkingCopiesPropertyDef"]);
 			Assert.Equal(ControlledStatus, (int)elements["ControlledStatusPropertyDef"]);
 			Assert.Equal(Released, (int)elements["ControlledStatusItems"]["Released"]);

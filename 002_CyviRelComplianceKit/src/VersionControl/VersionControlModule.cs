@@ -916,12 +916,12 @@ namespace CyviRel.ComplianceKit.VersionControl
         {
             // The sets remove duplicate IDs. Released-version classes are collected into
             // WorkingCopyClasses together with working-copy classes, and the default Branch class
-            // is seeded into ControlledDocumentClasses.
+            // is seeded into WorkingCopyClasses.
             var out_ = new
             {
                 VersionCollectionClasses = new HashSet<int>(),
-                ControlledDocumentClasses = new HashSet<int>() { vault.ResolveID(typeof(ObjectClass), VersionControl.Class.Branch) },
-                WorkingCopyClasses = new HashSet<int>() { vault.ResolveID(typeof(ObjectClass), (MFIdentifier)"M-Files.VersionControl.ReleasedVersion") },
+                ControlledDocumentClasses = new HashSet<int>(),
+                WorkingCopyClasses = new HashSet<int>() { vault.ResolveID(typeof(ObjectClass), VersionControl.Class.Branch), vault.ResolveID(typeof(ObjectClass), (MFIdentifier)"M-Files.VersionControl.ReleasedVersion") },
                 EffectiveVersionsPropertyDefs = new HashSet<int>(),
                 WorkingCopiesPropertyDef = vault.ResolveID(typeof(PropertyDef), VersionControl.Property.WorkingCopies),
                 ReleasedVersionsPropertyDef = vault.ResolveID(typeof(PropertyDef), VersionControl.Property.ReleasedVersions),
