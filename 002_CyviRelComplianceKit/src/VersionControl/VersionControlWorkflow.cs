@@ -142,7 +142,7 @@ namespace CyviRel.ComplianceKit.VersionControl
 			state.Resolve (vault, typeof (State), false);
 			foreach (var status in this.StatesByStatus.Keys)
 			{
-				foreach (var st in this.StatesByStatus [status])
+				foreach (var st in this.StatesByStatus [status] ?? new MFIdentifier [0])
 				{
 					if (st != null && st.Resolve (vault, typeof (State), false).ID == state.ID)
 						return status;
