@@ -14,14 +14,17 @@ namespace CyviRel.ComplianceKit.Tests
 
 		private static TestApplication Start(bool autoComplete = false)
 		{
-			return TestApplication.Start("ChangeRequest.json")
-				.Configure(ModuleKey, Configuration())
-				.Configure("M-Files.ComplianceKit.ChangeRequest", new
-				{
-					Enabled = true,
-					Classes = new { NewControlledDocument = new[] { new { Class = "Test.Class.NewDocumentChangeRequest", AutoComplete = autoComplete } } },
-					VersionControlledClasses = new[] { new { Class = "Test.Class.SOP", PreventNewDocumentCreationWithoutCR = true } }
-				});
+			return Configure(TestApplication.Start("ChangeRequest.json").Configure(ModuleKey, Configuration()), autoComplete);
+		}
+
+		private static TestApplication Configure(TestApplication test, bool autoComplete = false, bool preventNewDocumentCreationWithoutCR = true)
+		{
+			return test.Configure("M-Files.ComplianceKit.ChangeRequest", new
+			{
+				Enabled = true,
+				Classes = new { NewControlledDocument = new[] { new { Class = "Test.Class.NewDocumentChangeRequest", AutoComplete = autoComplete } } },
+				VersionControlledClasses = new[] { new { Class = "Test.Class.SOP", PreventNewDocumentCreationWithoutCR = preventNewDocumentCreationWithoutCR } }
+			});
 		}
 
 		[Fact]
@@ -76,6 +79,21 @@ namespace CyviRel.ComplianceKit.Tests
 			while (Lookup(Latest(author, changeRequest.ObjVer.ObjID), ChangeRequestStatus) != CompletedStatus && DateTime.UtcNow < deadline)
 				System.Threading.Thread.Sleep(100);
 			Assert.Equal(CompletedStatus, Lookup(Latest(author, changeRequest.ObjVer.ObjID), ChangeRequestStatus));
+		}
+
+		[Fact]
+		public void ASecondVersionOfAReleasedBranchIsReleasedWithoutANewDocumentChangeRequest()
+		{
+			var test = TestApplication.Start("ChangeRequest.json").Configure(ModuleKey, Configuration());
+			var author = test.Vault.AsUser(1);
+			var workingCopy = SetState(author, CreateDocument(author, "SOP-1"), ReleasedState);
+			Execute(author, "Version", ObjVerString(workingCopy), "0");
+			Configure(test, preventNewDocumentCreationWithoutCR: false);
+
+			workingCopy = SetState(author, workingCopy, ReleasedState);
+
+			Assert.Equal("2", Text(workingCopy, Major));
+			Assert.Equal(2, Lookups(Latest(author, new ObjID { Type = 9, ID = Lookup(workingCopy, ControlledDocument) }), ReleasedVersions).Length);
 		}
 
 		[Fact]

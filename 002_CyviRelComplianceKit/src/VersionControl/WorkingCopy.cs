@@ -318,6 +318,9 @@ namespace CyviRel.ComplianceKit.VersionControl
 
 				ObjVerEx.SaveProperties(null);
 				ObjVerEx.EndRequireCheckedOut(requiredCheckOut, -1);
+
+				// invalidate version cache
+				version = null;
 			}
 
 			return hasBeenSynchronized;
