@@ -100,6 +100,16 @@ namespace CyviRel.ComplianceKit.Tests
 			Assert.Equal("DOC-R1", Label(test.Vault, 1));
 		}
 
+		[Fact]
+		public void ATemplateStringRuleIsCalculatedAfterItsUpgrade()
+		{
+			var test = Start(autoCalculate: true, new { Name = "Legacy", Priority = 0, CanAddProperty = true, TemplateString = "OLD-%PROPERTY_{MP.Property.Code}%" });
+
+			Assert.Equal("true", test.Execute("UpdateAutomaticProperties", "0-1"));
+
+			Assert.Equal("OLD-R1", Label(test.Vault, 1));
+		}
+
 		private static TestApplication Start(bool autoCalculate = false, object legacyRule = null)
 		{
 			return TestApplication.Start("ManagedProperties.json").Configure(ModuleKey, new

@@ -93,7 +93,7 @@ namespace CyviRel.VAF.Configuration
 		Macro = 3,
 		DynamicValue = 4,
 		Placeholder = 5,
-		UsePattern = Placeholder,
+		UsePattern = DynamicValue,
 		StaticValue = Value,
 		Clear = 6,
 	}
