@@ -303,7 +303,7 @@ namespace CyviRelAPI
 		MFMetadataStructureItemNamedAccessControlList = 12,
 		MFMetadataStructureItemView = 13,
 		MFMetadataStructureItemUserAccount = 14,
-		MFMetadataStructureItemAll = 100,
+		MFMetadataStructureItemAll = MFMetadataStructureItemUnknown,
 		MFMetadataStructureItemAny = 101
 	}
 

@@ -170,7 +170,7 @@ namespace CyviRel.ComplianceKit.Tests
 		{
 			var test = TestApplication.Start("QMSCore.json");
 
-			var structure = JObject.Parse(AsAdmin(test, "SerializeStructure", "[]"));
+			var structure = JObject.Parse(AsAdmin(test, "SerializeStructure"));
 
 			Assert.Empty(structure["ObjTypes"].Single(t => (int)t["ID"] == 10)["ClassIDs"]);
 			Assert.Contains("Test.Class.Part", structure["Classes"].ToString());
