@@ -198,10 +198,12 @@ namespace CyviRel.ComplianceKit.Tests
 			var queue = JObject.Parse(AsAdmin(test, "GetTaskManagerSettings"))["Queues"].First(q => q["Tasks"] != null && q["Tasks"].Any());
 			string queueId = (string)queue["Queue"], taskType = (string)queue["Tasks"][0]["TaskType"];
 
-			AsAdmin(test, "SetTaskManagerSettings", JsonConvert.SerializeObject(new { Queues = new[] { new { Queue = queueId, Tasks = new[] { new { TaskType = taskType, RestoreToWaitingTimeoutInMinutes = 5 } } } } }));
+			AsAdmin(test, "SetTaskManagerSettings", JsonConvert.SerializeObject(new { Queues = new[] { new { Queue = queueId, MaxConcurrency = 2, Tasks = new[] { new { TaskType = taskType, RestoreToWaitingTimeoutInMinutes = 5 } } } } }));
 			AsAdmin(test, "SetTaskManagerSettings", JsonConvert.SerializeObject(new { Queues = new[] { new { Queue = queueId, Tasks = new[] { new { TaskType = taskType, MaxRetries = 7 } } } } }));
 
-			var task = JObject.Parse(AsAdmin(test, "GetTaskManagerSettings"))["Queues"].Single(q => (string)q["Queue"] == queueId)["Tasks"].Single(t => (string)t["TaskType"] == taskType);
+			queue = JObject.Parse(AsAdmin(test, "GetTaskManagerSettings"))["Queues"].Single(q => (string)q["Queue"] == queueId);
+			Assert.Equal(2, (int)queue["MaxConcurrency"]);
+			var task = queue["Tasks"].Single(t => (string)t["TaskType"] == taskType);
 			Assert.Equal(7, (int)task["MaxRetries"]);
 			Assert.Equal(5, (int)task["RestoreToWaitingTimeoutInMinutes"]);
 			var saved = JObject.Parse((string)test.Vault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFConfigurationValue, "M-Files.ComplianceKit.TaskManager")["settings"]);

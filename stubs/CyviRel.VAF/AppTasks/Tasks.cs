@@ -516,9 +516,12 @@ namespace CyviRel.VAF.AppTasks
 
 		public bool Detached { get; set; }
 
+		/// <summary>
+		/// The queue's own settings object: a change to it takes effect without UpdateSettings.
+		/// </summary>
 		public TaskQueueSettings GetSettings()
 		{
-			return settings.Clone();
+			return settings;
 		}
 
 		public void UpdateSettings(TaskQueueSettings newSettings)
