@@ -733,7 +733,7 @@ namespace CyviRel.ComplianceKit.ChangeRequest
         {
             // Include task queue processor user for cases where the processor does not automatically elevate the permissions
             // to vault owner when processing batches.
-            if (env.CurrentUserID == -102)
+            if (env.CurrentUserID == Constants.MFServerUserID)
             {
                 return true;
             }

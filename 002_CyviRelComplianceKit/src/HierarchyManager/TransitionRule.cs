@@ -244,7 +244,7 @@ namespace CyviRel.ComplianceKit.HierarchyManager
 
 							// The failure record is written only when the logged-in user ID is
 							// -102.
-							if (vault.CurrentLoggedInUserID == -102)
+							if (vault.CurrentLoggedInUserID == Constants.MFServerUserID)
 							{
 								string msg = string.Format(Resources.TextResources.HierarchyManager_Error_WorkflowPostconditions, this.TransitionRuleName, targetObjInfo.ToString(true));
 								ruleExecutor.InsertFailureToNvs(sourceObj, triggeringTransitionId, hierarchyRule, this, targetObjInfo, triggeredTransition, msg);
@@ -275,7 +275,7 @@ namespace CyviRel.ComplianceKit.HierarchyManager
 					{
                         result = false;
 
-						if (vault.CurrentLoggedInUserID == -102)
+						if (vault.CurrentLoggedInUserID == Constants.MFServerUserID)
 						{
                             string msg = string.Format(Resources.TextResources.HierarchyManager_Error_TargetCheckedOut, this.TransitionRuleName, targetObjInfo.Title);
                             ruleExecutor.InsertFailureToNvs(sourceObj, triggeringTransitionId, hierarchyRule, this, targetObjInfo, targetStateTransition.ID, msg);

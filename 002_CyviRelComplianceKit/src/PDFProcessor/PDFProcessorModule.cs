@@ -373,7 +373,7 @@ namespace CyviRel.ComplianceKit.PDFProcessor
 		            var peroperties = currentObject.GetProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModifiedBy);
 
 		            if (peroperties.Value.DataType != MFDataType.MFDatatypeLookup ||
-		                peroperties.Value.HasValue() && peroperties.Value.GetLookupID() == -102)
+		                peroperties.Value.HasValue() && peroperties.Value.GetLookupID() == Constants.MFServerUserID)
 		                currentObject.SetModifiedBy(newUser);
 		        }
 		    }
@@ -388,7 +388,7 @@ namespace CyviRel.ComplianceKit.PDFProcessor
                 if (val is int i)
                 {
                    int newuser = i;
-                    if (newuser != 0 && newuser != -102)
+                    if (newuser != 0 && newuser != Constants.MFServerUserID)
                     {
                         var currentObject = env.ObjVerEx;
                         var props = currentObject.GetProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModifiedBy);
@@ -396,11 +396,11 @@ namespace CyviRel.ComplianceKit.PDFProcessor
 
 
                         if (props.Value.DataType != MFDataType.MFDatatypeLookup ||
-                            props.Value.HasValue() && props.Value.GetLookupID() == -102)
+                            props.Value.HasValue() && props.Value.GetLookupID() == Constants.MFServerUserID)
                             currentObject.SetModifiedBy(newuser);
 
                         if (props2.Value.DataType != MFDataType.MFDatatypeLookup ||
-                            props2.Value.HasValue() && props2.Value.GetLookupID() == -102)
+                            props2.Value.HasValue() && props2.Value.GetLookupID() == Constants.MFServerUserID)
                             currentObject.SetCreatedBy(newuser);
                     }
                 }
@@ -448,7 +448,7 @@ namespace CyviRel.ComplianceKit.PDFProcessor
 
 			int modifierId = env.ObjVerEx.GetProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModifiedBy).Value
 				.GetLookupID();
-			if (modifierId == -102)
+			if (modifierId == Constants.MFServerUserID)
 			{
 				modifierId = env.CurrentUserID;
 			}
@@ -468,7 +468,7 @@ namespace CyviRel.ComplianceKit.PDFProcessor
 					env.ObjVerEx.SetLookup(PDFProcessor.Properties.PDFStatus, PDFProcessor.PDFStatus.Pending.ID);
 					env.ObjVerEx.SaveProperties();
 
-					if (env.CurrentUserID != -102)
+					if (env.CurrentUserID != Constants.MFServerUserID)
 					{
 						env.ObjVerEx.SetModifiedBy(env.CurrentUserID);
 					}
@@ -500,12 +500,12 @@ namespace CyviRel.ComplianceKit.PDFProcessor
 		public static void SetLastMod(ObjVerEx targetEx, int currentUserId)
 		{
 			var userId = currentUserId;
-			if (userId == -102)
+			if (userId == Constants.MFServerUserID)
 			{
 				userId = GetOriginalUser(targetEx);
 			}
 
-			if (userId != -102)
+			if (userId != Constants.MFServerUserID)
 			{
 				targetEx.SetModifiedBy(userId);
 			}
@@ -524,7 +524,7 @@ namespace CyviRel.ComplianceKit.PDFProcessor
 	                Formatting = Newtonsoft.Json.Formatting.Indented
 	            });
 
-	        if (commits.OriginalUser != -102 && commits.OriginalUser != 0)
+	        if (commits.OriginalUser != Constants.MFServerUserID && commits.OriginalUser != 0)
 	        {
 	            env.TransactionCache.Value[PDFProcessor.QMSUserID] = commits.OriginalUser;
             }
@@ -1175,7 +1175,7 @@ namespace CyviRel.ComplianceKit.PDFProcessor
 				return false;
 			}
 
-			if (env.ObjVerEx.HasLookup(PDFProcessor.Properties.PDFStatus, PDFProcessor.PDFStatus.Failed.ID) && env.CurrentUserID == -102)
+			if (env.ObjVerEx.HasLookup(PDFProcessor.Properties.PDFStatus, PDFProcessor.PDFStatus.Failed.ID) && env.CurrentUserID == Constants.MFServerUserID)
 			{
 				return false;
 			}
@@ -1400,7 +1400,7 @@ namespace CyviRel.ComplianceKit.PDFProcessor
 			items.Add(-1, new Lookup() { Item = PDFProcessor.PDFStatus.Pending.ID });
 			items.Add(-1, new Lookup() { Item = PDFProcessor.PDFStatus.Processing.ID });
 			finder.Property(PDFProcessor.Properties.PDFStatus, MFDataType.MFDatatypeMultiSelectLookup, items);
-			finder.Status(MFStatusType.MFStatusTypeCheckedOutTo, MFDataType.MFDatatypeLookup, -102);
+			finder.Status(MFStatusType.MFStatusTypeCheckedOutTo, MFDataType.MFDatatypeLookup, Constants.MFServerUserID);
 			
 			var potentials = finder.Find();
 
@@ -1487,7 +1487,7 @@ namespace CyviRel.ComplianceKit.PDFProcessor
 							vaultRef.ObjectFileOperations.RenameFile(objVerEx.ObjVer, files[1].FileVer, fileName, "pdf", false);
 						}
 
-						SetLastMod(objVerEx, -102);
+						SetLastMod(objVerEx, Constants.MFServerUserID);
 						objVerEx.CheckIn("", -1);
 					}
 				}
@@ -1646,14 +1646,14 @@ namespace CyviRel.ComplianceKit.PDFProcessor
 
 	    public static int GetOriginalUser(ObjVerEx doc)
 		{
-			int originalUser = -102;
+			int originalUser = Constants.MFServerUserID;
 			foreach (var ver in doc.History)
 			{
 				if (ver.Version != doc.Version)
 				{
 					originalUser = ver.GetProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModifiedBy)
 						.Value.GetLookupID();
-					if (originalUser != -102)
+					if (originalUser != Constants.MFServerUserID)
 					{
 						break;
 					}

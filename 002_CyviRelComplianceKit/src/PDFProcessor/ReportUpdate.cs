@@ -66,7 +66,7 @@ namespace CyviRel.ComplianceKit.PDFProcessor
 
 			// Refused when checked out to anyone but -102, so another user's checkout is not taken
 			// over.
-			if (ExistingObject.Info.ObjectCheckedOut && ExistingObject.Info.CheckedOutTo != -102)
+			if (ExistingObject.Info.ObjectCheckedOut && ExistingObject.Info.CheckedOutTo != Constants.MFServerUserID)
 				throw new PDFProcessorException(string.Format(Resources.TextResources.PdfProcessingObjectCheckedOutToAnotherUser, MFUtils.ObjIDString(ExistingObject.ObjID)), false);
 
 			Vault vault = targetObject.Vault;

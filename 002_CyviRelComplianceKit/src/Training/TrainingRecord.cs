@@ -1154,7 +1154,7 @@ namespace CyviRel.ComplianceKit.Training
         private void EnsureCheckedInByServer(TrainingWorkShift shift)
         {
             // This is encase, as a result of potential re-entrant calls, which should have no-effect other than trace-loggign.
-            if (ObjVerEx.Info.CheckedOutTo == -102)
+            if (ObjVerEx.Info.CheckedOutTo == Constants.MFServerUserID)
             {
                 ObjVerEx.CheckIn("", -1);
                 lock (shift)

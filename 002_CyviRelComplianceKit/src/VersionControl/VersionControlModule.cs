@@ -329,7 +329,7 @@ namespace CyviRel.ComplianceKit.VersionControl
             if (Config.HasVersionControlledClass(env.ObjVerEx))
             {
                 // created automatically by M-Files
-                if (env.CurrentUserSessionInfo.UserID != -102)
+                if (env.CurrentUserSessionInfo.UserID != Constants.MFServerUserID)
                 {
                     throw new VersionControlException(Resources.TextResources.CannotCreateControlledDocumentCollection);
                 }
@@ -380,7 +380,7 @@ namespace CyviRel.ComplianceKit.VersionControl
             // True is passed when the session user ID is -102, the same ID that marks
             // M-Files-created collections below. The check can then tell system changes apart from
             // user changes.
-            branch.AssertValid(env.CurrentUserSessionInfo.UserID == -102);
+            branch.AssertValid(env.CurrentUserSessionInfo.UserID == Constants.MFServerUserID);
 
             // Versioning values are recalculated only while work is in progress. Approved or
             // released copies keep theirs.

@@ -277,7 +277,7 @@ namespace CyviRel.ComplianceKit.VersionControlLite
 		[VAF.Common.EventHandler(MFEventHandlerType.MFEventHandlerBeforeDestroyObject, FilterOptions = VAF.Common.MFEventFilterOptions.UserInitiatedOnly)]
 		public void Handler_BeforeDeleteObject(EventHandlerEnvironment env)
 		{
-			if (env.CurrentUserID == -102) return;
+			if (env.CurrentUserID == Constants.MFServerUserID) return;
 
 			VersioningScheme scheme = this.Config.GetScheme(env.ObjVerEx);
 			if (scheme == null) return; //just leave as is.
@@ -289,7 +289,7 @@ namespace CyviRel.ComplianceKit.VersionControlLite
 		[VAF.Common.EventHandler(MFEventHandlerType.MFEventHandlerBeforeDestroyObjectVersion, FilterOptions = VAF.Common.MFEventFilterOptions.UserInitiatedOnly)]
 		public void Handler_BeforeDestroyObjectVersion(EventHandlerEnvironment env)
 		{
-			if (env.CurrentUserID == -102) return;
+			if (env.CurrentUserID == Constants.MFServerUserID) return;
 
 			//Nobody should be able to destroy a specific version of a controlled object.
 			ObjVerEx latestVersion = new ObjVerEx(env.Vault, env.Vault.ObjectOperations.GetLatestObjectVersionAndProperties(env.ObjVerEx.ObjID, true, true));

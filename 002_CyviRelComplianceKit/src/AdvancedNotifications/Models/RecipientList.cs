@@ -439,7 +439,7 @@ Body: {message}", System.Diagnostics.EventLogEntryType.Warning);
 
             // User item -102 is excluded from the user-account branch. Because of the else-if
             // chain, it also never reaches the display-value fallback, so it adds nothing.
-            if (lookup.ObjectType == (int)MFBuiltInValueList.MFBuiltInValueListUsers && lookup.Item != -102)
+            if (lookup.ObjectType == (int)MFBuiltInValueList.MFBuiltInValueListUsers && lookup.Item != Constants.MFServerUserID)
             {
                 
                 var accountItem = vault.UserOperations.GetUserAccount(lookup.Item);
