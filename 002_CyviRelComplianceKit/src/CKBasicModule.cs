@@ -415,7 +415,7 @@ namespace CyviRel.ComplianceKit
         public IVaultTransactionRunner GetTransactionRunner()
         {
             // This throws a NullReferenceException if ModuleManager is not a QMSCore.
-            return ((this.ModuleManager as QMSCore) as VaultApplicationBase).GetTransactionRunner();
+            return (this.ModuleManager as QMSCore).GetTransactionRunner();
         }
 
         /// <summary>

@@ -429,7 +429,7 @@ namespace CyviRel.ComplianceKit
 				// flushed whenever `batchSize` is reached and the remainder is sent after the
 				// loop.
 				if (objvers.Count <= maxBatchSize * 1.5)
-					batch = (ObjVers)objvers;
+					batch = objvers;
 				else
 				{
 					batch = new ObjVers();

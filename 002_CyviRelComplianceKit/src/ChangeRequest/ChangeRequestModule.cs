@@ -296,7 +296,7 @@ namespace CyviRel.ComplianceKit.ChangeRequest
             if (releaseVersion == null)
                 return;
 
-            var rv = ReleasedVersion.Load(((VersionControlModule)this.VersionControlModule).Configuration as VersionControlConfiguration, releaseVersion);
+            var rv = ReleasedVersion.Load(this.VersionControlModule.Configuration as VersionControlConfiguration, releaseVersion);
 
             var isControlled = ChangeRequestHelpers.IsControlledDocChangeRequestControlled(this.Config, rv.ControlledDoc.ObjVerEx);
 
@@ -436,7 +436,7 @@ namespace CyviRel.ComplianceKit.ChangeRequest
         private void AutoComplete(ChangeRequest changeRequest, ObjID wcObjID, int currentUserID, int counter = 0)
         {
             //wait before each attempt - the delay grows with the configured delay index
-            var delayIndex = Math.Max(Config.AutoCompleteDelayIndex, (int)1);
+            var delayIndex = Math.Max(Config.AutoCompleteDelayIndex, 1);
             Thread.Sleep(1000 * (int)Math.Pow(delayIndex, counter));
 
             try

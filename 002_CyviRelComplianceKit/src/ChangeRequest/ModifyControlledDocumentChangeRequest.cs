@@ -192,7 +192,7 @@ namespace CyviRel.ComplianceKit.ChangeRequest
                     // type is added so the property still appears on the request.
                     if (!controlledDocument.TryGetProperty(pdid, out crProperty))
                     {
-					    var value = new PropertyValue { PropertyDef = (int)pdid };
+					    var value = new PropertyValue { PropertyDef = pdid };
 						var propertyDef = Vault.PropertyDefOperations.GetPropertyDef(pdid);
                         value.TypedValue.SetValueToNULL(propertyDef.DataType);
                         crProperty = value;

@@ -25,7 +25,7 @@ namespace CyviRel.ComplianceKit.Common
                 ValueInSeconds = valueInSeconds;
                 // The threshold from which this unit is chosen: for days 86400 × 18/24 gives 64800
                 // seconds, so 18 hours already reads as a day.
-                MinSizeSeconds = Math.Floor((double)valueInSeconds * minSizeRatio);
+                MinSizeSeconds = Math.Floor(valueInSeconds * minSizeRatio);
             }
         }
 

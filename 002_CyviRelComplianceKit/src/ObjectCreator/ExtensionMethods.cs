@@ -62,7 +62,7 @@ namespace CyviRel.ComplianceKit.ObjectCreator
                 {
                     // Existing items are kept and only new item IDs are appended, so merging never
                     // drops values already on the object and never duplicates an item ID.
-                    var items = propValues[(int) index].TypedValue.GetValueAsLookups();
+                    var items = propValues[index].TypedValue.GetValueAsLookups();
 
                     foreach (Lookup item in value.TypedValue.GetValueAsLookups())
                         if ( items.GetLookupIndexByItem(item.Item) == -1 )
@@ -70,7 +70,7 @@ namespace CyviRel.ComplianceKit.ObjectCreator
 
                     // The merged list must be written back to the stored value, otherwise the
                     // property would keep only its original items.
-                    propValues[(int)index].TypedValue.SetValueToMultiSelectLookup(items);
+                    propValues[index].TypedValue.SetValueToMultiSelectLookup(items);
                 }
                 else
                     propValues.SetProperty( value );

@@ -388,8 +388,7 @@ namespace CyviRel.ComplianceKit.Training
         
         private HashSet<Learner> GetDirectLearners()
         {
-            var learnerDefs = this.Conf.Learners.ToArray();
-            return this.LoadDirectTrainingObjects<Learner>(learnerDefs as TrainingObjectDefinition[]);
+            return this.LoadDirectTrainingObjects<Learner>(this.Conf.Learners.ToArray());
         }
 
         private List<Learner> GetSharedPropertyLearners()
@@ -452,7 +451,7 @@ namespace CyviRel.ComplianceKit.Training
         private void LoadGroups()
         {
             // Search groups...
-            groups = this.LoadDirectTrainingObjects<TrainingGroup>(this.Conf.Groups.ToArray() as TrainingObjectDefinition[]);
+            groups = this.LoadDirectTrainingObjects<TrainingGroup>(this.Conf.Groups.ToArray());
         }
 
         private void LoadMembers()

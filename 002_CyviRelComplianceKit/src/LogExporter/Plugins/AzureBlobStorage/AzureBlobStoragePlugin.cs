@@ -48,7 +48,7 @@ namespace CyviRel.ComplianceKit.LogExporter.Plugins.AzureBlobStorage
                     {
                         // EventID was written as JSON by StoreEvent, so it is read back with the
                         // same serializer; a missing key throws and lands in the catch.
-                        long id = JsonConvert.DeserializeObject<long>((cbb as CloudBlockBlob).Metadata["EventID"]);
+                        long id = JsonConvert.DeserializeObject<long>(cbb.Metadata["EventID"]);
 
                         // Both bounds are inclusive, so lowerId 5 and upperId 5 match only event
                         // 5.
@@ -72,7 +72,7 @@ namespace CyviRel.ComplianceKit.LogExporter.Plugins.AzureBlobStorage
                     {
                         // EventTime is JSON text from StoreEvent; blobs lacking it or holding
                         // another format are skipped by the catch.
-                        var time = JsonConvert.DeserializeObject<DateTime>((cbb as CloudBlockBlob).Metadata["EventTime"]);
+                        var time = JsonConvert.DeserializeObject<DateTime>(cbb.Metadata["EventTime"]);
                         // Inclusive range on both ends; the comparison ignores DateTimeKind, so
                         // both bounds should use the same kind as the stored times.
                         return time >= fromDate && time <= toDate;
