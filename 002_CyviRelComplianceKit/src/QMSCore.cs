@@ -2367,11 +2367,11 @@ namespace CyviRel.ComplianceKit
 			diagnosticsNode = new DiagnosticsNode(TaskManager, GetTransactionRunner(), logController);
 			diagnosticsConfManager.AddRootNode(diagnosticsNode);
 
-			var bobulRules = GetModule("M-Files.ComplianceKit.AdvancedNotifications") as AdvancedNotificationsModule;
-			if (bobulRules != null)
+			var advancedNotificationsModule = GetModule("M-Files.ComplianceKit.AdvancedNotifications") as AdvancedNotificationsModule;
+			if (advancedNotificationsModule != null)
 			{
 				advNotifRulesManager = new AdminConfigurations.AdminConfigurationManager(this, "M-Files.ComplianceKit.AdvancedNotificationsModule", ExtMethod_AdvNotifRulesConfAdmin, endPoint);
-				advNotifRulesManager.AddRootNode(bobulRules.rulesConfigurationNode);
+				advNotifRulesManager.AddRootNode(advancedNotificationsModule.rulesConfigurationNode);
 			}
 		}
 

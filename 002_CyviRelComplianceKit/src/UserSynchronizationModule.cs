@@ -281,28 +281,28 @@ namespace CyviRel.ComplianceKit
 				// property is configured.
 				if (config.DeletedProperty.IsResolved || config.EnabledAccountExists.ID != -1)
 				{
-					bool allRequired = !config.DeletedProperty.IsResolved;
+					bool deletedValue = !config.DeletedProperty.IsResolved;
 					int index = propertyValues.IndexOf((int)config.DeletedProperty);
 					if (index != -1)
 					{
 						var pv = propertyValues[index];
 						if (!pv.Value.IsNULL() && !pv.Value.IsUninitialized())
-							allRequired = (bool)pv.Value.Value;
+							deletedValue = (bool)pv.Value.Value;
 					}
 
-					bool allRequired2 = config.EnabledAccountExists.ID != -1;
+					bool enabledAccountValue = config.EnabledAccountExists.ID != -1;
 					index = propertyValues.IndexOf(config.EnabledAccountExists.ID);
 					if (index != -1)
 					{
 						var pv = propertyValues[index];
 						if (!pv.Value.IsNULL() && !pv.Value.IsUninitialized())
-							allRequired2 = (bool)pv.Value.Value;
+							enabledAccountValue = (bool)pv.Value.Value;
 					}
 
 					// The object is marked deleted when its Deleted value is not true, or when its
 					// enabled-account value is true. A missing value falls back to the defaults
 					// set above.
-					if (!allRequired || allRequired2)
+					if (!deletedValue || enabledAccountValue)
 						UserObject.MarkDeleted(vault, config, userObject);
 				}
 			}

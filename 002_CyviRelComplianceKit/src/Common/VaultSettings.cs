@@ -28,14 +28,14 @@ namespace CyviRel.ComplianceKit.Common
 		{
 			settings = null;
 			JToken setting = null;
-			bool setting2 = GetSetting(vault, "configuration", key, out setting);
-			if (setting2)
+			bool found = GetSetting(vault, "configuration", key, out setting);
+			if (found)
 			{
 				// The token is returned as an enumerable of its children, so an object setting
 				// yields its properties.
 				settings = setting;
 			}
-			return setting2;
+			return found;
 		}
 
 		/// <summary>
@@ -62,15 +62,15 @@ namespace CyviRel.ComplianceKit.Common
 		public static bool GetSettingValues<T>(Vault vault, string key, out IEnumerable<T> setting)
 		{
 			setting = null;
-			JToken setting2 = null;
-			bool setting3 = GetSetting(vault, "configuration", key, out setting2);
-			if (setting3)
+			JToken token = null;
+			bool found = GetSetting(vault, "configuration", key, out token);
+			if (found)
 			{
 				// Values is lazy, so conversion to T happens, and may throw, only when the caller
 				// enumerates.
-				setting = setting2.Values<T>();
+				setting = token.Values<T>();
 			}
-			return setting3;
+			return found;
 		}
 
 		/// <summary>

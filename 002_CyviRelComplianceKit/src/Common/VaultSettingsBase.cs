@@ -37,22 +37,22 @@ namespace CyviRel.ComplianceKit.Common
 			mutex.WaitOne();
 			try
 			{
-				string key2 = MakeUniqueKey(group, key);
+				string uniqueKey = MakeUniqueKey(group, key);
 				// Missing settings are cached as null too, so a lookup that fails is not sent to
 				// the vault again until the cache is cleared.
-				if (!cachedSettings.ContainsKey(key2))
+				if (!cachedSettings.ContainsKey(uniqueKey))
 				{
 					JToken settingTokenFromNvs = GetSettingTokenFromNvs(vault, group, key);
 					if (settingTokenFromNvs != null)
 					{
-						cachedSettings[key2] = settingTokenFromNvs;
+						cachedSettings[uniqueKey] = settingTokenFromNvs;
 					}
 					else
 					{
-						cachedSettings[key2] = null;
+						cachedSettings[uniqueKey] = null;
 					}
 				}
-				setting = cachedSettings[key2];
+				setting = cachedSettings[uniqueKey];
 				if (setting != null)
 				{
 					result = true;

@@ -308,37 +308,36 @@ namespace CyviRel.ComplianceKit.HierarchyManager
 
             var errorInfoKey = GetErrorNvsKey(triggeringObj, hierarchyRule);
             // Nothing is stored for this object and rule, so there is nothing to clear.
-            if (!IsKeyInFailedCollection(errorInfoKey, out var errorInfo1)) 
+            if (!IsKeyInFailedCollection(errorInfoKey, out var errorInfo)) 
                 return;
 
-            var errorInfo = errorInfo1;
             if (errorInfo != null)
             {
-                var transitionRule1 = errorInfo.TransitionRules.Find(t => t.TransitionRuleId == transitionRule.TransitionRuleId);
-                if (transitionRule1 != null)
+                var storedTransitionRule = errorInfo.TransitionRules.Find(t => t.TransitionRuleId == transitionRule.TransitionRuleId);
+                if (storedTransitionRule != null)
                 {
                     // With a target, only that target's failure is removed. Without one, all
                     // per-target failures of the rule are cleared.
                     if (targetObj != null)
                     {
-                        var failure = transitionRule1.TransitionFailures.Find(t => t.TriggeredObject == MFUtils.ObjIDString(targetObj.ObjID));
+                        var failure = storedTransitionRule.TransitionFailures.Find(t => t.TriggeredObject == MFUtils.ObjIDString(targetObj.ObjID));
                         if (failure != null)
                         {
-                            transitionRule1.TransitionFailures.Remove(failure);
+                            storedTransitionRule.TransitionFailures.Remove(failure);
                             StoreFailedTransitionToNvs(errorInfo);
                         }
                     }
                     else
                     {
-                        transitionRule1.TransitionFailures.Clear();
+                        storedTransitionRule.TransitionFailures.Clear();
                         StoreFailedTransitionToNvs(errorInfo);
                     }
 
                     // A transition rule left with no failures is dropped. This also drops one that
                     // only carried a rule-level FailureMessage.
-                    if (transitionRule1.TransitionFailures.IsNullOrEmpty())
+                    if (storedTransitionRule.TransitionFailures.IsNullOrEmpty())
                     {
-                        errorInfo.TransitionRules.Remove(transitionRule1);
+                        errorInfo.TransitionRules.Remove(storedTransitionRule);
                         StoreFailedTransitionToNvs(errorInfo);
                     }
 

@@ -365,15 +365,14 @@ namespace CyviRel.ComplianceKit.PDFProcessor
 		    if (env.TransactionCache.Contains(PDFProcessor.QMSUserID))
 		    {
 		        var val = env.TransactionCache.Value[PDFProcessor.QMSUserID];
-		        if (val is int i)
+		        if (val is int newUser)
 		        {
-		            int newUser = i;
 
 		            var currentObject = env.ObjVerEx;
-		            var peroperties = currentObject.GetProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModifiedBy);
+		            var lastModifiedBy = currentObject.GetProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModifiedBy);
 
-		            if (peroperties.Value.DataType != MFDataType.MFDatatypeLookup ||
-		                peroperties.Value.HasValue() && peroperties.Value.GetLookupID() == Constants.MFServerUserID)
+		            if (lastModifiedBy.Value.DataType != MFDataType.MFDatatypeLookup ||
+		                lastModifiedBy.Value.HasValue() && lastModifiedBy.Value.GetLookupID() == Constants.MFServerUserID)
 		                currentObject.SetModifiedBy(newUser);
 		        }
 		    }
@@ -385,22 +384,21 @@ namespace CyviRel.ComplianceKit.PDFProcessor
             if (env.TransactionCache.Contains(PDFProcessor.QMSUserID))
             {
                 var val = env.TransactionCache.Value[PDFProcessor.QMSUserID];
-                if (val is int i)
+                if (val is int newuser)
                 {
-                   int newuser = i;
                     if (newuser != 0 && newuser != Constants.MFServerUserID)
                     {
                         var currentObject = env.ObjVerEx;
-                        var props = currentObject.GetProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModifiedBy);
-                        var props2 = currentObject.GetProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefCreatedBy);
+                        var lastModifiedBy = currentObject.GetProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModifiedBy);
+                        var createdBy = currentObject.GetProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefCreatedBy);
 
 
-                        if (props.Value.DataType != MFDataType.MFDatatypeLookup ||
-                            props.Value.HasValue() && props.Value.GetLookupID() == Constants.MFServerUserID)
+                        if (lastModifiedBy.Value.DataType != MFDataType.MFDatatypeLookup ||
+                            lastModifiedBy.Value.HasValue() && lastModifiedBy.Value.GetLookupID() == Constants.MFServerUserID)
                             currentObject.SetModifiedBy(newuser);
 
-                        if (props2.Value.DataType != MFDataType.MFDatatypeLookup ||
-                            props2.Value.HasValue() && props2.Value.GetLookupID() == Constants.MFServerUserID)
+                        if (createdBy.Value.DataType != MFDataType.MFDatatypeLookup ||
+                            createdBy.Value.HasValue() && createdBy.Value.GetLookupID() == Constants.MFServerUserID)
                             currentObject.SetCreatedBy(newuser);
                     }
                 }

@@ -510,7 +510,7 @@ namespace CyviRel.ComplianceKit.PDFProcessor
 				}
 			}
 
-			var vault2 = vault as CyviRel.VAF.MetadataCache.MetadataCacheVault;
+			var metadataCacheVault = vault as CyviRel.VAF.MetadataCache.MetadataCacheVault;
 
             var propertyDefIdAliases = new Dictionary<int, string>();
 
@@ -583,9 +583,9 @@ namespace CyviRel.ComplianceKit.PDFProcessor
 							StateAdmin stateAdmin = null;
 							// The metadata cache vault gives state admin data directly; otherwise
 							// it is looked up through the vault API.
-							if (vault2 != null)
+							if (metadataCacheVault != null)
 							{
-								stateAdmin = vault2.GetStateAdmin(targetLookup);
+								stateAdmin = metadataCacheVault.GetStateAdmin(targetLookup);
 							}
 							else 
 							{

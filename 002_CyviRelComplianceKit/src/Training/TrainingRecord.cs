@@ -366,13 +366,13 @@ namespace CyviRel.ComplianceKit.Training
                     propertyValuesBuilder.AddLookup(e.Def.GetBestPropertyDef(item.Vault, null, item.Def.RecordClass), e.ObjVerEx.ID);
             }
 
-            object requid;
+            object initialState;
             if (required)
-                requid = wfDef.NotRequiredStates.First();
+                initialState = wfDef.NotRequiredStates.First();
             else
-                requid = wfDef.PendingStates.First();
+                initialState = wfDef.PendingStates.First();
 
-            propertyValuesBuilder.SetWorkflowState(wfDef.Workflow, requid);
+            propertyValuesBuilder.SetWorkflowState(wfDef.Workflow, initialState);
 
             var objectVersionAndProperties = item.Vault.ObjectOperations.CreateNewObjectEx(
                 recordClass.ObjectType, propertyValuesBuilder.Values, null, false, true);
@@ -734,13 +734,13 @@ namespace CyviRel.ComplianceKit.Training
             // Compares against the latest stored version rather than the in-memory one, because
             // the in-memory ObjVerEx may already carry the new Complete value.
             ObjVerEx latestOVE = new ObjVerEx(ObjVerEx.Vault, ObjVerEx.Vault.ObjectOperations.GetLatestObjectVersionAndProperties(ObjVerEx.ObjID, false, false));
-            PropertyValue ise = null;
-            if (latestOVE.TryGetProperty(Def.Complete, out ise))
+            PropertyValue complete = null;
+            if (latestOVE.TryGetProperty(Def.Complete, out complete))
             {
-                if (ise.Value.IsNULL() || ise.Value.IsUninitialized())
+                if (complete.Value.IsNULL() || complete.Value.IsUninitialized())
                     return true;
 
-                if (((bool)ise.Value.Value) == false)
+                if (((bool)complete.Value.Value) == false)
                 {
                     completedStateEntered = true;
                     return true;

@@ -264,19 +264,18 @@ namespace CyviRel.ComplianceKit.LogExporter.Plugins.AzureFileShare
 		}
 
 		/// <summary>
-		/// Despite the name, the local flag is set to true when a failure is found. The method
-		/// returns true only when no required value is missing.
+		/// Returns true only when no required value is missing.
 		/// </summary>
 		public bool ValidateIsNotNullOrEmpty(IConfiguration moduleConfig, ValidationResultBase validationResult)
 		{
-			bool ok = false;
+			bool missing = false;
 
 			// ConnectionString uses IsNullOrEmpty, while the other fields use IsNullOrWhiteSpace.
 			// A connection string of only blanks therefore passes this check and fails later in
 			// Parse.
 			if (string.IsNullOrEmpty(Config.ConnectionString))
 			{
-				ok = true;
+				missing = true;
 				validationResult.ReportCustomFailure(moduleConfig, TextResources.CustomFailureTypeConfiguration, "ConnectionString", 
 					string.Format(TextResources.LogExporter_cAzureFileServicePlugin_PropertyMustContainValue, "ConnectionString"), 
 					doValidationNow: true);
@@ -284,7 +283,7 @@ namespace CyviRel.ComplianceKit.LogExporter.Plugins.AzureFileShare
 
 			if (string.IsNullOrWhiteSpace(Config.LogDirectory))
 			{
-				ok = true;
+				missing = true;
 				validationResult.ReportCustomFailure(moduleConfig, TextResources.CustomFailureTypeConfiguration, "LogDirectory", 
 					string.Format(TextResources.LogExporter_cAzureFileServicePlugin_PropertyMustContainValue, "LogDirectory"), 
 					doValidationNow: true);
@@ -292,7 +291,7 @@ namespace CyviRel.ComplianceKit.LogExporter.Plugins.AzureFileShare
 
 			if (string.IsNullOrWhiteSpace(Config.ShareName))
 			{
-				ok = true;
+				missing = true;
 				validationResult.ReportCustomFailure(moduleConfig, TextResources.CustomFailureTypeConfiguration, "ShareName", 
 					string.Format(TextResources.LogExporter_cAzureFileServicePlugin_PropertyMustContainValue, "ShareName"), 
 					doValidationNow: true);
@@ -302,21 +301,21 @@ namespace CyviRel.ComplianceKit.LogExporter.Plugins.AzureFileShare
 			{
 				if (Config.SharedAccessPolicy == null)
 				{
-					ok = true;
+					missing = true;
 					validationResult.ReportCustomFailure(moduleConfig, TextResources.CustomFailureTypeConfiguration, "SharedAccessPolicy",
 					                                     string.Format(TextResources.LogExporter_cAzureFileServicePlugin_SapRequiredWhenEnabled, "SharedAccessPolicy"),
 					                                     doValidationNow: true);
 				}
 				else if(Config.SharedAccessPolicy.Permissions == SharedAccessFilePermissions.None)
 				{
-					ok = true;
+					missing = true;
 					validationResult.ReportCustomFailure(moduleConfig, TextResources.CustomFailureTypeConfiguration, "Permissions",
 														 string.Format(TextResources.LogExporter_cAzureFileServicePlugin_PropertyMustContainValue, "SharedAccessPolicy.Permissions"),
 														 doValidationNow: true);
 				}
 			}
 
-			return !ok;
+			return !missing;
 		}
 
 		/// <summary>
