@@ -8,7 +8,7 @@ using CyviRelAPI;
 
 namespace CyviRel.ComplianceKit.ManagedProperties
 {
-    using Constants = CyviRel.ComplianceKit.Resources.TextResources;
+    using TextResources = CyviRel.ComplianceKit.Resources.TextResources;
     /// <summary>
     /// Settings for auto-populated and auto-calculated properties, checked against a vault by
     /// Validate.
@@ -27,7 +27,7 @@ namespace CyviRel.ComplianceKit.ManagedProperties
         /// Properties to be auto calculated
         /// </summary>
         [DataMember(Order = 3, EmitDefaultValue = false)]
-        [JsonConfEditor(HelpTextResourceId = nameof(Constants.AutoCalculatedProperties),
+        [JsonConfEditor(HelpTextResourceId = nameof(TextResources.AutoCalculatedProperties),
                         Label = "Auto Calculated Properties",
                         ChildName = "Auto Calculated Property",
                         Options = "{\"childOptions\": {\"previewTemplate\": \"{0}\",\"previewSources\": [\"._children{.key == 'Description' }\"],\"previewUnsetTexts\": [ \"\" ],\"loadDepth\": 2}}")]
@@ -45,7 +45,7 @@ namespace CyviRel.ComplianceKit.ManagedProperties
         /// Hides object titles from error messages
         /// </summary>
         [DataMember(Order = 5, EmitDefaultValue = false)]
-        [JsonConfEditor(HelpTextResourceId = nameof(Constants.AutoCalculatedPropertyHideTitle), DefaultValue = null, Label = "Hide Object Title from Error Messages")]
+        [JsonConfEditor(HelpTextResourceId = nameof(TextResources.AutoCalculatedPropertyHideTitle), DefaultValue = null, Label = "Hide Object Title from Error Messages")]
         [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdmin, ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public bool? HideObjectTitleFromError { get; set; }
 
@@ -106,9 +106,9 @@ namespace CyviRel.ComplianceKit.ManagedProperties
                                     hasErrors = true;
                                     validationResult.ReportCustomFailure(
                                         this,
-                                        Constants.CustomFailureTypeMatchingProperties,
+                                        TextResources.CustomFailureTypeMatchingProperties,
                                         propertyBinding.PropertyDef,
-                                        string.Format(Constants.ManagedProperties_Error_InvalidManagedProperty, propertyDefinition.ID),
+                                        string.Format(TextResources.ManagedProperties_Error_InvalidManagedProperty, propertyDefinition.ID),
                                         isConfigurationFailure: true);
                                 }
                             }
@@ -123,9 +123,9 @@ namespace CyviRel.ComplianceKit.ManagedProperties
 
                                 validationResult.ReportCustomFailure(
                                     this,
-                                    Constants.CustomFailureTypeConfiguration,
+                                    TextResources.CustomFailureTypeConfiguration,
                                     propertyBinding.PropertyDef,
-                                    Constants.ReferenceOrMatchingPropertyNeedsToBeSpecified,
+                                    TextResources.ReferenceOrMatchingPropertyNeedsToBeSpecified,
                                     isConfigurationFailure: true
                                 );
                             }
@@ -145,9 +145,9 @@ namespace CyviRel.ComplianceKit.ManagedProperties
                                         hasErrors = true;
                                         validationResult.ReportCustomFailure(
                                             this,
-                                            Constants.CustomFailureTypeMatchingProperties,
+                                            TextResources.CustomFailureTypeMatchingProperties,
                                             propertyBinding.PropertyDef,
-                                            string.Format(Constants.InvalidDataTypeForManagedProperty, matchingProperty.PropertyDef.ID),
+                                            string.Format(TextResources.InvalidDataTypeForManagedProperty, matchingProperty.PropertyDef.ID),
                                             isConfigurationFailure: true);
                                     }
                                 }
@@ -165,9 +165,9 @@ namespace CyviRel.ComplianceKit.ManagedProperties
                     {
                         validationResult.ReportCustomFailure(
                             this,
-                            Constants.CustomFailureTypeConfiguration,
-                            (MFIdentifier)Constants.CustomFailureTypeProperties,
-                            Constants.NoManagedPropertiesConfigured,
+                            TextResources.CustomFailureTypeConfiguration,
+                            (MFIdentifier)TextResources.CustomFailureTypeProperties,
+                            TextResources.NoManagedPropertiesConfigured,
                             isConfigurationFailure: false);
                     }
                 }
