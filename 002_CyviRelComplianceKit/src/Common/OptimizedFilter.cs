@@ -207,9 +207,9 @@ namespace CyviRel.ComplianceKit.Common
             {
                 ObjectClass objectClass = this.Vault.ClassOperations.GetObjectClass(cl);
                 objTypes.Add(objectClass.ObjectType);
-                // A class of object type 0 also admits type 9, so both are kept.
-                if (objectClass.ObjectType == 0)
-                    objTypes.Add(9);
+                // A document class also admits document collections, so both are kept.
+                if (objectClass.ObjectType == (int)MFBuiltInObjectType.MFBuiltInObjectTypeDocument)
+                    objTypes.Add((int)MFBuiltInObjectType.MFBuiltInObjectTypeDocumentCollection);
             }
             IntersectObjTypes(objTypes);
         }
@@ -226,8 +226,8 @@ namespace CyviRel.ComplianceKit.Common
             {
                 HashSet<int> objTypes = new HashSet<int>();
                 objTypes.Add(propertyDef.ObjectType);
-                if (propertyDef.ObjectType == 0)
-                    objTypes.Add(9);
+                if (propertyDef.ObjectType == (int)MFBuiltInObjectType.MFBuiltInObjectTypeDocument)
+                    objTypes.Add((int)MFBuiltInObjectType.MFBuiltInObjectTypeDocumentCollection);
                 IntersectObjTypes(objTypes);
             }
         }
