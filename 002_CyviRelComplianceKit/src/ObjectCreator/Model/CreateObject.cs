@@ -112,10 +112,6 @@ namespace CyviRel.ComplianceKit.ObjectCreator.Model
                 return TypedValueSettingMode.LiteralValue;
             }
 
-            // Never used in the decision below; "%...%" placeholders fall through to DynamicValue
-            // anyway.
-            var resolveExpression = new Regex("%.*%");
-
             switch (datatype)
             {
                 case MFDataType.MFDatatypeBoolean:
