@@ -79,18 +79,7 @@ namespace CyviRel.ComplianceKit.Tests
 			var test = Start();
 			var admin = test.Vault.AsUser(1);
 
-			Admin(admin, "ANRules", "command", "__AddNewRule");
-			var domain = JObject.Parse(Admin(admin, "ANRules", "domain"));
-			var newNode = domain.SelectTokens("$..ID").Select(t => (string)t).Single(id => id.Contains(".New"));
-			Admin(admin, newNode.Substring(newNode.IndexOf("ANRules", StringComparison.Ordinal)), "save", JsonConvert.SerializeObject(new
-			{
-				Name = "Orders changed",
-				Enabled = true,
-				Subject = "Order changed: %PROPERTY_0%",
-				Body = "Changed.",
-				Recipients = new { Externals = "orders@example.com", IndividualUsers = new string[] { null } },
-				FilterConditions = JArray.Parse(ClassFilter(2)),
-			}));
+			AddOrdersRule(admin, new { Externals = "orders@example.com", IndividualUsers = new string[] { null } });
 			var edited = JObject.Parse(Admin(admin, "ANRules.Rule1", "configuration"));
 			edited["Recipients"]["IndividualUsers"] = new JArray("(104-1)");
 			Admin(admin, "ANRules.Rule1", "save", edited.ToString());
@@ -233,18 +222,7 @@ namespace CyviRel.ComplianceKit.Tests
 			var test = Start();
 			var admin = test.Vault.AsUser(1);
 
-			Admin(admin, "ANRules", "command", "__AddNewRule");
-			var domain = JObject.Parse(Admin(admin, "ANRules", "domain"));
-			var newNode = domain.SelectTokens("$..ID").Select(t => (string)t).Single(id => id.Contains(".New"));
-			Admin(admin, newNode.Substring(newNode.IndexOf("ANRules", StringComparison.Ordinal)), "save", JsonConvert.SerializeObject(new
-			{
-				Name = "Orders changed",
-				Enabled = true,
-				Subject = "Order changed: %PROPERTY_0%",
-				Body = "Changed.",
-				Recipients = new { Externals = "orders@example.com" },
-				FilterConditions = JArray.Parse(ClassFilter(2)),
-			}));
+			AddOrdersRule(admin, new { Externals = "orders@example.com" });
 			var edited = JObject.Parse(Admin(admin, "ANRules.Rule1", "configuration"));
 			edited["Subject"] = "Part edited: %PROPERTY_0%";
 			Admin(admin, "ANRules.Rule1", "save", edited.ToString());
@@ -310,6 +288,25 @@ namespace CyviRel.ComplianceKit.Tests
 				Assert.True(((Task)cacheLoader.GetType().GetMethod("GetCacheAsync").Invoke(cacheLoader, null)).Wait(10000));
 			}
 			return test;
+		}
+
+		/// <summary>
+		/// Adds the rule "Orders changed" for class 2 in the admin console, with the given recipients.
+		/// </summary>
+		private static void AddOrdersRule(Vault admin, object recipients)
+		{
+			Admin(admin, "ANRules", "command", "__AddNewRule");
+			var domain = JObject.Parse(Admin(admin, "ANRules", "domain"));
+			var newNode = domain.SelectTokens("$..ID").Select(t => (string)t).Single(id => id.Contains(".New"));
+			Admin(admin, newNode.Substring(newNode.IndexOf("ANRules", StringComparison.Ordinal)), "save", JsonConvert.SerializeObject(new
+			{
+				Name = "Orders changed",
+				Enabled = true,
+				Subject = "Order changed: %PROPERTY_0%",
+				Body = "Changed.",
+				Recipients = recipients,
+				FilterConditions = JArray.Parse(ClassFilter(2)),
+			}));
 		}
 
 		private static string Admin(Vault vault, params string[] input)
