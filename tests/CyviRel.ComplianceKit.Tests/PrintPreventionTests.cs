@@ -15,6 +15,8 @@ namespace CyviRel.ComplianceKit.Tests
 
 			test.Execute("PrintPreventionManager.TogglePrintPrevention", "EnablePrintPrevention");
 			Assert.Equal("1", Setting(test.Vault));
+			Assert.ThrowsAny<UnauthorizedAccessException>(() => test.Vault.AsUser(2).ExtensionMethodOperations.ExecuteVaultExtensionMethod("PrintPreventionManager.TogglePrintPrevention", "[\"DisablePrintPrevention\"]"));
+			Assert.Equal("1", Setting(test.Vault));
 			test.Execute("PrintPreventionManager.TogglePrintPrevention", "DisablePrintPrevention");
 			Assert.Equal("0", Setting(test.Vault));
 			Assert.ThrowsAny<Exception>(() => test.Execute("PrintPreventionManager.TogglePrintPrevention", "Print"));
@@ -41,7 +43,7 @@ namespace CyviRel.ComplianceKit.Tests
 
 			Assert.Equal("true", MayPrint(test, "(0,1,-1)"));
 			Assert.Equal("false", MayPrint(test, "(0,2,-1)"));
-			Assert.Equal("true", MayPrint(test, "(0,2,-1);(0,1,-1)"));
+			Assert.Equal("false", MayPrint(test, "(0,2,-1);(0,1,-1)"));
 		}
 
 		private static string MayPrint(TestApplication test, string objVers)

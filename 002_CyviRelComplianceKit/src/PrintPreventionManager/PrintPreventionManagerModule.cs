@@ -131,7 +131,7 @@ namespace CyviRel.ComplianceKit.PrintPreventionManager
         private const string CmdIdEnablePrintPrevention = "EnablePrintPrevention";
         private const string CmdIdDisablePrintPrevention = "DisablePrintPrevention";
 
-        [VaultExtensionMethod(ExtMethodUpdatePrintPreventionSettings, RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone)]
+        [VaultExtensionMethod(ExtMethodUpdatePrintPreventionSettings, RequiredVaultAccess = MFVaultAccess.MFVaultAccessChangeFullControlRole)]
         public string UpdatePrintPreventionSettings(EventHandlerEnvironment env)
         {
             if (env.InputParams.Count < 2)
@@ -179,6 +179,7 @@ namespace CyviRel.ComplianceKit.PrintPreventionManager
             var currentUserId = env.CurrentUserID;
 
             var objVerStrings = env.Input.Split(';');
+            bool permitted = false;
             foreach (var objVerString in objVerStrings)
             {
                 ObjVer objVer;
@@ -200,11 +201,12 @@ namespace CyviRel.ComplianceKit.PrintPreventionManager
                 }
 
                 var objVerEx = new ObjVerEx(vault, objVer);
-                if (this.Config.IsPermitted(objVerEx, currentUserId))
-                    return "true";
+                if (!this.Config.IsPermitted(objVerEx, currentUserId))
+                    return "false";
+                permitted = true;
             }
 
-            return "false";
+            return permitted ? "true" : "false";
         }
 
         private DashboardList GetPrintPreventionStatusContent(PrintPreventionSettings printPreventionSettings)
