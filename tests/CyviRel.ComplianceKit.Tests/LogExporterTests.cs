@@ -50,6 +50,7 @@ namespace CyviRel.ComplianceKit.Tests
 
 			Assert.Equal((long)events.Last().Element("id"), (long)Status(test)["Position"]);
 			Assert.Empty(XElement.Parse(test.Vault.EventLogOperations.ExportAll()).Elements());
+			Assert.Equal(30u, ((LogExporterConfiguration)test.Application.GetModule(LogExporterModule.ConfigKey).Configuration).ExportProviders[0].LocalFileExport.MountWaitSeconds);
 		}
 
 		[Fact]
@@ -147,7 +148,7 @@ namespace CyviRel.ComplianceKit.Tests
 
 		internal static object LocalProvider(string path)
 		{
-			return new { Enabled = true, ProviderType = "LocalFileExport", LocalFileExport = new { LogPath = path, MaxPerFolder = 0 } };
+			return new { Enabled = true, ProviderType = "LocalFileExport", LocalFileExport = new { LogPath = path, MaxPerFolder = 0, MountWaitSeconds = 30 } };
 		}
 
 		/// <summary>

@@ -48,12 +48,7 @@ namespace CyviRel.ComplianceKit.LogExporter.Plugins.LocalFileExport
             , HelpTextResourceId = "cFileExport_pMountPassword_HelpText" )]
         public string MountPassword { get; set;  }
 
-        /// <summary>
-        /// Excluded from JSON serialization, so saved values are not read back and the default of
-        /// 10 seconds applies after reload.
-        /// </summary>
         [DataMember (Order = 5)]
-        [JsonIgnore]
         [JsonConfIntegerEditor(Label = "$$cFileExport_pMountWaitSeconds_Label"
             , HelpTextResourceId = "cFileExport_pMountWaitSeconds_HelpText"
             , DefaultValue = 10
