@@ -368,9 +368,9 @@ namespace CyviRel.ComplianceKit.Training
 
             object initialState;
             if (required)
-                initialState = wfDef.NotRequiredStates.First();
-            else
                 initialState = wfDef.PendingStates.First();
+            else
+                initialState = wfDef.NotRequiredStates.First();
 
             propertyValuesBuilder.SetWorkflowState(wfDef.Workflow, initialState);
 
