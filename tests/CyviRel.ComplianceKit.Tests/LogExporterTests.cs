@@ -106,6 +106,10 @@ namespace CyviRel.ComplianceKit.Tests
 		public void ExportedEventsAreReadBackThroughTheExtensionMethodsAndThePositionReset()
 		{
 			var test = Start(LocalProvider(logPath));
+			// Nothing exported yet, first without the vault's folder, then with it empty: the range is empty.
+			Assert.Equal(0, (long)JObject.Parse(test.Execute(Texts.ExtensionGetIDRange))["Item2"]);
+			Directory.CreateDirectory(Path.Combine(logPath, VaultGuid));
+			Assert.Equal(0, (long)JObject.Parse(test.Execute(Texts.ExtensionGetIDRange))["Item2"]);
 			CreateRecords(test.Vault, "First");
 			CreateRecords(test.Vault, 3, "Second");
 			var events = XElement.Parse(test.Vault.EventLogOperations.ExportAll()).Elements("event").ToList();

@@ -50,8 +50,10 @@ namespace CyviRel.ComplianceKit.LogExporter
             // Max ID
             DirectoryBrowser browser = new DirectoryBrowser(FileConfig.LogPathForVault, DateTime.MinValue, DateTime.MaxValue, FileConfig.MaxPerFolder, false, 0);
             // The browser was built descending, so the first file is the newest one and gives the
-            // highest ID. First() throws when there are no event files at all.
-            string first = browser.EnumerateFiles(pattern).First();
+            // highest ID. Without any event file the range stays empty (0, 0).
+            string first = Directory.Exists(FileConfig.LogPathForVault) ? browser.EnumerateFiles(pattern).FirstOrDefault() : null;
+            if (first == null)
+                return new Tuple<long, long>(minID, maxID);
             maxID = DirectoryBrowser.GetID(first);
             // Load time
             try

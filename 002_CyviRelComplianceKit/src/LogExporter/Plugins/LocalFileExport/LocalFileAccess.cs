@@ -135,8 +135,10 @@ namespace CyviRel.ComplianceKit.LogExporter.Plugins.LocalFileExport
             string pattern = SearchPattern();
             DirectoryBrowser browser = new DirectoryBrowser(LogPathForVault, DateTime.MinValue, DateTime.MaxValue, Config.MaxPerFolder, false, 0);
             // Files are enumerated in descending order first, so the first match is the highest
-            // ID.
-            string maxfile = browser.EnumerateFiles(pattern).FirstOrDefault();
+            // ID. Without any event file the range stays empty (0, 0).
+            string maxfile = Directory.Exists(LogPathForVault) ? browser.EnumerateFiles(pattern).FirstOrDefault() : null;
+            if (maxfile == null)
+                return new Tuple<long, long>(accessibleRange.MinID, accessibleRange.MaxID);
             accessibleRange.MaxID = DirectoryBrowser.GetId(maxfile);
             try
             {
