@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text;
 using System.Xml.Linq;
 using CyviRel.ComplianceKit.LogExporter;
 using CyviRel.ComplianceKit.LogExporter.Plugins.AzureFileShare;
@@ -45,6 +46,9 @@ namespace CyviRel.ComplianceKit.Tests
 			Assert.Equal(created.ToString(SaveOptions.DisableFormatting), XElement.Parse(file.DownloadText()).ToString(SaveOptions.DisableFormatting));
 			Assert.Equal(events.Last().Element("id").Value, LogExporterTests.Status(test)["Position"].ToString());
 
+			// A file stored as UTF-8 with a byte-order mark reads back as well.
+			var content = Encoding.UTF8.GetPreamble().Concat(Encoding.UTF8.GetBytes(file.DownloadText())).ToArray();
+			file.UploadFromByteArray(content, 0, content.Length);
 			var access = new ExportedLogAccess(new AzureFileAccess(config, LogExporterTests.VaultGuid));
 			Assert.Equal(Tuple.Create((long)events.First().Element("id"), (long)events.Last().Element("id")), access.GetIdRange());
 			LogExporterTests.AssertFilters(access, events, ids[1]);

@@ -293,7 +293,7 @@ namespace CyviRel.ComplianceKit.LogExporter.Plugins.AzureFileShare
 			var ret = new byte[file.Properties.Length];
 			file.DownloadToByteArray(ret, 0);
 
-			return XDocument.Parse(Encoding.Default.GetString(ret)).Root;
+			return XDocument.Load(new System.IO.MemoryStream(ret)).Root;
 		}
 
 		#region File searching
