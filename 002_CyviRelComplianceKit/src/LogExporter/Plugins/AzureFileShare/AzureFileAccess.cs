@@ -4,7 +4,6 @@ namespace CyviRel.ComplianceKit.LogExporter.Plugins.AzureFileShare
 	using System.Collections.Concurrent;
 	using System.Collections.Generic;
 	using System.Linq;
-	using System.Text;
 	using System.Threading.Tasks;
 	using System.Xml.Linq;
 	using System.Xml.XPath;
